@@ -1,0 +1,270 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Windows.Controls;
+using System.Windows;
+using System.Windows.Input;
+using SELLEVEX;
+using System;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
+
+
+namespace storeeditor
+{
+    /// <summary>
+    /// Tree node for one stored key/value set in a bin; opening it loads the set from the server
+    /// into a two-column name/value table shown as a dataset tab.
+    /// </summary>
+    public class TreeNodeKeyValueSetRest : TreeNodeBase
+    {
+        protected bool fLoaded;
+
+        public bool RemoteUpdate = false;
+
+        public TreeNodeKeyValueSetRest(TreeNodeKeyValueSetsRest aParent,
+                                      System.Windows.Threading.Dispatcher aDispatcher,
+                                      string aKeyValueSetName
+            )
+            : base(aDispatcher, aKeyValueSetName, aParent)
+        {
+        }
+        ~TreeNodeKeyValueSetRest()
+        {
+        }
+
+        public bool Loaded
+        {
+            get { return fLoaded; }
+            // Clearing Loaded from true removes the dataset tab first; the italic font marks a
+            // loaded node.
+            set
+            {
+                if (fLoaded && (!value))
+                    HandleUnload();
+                fLoaded = value;
+                this.FontStyle = fLoaded ? FontStyles.Italic : FontStyles.Normal;
+            }
+        }
+
+        public void HandleUnload()
+        {
+            // Only removes the tab from the hub's list; the server-side set is left as it is.
+            Hub.DataSets.Remove(Dataset);
+        }
+
+        public void MICopy()
+        {
+        }
+
+        public void MICopyToOtherBin()
+        {
+        }
+
+        public void MICopyToMultipleBins()
+        {
+        }
+
+
+        public void MIRemove()
+        {
+            // The confirmation result is not acted on here, so nothing is removed on the server by
+            // this call.
+            MessageBoxes.ShowMessageBoxConfirm("Are you sure you want to remove key/value set " + this.Header + " ?",
+                                               "Remove key/value set", 
+                                               System.Windows.MessageBoxImage.Warning, MessageBoxResult.Cancel);
+        }
+
+        /// <summary>
+        /// Clears the local table before the server truncate so an open tab shows the set as empty;
+        /// the server call still runs when no table is open.
+        /// </summary>
+        public void MITruncate()
+        {
+            if (Dataset is DataSetKeyValueSetRest ds)
+            {
+                ds.Data.Clear();
+            }
+            Truncate();
+        }
+
+        internal void MIFingerprint()
+        {
+        }
+
+        /// <summary>
+        /// Reopening replaces any existing dataset: the old one is unlinked and its tab removed
+        /// before the new table is built.
+        /// </summary>
+        public void MIOpen()
+        {
+            // The newline puts the bin and the set name on separate lines of the tab name, e.g.
+            // "bin1\nsettings".
+            string datasetName = BinRest.Header + "\n" + Header;
+            if (Dataset != null)
+            {
+                DataSetBase removeSet = Dataset;
+                Dataset.Unlink();
+                Hub.DataSets.Remove(removeSet);
+            }
+            var keyValueSet = new DataSetKeyValueSetRest(fDispatcher) { TreeNode = this, Name = datasetName };
+            Dataset = keyValueSet;
+            var col1 = keyValueSet.Data.Columns.Add("name");
+            // "name" is the primary key so Rows.Find can look rows up by key and duplicate names
+            // are rejected by the table.
+            keyValueSet.Data.PrimaryKey = new DataColumn[] { col1 };
+            var col2 = keyValueSet.Data.Columns.Add("value");
+
+            // The server returns a JSON object; each property becomes one row, with anything else
+            // leaving the table empty.
+            if (Hub is TreeNodeHubRest hub && hub.Connection.KeyValueSetGet(BinRest.Header, Header, true) is JObject content)
+            {
+                foreach (var item in content)
+                {
+                    DataRow row = Dataset.Data.NewRow();
+                    row["name"] = item.Key;
+                    // Values are stored as compact JSON text, so strings keep their quotes and
+                    // arrays stay parseable, e.g. the value "a" becomes "\"a\"".
+                    row["value"] = item.Value.ToString(Formatting.None);
+                    Dataset.Data.Rows.Add(row);
+                }
+            }
+            Hub.DataSets.Add(Dataset);
+            Hub.DataSetsTabControl.SelectedValue = Dataset;
+            // Linking and property updates are queued on the dispatcher so they run after the rows
+            // are in place and the tab is selected.
+            this.fDispatcher.BeginInvoke(new Action(() =>
+            {
+                keyValueSet.Link(true);
+                keyValueSet.UpdateProperties();
+            }), System.Array.Empty<object>());
+        }
+
+        public override void MIClose()
+        {
+        }
+
+        /// <summary>
+        /// Reads tagged fields until the buffer is empty; a name tag starts a new row and following
+        /// value tags fill it.
+        /// </summary>
+        void ProcessResponseData(TEventEntry eventEntry, TByteBuffer responseData)
+        {
+            string fileName;
+            Guid guid = Guid.Empty;
+            DataRow file = null;
+            bool isNew = false;
+            DataSetKeyValueSetRest ds = Dataset as DataSetKeyValueSetRest;
+            while (responseData.Remaining > 0)
+            {
+                uint tag = responseData.BB_read_uint32();
+                switch (tag)
+                {
+                    case 98:
+                        fileName = responseData.BB_read_string();
+                        // A row built for a previous name is only added to the table once the next
+                        // name arrives or the buffer ends, so the value can be set first.
+                        if (isNew)
+                        {
+                            ds.Data.Rows.Add(file);
+                            isNew = false;
+                        }
+                        // An existing row with this name is updated in place instead of adding a
+                        // duplicate key.
+                        file = ds.Data.Rows.Find(fileName);
+                        if (file == null)
+                        {
+                            file = ds.Data.NewRow();
+                            file["name"] = fileName;
+                            isNew = true;
+                        }
+                        break;
+                    case 26:
+                        var fileType = responseData.BB_read_string();
+                        // A value that arrives before any name is read and dropped.
+                        if (file != null)
+                        {
+                            file.SetField("value", fileType);
+                        }
+                        break;
+                    case 58:
+                        var contentType = responseData.BB_read_string();
+                        // Stream header, body and end all use the guid from the most recent guid
+                        // tag, or Guid.Empty if none came yet.
+                        eventEntry.HandleStreamHeader(guid, contentType, null);
+                        break;
+                    case 66:
+                        var streamData = responseData.BB_read_bytes();
+                        eventEntry.HandleStreamBody(guid, streamData);
+                        break;
+                    case 72:
+                        var streamError = responseData.BB_read_bool();
+                        eventEntry.HandleStreamEnd(guid, streamError);
+                        break;
+                    case 82:
+                        guid = responseData.BB_read_guid();
+                        break;
+                    case 90:
+                        fileName = responseData.BB_read_string();
+                        DataRow remove = ds.Data.Rows.Find(fileName);
+                        if (remove != null)
+                        {
+                            ds.Data.Rows.Remove(remove);
+                        }
+                        break;
+                    case 34:
+                        // Skips the payload of the clear tag before emptying the table.
+                        responseData.BB_read_skip(tag);
+                        ds.Data.Rows.Clear();
+                        break;
+                    default:
+                        // Unknown tags are skipped by their tag so later fields still line up.
+                        responseData.BB_read_skip(tag);
+                        break;
+                }
+                ds.Rearm();
+            }
+            // Adds the last pending new row, which no following name tag flushed.
+            if (isNew)
+            {
+                ds.Data.Rows.Add(file);
+            }
+        }
+
+        #region ActionBase
+
+        public override bool Default()
+        {
+            MIOpen();
+            return true;
+        }
+
+        internal void Truncate()
+        {
+            if (Hub is TreeNodeHubRest hub)
+            {
+                hub.Connection.KeyValueSetTruncate(BinRest.Header, Header);
+            }
+        }
+
+        internal void RemoveObject(string aName)
+        {
+            if (Hub is TreeNodeHubRest hub)
+            {
+            }
+        }
+
+        internal void UpdateObject(string aName, string aValue)
+        {
+            if (Hub is TreeNodeHubRest hub)
+            {
+                // Sends only the changed pair as a one-property JSON object, e.g.
+                // {"colour":"red"}.
+                JObject content = new();
+                content[aName] = aValue;
+                hub.Connection.KeyValueSetSet(BinRest.Header, Header,content);
+            }
+        }
+
+        #endregion ActionBase
+    }
+}
