@@ -23,7 +23,8 @@ namespace SELLEVEX
     /// </summary>
     public enum LogSwitch { llsNotActive, llsTime, llsID, llsThreadID, llsNoIndent, llsNoPre };
 
-    public enum LogLevel { llRemark, llDump, llNormal, llStart, llFinish, llPush, llPop, llStamp, llSummary, llWarning, llError, llOK };
+    public enum LogLevel { llRemark, llDump, llNormal, llStart, llFinish, llPush, llPop, llStamp, llSummary, llWarning, llError, llOK,
+                           llDebug, llFatal, llCritical, llSuccess, llDebugWarning };
     #endregion
 
     #region ENUMs

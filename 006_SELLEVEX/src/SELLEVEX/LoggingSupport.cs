@@ -19,7 +19,8 @@ namespace SELLEVEX
       public static readonly HashSet<LogLevel> AllLogLevels = new HashSet<LogLevel>
       {
          LogLevel.llRemark, LogLevel.llDump, LogLevel.llNormal, LogLevel.llStart, LogLevel.llFinish, LogLevel.llPush, LogLevel.llPop,
-         LogLevel.llStamp, LogLevel.llSummary, LogLevel.llWarning, LogLevel.llError, LogLevel.llOK
+         LogLevel.llStamp, LogLevel.llSummary, LogLevel.llWarning, LogLevel.llError, LogLevel.llOK,
+         LogLevel.llDebug, LogLevel.llFatal, LogLevel.llCritical, LogLevel.llSuccess, LogLevel.llDebugWarning
       };
 
       protected readonly Dictionary<LogLevel, HashSet<LogSwitch>> fSwitchesPerLevel = new Dictionary<LogLevel, HashSet<LogSwitch>>();
@@ -117,12 +118,13 @@ namespace SELLEVEX
 
       /// <summary>
       /// Indexed by (int)LogLevel, so this order must follow the enum order that AllLogLevels
-      /// lists. There are 12 entries.
+      /// lists. There are 17 entries.
       /// </summary>
       private static readonly string[] LOG_PREFIXES = { "// ", "", "   ", "",
                                                         "", "-> ", "<- ",
                                                         "", "-- ", ">> ", "## ",
-                                                        "OK " };
+                                                        "OK ", "// ", "## ", "## ",
+                                                        "OK ", ">> " };
 
       #endregion
 
