@@ -1,0 +1,473 @@
+// Stand-in for the message hub that the suite's programs connect to through TConnection. It
+// listens on 127.0.0.1, routes events to subscribers (not back to the sender), passes requests to
+// an event's responders and collects their answers, tells wildcard subscribers of new
+// subscriptions, and signals "Clients" when a client connects or leaves. It speaks the framing of
+// the core's IMB5Protocol.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using SELLEVEX;
+
+namespace imbhub
+{
+   public class THubEvent
+   {
+      public THubEvent(string aName, uint aID)
+      {
+         Name = aName;
+         ID = aID;
+      }
+
+      public string Name { get; }
+      public uint ID { get; }
+      public HashSet<THubClient> Subscribers { get; } = new HashSet<THubClient>();
+      public HashSet<THubClient> Publishers { get; } = new HashSet<THubClient>();
+      public HashSet<THubClient> Responders { get; } = new HashSet<THubClient>();
+
+      public bool IsWildcard => Name.EndsWith("*");
+
+      public bool Matches(string aEventName)
+      {
+         return IsWildcard && aEventName.StartsWith(Name.Substring(0, Name.Length - 1), StringComparison.OrdinalIgnoreCase);
+      }
+   }
+
+   public class THubClient
+   {
+      private readonly Stream fStream;
+
+      public THubClient(Stream aStream)
+      {
+         fStream = aStream;
+      }
+
+      public Guid UniqueClientID { get; set; } = Guid.Empty;
+      public string ModelName { get; set; } = "";
+      public string ModelVersion { get; set; } = "";
+      public string Prefix { get; set; } = "";
+      public Dictionary<uint, THubEvent> Events { get; } = new Dictionary<uint, THubEvent>();
+      public Dictionary<THubEvent, uint> EventIDs { get; } = new Dictionary<THubEvent, uint>();
+
+      public void Write(byte[] aPacket)
+      {
+         lock (fStream)
+         {
+            try
+            {
+               fStream.Write(aPacket);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+               // the client's reader ends and removes it
+            }
+         }
+      }
+
+      public void WriteCommand(params byte[][] aFields)
+      {
+         Write(IMB5Protocol.CommandPacket(TByteBuffer.BB_join(aFields)));
+      }
+
+      /// <summary>
+      /// Sends an event to the client under the client's own id of it.
+      /// </summary>
+      public void WriteEvent(THubEvent aEvent, byte[] aPayload)
+      {
+         uint lEventID;
+         lock (this)
+         {
+            if (!EventIDs.TryGetValue(aEvent, out lEventID))
+               return;
+         }
+         Write(IMB5Protocol.EventPacket(lEventID, aPayload));
+      }
+
+      public void Close()
+      {
+         fStream.Dispose();
+      }
+   }
+
+   public class THub : IDisposable
+   {
+      // "Clients" payloads
+      private const uint keyClientEvent = (5 << 3) | TByteBuffer.wtVarInt;
+      private const uint keyClientRemoved = IMB5ProtocolEntities.NoObject;
+      private const uint keyClientContext = IMB5ProtocolEntities.ID;
+
+      private class TPendingRequest
+      {
+         public THubClient Requester;
+         public HashSet<THubClient> Outstanding = new HashSet<THubClient>();
+         public List<byte[]> Responses = new List<byte[]>();
+
+         public TPendingRequest(THubClient aRequester)
+         {
+            Requester = aRequester;
+         }
+      }
+
+      private readonly TcpListener fListener;
+      private readonly List<THubClient> fClients = new List<THubClient>();
+      private readonly Dictionary<string, THubEvent> fEvents = new Dictionary<string, THubEvent>(StringComparer.OrdinalIgnoreCase);
+      private readonly Dictionary<Guid, TPendingRequest> fRequests = new Dictionary<Guid, TPendingRequest>();
+      private uint fLastEventID = 0;
+      private bool fStopped = false;
+
+      /// <summary>
+      /// A hub on 127.0.0.1 at aPort; port 0 takes a free port, which Port then tells.
+      /// </summary>
+      public THub(int aPort)
+      {
+         fListener = new TcpListener(IPAddress.Loopback, aPort);
+      }
+
+      public int Port => ((IPEndPoint)fListener.LocalEndpoint).Port;
+
+      public void Start()
+      {
+         fListener.Start();
+         new Thread(AcceptClients) { IsBackground = true, Name = "hub listener" }.Start();
+      }
+
+      public void Dispose()
+      {
+         fStopped = true;
+         fListener.Stop();
+         lock (fClients)
+         {
+            foreach (THubClient lClient in fClients)
+               lClient.Close();
+         }
+      }
+
+      private void AcceptClients()
+      {
+         try
+         {
+            while (!fStopped)
+            {
+               Socket lSocket = fListener.AcceptSocket();
+               lSocket.NoDelay = true;
+               THubClient lClient = new THubClient(new NetworkStream(lSocket, true));
+               lock (fClients)
+                  fClients.Add(lClient);
+               new Thread(() => ReadClient(lClient, new NetworkStream(lSocket, false))) { IsBackground = true, Name = "hub client" }.Start();
+            }
+         }
+         catch (Exception) when (fStopped)
+         {
+         }
+      }
+
+      #region events
+
+      public THubEvent GetEvent(string aName)
+      {
+         lock (fEvents)
+         {
+            if (!fEvents.TryGetValue(aName, out THubEvent? lEvent))
+            {
+               lEvent = new THubEvent(aName, ++fLastEventID);
+               fEvents[aName] = lEvent;
+            }
+            return lEvent;
+         }
+      }
+
+      /// <summary>
+      /// Sends an event to its subscribers, except aSender.
+      /// </summary>
+      public void Signal(THubEvent aEvent, byte[] aPayload, THubClient? aSender = null)
+      {
+         List<THubClient> lSubscribers;
+         lock (fEvents)
+            lSubscribers = new List<THubClient>(aEvent.Subscribers);
+         foreach (THubClient lSubscriber in lSubscribers)
+         {
+            if (lSubscriber != aSender)
+               lSubscriber.WriteEvent(aEvent, aPayload);
+         }
+      }
+
+      /// <summary>
+      /// Signals on every event named "Clients" or ending in ".Clients".
+      /// </summary>
+      private void SignalClients(byte[] aPayload)
+      {
+         List<THubEvent> lEvents = new List<THubEvent>();
+         lock (fEvents)
+         {
+            foreach (THubEvent lEvent in fEvents.Values)
+            {
+               if (lEvent.Name.Equals("Clients", StringComparison.OrdinalIgnoreCase) || lEvent.Name.EndsWith(".Clients", StringComparison.OrdinalIgnoreCase))
+                  lEvents.Add(lEvent);
+            }
+         }
+         foreach (THubEvent lEvent in lEvents)
+            Signal(lEvent, aPayload);
+      }
+
+      /// <summary>
+      /// Tells the wildcard subscribers whose pattern matches aEvent that a command was done on it.
+      /// </summary>
+      private void Notice(THubEvent aEvent, uint aCommand)
+      {
+         List<THubClient> lListeners = new List<THubClient>();
+         lock (fEvents)
+         {
+            foreach (THubEvent lWildcard in fEvents.Values)
+            {
+               if (lWildcard.Matches(aEvent.Name))
+                  lListeners.AddRange(lWildcard.Subscribers);
+            }
+         }
+         foreach (THubClient lListener in lListeners)
+            WriteNotice(lListener, aEvent, aCommand);
+      }
+
+      private static void WriteNotice(THubClient aClient, THubEvent aEvent, uint aCommand)
+      {
+         aClient.WriteCommand(TByteBuffer.BB_key_string(IMB5Protocol.cmdEventName, aEvent.Name),
+                              TByteBuffer.BB_key_uint32(IMB5Protocol.cmdHubEventID, aEvent.ID),
+                              TByteBuffer.BB_key_uint32(IMB5Protocol.cmdNotice, aCommand));
+      }
+
+      private void Subscribe(THubClient aClient, THubEvent aEvent)
+      {
+         List<THubEvent> lMatching = new List<THubEvent>();
+         lock (fEvents)
+         {
+            aEvent.Subscribers.Add(aClient);
+            if (aEvent.IsWildcard)
+            {
+               foreach (THubEvent lEvent in fEvents.Values)
+               {
+                  if (lEvent.Subscribers.Count > 0 && aEvent.Matches(lEvent.Name))
+                     lMatching.Add(lEvent);
+               }
+            }
+         }
+         foreach (THubEvent lEvent in lMatching)
+            WriteNotice(aClient, lEvent, IMB5Protocol.cmdSubscribe);
+         if (!aEvent.IsWildcard)
+            Notice(aEvent, IMB5Protocol.cmdSubscribe);
+      }
+
+      #endregion
+
+      #region requests
+
+      private void HandleRequest(THubClient aRequester, THubEvent aEvent, Guid aRequestID, byte[] aRequest)
+      {
+         TPendingRequest lPending = new TPendingRequest(aRequester);
+         lock (fEvents)
+            lPending.Outstanding.UnionWith(aEvent.Responders);
+         if (lPending.Outstanding.Count == 0)
+         {
+            aRequester.WriteCommand(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID),
+                                    TByteBuffer.BB_key_int32(IMB5Protocol.cmdResponse, TRequest.reNoResponders));
+            return;
+         }
+         lock (fRequests)
+            fRequests[aRequestID] = lPending;
+         foreach (THubClient lResponder in new List<THubClient>(lPending.Outstanding))
+         {
+            uint lEventID;
+            lock (lResponder)
+               lEventID = lResponder.EventIDs[aEvent];
+            lResponder.WriteCommand(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID),
+                                    TByteBuffer.BB_key_bytes(IMB5Protocol.cmdPayload, aRequest),
+                                    TByteBuffer.BB_key_uint32(IMB5Protocol.cmdRequest, lEventID));
+         }
+      }
+
+      /// <summary>
+      /// Takes the answer of one responder; when all have answered, the requester gets them all.
+      /// </summary>
+      private void HandleResponse(THubClient aResponder, Guid aRequestID, List<byte[]> aResponses)
+      {
+         TPendingRequest? lPending;
+         lock (fRequests)
+         {
+            if (!fRequests.TryGetValue(aRequestID, out lPending) || !lPending.Outstanding.Remove(aResponder))
+               return;
+            lPending.Responses.AddRange(aResponses);
+            if (lPending.Outstanding.Count > 0)
+               return;
+            fRequests.Remove(aRequestID);
+         }
+         TByteBuffers lFields = new TByteBuffers(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID));
+         foreach (byte[] lResponse in lPending.Responses)
+            lFields.Add(TByteBuffer.BB_key_bytes(IMB5Protocol.cmdPayload, lResponse));
+         lFields.Add(TByteBuffer.BB_key_int32(IMB5Protocol.cmdResponse, TRequest.reOK));
+         lPending.Requester.WriteCommand(lFields.Join());
+      }
+
+      #endregion
+
+      #region clients
+
+      private void ReadClient(THubClient aClient, Stream aStream)
+      {
+         try
+         {
+            byte[] lHeader = new byte[IMB5Protocol.HEADER_SIZE];
+            while (true)
+            {
+               aStream.ReadExactly(lHeader, 0, lHeader.Length);
+               if (lHeader[0] != IMB5Protocol.MAGIC)
+                  break;
+               int lSize = BitConverter.ToInt32(lHeader, 1);
+               byte[] lBody = new byte[Math.Abs(lSize)];
+               aStream.ReadExactly(lBody, 0, lBody.Length);
+               TByteBuffer lBuffer = new TByteBuffer(lBody);
+               if (lSize >= 0)
+               {
+                  uint lEventID = lBuffer.BB_read_uint32();
+                  THubEvent? lEvent;
+                  lock (aClient)
+                     aClient.Events.TryGetValue(lEventID, out lEvent);
+                  if (lEvent != null)
+                     Signal(lEvent, lBody[lBuffer.Offset..], aClient);
+               }
+               else
+                  HandleCommand(aClient, lBuffer);
+            }
+         }
+         catch (Exception e) when (e is IOException || e is EndOfStreamException || e is ObjectDisposedException)
+         {
+         }
+         RemoveClient(aClient);
+      }
+
+      private void HandleCommand(THubClient aClient, TByteBuffer aBuffer)
+      {
+         string lEventName = "";
+         Guid lRequestID = Guid.Empty;
+         List<byte[]> lPayloads = new List<byte[]>();
+         bool lHello = false;
+         while (aBuffer.Remaining > 0)
+         {
+            uint lKey = aBuffer.BB_read_uint32();
+            switch (lKey)
+            {
+               case IMB5Protocol.cmdModelName: aClient.ModelName = aBuffer.BB_read_string(); break;
+               case IMB5Protocol.cmdModelVersion: aClient.ModelVersion = aBuffer.BB_read_string(); break;
+               case IMB5Protocol.cmdPrefix: aClient.Prefix = aBuffer.BB_read_string(); break;
+               case IMB5Protocol.cmdUniqueClientID:
+                  aClient.UniqueClientID = aBuffer.BB_read_guid();
+                  lHello = true;
+                  break;
+               case IMB5Protocol.cmdEventName: lEventName = aBuffer.BB_read_string(); break;
+               case IMB5Protocol.cmdEventDefine:
+                  {
+                     uint lEventID = aBuffer.BB_read_uint32();
+                     THubEvent lEvent = GetEvent(lEventName);
+                     lock (aClient)
+                     {
+                        aClient.Events[lEventID] = lEvent;
+                        aClient.EventIDs[lEvent] = lEventID;
+                     }
+                     break;
+                  }
+               case IMB5Protocol.cmdSubscribe:
+               case IMB5Protocol.cmdUnSubscribe:
+               case IMB5Protocol.cmdPublish:
+               case IMB5Protocol.cmdUnPublish:
+               case IMB5Protocol.cmdRespond:
+               case IMB5Protocol.cmdUnRespond:
+               case IMB5Protocol.cmdRequest:
+                  {
+                     uint lEventID = aBuffer.BB_read_uint32();
+                     THubEvent? lEvent;
+                     lock (aClient)
+                        aClient.Events.TryGetValue(lEventID, out lEvent);
+                     if (lEvent != null)
+                        HandleEventCommand(aClient, lEvent, lKey, lRequestID, lPayloads);
+                     break;
+                  }
+               case IMB5Protocol.cmdRequestID:
+                  lRequestID = aBuffer.BB_read_guid();
+                  lPayloads = new List<byte[]>();
+                  break;
+               case IMB5Protocol.cmdPayload: lPayloads.Add(aBuffer.BB_read_bytes()); break;
+               case IMB5Protocol.cmdResponse:
+                  aBuffer.BB_read_int32();
+                  HandleResponse(aClient, lRequestID, lPayloads);
+                  break;
+               default: aBuffer.BB_read_skip(lKey); break;
+            }
+         }
+         if (lHello)
+         {
+            aClient.WriteCommand(TByteBuffer.BB_key_uint32(IMB5Protocol.cmdWelcome, 1));
+            SignalClients(TByteBuffer.BB_join(TByteBuffer.BB_key_guid(keyClientContext, aClient.UniqueClientID), TByteBuffer.BB_key_int32(keyClientEvent, 0)));
+         }
+      }
+
+      private void HandleEventCommand(THubClient aClient, THubEvent aEvent, uint aCommand, Guid aRequestID, List<byte[]> aPayloads)
+      {
+         switch (aCommand)
+         {
+            case IMB5Protocol.cmdSubscribe:
+               Subscribe(aClient, aEvent);
+               break;
+            case IMB5Protocol.cmdRequest:
+               HandleRequest(aClient, aEvent, aRequestID, aPayloads.Count > 0 ? aPayloads[0] : Array.Empty<byte>());
+               break;
+            default:
+               lock (fEvents)
+               {
+                  switch (aCommand)
+                  {
+                     case IMB5Protocol.cmdUnSubscribe: aEvent.Subscribers.Remove(aClient); break;
+                     case IMB5Protocol.cmdPublish: aEvent.Publishers.Add(aClient); break;
+                     case IMB5Protocol.cmdUnPublish: aEvent.Publishers.Remove(aClient); break;
+                     case IMB5Protocol.cmdRespond: aEvent.Responders.Add(aClient); break;
+                     case IMB5Protocol.cmdUnRespond: aEvent.Responders.Remove(aClient); break;
+                  }
+               }
+               break;
+         }
+      }
+
+      /// <summary>
+      /// Drops a client that left: its subscriptions, and its part in the requests it was to
+      /// answer; then "Clients" tells the others.
+      /// </summary>
+      private void RemoveClient(THubClient aClient)
+      {
+         aClient.Close();
+         lock (fClients)
+            fClients.Remove(aClient);
+         lock (fEvents)
+         {
+            foreach (THubEvent lEvent in fEvents.Values)
+            {
+               lEvent.Subscribers.Remove(aClient);
+               lEvent.Publishers.Remove(aClient);
+               lEvent.Responders.Remove(aClient);
+            }
+         }
+         List<Guid> lWaiting = new List<Guid>();
+         lock (fRequests)
+         {
+            foreach (KeyValuePair<Guid, TPendingRequest> lPair in fRequests)
+            {
+               if (lPair.Value.Outstanding.Contains(aClient))
+                  lWaiting.Add(lPair.Key);
+            }
+         }
+         foreach (Guid lRequestID in lWaiting)
+            HandleResponse(aClient, lRequestID, new List<byte[]>());
+         if (aClient.UniqueClientID != Guid.Empty && !fStopped)
+            SignalClients(TByteBuffer.BB_join(TByteBuffer.BB_key_guid(keyClientRemoved, aClient.UniqueClientID), TByteBuffer.BB_key_int32(keyClientEvent, 1)));
+      }
+
+      #endregion
+   }
+}
