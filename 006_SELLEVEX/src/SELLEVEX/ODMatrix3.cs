@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Controls;
 
 namespace SELLEVEX {
     public class ODValue3 {

@@ -1,4 +1,3 @@
-using DotSpatial.Projections;
 using IMB5;
 using IMB5.IMB5;
 using Newtonsoft.Json.Linq;
