@@ -172,7 +172,7 @@ namespace SELLEVEX
       return lRet;
     }
     public    MCSetup     AddSetup(Guid aID, Guid aNodeID, string aName, string aVersion, int aFlags, string aTags,
-                                   string aConfig, string aParametersName, bool aDynamic)
+                                   string aConfig, string aParametersName, bool aDynamic = false)
     {
       MCSetup lRet = Setups.SetObject(aID);
       Setups.SetValue(aID, MCSetup.KeyNodeID, ref lRet.NodeID, aNodeID);

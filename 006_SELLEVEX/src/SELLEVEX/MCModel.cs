@@ -316,8 +316,8 @@ namespace SELLEVEX
       this.SignalStateMgrGroup(ParameterGetValueInt("StateGroup", (int)-1));
       this.AddStateHandler();
 
-      this.Timers.Init();
-      fUpdateTimer = this.Timers.CreateTimer(this.TimerUpdate, false, false, fUpdateWaitTime, fUpdateMaxWaitTime);
+      Timers.Init();
+      fUpdateTimer = Timers.CreateTimer(this.TimerUpdate, false, false, fUpdateWaitTime, fUpdateMaxWaitTime);
 
       base.Start();
 
@@ -722,7 +722,7 @@ namespace SELLEVEX
         Log.WriteLn("linked global unhandled model exception logger", LogLevel.llNormal);
 
         string lBin = StdIni.GetSetting("Bin", "");
-        string lBaseBin = TWDBins.BinName2BaseBinName(lBin);
+        string lBaseBin = TWDData.BinName2BaseBinName(lBin);
 
         TConnection lConnection = (TConnection) ConnectToIMB(aModelName, aModelVersion, aPrefix, aEventNameFilter, aIsEventCounter);
 
@@ -756,7 +756,7 @@ namespace SELLEVEX
           lMod.Init(lConnection, lBin, lBaseBin, aModelTags, (int)lModelFlags, lManualModelStart, null, aModelParametersName);
           // The model is marked not ready before Start, so nothing is scheduled on it until Start
           // signals its state.
-          lMod.SignalStateSet(Connection.StateNotReady);
+          lMod.SignalStateSet(lMod.Connection.StateNotReady);
           lInstance.Start();
           Log.WriteLn("started", LogLevel.llNormal);
 

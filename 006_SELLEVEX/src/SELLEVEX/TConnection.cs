@@ -73,6 +73,10 @@ namespace SELLEVEX
       public Guid UniqueClientID { get; set; } = Guid.NewGuid();
       public string PrivateEventName => "Clients." + UniqueClientID.ToString("N").ToUpper() + ".Private";
       public string MonitorEventName => "Hub.Monitor";
+      // the states a model signals on its instance: ready, busy calculating, leaving
+      public int StateReady => MCInstance.msReady;
+      public int StateNotReady => MCInstance.msBusy;
+      public int StateOutOfSync => MCInstance.msStopping;
       public string RemoteHost => fRemoteHost;
       public int RemotePort => fRemotePort;
 

@@ -80,6 +80,14 @@ namespace SELLEVEX
             return aGroupFilter.Length > 0 && (aBin.Equals(aGroupFilter, StringComparison.OrdinalIgnoreCase) || aBin.StartsWith(aGroupFilter + ".", StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>
+        /// The base bin of a bin: its group, the part of its name before the first dot.
+        /// </summary>
+        public static string BinName2BaseBinName(string aBinName)
+        {
+            return aBinName.Split('.')[0];
+        }
+
         const int STHR_NAME = -60;
         const int STHR_SIZE = 14;
 
@@ -161,9 +169,12 @@ namespace SELLEVEX
         /// <summary>Obtain a Bin proxy by Bin name</summary>
         /// <param name="aName">The Bin's name</param>
         /// <param name="aLogging">Log if the bin was successfully opened</param>
+        /// <param name="aCreateIfNotExists">Without it, a bin the store does not hold gives null</param>
         /// <returns>The Bin</returns>
-        public TWDBin GetBin(string aName, bool aLogging = true)
+        public TWDBin GetBin(string aName, bool aLogging = true, bool aCreateIfNotExists = true)
         {
+            if (!aCreateIfNotExists && !BinExists(aName))
+                return null!;
             // The lock covers both the lookup and the open request, so two callers never create
             // separate proxies for the same name.
             lock (Bins)
@@ -285,10 +296,10 @@ namespace SELLEVEX
         {
             // The old and new names travel in one request as two keyed strings. Success means only
             // a zero result within the timeout.
-            _ = fEventEntry!.Request(TByteBuffer.BB_join([
+            _ = fEventEntry!.Request(TByteBuffer.BB_join(
                     TByteBuffer.BB_key_string(pvStoreName, aOldName),
                     TByteBuffer.BB_key_string(pvStoreRename, aNewName)
-                    ]), out int lResult, aTimeout);
+                    ), out int lResult, aTimeout);
             return lResult == 0;
         }
 
