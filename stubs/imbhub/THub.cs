@@ -2,7 +2,8 @@
 // listens on 127.0.0.1, routes events to subscribers (not back to the sender), passes requests to
 // an event's responders and collects their answers, tells wildcard subscribers of new
 // subscriptions, and signals "Clients" when a client connects or leaves. It speaks the framing of
-// the core's IMB5Protocol.
+// the core's IMB5Protocol, and hosts the world store (TWorldStore): the store answers the requests
+// on the names it serves beside the client responders, and takes every event clients signal.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -123,7 +124,10 @@ namespace imbhub
       public THub(int aPort)
       {
          fListener = new TcpListener(IPAddress.Loopback, aPort);
+         Store = new TWorldStore(this);
       }
+
+      public TWorldStore Store { get; }
 
       public int Port => ((IPEndPoint)fListener.LocalEndpoint).Port;
 
@@ -266,10 +270,17 @@ namespace imbhub
          TPendingRequest lPending = new TPendingRequest(aRequester);
          lock (fEvents)
             lPending.Outstanding.UnionWith(aEvent.Responders);
+         // the store answers at once, beside the client responders
+         List<byte[]>? lStoreAnswers = Store.HandleRequest(aEvent.Name, aRequest);
+         if (lStoreAnswers != null)
+            lPending.Responses.AddRange(lStoreAnswers);
          if (lPending.Outstanding.Count == 0)
          {
-            aRequester.WriteCommand(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID),
-                                    TByteBuffer.BB_key_int32(IMB5Protocol.cmdResponse, TRequest.reNoResponders));
+            if (lStoreAnswers != null)
+               WriteResponses(aRequestID, lPending);
+            else
+               aRequester.WriteCommand(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID),
+                                       TByteBuffer.BB_key_int32(IMB5Protocol.cmdResponse, TRequest.reNoResponders));
             return;
          }
          lock (fRequests)
@@ -300,11 +311,16 @@ namespace imbhub
                return;
             fRequests.Remove(aRequestID);
          }
+         WriteResponses(aRequestID, lPending);
+      }
+
+      private static void WriteResponses(Guid aRequestID, TPendingRequest aPending)
+      {
          TByteBuffers lFields = new TByteBuffers(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID));
-         foreach (byte[] lResponse in lPending.Responses)
+         foreach (byte[] lResponse in aPending.Responses)
             lFields.Add(TByteBuffer.BB_key_bytes(IMB5Protocol.cmdPayload, lResponse));
          lFields.Add(TByteBuffer.BB_key_int32(IMB5Protocol.cmdResponse, TRequest.reOK));
-         lPending.Requester.WriteCommand(lFields.Join());
+         aPending.Requester.WriteCommand(lFields.Join());
       }
 
       #endregion
@@ -332,7 +348,11 @@ namespace imbhub
                   lock (aClient)
                      aClient.Events.TryGetValue(lEventID, out lEvent);
                   if (lEvent != null)
-                     Signal(lEvent, lBody[lBuffer.Offset..], aClient);
+                  {
+                     byte[] lPayload = lBody[lBuffer.Offset..];
+                     Signal(lEvent, lPayload, aClient);
+                     Store.HandleEvent(lEvent.Name, lPayload);
+                  }
                }
                else
                   HandleCommand(aClient, lBuffer);
