@@ -223,6 +223,7 @@ namespace mcmon
                                 // This differs from -sgu, which keeps the group and sets it to
                                 // idle.
                                 lMC.Groups.SetNoObject(g.Item1, Double.NaN);
+                                lMC.Groups.Commit();
                             }
                             else
                             {
