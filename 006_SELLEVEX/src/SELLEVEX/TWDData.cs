@@ -134,7 +134,7 @@ namespace SELLEVEX
         /// Every proxy is cleaned up before the list is emptied. Disconnecting is optional because
         /// the connection may be shared.
         /// </summary>
-        public virtual void Cleanup(bool aDisconnect)
+        public virtual void Cleanup(bool aDisconnect = false)
         {
             foreach (var item in Bins)
             {

@@ -1,0 +1,71 @@
+using System;
+using System.Diagnostics;
+using SELLEVEX;
+using Xunit;
+
+namespace SELLEVEX.Tests
+{
+   /// <summary>
+   /// mcmon against the stand-in hub, with the example model as the instance it watches.
+   /// </summary>
+   public class McmonTests : IClassFixture<HubFixture>
+   {
+      private readonly HubFixture fHub;
+
+      public McmonTests(HubFixture aHub)
+      {
+         fHub = aHub;
+      }
+
+      private int Mcmon(out string aOutput, params string[] aSwitches)
+      {
+         string[] lArgs = new string[aSwitches.Length + 1];
+         lArgs[0] = "-RemoteURI=" + fHub.URI;
+         aSwitches.CopyTo(lArgs, 1);
+         return Programs.Run(out aOutput, "mcmon", lArgs);
+      }
+
+      private MCGroup? Group0(string aBin)
+      {
+         MCControl lControl = new MCControl(fHub.Connect());
+         lControl.Inquire();
+         return lControl.FindGroup(aBin, 0)?.Item2;
+      }
+
+      [Fact]
+      public void DumpStateGroupsAndStopTheExampleModel()
+      {
+         string lBin = "mcmon" + Guid.NewGuid().ToString("N").Substring(0, 6);
+         using Process lModel = Programs.Start("model", "-RemoteURI=" + fHub.URI, "-Bin=" + lBin, "-Docker", "-CalcSeconds=1");
+         try
+         {
+            Assert.Equal(0, Mcmon(out string lOutput, "-w1:" + lBin, "-wt:60000"));
+            Assert.Equal(0, Mcmon(out lOutput, "-d"));
+            Assert.Contains("example-model*", lOutput);
+            Assert.Contains("bin:          " + lBin, lOutput);
+
+            Assert.Equal(0, Mcmon(out lOutput, "-sgl:" + lBin));
+            Assert.Equal(MCGroup.gsLock, Group0(lBin)!.State);
+            Assert.Equal(0, Mcmon(out lOutput, "-sgu:" + lBin));
+            Assert.Equal(MCGroup.gsIdle, Group0(lBin)!.State);
+            Assert.Equal(0, Mcmon(out lOutput, "-sgd:" + lBin));
+            Assert.Null(Group0(lBin));
+
+            Assert.Equal(0, Mcmon(out lOutput, "-sb:" + lBin));
+            Assert.True(lModel.WaitForExit(30000), "the model did not stop");
+         }
+         finally
+         {
+            if (!lModel.HasExited)
+               lModel.Kill();
+         }
+      }
+
+      [Fact]
+      public void SwitchesWithoutABinExit2()
+      {
+         foreach (string lSwitch in new[] { "-sgl", "-w1", "-wr", "-sb" })
+            Assert.Equal(2, Mcmon(out _, lSwitch));
+      }
+   }
+}
