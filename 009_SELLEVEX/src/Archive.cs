@@ -276,10 +276,10 @@ namespace SELLEVEX
     {
       int res = 0;
       string fullMatrixName = $"{aBin}.{aMatrixName}";
-      ODMatrix4<double> matrix = new ODMatrix4<double>(aBin, aMatrixName);
+      ODMatrix4<double> matrix = new ODMatrix4<double>(aBin, double.NaN, aMatrixName);
       foreach (var pair in matrix.Fields)
       {
-        matrix.RegisterField(pair.Key, double.NaN, false);
+        matrix.RegisterField(pair.Key, false);
       }
       if (aStoreAsCSV)
       {
@@ -896,11 +896,11 @@ namespace SELLEVEX
       IMB5ProtocolWorld.SchemaRead(aBin.Data.Connection, aCollectionName, storedKeysAndFields);
 
       // 3. build key translation
-      Dictionary<uint, uint> keyTranslation = new Dictionary<uint, uint>();
+      Dictionary<uint, KeyTranslationEntry> keyTranslation = new Dictionary<uint, KeyTranslationEntry>();
       // If no key translation can be built, nothing from this entry is restored and the entry
       // counts as a restore error.
       if (Upload.BuildKeyTranslation(packedKeysAndFields, storedKeysAndFields, keyTranslation,
-        aBin.Data.Connection, aCollectionName))
+        aBin.Data.Connection, aCollectionName, "collection", false))
       {
         // process data, truncate when requested
         if (aFileName.Equals("deltas", StringComparison.OrdinalIgnoreCase))
@@ -1138,9 +1138,9 @@ namespace SELLEVEX
       IMB5ProtocolWorld.SchemaRead(aBin.Data.Connection, aMatrixName, storedKeysAndFields);
 
       // 3. build key translation
-      Dictionary<uint, uint> keyTranslation = new Dictionary<uint, uint>();
+      Dictionary<uint, KeyTranslationEntry> keyTranslation = new Dictionary<uint, KeyTranslationEntry>();
       if (Upload.BuildKeyTranslation(packedKeysAndFields, storedKeysAndFields, keyTranslation,
-        aBin.Data.Connection, aMatrixName))
+        aBin.Data.Connection, aMatrixName, "matrix", false))
       {
         if (aFileName.Equals("data.txt", StringComparison.OrdinalIgnoreCase))
         {
@@ -1155,7 +1155,7 @@ namespace SELLEVEX
             // the Y index. Empty lines, including a trailing one, are dropped.
             string[] lines = csv.Split('\n', StringSplitOptions.RemoveEmptyEntries);
             List<int> header = ODMatrix4<double>.CSVToMatrixHeader(lines[0], '\t');
-            ODMatrix4<double> matrix = new ODMatrix4<double>(aBin, aMatrixName);
+            ODMatrix4<double> matrix = new ODMatrix4<double>(aBin, double.NaN, aMatrixName);
             foreach (int id in header)
             {
               matrix.CheckAddToIndexX(id);
@@ -1165,7 +1165,7 @@ namespace SELLEVEX
             TWDField<double> rowCache = null;
             for (int j = 1; j < lines.Length; j++)
             {
-              ODMatrix4<double>.CSVToData(lines[j], matrix, ref rowCache, '\t');
+              ODMatrix4<double>.CSVToData(lines[j], matrix, v => v, ref rowCache, '\t');
             }
             foreach (var item in matrix.Fields)
             {
@@ -1178,13 +1178,13 @@ namespace SELLEVEX
         }
         else if (aFileName.Equals("indexX", StringComparison.OrdinalIgnoreCase))
         {
-          ODMatrix4<double> matrix = new ODMatrix4<double>(aBin, aMatrixName);
+          ODMatrix4<double> matrix = new ODMatrix4<double>(aBin, double.NaN, aMatrixName);
           using (Stream indexXStream = aZipArchiveEntry.Open())
           {
             byte[] indexXBytes = new byte[aZipArchiveEntry.Length];
             indexXStream.ReadExactly(indexXBytes);
             indexXStream.Close();
-            Span<int> indexXArray = MemoryMarshal.Cast<byte, int>(indexXBytes);
+            ReadOnlySpan<int> indexXArray = MemoryMarshal.Cast<byte, int>(indexXBytes);
             foreach (int id in indexXArray.ToArray())
               matrix.CheckAddToIndexX(id);
           }
@@ -1204,7 +1204,7 @@ namespace SELLEVEX
                 byte[] indexYBytes = new byte[ze.Length];
                 indexYStream.ReadExactly(indexYBytes);
                 indexYStream.Close();
-                Span<int> indexYArray = MemoryMarshal.Cast<byte, int>(indexYBytes);
+                ReadOnlySpan<int> indexYArray = MemoryMarshal.Cast<byte, int>(indexYBytes);
                 foreach (int id in indexYArray.ToArray())
                   matrix.CheckAddToIndexY(id);
               }
@@ -1221,7 +1221,9 @@ namespace SELLEVEX
               (uint.TryParse(ze.Name, out uint key)))
             {
               uint translatedKey;
-              if (!keyTranslation.TryGetValue(key, out translatedKey))
+              if (keyTranslation.TryGetValue(key, out KeyTranslationEntry translation))
+                translatedKey = translation.Key;
+              else
               {
                 // Keys with no translation keep their archived number.
                 translatedKey = key;
@@ -1231,7 +1233,7 @@ namespace SELLEVEX
                 byte[] bytes = new byte[ze.Length];
                 stream.ReadExactly(bytes);
                 stream.Close();
-                var field = matrix.RegisterField(translatedKey, double.NaN, true, false);
+                var field = matrix.RegisterField(translatedKey, true, false);
                 // Field data is the raw double array as archived, 8 bytes per value in machine
                 // byte order.
                 field.Data = MemoryMarshal.Cast<byte, double>(bytes).ToArray();

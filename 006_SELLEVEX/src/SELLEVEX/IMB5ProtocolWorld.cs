@@ -84,6 +84,11 @@ namespace SELLEVEX
       public const uint keySchemaWireType = (22 << 3) | TByteBuffer.wtVarInt;
       public const uint keySchemaModel = (1 << 3) | TByteBuffer.wtLengthDelimited;
       public const uint keySchemaName = (12 << 3) | TByteBuffer.wtLengthDelimited;
+      // schema records as archives store them
+      public const uint keyStoredSchemaKey = (15 << 3) | TByteBuffer.wtVarInt;
+      public const uint keyStoredSchemaName = (12 << 3) | TByteBuffer.wtLengthDelimited;
+      public const uint keyStoredSchemaType = (16 << 3) | TByteBuffer.wtLengthDelimited;
+      public const uint keyStoredSchemaOptions = (17 << 3) | TByteBuffer.wtLengthDelimited;
 
       public const string SchemaDomain = "schema";
 
@@ -335,12 +340,7 @@ namespace SELLEVEX
       /// </summary>
       public static uint SchemaReadKeyOnName(TEventEntry aSchemaEvent, string aName, uint aWireType, string aType, string aOptions = "", uint aPreferredTag = 0)
       {
-         TByteBuffers lResponses = aSchemaEvent.Request(TByteBuffer.BB_join(
-            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Name, aName),
-            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Type, aType),
-            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Options, aOptions),
-            TByteBuffer.BB_key_uint32(keySchemaWireType, aWireType),
-            TByteBuffer.BB_key_uint32(keySchemaPreferredTag, aPreferredTag)), out int lResult);
+         TByteBuffers lResponses = aSchemaEvent.Request(SchemaInquireKeyOnName(aName, aWireType, aType, aOptions, aPreferredTag), out int lResult);
          if (lResult != TRequest.reOK)
             return 0;
          Dictionary<string, TWDSchemaEntry> lSchema = new Dictionary<string, TWDSchemaEntry>();
@@ -352,6 +352,33 @@ namespace SELLEVEX
       public static uint SchemaReadKeyOnName(TConnection aConnection, string aSchemaOrItemName, string aName, uint aWireType, string aType, string aOptions = "", uint aPreferredTag = 0)
       {
          return SchemaReadKeyOnName(EventEntrySchema(aConnection, aSchemaOrItemName), aName, aWireType, aType, aOptions, aPreferredTag);
+      }
+
+      /// <summary>
+      /// The request for a field's key that SchemaReadKeyOnName sends on a schema event.
+      /// </summary>
+      public static byte[] SchemaInquireKeyOnName(string aName, uint aWireType, string aType, string aOptions = "", uint aPreferredTag = 0)
+      {
+         return TByteBuffer.BB_join(
+            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Name, aName),
+            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Type, aType),
+            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Options, aOptions),
+            TByteBuffer.BB_key_uint32(keySchemaWireType, aWireType),
+            TByteBuffer.BB_key_uint32(keySchemaPreferredTag, aPreferredTag));
+      }
+
+      /// <summary>
+      /// One field of a schema as an archive stores it (schema/&lt;name&gt;.wsc): its key (120),
+      /// type (130) and options (138), then its name (98), which ends the record (Archive's
+      /// ReadStoredSchema reads it back).
+      /// </summary>
+      public static byte[] SchemaStoreEntry(string aName, uint aKey, string aType, string aOptions)
+      {
+         return TByteBuffer.BB_join(
+            TByteBuffer.BB_key_uint32(keyStoredSchemaKey, aKey),
+            TByteBuffer.BB_key_string(keyStoredSchemaType, aType),
+            TByteBuffer.BB_key_string(keyStoredSchemaOptions, aOptions),
+            TByteBuffer.BB_key_string(keyStoredSchemaName, aName));
       }
 
       /// <summary>

@@ -167,7 +167,7 @@ namespace SELLEVEX
                         byte[] lInBytes = new byte[lMS.Length];
                         lMS.Read(lInBytes, 0, lInBytes.Length);
                         byte[] lOutBytes = TranslateChunk(lInBytes, lKeyTranslation);
-                        lDstCollectionEvent.SignalStream(n, lOutBytes);
+                        lDstCollectionEvent.SignalStream(n, new MemoryStream(lOutBytes));
                     }
                 };
                 // "ROALL" inquires the whole collection. Small replies come back in lResponses,
