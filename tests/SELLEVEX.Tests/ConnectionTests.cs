@@ -37,6 +37,7 @@ namespace SELLEVEX.Tests
          lLeaverEntry.UnSubscribe();
          // the unsubscribe travels on its own connection: a request on it comes back after it
          lLeaver.EventEntry("nobody").Request(new byte[0], out _);
+         lReceiver.EventEntry("test.nobody").Request(new byte[0], out _);
          lSender.EventEntry("test.event").SignalEvent(TByteBuffer.BB_string("hello"));
          Assert.Equal("test.event:hello", Wait(lReceived));
          Assert.False(lLeft.TryTake(out _, 300));
@@ -53,6 +54,8 @@ namespace SELLEVEX.Tests
             done = true;
             return TByteBuffer.BB_string("re:" + b.BB_read_string());
          };
+         // the respond travels on its own connection: a request on it comes back after it
+         lResponder.EventEntry("test.nobody").Request(new byte[0], out _);
          TByteBuffers lResponses = lRequester.EventEntry("test.service").Request(TByteBuffer.BB_string("q"), out int lResult, 5);
          Assert.Equal(TRequest.reOK, lResult);
          Assert.Equal("re:q", new TByteBuffer(lResponses.Buffers.Single()).BB_read_string());
@@ -67,12 +70,13 @@ namespace SELLEVEX.Tests
             lService.Request(new byte[0], out int lHandlerResult, 5);
             lInHandler.Add(lHandlerResult);
          };
-         lRequester.EventEntry("test.nobody").Request(new byte[0], out _);
+         lResponder.EventEntry("test.nobody").Request(new byte[0], out _);
          lRequester.EventEntry("test.trigger").SignalEvent(new byte[] { 0 });
          Assert.Equal(TRequest.reRequestOnIMBReaderThread, Wait(lInHandler));
 
          // the private event answers string requests
          lResponder.EventEntry(lResponder.PrivateEventName, false, true).Respond().OnStringRequest += (s) => "line 1\nline 2\n";
+         lResponder.EventEntry("test.nobody").Request(new byte[0], out _);
          Assert.Equal(new[] { "line 1", "line 2" }, lRequester.EventEntry("Clients." + lResponder.UniqueClientID.ToString("N").ToUpper() + ".Private").RequestString());
       }
 
