@@ -37,6 +37,7 @@ namespace SELLEVEX.Tests
          lLeaverEntry.UnSubscribe();
          // the unsubscribe travels on its own connection: a request on it comes back after it
          lLeaver.EventEntry("nobody").Request(new byte[0], out _);
+         lReceiver.EventEntry("test.nobody").Request(new byte[0], out _);
          lSender.EventEntry("test.event").SignalEvent(TByteBuffer.BB_string("hello"));
          Assert.Equal("test.event:hello", Wait(lReceived));
          Assert.False(lLeft.TryTake(out _, 300));
