@@ -99,16 +99,22 @@ namespace SELLEVEX.Tests
       public void ClientsTellOfConnectAndDisconnect()
       {
          TConnection lWatcher = fHub.Connect();
+         TConnection lOther = new TConnectionTCP("test", "1", "world", "", "127.0.0.1", fHub.Hub.Port, false);
+         // MCHub's callbacks are shared by the whole process: only lOther's are looked at
          BlockingCollection<string> lSeen = new BlockingCollection<string>();
-         MCHub.OnConnect = (id) => lSeen.Add("connect " + id);
-         MCHub.OnDisconnect = (id) => lSeen.Add("disconnect " + id);
+         Action<Guid> lOnConnect = (id) => { if (id == lOther.UniqueClientID) lSeen.Add("connect"); };
+         Action<Guid> lOnDisconnect = (id) => { if (id == lOther.UniqueClientID) lSeen.Add("disconnect"); };
+         MCHub.OnConnect += lOnConnect;
+         MCHub.OnDisconnect += lOnDisconnect;
          Assert.True(MCHub.Link(lWatcher));
          lWatcher.EventEntry("test.nobody").Request(new byte[0], out _);
-         TConnection lOther = fHub.Connect();
-         Assert.Equal("connect " + lOther.UniqueClientID, Wait(lSeen));
+         Assert.True(lOther.Connect(true, 5));
+         Assert.Equal("connect", Wait(lSeen));
          lOther.Disconnect();
-         Assert.Equal("disconnect " + lOther.UniqueClientID, Wait(lSeen));
+         Assert.Equal("disconnect", Wait(lSeen));
          MCHub.UnLink(lWatcher);
+         MCHub.OnConnect -= lOnConnect;
+         MCHub.OnDisconnect -= lOnDisconnect;
       }
    }
 }

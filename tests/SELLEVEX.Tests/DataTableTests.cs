@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
@@ -137,36 +138,24 @@ namespace SELLEVEX.Tests
       [Fact]
       public void CSVToStreamAndFromCSVGiveTheSameRows()
       {
-         // One collection of a store: its schema and inquiries are answered here, and what the
-         // table writes to it is kept. The own prefix keeps the hub's store, if any, out.
-         TConnection lStore = new TConnectionTCP("store", "1", "datatabletest", "", "127.0.0.1", fHub.Hub.Port, false);
-         TConnection lClient = new TConnectionTCP("client", "1", "datatabletest", "", "127.0.0.1", fHub.Hub.Port, false);
-         Assert.True(lStore.Connect(true, 5));
-         Assert.True(lClient.Connect(true, 5));
-         uint lName = Key(30, TByteBuffer.wtLengthDelimited), lValue = Key(31, TByteBuffer.wt64Bit), lSmall = Key(32, TByteBuffer.wt32Bit),
-            lCount = Key(33, TByteBuffer.wtVarInt), lFlag = Key(34, TByteBuffer.wtVarInt), lRef = Key(35, TByteBuffer.wtLengthDelimited),
-            lShape = Key(36, TByteBuffer.wtLengthDelimited);
-         byte[] Record(string aName, string aType, uint aKey) => TByteBuffer.BB_join(
-            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Name, aName), TByteBuffer.BB_key_string(IMB5ProtocolEntities.Type, aType),
-            TByteBuffer.BB_key_string(IMB5ProtocolEntities.Options, ""), TByteBuffer.BB_key_uint32(IMB5ProtocolEntities.Key, aKey));
-         byte[] lSchema = TByteBuffer.BB_join(Record("NAME", "string", lName), Record("VALUE", "double", lValue), Record("SMALL", "single", lSmall),
-            Record("COUNT", "int32", lCount), Record("FLAG", "bool", lFlag), Record("REF", "guid", lRef), Record("SHAPE", "complex:geometry", lShape));
-         lStore.EventEntry("schema.collections.THINGS").Respond().OnRequest += (TEventEntry e, Guid id, TByteBuffer b, ref bool done) => { done = true; return lSchema; };
+         TConnection lClient = fHub.Connect();
+         string lBinName = "roundtrip" + Guid.NewGuid().ToString("N").Substring(0, 8);
+         TWDBin lBin = new TWDData(lClient, "data").GetBin(lBinName);
+         uint Field(string aName, uint aWireType, string aType) => IMB5ProtocolWorld.SchemaReadKeyOnName(lClient, "things", aName, aWireType, aType);
+         uint lName = Field("NAME", TByteBuffer.wtLengthDelimited, "string"), lValue = Field("VALUE", TByteBuffer.wt64Bit, "double"),
+            lSmall = Field("SMALL", TByteBuffer.wt32Bit, "single"), lCount = Field("COUNT", TByteBuffer.wtVarInt, "int32"),
+            lFlag = Field("FLAG", TByteBuffer.wtVarInt, "bool"), lRef = Field("REF", TByteBuffer.wtLengthDelimited, "guid"),
+            lShape = Field("SHAPE", TByteBuffer.wtLengthDelimited, "complex:geometry");
          Guid lID1 = Guid.NewGuid(), lID2 = Guid.NewGuid(), lID3 = Guid.NewGuid();
-         byte[] lAnswer = TByteBuffer.BB_join(
+         Assert.True(lBin.OpenCollection("things"));
+         TEventEntry lData = lClient.EventEntry(IMB5ProtocolWorld.EventNameCollection("data.bins." + lBinName, "things"));
+         lData.SignalEvent(TByteBuffer.BB_join(
             TByteBuffer.BB_key_guid(IMB5ProtocolEntities.ID, lID1), TByteBuffer.BB_key_string(lName, "tab\tquote\"line\nend"),
             TByteBuffer.BB_key_double(lValue, 0.1), TByteBuffer.BB_key_single(lSmall, -2.5f), TByteBuffer.BB_key_int32(lCount, -7),
             TByteBuffer.BB_key_bool(lFlag, true), TByteBuffer.BB_key_guid(lRef, lID3), TByteBuffer.BB_key_bytes(lShape, Line().Encode()),
             TByteBuffer.BB_key_guid(IMB5ProtocolEntities.ID, lID2), TByteBuffer.BB_key_string(lName, ""), TByteBuffer.BB_key_double(lValue, double.NaN),
             // a value of a timestamp only: no untimed row
-            TByteBuffer.BB_key_guid(IMB5ProtocolEntities.ID, lID3), TByteBuffer.BB_key_double(IMB5ProtocolEntities.TimeStamp, 12.5), TByteBuffer.BB_key_double(lValue, 3));
-         TEventEntry lData = lStore.EventEntry("data.bins.roundtrip.collections.things");
-         lData.Respond().OnRequest += (TEventEntry e, Guid id, TByteBuffer b, ref bool done) => { done = true; return lAnswer; };
-         BlockingCollection<byte[]> lWritten = new BlockingCollection<byte[]>();
-         lData.Subscribe().OnEvent += (e, b) => lWritten.Add(b.Buffer[b.Offset..b.Limit]);
-         // a request on the store's connection comes back after its responders and subscription
-         lStore.EventEntry("nobody").Request(new byte[0], out _);
-         TWDBin lBin = new TWDData(lClient, "data").GetBin("roundtrip", false);
+            TByteBuffer.BB_key_guid(IMB5ProtocolEntities.ID, lID3), TByteBuffer.BB_key_double(IMB5ProtocolEntities.TimeStamp, 12.5), TByteBuffer.BB_key_double(lValue, 3)));
 
          TWDDataTable lTable = new TWDDataTable(lBin, "things");
          Assert.Equal(new[] { "id", "COUNT", "FLAG", "NAME", "REF", "SHAPE", "SMALL", "VALUE" }, lTable.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
@@ -183,27 +172,27 @@ namespace SELLEVEX.Tests
          Assert.Equal($"{lID2}\t\t\t\"\"\t\t\t\tNaN", lLines[3]);
          Assert.Equal("", lLines[4]);
 
+         List<object[]> lWritten = lTable.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToList()!;
+         List<string> lColumns = lTable.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+         lTable.Truncate();
          lTable.FromCSV(lCSV, double.NaN);
-         Assert.True(lWritten.TryTake(out byte[]? lWrites, 5000), "nothing written");
-         lAnswer = lWrites!;
          TWDDataTable lRead = new TWDDataTable(lBin, "things");
-         Assert.Equal(lTable.Rows.Count, lRead.Rows.Count);
-         foreach (DataRow lRow in lTable.Rows)
+         Assert.Equal(lWritten.Count, lRead.Rows.Count);
+         foreach (object[] lRow in lWritten)
          {
-            DataRow lReadRow = lRead.Rows.Find(lRow["id"])!;
-            foreach (DataColumn lColumn in lTable.Columns)
+            DataRow lReadRow = lRead.Rows.Find(lRow[0])!;
+            for (int i = 0; i < lColumns.Count; i++)
             {
-               if (lRow[lColumn] is TWDGeometry lGeometry)
-                  Assert.Equal(lGeometry.GetJSON(), ((TWDGeometry)lReadRow[lColumn.ColumnName]).GetJSON());
+               if (lRow[i] is TWDGeometry lGeometry)
+                  Assert.Equal(lGeometry.GetJSON(), ((TWDGeometry)lReadRow[lColumns[i]]).GetJSON());
                else
-                  Assert.Equal(lRow[lColumn], lReadRow[lColumn.ColumnName]);
+                  Assert.Equal(lRow[i], lReadRow[lColumns[i]]);
             }
          }
 
          // at a timestamp the values are written at it, and read back by it
+         lTable.Truncate();
          lTable.FromCSV(lCSV, 12.5);
-         Assert.True(lWritten.TryTake(out lWrites, 5000), "nothing written");
-         lAnswer = lWrites!;
          Assert.True(lRead.LoadInitialData("", double.NaN, double.NaN));
          Assert.Equal(0, lRead.Rows.Count);
          Assert.True(lRead.LoadInitialData("", 12.5, double.NaN));
@@ -211,7 +200,6 @@ namespace SELLEVEX.Tests
          lRead.Dispose();
          lTable.Dispose();
          lClient.Disconnect();
-         lStore.Disconnect();
       }
    }
 }
