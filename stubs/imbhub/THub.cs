@@ -4,12 +4,14 @@
 // subscriptions, and signals "Clients" when a client connects or leaves. It speaks the framing of
 // the core's IMB5Protocol, and hosts the world store (TWorldStore): the store answers the requests
 // on the names it serves beside the client responders, and takes every event clients signal.
+// With a REST port it also serves the REST API over the same store (TRestServer).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using SELLEVEX;
 
 namespace imbhub
@@ -99,13 +101,18 @@ namespace imbhub
       private const uint keyClientRemoved = IMB5ProtocolEntities.NoObject;
       private const uint keyClientContext = IMB5ProtocolEntities.ID;
 
+      /// <summary>
+      /// A request waiting for its responders: from a client (Requester), or from inside the hub
+      /// (Requester null), which Done then tells.
+      /// </summary>
       private class TPendingRequest
       {
-         public THubClient Requester;
+         public THubClient? Requester;
          public HashSet<THubClient> Outstanding = new HashSet<THubClient>();
          public List<byte[]> Responses = new List<byte[]>();
+         public TaskCompletionSource<List<byte[]>?> Done = new TaskCompletionSource<List<byte[]>?>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-         public TPendingRequest(THubClient aRequester)
+         public TPendingRequest(THubClient? aRequester)
          {
             Requester = aRequester;
          }
@@ -115,31 +122,44 @@ namespace imbhub
       private readonly List<THubClient> fClients = new List<THubClient>();
       private readonly Dictionary<string, THubEvent> fEvents = new Dictionary<string, THubEvent>(StringComparer.OrdinalIgnoreCase);
       private readonly Dictionary<Guid, TPendingRequest> fRequests = new Dictionary<Guid, TPendingRequest>();
+      private readonly int fRestPort;
       private uint fLastEventID = 0;
       private bool fStopped = false;
 
       /// <summary>
-      /// A hub on 127.0.0.1 at aPort; port 0 takes a free port, which Port then tells.
+      /// A hub on 127.0.0.1 at aPort, with the REST API at aRestPort (none when negative); port 0
+      /// takes a free port, which Port and RestPort then tell.
       /// </summary>
-      public THub(int aPort)
+      public THub(int aPort, int aRestPort = -1)
       {
          fListener = new TcpListener(IPAddress.Loopback, aPort);
+         fRestPort = aRestPort;
          Store = new TWorldStore(this);
       }
 
       public TWorldStore Store { get; }
 
+      public TRestServer? Rest { get; private set; }
+
       public int Port => ((IPEndPoint)fListener.LocalEndpoint).Port;
+
+      public int RestPort => Rest?.Port ?? 0;
 
       public void Start()
       {
          fListener.Start();
          new Thread(AcceptClients) { IsBackground = true, Name = "hub listener" }.Start();
+         if (fRestPort >= 0)
+         {
+            Rest = new TRestServer(this, fRestPort);
+            Rest.Start();
+         }
       }
 
       public void Dispose()
       {
          fStopped = true;
+         Rest?.Dispose();
          fListener.Stop();
          lock (fClients)
          {
@@ -261,31 +281,58 @@ namespace imbhub
             Notice(aEvent, IMB5Protocol.cmdSubscribe);
       }
 
+      /// <summary>
+      /// Signals an event from inside the hub (the REST side) as a client would: to the
+      /// subscribers, and to the store.
+      /// </summary>
+      public void Publish(string aEventName, byte[] aPayload)
+      {
+         Signal(GetEvent(aEventName), aPayload);
+         Store.HandleEvent(aEventName, aPayload);
+      }
+
       #endregion
 
       #region requests
 
-      private void HandleRequest(THubClient aRequester, THubEvent aEvent, Guid aRequestID, byte[] aRequest)
+      /// <summary>
+      /// A request from inside the hub (the REST side): the answers of the event's responders
+      /// and the store; null when nobody answers, or not all within aTimeoutMS.
+      /// </summary>
+      public List<byte[]>? Request(string aEventName, byte[] aRequest, int aTimeoutMS)
       {
-         TPendingRequest lPending = new TPendingRequest(aRequester);
+         Guid lRequestID = Guid.NewGuid();
+         TPendingRequest lPending = new TPendingRequest(null);
+         HandleRequest(lPending, GetEvent(aEventName), lRequestID, aRequest);
+         if (lPending.Done.Task.Wait(aTimeoutMS))
+            return lPending.Done.Task.Result;
+         lock (fRequests)
+            fRequests.Remove(lRequestID);
+         return null;
+      }
+
+      private void HandleRequest(TPendingRequest aPending, THubEvent aEvent, Guid aRequestID, byte[] aRequest)
+      {
          lock (fEvents)
-            lPending.Outstanding.UnionWith(aEvent.Responders);
+            aPending.Outstanding.UnionWith(aEvent.Responders);
          // the store answers at once, beside the client responders
          List<byte[]>? lStoreAnswers = Store.HandleRequest(aEvent.Name, aRequest);
          if (lStoreAnswers != null)
-            lPending.Responses.AddRange(lStoreAnswers);
-         if (lPending.Outstanding.Count == 0)
+            aPending.Responses.AddRange(lStoreAnswers);
+         if (aPending.Outstanding.Count == 0)
          {
             if (lStoreAnswers != null)
-               WriteResponses(aRequestID, lPending);
+               WriteResponses(aRequestID, aPending);
+            else if (aPending.Requester == null)
+               aPending.Done.TrySetResult(null);
             else
-               aRequester.WriteCommand(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID),
-                                       TByteBuffer.BB_key_int32(IMB5Protocol.cmdResponse, TRequest.reNoResponders));
+               aPending.Requester.WriteCommand(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID),
+                                               TByteBuffer.BB_key_int32(IMB5Protocol.cmdResponse, TRequest.reNoResponders));
             return;
          }
          lock (fRequests)
-            fRequests[aRequestID] = lPending;
-         foreach (THubClient lResponder in new List<THubClient>(lPending.Outstanding))
+            fRequests[aRequestID] = aPending;
+         foreach (THubClient lResponder in new List<THubClient>(aPending.Outstanding))
          {
             uint lEventID;
             lock (lResponder)
@@ -316,6 +363,11 @@ namespace imbhub
 
       private static void WriteResponses(Guid aRequestID, TPendingRequest aPending)
       {
+         if (aPending.Requester == null)
+         {
+            aPending.Done.TrySetResult(aPending.Responses);
+            return;
+         }
          TByteBuffers lFields = new TByteBuffers(TByteBuffer.BB_key_guid(IMB5Protocol.cmdRequestID, aRequestID));
          foreach (byte[] lResponse in aPending.Responses)
             lFields.Add(TByteBuffer.BB_key_bytes(IMB5Protocol.cmdPayload, lResponse));
@@ -326,6 +378,15 @@ namespace imbhub
       #endregion
 
       #region clients
+
+      /// <summary>
+      /// The connected client with this unique client id, null when there is none.
+      /// </summary>
+      public THubClient? FindClient(Guid aUniqueClientID)
+      {
+         lock (fClients)
+            return fClients.Find((c) => c.UniqueClientID == aUniqueClientID);
+      }
 
       private void ReadClient(THubClient aClient, Stream aStream)
       {
@@ -437,7 +498,7 @@ namespace imbhub
                Subscribe(aClient, aEvent);
                break;
             case IMB5Protocol.cmdRequest:
-               HandleRequest(aClient, aEvent, aRequestID, aPayloads.Count > 0 ? aPayloads[0] : Array.Empty<byte>());
+               HandleRequest(new TPendingRequest(aClient), aEvent, aRequestID, aPayloads.Count > 0 ? aPayloads[0] : Array.Empty<byte>());
                break;
             default:
                lock (fEvents)

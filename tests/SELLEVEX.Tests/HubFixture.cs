@@ -6,11 +6,12 @@ using Xunit;
 namespace SELLEVEX.Tests
 {
    /// <summary>
-   /// The stand-in hub on a free loopback port, and connections to it.
+   /// The stand-in hub on a free loopback port, with its REST side on another, and connections
+   /// to it.
    /// </summary>
    public class HubFixture : IDisposable
    {
-      public THub Hub { get; } = new THub(0);
+      public THub Hub { get; } = new THub(0, 0);
 
       public HubFixture()
       {
@@ -18,6 +19,8 @@ namespace SELLEVEX.Tests
       }
 
       public string URI => "tcp://127.0.0.1:" + Hub.Port;
+
+      public string RestURI => $"http://127.0.0.1:{Hub.RestPort}/api/v1/";
 
       public TConnection Connect(string aModelName = "test")
       {
