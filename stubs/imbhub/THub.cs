@@ -282,13 +282,14 @@ namespace imbhub
       }
 
       /// <summary>
-      /// Signals an event from inside the hub (the REST side) as a client would: to the
-      /// subscribers, and to the store.
+      /// Signals an event from inside the hub (the REST side) as a client would: to the store
+      /// (first, so that a subscriber that asks on hearing it finds it stored), and to the
+      /// subscribers.
       /// </summary>
       public void Publish(string aEventName, byte[] aPayload)
       {
-         Signal(GetEvent(aEventName), aPayload);
          Store.HandleEvent(aEventName, aPayload);
+         Signal(GetEvent(aEventName), aPayload);
       }
 
       #endregion

@@ -23,6 +23,19 @@ namespace SELLEVEX.Tests
          return lItem!;
       }
 
+      /// <summary>
+      /// The next item that ends in aID: MCHub is static, so the hubs of the tests that run beside
+      /// this one tell it of their clients too.
+      /// </summary>
+      private static string WaitAbout(BlockingCollection<string> aQueue, Guid aID)
+      {
+         string lItem;
+         do
+            lItem = Wait(aQueue);
+         while (!lItem.EndsWith(aID.ToString()));
+         return lItem;
+      }
+
       [Fact]
       public void EventReachesSubscribersButNotOneThatUnsubscribed()
       {
@@ -104,9 +117,9 @@ namespace SELLEVEX.Tests
          Assert.True(MCHub.Link(lWatcher));
          lWatcher.EventEntry("test.nobody").Request(new byte[0], out _);
          TConnection lOther = fHub.Connect();
-         Assert.Equal("connect " + lOther.UniqueClientID, Wait(lSeen));
+         Assert.Equal("connect " + lOther.UniqueClientID, WaitAbout(lSeen, lOther.UniqueClientID));
          lOther.Disconnect();
-         Assert.Equal("disconnect " + lOther.UniqueClientID, Wait(lSeen));
+         Assert.Equal("disconnect " + lOther.UniqueClientID, WaitAbout(lSeen, lOther.UniqueClientID));
          MCHub.UnLink(lWatcher);
       }
    }
