@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using SELLEVEX;
 using Xunit;
 
@@ -68,6 +69,18 @@ namespace SELLEVEX.Tests
          Upload("/bin=" + lSource, "/dstbin=" + lCopy, "/skipexisting");
          Assert.Equal(lBefore, SELLEVEX.Upload.CollectionFingerprint(fConnection, lCopy, "items"));
          Assert.Equal(Fingerprints(lSource), (Fingerprints(lSource).Item1, Fingerprints(lCopy).Item2, Fingerprints(lCopy).Item3));
+      }
+
+      [Fact]
+      public void HubToRestCopiesEverySetOfTheBin()
+      {
+         string lSource = SourceBin(), lCopy = StoreData.Bin("rest");
+         Assert.Equal(0, Programs.Run(out _, "uploader_cmd", "/src=" + fHub.URI, "/dst=" + fHub.RestURI, "/bin=" + lSource, "/dstbin=" + lCopy, "/restUserName=test@example.org", "/restPassword=x"));
+         TRestApiV1 lApi = new TRestApiV1(fHub.RestURI);
+         lApi.Login("test@example.org", "x");
+         Tuple<string[], string[], string[]> lItems = lApi.BinGet(lCopy);
+         Assert.Equal(new[] { "items", "parameters", "odm.0" }, new[] { lItems.Item1.Single(), lItems.Item2.Single(), lItems.Item3.Single() });
+         Assert.Equal(Fingerprints(lSource), (lApi.CollectionFingerprint(lCopy, "items"), lApi.KeyValueSetFingerprint(lCopy, "parameters"), lApi.MatrixFingerprint(lCopy, "odm.0")));
       }
 
       [Fact]
