@@ -1,18 +1,9 @@
-using DotSpatial.NTSExtension;
-using DotSpatial.Projections;
-using OSGeo.GDAL;
-using OSGeo.OGR;
-using OSGeo.OSR;
-using Proj4Net;
-using Proj4Net.IO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Feature = OSGeo.OGR.Feature;
-using FieldType = OSGeo.OGR.FieldType;
 
 namespace SELLEVEX
 {

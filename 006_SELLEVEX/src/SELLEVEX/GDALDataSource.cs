@@ -72,13 +72,13 @@ namespace SELLEVEX
 
 		public GDALDataLayer OpenLayer(string aName)
 		{
-			Layer layer = DataSource.GetLayerByName(aName);
+			OSGeo.OGR.Layer layer = DataSource.GetLayerByName(aName);
 			return layer == null ? null : new GDALDataLayer(layer);
 		}
 
 		public GDALDataLayer OpenLayer(int aIndex)
 		{
-			Layer layer = DataSource.GetLayerByIndex(aIndex);
+			OSGeo.OGR.Layer layer = DataSource.GetLayerByIndex(aIndex);
 			return layer == null ? null : new GDALDataLayer(layer);
 		}
 
@@ -87,7 +87,7 @@ namespace SELLEVEX
 			SpatialReference spatialReference = new SpatialReference("");
 			spatialReference.ImportFromEPSG(aEPSG);
 			// A non-empty aDescription becomes the DESCRIPTION creation option.
-			Layer layer = DataSource.CreateLayer(aName, spatialReference, aCreateGeometryType, string.IsNullOrEmpty(aDescription) ? Array.Empty<string>() : new string[] { "DESCRIPTION=" + aDescription });
+			OSGeo.OGR.Layer layer = DataSource.CreateLayer(aName, spatialReference, aCreateGeometryType, string.IsNullOrEmpty(aDescription) ? Array.Empty<string>() : new string[] { "DESCRIPTION=" + aDescription });
 			return layer == null ? null : new GDALDataLayer(layer);
 		}
 

@@ -7,7 +7,6 @@ using System.Data;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
-using TWDataDB;
 
 
 #nullable enable // General.SolutionWideNullable
@@ -29,7 +28,7 @@ namespace SELLEVEX {
     /// Returns null both when the dataset failed to open and when no layer exists at the given
     /// index.
     /// </summary>
-    public GDALDataLayer? OpenLayer(int aLayerIndex = 0) => Dataset?.GetLayer (aLayerIndex) is Layer layer ? new GDALDataLayer (layer) : null;
+    public GDALDataLayer? OpenLayer(int aLayerIndex = 0) => Dataset?.GetLayer (aLayerIndex) is OSGeo.OGR.Layer layer ? new GDALDataLayer (layer) : null;
   }
 
   /// <summary>
@@ -37,11 +36,11 @@ namespace SELLEVEX {
   /// the constructor.
   /// </summary>
   public class GDALDataLayer {
-    public readonly Layer? Layer;
+    public readonly OSGeo.OGR.Layer? Layer;
     public string? EPSG { get; private set; }
     public string[]? FieldNames;
     public long FeatureCount = 0;
-    public GDALDataLayer (Layer aLayer) {
+    public GDALDataLayer (OSGeo.OGR.Layer aLayer) {
       Layer = aLayer;
       EPSG = GetEPSG(aLayer);
       FieldNames = GetFieldNames (aLayer);
@@ -54,7 +53,7 @@ namespace SELLEVEX {
     /// Prefers the projected CRS name over an authority code, so the result is either a PROJCS name
     /// or "EPSG:nnnn", and an empty string when neither exists.
     /// </summary>
-    public static string? GetEPSG (Layer aLayer) {
+    public static string? GetEPSG (OSGeo.OGR.Layer aLayer) {
       var spatialRef = aLayer.GetSpatialRef ();
       var EPSG = spatialRef.GetAttrValue ("PROJCS", 0);
       if (EPSG == null) {
@@ -64,7 +63,7 @@ namespace SELLEVEX {
       }
       return EPSG;
     }
-    public static string[]? GetFieldNames (Layer aLayer) {
+    public static string[]? GetFieldNames (OSGeo.OGR.Layer aLayer) {
       var layerDefn = aLayer.GetLayerDefn ();
       var fieldCount = layerDefn.GetFieldCount ();
       List<string> list = new List<string> ();

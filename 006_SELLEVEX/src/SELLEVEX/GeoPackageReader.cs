@@ -7,7 +7,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using TWDataDB;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 
 namespace SELLEVEX {
@@ -101,7 +100,7 @@ namespace SELLEVEX {
         // The fid column is skipped and marked -1 in the mapping, so map entries line up with
         // SQLite columns while DataTable indices leave it out.
         if (columName != "fid") {
-          if (columName != "geom") {
+          if (columName != "geom" && columName != "SHAPE") {
             TWDSchemaEntry? entry = null;
             if (aSchema is not null && aSchema.TryGetValue(columName,out entry)) {
               dataTable.Columns.Add (columName, TWDDataTable.SchemaTypeToColumnType(entry));

@@ -4,7 +4,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
-using TWDataDB;
 
 namespace SELLEVEX {
   /// <summary>

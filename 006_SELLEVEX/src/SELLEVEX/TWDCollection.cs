@@ -67,14 +67,18 @@ namespace SELLEVEX
       return lKey;
     }
 
-    public uint Register_field_string(string aName, Action<Guid, T, uint, double, string> aHandler, string aOptions = "")
+    /// <summary>
+    /// Register_field_string, _double and _int32 also take a fourth argument, which the layer
+    /// classes pass as null; it is not used. A null aOptions is sent as no options.
+    /// </summary>
+    public uint Register_field_string(string aName, Action<Guid, T, uint, double, string> aHandler, string? aOptions = "", object? aTag = null)
     {
-      return RegisterField(aName, TByteBuffer.wtLengthDelimited, "string", aOptions, (i, o, k, t, b, c) => aHandler(i, o, k, t, b.BB_read_string()));
+      return RegisterField(aName, TByteBuffer.wtLengthDelimited, "string", aOptions ?? "", (i, o, k, t, b, c) => aHandler(i, o, k, t, b.BB_read_string()));
     }
 
-    public uint Register_field_double(string aName, Action<Guid, T, uint, double, double> aHandler, string aOptions = "")
+    public uint Register_field_double(string aName, Action<Guid, T, uint, double, double> aHandler, string? aOptions = "", object? aTag = null)
     {
-      return RegisterField(aName, TByteBuffer.wt64Bit, "double", aOptions, (i, o, k, t, b, c) => aHandler(i, o, k, t, b.BB_read_double()));
+      return RegisterField(aName, TByteBuffer.wt64Bit, "double", aOptions ?? "", (i, o, k, t, b, c) => aHandler(i, o, k, t, b.BB_read_double()));
     }
 
     public uint Register_field_single(string aName, Action<Guid, T, uint, double, float> aHandler, string aOptions = "")
@@ -82,9 +86,9 @@ namespace SELLEVEX
       return RegisterField(aName, TByteBuffer.wt32Bit, "single", aOptions, (i, o, k, t, b, c) => aHandler(i, o, k, t, b.BB_read_single()));
     }
 
-    public uint Register_field_int32(string aName, Action<Guid, T, uint, double, int> aHandler, string aOptions = "")
+    public uint Register_field_int32(string aName, Action<Guid, T, uint, double, int> aHandler, string? aOptions = "", object? aTag = null)
     {
-      return RegisterField(aName, TByteBuffer.wtVarInt, "int32", aOptions, (i, o, k, t, b, c) => aHandler(i, o, k, t, b.BB_read_int32()));
+      return RegisterField(aName, TByteBuffer.wtVarInt, "int32", aOptions ?? "", (i, o, k, t, b, c) => aHandler(i, o, k, t, b.BB_read_int32()));
     }
 
     public uint Register_field_int64(string aName, Action<Guid, T, uint, double, long> aHandler, string aOptions = "")

@@ -45,5 +45,14 @@ namespace SELLEVEX
       {
          return CreateComplexValue(aClassName)?.Decode(new TByteBuffer(aValue));
       }
+
+      /// <summary>
+      /// The value as field aKey of an encoded object, preceded by its class name (as
+      /// TWDCollectionBase.SetValueDynamic sends it), so the receiver can decode it by class.
+      /// </summary>
+      public byte[] EncodeDynamicProperty(uint aKey)
+      {
+         return TByteBuffer.BB_join(TByteBuffer.BB_key_string(IMB5ProtocolEntities.TypeClass, FieldType), TByteBuffer.BB_key_bytes(aKey, Encode()));
+      }
    }
 }
