@@ -598,7 +598,7 @@ namespace SELLEVEX
         /// doubled. aProjection and aGeometryColumn as in RowToJObject.
         /// </summary>
         public static string RowToCSV(DataRow aRow, DataColumnCollection aColumns, CultureInfo aCulture, GeometryFormat aGeometryFormat, string aSeparator,
-            object? aProjection = null, DataColumn? aGeometryColumn = null)
+            Projection? aProjection = null, DataColumn? aGeometryColumn = null)
         {
             StringBuilder lLine = new StringBuilder();
             bool lFirst = true;
@@ -618,13 +618,12 @@ namespace SELLEVEX
         /// The row as an object of its column names and values. Empty values are left out. Numbers
         /// and bools are JSON numbers and bools; a NaN or infinite number is text in aCulture. A
         /// geometry is its text as GeometryToText gives it, or with GeometryFormat.JSONArray a JSON
-        /// array of its parts. Other values are text as RowToCSV writes them. aProjection, a
-        /// SELLEVEX.Projection (taken as object because the core does not build that class),
-        /// projects the geometries when given. aGeometryColumn marks a text column that holds
+        /// array of its parts. Other values are text as RowToCSV writes them. aProjection, when
+        /// given, projects the geometries. aGeometryColumn marks a text column that holds
         /// geometries, written as geometries.
         /// </summary>
         public static JObject RowToJObject(DataRow aRow, DataColumnCollection aColumns, CultureInfo aCulture, GeometryFormat aGeometryFormat,
-            object? aProjection = null, DataColumn? aGeometryColumn = null)
+            Projection? aProjection = null, DataColumn? aGeometryColumn = null)
         {
             JObject lObject = new JObject();
             foreach (DataColumn lColumn in aColumns)
@@ -640,7 +639,7 @@ namespace SELLEVEX
         /// RowToJObject as one line of JSON text after aIndent.
         /// </summary>
         public static string RowToJSON(DataRow aRow, DataColumnCollection aColumns, CultureInfo aCulture, GeometryFormat aGeometryFormat, string aIndent,
-            object? aProjection = null, DataColumn? aGeometryColumn = null)
+            Projection? aProjection = null, DataColumn? aGeometryColumn = null)
         {
             return aIndent + RowToJObject(aRow, aColumns, aCulture, aGeometryFormat, aProjection, aGeometryColumn).ToString(Formatting.None);
         }
@@ -652,7 +651,7 @@ namespace SELLEVEX
         /// other columns are the properties, as in RowToJObject.
         /// </summary>
         public static string RowToGeoJSON(DataRow aRow, DataColumnCollection aColumns, CultureInfo aCulture, GeometryFormat aGeometryFormat, string aIndent,
-            object? aProjection = null, DataColumn? aGeometryColumn = null)
+            Projection? aProjection = null, DataColumn? aGeometryColumn = null)
         {
             DataColumn? lGeometryColumn = aGeometryColumn;
             JObject lProperties = new JObject();
@@ -709,7 +708,7 @@ namespace SELLEVEX
         /// <summary>
         /// The projected geometry of a geometry, or of a text holding one; null for an empty value.
         /// </summary>
-        private static TWDGeometry? ValueToGeometry(object aValue, object? aProjection)
+        private static TWDGeometry? ValueToGeometry(object aValue, Projection? aProjection)
         {
             TWDGeometry? lGeometry = aValue switch
             {
@@ -717,10 +716,10 @@ namespace SELLEVEX
                 string lText when lText.Length > 0 => GeometryFromText(lText),
                 _ => null
             };
-            return lGeometry != null && aProjection != null ? (TWDGeometry)((dynamic)aProjection).ProjectGeometry(lGeometry) : lGeometry;
+            return lGeometry != null && aProjection != null ? aProjection.ProjectGeometry(lGeometry) : lGeometry;
         }
 
-        private static string? ValueToText(object aValue, CultureInfo aCulture, GeometryFormat aGeometryFormat, object? aProjection, bool aGeometryColumn)
+        private static string? ValueToText(object aValue, CultureInfo aCulture, GeometryFormat aGeometryFormat, Projection? aProjection, bool aGeometryColumn)
         {
             switch (aValue)
             {
@@ -745,7 +744,7 @@ namespace SELLEVEX
             }
         }
 
-        private static JToken? ValueToJToken(object aValue, CultureInfo aCulture, GeometryFormat aGeometryFormat, object? aProjection, bool aGeometryColumn)
+        private static JToken? ValueToJToken(object aValue, CultureInfo aCulture, GeometryFormat aGeometryFormat, Projection? aProjection, bool aGeometryColumn)
         {
             switch (aValue)
             {
