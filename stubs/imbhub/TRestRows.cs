@@ -124,16 +124,7 @@ namespace imbhub
       /// </summary>
       private static JToken GeometryToText(TWDGeometry aGeometry, GeometryFormat aGeometryFormat)
       {
-         switch (aGeometryFormat)
-         {
-            case GeometryFormat.Point:
-            case GeometryFormat.OverridePoint: return aGeometry.GetWKTPoint();
-            case GeometryFormat.Line: return aGeometry.GetWKT(false);
-            case GeometryFormat.Polygon:
-            case GeometryFormat.MultiPolygon: return aGeometry.GetWKT(true);
-            case GeometryFormat.JSONArray: return aGeometry.GetJSONArray();
-            default: return aGeometry.GetJSON();
-         }
+         return aGeometryFormat == GeometryFormat.JSONArray ? aGeometry.GetJSONArray() : TWDDataTable.GeometryToText(aGeometry, aGeometryFormat);
       }
 
       #endregion

@@ -683,7 +683,7 @@ namespace SELLEVEX
         /// geometry's own JSON (x, y and z of every point, read back by TWDGeometry.SetFromString)
         /// otherwise.
         /// </summary>
-        private static string GeometryToText(TWDGeometry aGeometry, GeometryFormat aGeometryFormat)
+        public static string GeometryToText(TWDGeometry aGeometry, GeometryFormat aGeometryFormat)
         {
             switch (aGeometryFormat)
             {
