@@ -4,7 +4,7 @@ using ColorPicker;
 using System.Windows;
 using System.Windows.Media;
 
-/// <summary> Interaction logic for ColorPicker.xaml </summary>
+/// <summary> Interaction logic for ColorPickerWindow.xaml </summary>
 public partial class ColorPickerWindow : Window
 {
     public ColorPickerWindow()

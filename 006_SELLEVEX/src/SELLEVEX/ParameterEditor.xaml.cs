@@ -19,7 +19,7 @@ namespace SELLEVEX
     /// </summary>
     public partial class ParameterEditorWindow : Window
     {
-        public storeeditor.TreeNodeKeyValueSet KeyValueSetNode;
+        public object? KeyValueSetNode;
         public ObservableCollection<Parameter> Parameters { get; private set; } = new ObservableCollection<Parameter>();
         public Action<string, string, Window> OnError = null;
         private ListViewItem fSelectedListViewItem;
@@ -285,10 +285,10 @@ namespace SELLEVEX
 
             switch (aParameterType)
             {
-                case Parameter.PT_INTEGER:
+                case Parameter.typeInteger:
                     ok = int.TryParse(aTextBox.Text, out _);
                     break;
-                case Parameter.PT_FLOAT:
+                case Parameter.typeFloat:
                     ok = double.TryParse(aTextBox.Text, out _);
                     break;
             }
@@ -311,7 +311,7 @@ namespace SELLEVEX
 
                 switch (parameter.Type)
                 {
-                    case Parameter.PT_BOOLEAN:
+                    case Parameter.typeBool:
                         {
                             CheckBox editCheckBox = new CheckBox()
                             {
@@ -326,9 +326,9 @@ namespace SELLEVEX
                             editCheckBox.Focus();
                         }
                         break;
-                    case Parameter.PT_STRING:
-                    case Parameter.PT_INTEGER:
-                    case Parameter.PT_FLOAT:
+                    case Parameter.typeString:
+                    case Parameter.typeInteger:
+                    case Parameter.typeFloat:
                         // A parameter with a non-empty Selection gets a ComboBox. FreeEdit decides
                         // whether values outside the list can be typed.
                         if (parameter.Selection.Count == 0)
