@@ -35,13 +35,13 @@ namespace SELLEVEX
         public string DialogQuestion
         {
             get { return fDialogQuestion; }
-            set { fDialogQuestion = value; NotifyPropertyChanged("Question"); }
+            set { fDialogQuestion = value; NotifyPropertyChanged("DialogQuestion"); }
         }
 
         public string DialogAnswer
         {
             get { return fDialogAnswer; }
-            set { fDialogAnswer = value; NotifyPropertyChanged("Answer"); }
+            set { fDialogAnswer = value; NotifyPropertyChanged("DialogAnswer"); }
         }
 
         public string OkButtonCaption
@@ -60,6 +60,8 @@ namespace SELLEVEX
             {
                 VisibilityDialogAnswer = value ? Visibility.Collapsed : Visibility.Visible;
                 VisibilityMainPasswordBox = value ? Visibility.Visible : Visibility.Collapsed;
+                NotifyPropertyChanged("VisibilityDialogAnswer");
+                NotifyPropertyChanged("VisibilityMainPasswordBox");
             }
         }
 
