@@ -8,7 +8,7 @@ namespace autheditor
   /// Expiry is compared with DateTime.UtcNow, so Expires must be in UTC or the text and colour
   /// shift by the local offset.
   /// </summary>
-  public class ApiToken : NotifyPropertyBase
+  public class ApiToken : NotifyPropertyChangedBase
   {
     public readonly Guid TokenID;
     public readonly Guid UserID;

@@ -9,7 +9,7 @@ namespace autheditor
   /// <summary>
   /// Bindable user model: the State flags from the row are shown as text plus a brush.
   /// </summary>
-  public class NewUser : NotifyPropertyBase
+  public class NewUser : NotifyPropertyChangedBase
   {
     public readonly static SolidColorBrush StateNormalColor = SolidColorBrushes.SCB_Black;
     public readonly static SolidColorBrush StateOKColor = SolidColorBrushes.SCB_Green;
