@@ -5,6 +5,7 @@
 // the core's IMB5Protocol, and hosts the world store (TWorldStore): the store answers the requests
 // on the names it serves beside the client responders, and takes every event clients signal.
 // With a REST port it also serves the REST API over the same store (TRestServer).
+// Monitor events ("Hub.Monitor") take the monitor's requests (THub.Monitor.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,6 +52,7 @@ namespace imbhub
       public string ModelName { get; set; } = "";
       public string ModelVersion { get; set; } = "";
       public string Prefix { get; set; } = "";
+      public string RemoteAddr { get; set; } = "";
       public Dictionary<uint, THubEvent> Events { get; } = new Dictionary<uint, THubEvent>();
       public Dictionary<THubEvent, uint> EventIDs { get; } = new Dictionary<THubEvent, uint>();
 
@@ -94,7 +96,7 @@ namespace imbhub
       }
    }
 
-   public class THub : IDisposable
+   public partial class THub : IDisposable
    {
       // "Clients" payloads
       private const uint keyClientEvent = (5 << 3) | TByteBuffer.wtVarInt;
@@ -176,7 +178,8 @@ namespace imbhub
             {
                Socket lSocket = fListener.AcceptSocket();
                lSocket.NoDelay = true;
-               THubClient lClient = new THubClient(new NetworkStream(lSocket, true));
+               THubClient lClient = new THubClient(new NetworkStream(lSocket, true)) { RemoteAddr = lSocket.RemoteEndPoint?.ToString() ?? "" };
+               Interlocked.Increment(ref fConnects);
                lock (fClients)
                   fClients.Add(lClient);
                new Thread(() => ReadClient(lClient, new NetworkStream(lSocket, false))) { IsBackground = true, Name = "hub client" }.Start();
@@ -409,7 +412,9 @@ namespace imbhub
                   THubEvent? lEvent;
                   lock (aClient)
                      aClient.Events.TryGetValue(lEventID, out lEvent);
-                  if (lEvent != null)
+                  if (lEvent != null && IsMonitorEvent(lEvent))
+                     HandleMonitorRequest(aClient, lBody[lBuffer.Offset..]);
+                  else if (lEvent != null)
                   {
                      byte[] lPayload = lBody[lBuffer.Offset..];
                      Signal(lEvent, lPayload, aClient);
@@ -488,6 +493,7 @@ namespace imbhub
          {
             aClient.WriteCommand(TByteBuffer.BB_key_uint32(IMB5Protocol.cmdWelcome, 1));
             SignalClients(TByteBuffer.BB_join(TByteBuffer.BB_key_guid(keyClientContext, aClient.UniqueClientID), TByteBuffer.BB_key_int32(keyClientEvent, 0)));
+            SignalMonitor(MonitorConnection(aClient));
          }
       }
 
@@ -547,7 +553,10 @@ namespace imbhub
          foreach (Guid lRequestID in lWaiting)
             HandleResponse(aClient, lRequestID, new List<byte[]>());
          if (aClient.UniqueClientID != Guid.Empty && !fStopped)
+         {
             SignalClients(TByteBuffer.BB_join(TByteBuffer.BB_key_guid(keyClientRemoved, aClient.UniqueClientID), TByteBuffer.BB_key_int32(keyClientEvent, 1)));
+            SignalMonitor(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyRemovedConnection, aClient.UniqueClientID));
+         }
       }
 
       #endregion
