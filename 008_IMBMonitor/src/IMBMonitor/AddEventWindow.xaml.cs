@@ -13,10 +13,10 @@ namespace IMBMonitor
         public AddEventWindow()
         {
             InitializeComponent();
+            Publish = true;
             // The window binds to its own properties, so Eventname, Publish and Subscribe are read
             // back by the caller after ShowDialog.
             this.DataContext = this;
-            Publish = true;
             textEventName.Focus();
         }
 
