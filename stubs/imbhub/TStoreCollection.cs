@@ -8,14 +8,16 @@ namespace imbhub
 {
    /// <summary>
    /// Objects by id, each a list of field values keyed by schema key and timestamp. Payloads
-   /// follow IMB5ProtocolEntities; answers give per object its id, its untimed values, then its
-   /// timed values after their timestamps.
+   /// follow IMB5ProtocolEntities; answers give per object its class name (when one came before
+   /// its id), its id, its untimed values, then its timed values after their timestamps.
    /// </summary>
    public class TStoreCollection : TStoreItem
    {
       public const int ANSWER_SIZE = 400 * 1024;
 
       private readonly Dictionary<Guid, List<TStoreValue>> fObjects = new Dictionary<Guid, List<TStoreValue>>();
+      // the class name that came before an object's id (TWDCollectionBase.SwitchObject)
+      private readonly Dictionary<Guid, string> fClassNames = new Dictionary<Guid, string>();
 
       public override ulong Size => (ulong)fObjects.Sum((o) => (long)Encode(o.Key, o.Value, double.IsNaN).Length);
 
@@ -36,6 +38,8 @@ namespace imbhub
          TStoreCollection lClone = new TStoreCollection();
          foreach (KeyValuePair<Guid, List<TStoreValue>> lObject in fObjects)
             lClone.fObjects[lObject.Key] = new List<TStoreValue>(lObject.Value);
+         foreach (KeyValuePair<Guid, string> lClassName in fClassNames)
+            lClone.fClassNames[lClassName.Key] = lClassName.Value;
          return lClone;
       }
 
@@ -66,11 +70,16 @@ namespace imbhub
                      lObject = new List<TStoreValue>();
                      fObjects[lID] = lObject;
                   }
+                  if (lClassName.Length > 0)
+                     fClassNames[lID] = lClassName;
+                  lClassName = "";
                   if (lInitOnObjectID)
                      lTimeStamp = double.NaN;
                   break;
                case IMB5ProtocolEntities.NoObject:
-                  fObjects.Remove(aBuffer.BB_read_guid());
+                  Guid lRemovedID = aBuffer.BB_read_guid();
+                  fObjects.Remove(lRemovedID);
+                  fClassNames.Remove(lRemovedID);
                   lObject = null;
                   if (lInitOnObjectID)
                      lTimeStamp = double.NaN;
@@ -85,6 +94,7 @@ namespace imbhub
                case IMB5ProtocolEntities.Truncate:
                   aBuffer.BB_read_skip(lKey);
                   fObjects.Clear();
+                  fClassNames.Clear();
                   lObject = null;
                   break;
                case IMB5ProtocolEntities.TruncateTimestamped:
@@ -141,12 +151,16 @@ namespace imbhub
       }
 
       /// <summary>
-      /// An object's id and the values that pass aFilter on their timestamp: untimed ones by key,
-      /// then timed ones by timestamp and key, each timestamp and class name before its values.
+      /// An object's class name (if any) and id and the values that pass aFilter on their
+      /// timestamp: untimed ones by key, then timed ones by timestamp and key, each timestamp and
+      /// class name before its values.
       /// </summary>
-      private static byte[] Encode(Guid aID, List<TStoreValue> aValues, Func<double, bool> aFilter)
+      private byte[] Encode(Guid aID, List<TStoreValue> aValues, Func<double, bool> aFilter)
       {
-         TByteBuffers lFields = new TByteBuffers(TByteBuffer.BB_key_guid(IMB5ProtocolEntities.ID, aID));
+         TByteBuffers lFields = new TByteBuffers();
+         if (fClassNames.TryGetValue(aID, out string? lClassName))
+            lFields.Add(TByteBuffer.BB_key_string(IMB5ProtocolEntities.TypeClass, lClassName));
+         lFields.Add(TByteBuffer.BB_key_guid(IMB5ProtocolEntities.ID, aID));
          double lTimeStamp = double.NaN;
          foreach (TStoreValue lValue in aValues.Where((v) => aFilter(v.TimeStamp)).OrderBy((v) => !double.IsNaN(v.TimeStamp)).ThenBy((v) => v.TimeStamp).ThenBy((v) => v.Key))
          {

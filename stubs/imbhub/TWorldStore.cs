@@ -1,5 +1,6 @@
 // Part of the stand-in hub (stubs/imbhub): stands in for the world store behind the hub, the
-// "data" and "schema" services and domain "mc" (see IMB5ProtocolWorld): bins with their
+// "data" and "schema" services and domains "mc" and "notstoreddata" (see IMB5ProtocolWorld),
+// the latter the bins whose content is never saved (here all is in memory): bins with their
 // collections, key/value sets and matrices, and the schemas, kept in memory. THub hands it the
 // requests and events on the names it serves.
 using System;
@@ -12,7 +13,7 @@ namespace imbhub
    /// <summary>
    /// The world store. Event names are full: "&lt;prefix&gt;.&lt;domain&gt;", then
    /// ".bins.&lt;bin&gt;", then ".collections|keyvaluesets|matrices.&lt;name&gt;", for the
-   /// domains data and mc; "&lt;prefix&gt;.schema" and "&lt;prefix&gt;.schema.collections.&lt;SCHEMA&gt;".
+   /// domains data, mc and notstoreddata; "&lt;prefix&gt;.schema" and "&lt;prefix&gt;.schema.collections.&lt;SCHEMA&gt;".
    /// Its answers go back through THub; what it signals goes to the subscribers of the event. All
    /// work is done at once, under one lock.
    /// </summary>
@@ -42,7 +43,8 @@ namespace imbhub
       private readonly Dictionary<string, Dictionary<string, TStoreBin>> fDomains = new Dictionary<string, Dictionary<string, TStoreBin>>(StringComparer.OrdinalIgnoreCase)
       {
          ["data"] = new Dictionary<string, TStoreBin>(StringComparer.OrdinalIgnoreCase),
-         ["mc"] = new Dictionary<string, TStoreBin>(StringComparer.OrdinalIgnoreCase)
+         ["mc"] = new Dictionary<string, TStoreBin>(StringComparer.OrdinalIgnoreCase),
+         ["notstoreddata"] = new Dictionary<string, TStoreBin>(StringComparer.OrdinalIgnoreCase)
       };
       private readonly Dictionary<string, List<TWDSchemaEntry>> fSchemas = new Dictionary<string, List<TWDSchemaEntry>>();
 
