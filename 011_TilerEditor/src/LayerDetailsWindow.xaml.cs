@@ -143,7 +143,7 @@ namespace TilerEditor
                     // Discrete entries show their fill colour; alpha is dropped by FromRgb, so
                     // translucent colours appear opaque.
                     SELLEVEX.TAlphaRGBPixel lColor = lEntry.Colors.Fill;
-                    var lRect = new System.Windows.Shapes.Rectangle() { Width = 22, Height = 22, Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(lColor.R, lColor.G, lColor.B)), Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray), Margin = new Thickness(1) };
+                    var lRect = new System.Windows.Shapes.Rectangle() { Width = 22, Height = 22, Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)lColor.R, (byte)lColor.G, (byte)lColor.B)), Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray), Margin = new Thickness(1) };
                     this.PalettePanel.Children.Add(lRect);
                 }
             }
@@ -154,7 +154,7 @@ namespace TilerEditor
                 foreach (var lEntry in aRampPalette.Entries)
                 {
                     SELLEVEX.TAlphaRGBPixel lColor = lEntry.Color;
-                    var lRect = new System.Windows.Shapes.Rectangle() { Width = 22, Height = 22, Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(lColor.R, lColor.G, lColor.B)), Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray), Margin = new Thickness(1) };
+                    var lRect = new System.Windows.Shapes.Rectangle() { Width = 22, Height = 22, Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)lColor.R, (byte)lColor.G, (byte)lColor.B)), Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray), Margin = new Thickness(1) };
                     this.PalettePanel.Children.Add(lRect);
                 }
             }

@@ -431,6 +431,7 @@ namespace TilerEditor
         Layer.RegisterFields(fTilerLayers);
         ReceptorLayer.RegisterFields(fTilerLayers);
         PointLayer.RegisterFields(fTilerLayers);
+        PointRadiusLayer.RegisterFields(fTilerLayers);
         PieLayer.RegisterFields(fTilerLayers);
         LineLayer.RegisterFields(fTilerLayers);
         XODRLayer.RegisterFields(fTilerLayers);

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using SELLEVEX;
+using Xunit;
+
+namespace SELLEVEX.Tests
+{
+   /// <summary>
+   /// The core calls TilerEditor's jobs rest on (its window is WPF and does not run here): the
+   /// tiler models of model control and the TilerLayers collection of a bin, against the stand-in
+   /// hub.
+   /// </summary>
+   public class TilerEditorTests : IClassFixture<HubFixture>
+   {
+      private readonly HubFixture fHub;
+
+      public TilerEditorTests(HubFixture aHub)
+      {
+         fHub = aHub;
+      }
+
+      private static string NewBin()
+      {
+         return "tiler" + Guid.NewGuid().ToString("N").Substring(0, 8);
+      }
+
+      /// <summary>
+      /// The TilerLayers collection of a notstoreddata bin as MainWindow.SelectBin opens it: the
+      /// fields of every layer class registered, objects made by the class name they came with.
+      /// </summary>
+      private static TWDCollection<Layer> TilerLayers(TConnection aConnection, string aBin)
+      {
+         TWDCollection<Layer> lLayers = new TWDData(aConnection, "notstoreddata").GetBin(aBin).GetCollection<Layer>("TilerLayers");
+         Layer.RegisterFields(lLayers);
+         ReceptorLayer.RegisterFields(lLayers);
+         PointLayer.RegisterFields(lLayers);
+         PointRadiusLayer.RegisterFields(lLayers);
+         PieLayer.RegisterFields(lLayers);
+         LineLayer.RegisterFields(lLayers);
+         XODRLayer.RegisterFields(lLayers);
+         PolygonLayer.RegisterFields(lLayers);
+         GeometryPolygonLRLayer.RegisterFields(lLayers);
+         ICLayer.RegisterFields(lLayers);
+         TextLayer.RegisterFields(lLayers);
+         DiffLayer.RegisterFields(lLayers);
+         lLayers.OnObject += (aCollection, aID, aClassName) => TWDComplexValue.CreateComplexValue(aClassName) as Layer;
+         return lLayers;
+      }
+
+      [Fact]
+      public void BinsOpenedAfterConnectingAreToldOfWithTheirState()
+      {
+         // as MainWindow connects: the bin list follows OnBinState of the data domain
+         TWDData lData = new TWDData(fHub.Connect(), "data");
+         BlockingCollection<string> lStates = new BlockingCollection<string>();
+         lData.OnBinState += (aBin, aState) => lStates.Add($"{aBin} {aState}");
+         string lBin = NewBin();
+         new TWDData(fHub.Connect()).GetBin(lBin);
+         Assert.True(lStates.TryTake(out string? lState, 5000));
+         Assert.Equal(lBin + " True", lState);
+      }
+
+      [Fact]
+      public void LayersComeBackAsTheClassTheyWereWrittenAs()
+      {
+         string lBin = NewBin();
+         TWDCollection<Layer> lWriter = TilerLayers(fHub.Connect(), lBin);
+         List<Layer> lLayers = new List<Layer>
+         {
+            new ReceptorLayer { FieldNameX = "x", EdgeLength = 25 },
+            new PointLayer { FieldNameValue = "no2", Radius = 5 },
+            new PointRadiusLayer { FieldNameY = "y", DefaultRadius = 4.5 },
+            new PieLayer { FieldNameGeometry = "geom", ValueFactor = 0.5 },
+            new LineLayer { FieldNameValue = "intensity", Width = 7 },
+            new XODRLayer { FieldNameGeometry = "road", Dimension = 2 },
+            new PolygonLayer { FieldNameValue = "area" },
+            new GeometryPolygonLRLayer { FieldNameTexture2 = "right", ZoomLevelToShowValue = 14 },
+            new ICLayer { FieldNameRightCapacity = "cap", CapacityFactor = 2 },
+            new TextLayer { Text = "label" },
+            new DiffLayer { MainLayerID = Guid.NewGuid(), RefLayerID = Guid.NewGuid() }
+         };
+         lLayers[0].Palette = new TRampPalette("ramp", new[] { new TRampPaletteEntry(0xFF000000, 0, "0"), new TRampPaletteEntry(0xFFFFFFFF, 10, "10") }, 0xFF0000FF, 0x00000000, 0xFFFF0000);
+         // as a tiler writes a layer: its class name before its id, then its encoding as fields
+         List<Guid> lIDs = new List<Guid>();
+         foreach (Layer lLayer in lLayers)
+         {
+            lLayer.BinName = lBin;
+            lLayer.CollectionName = lLayer.FieldType;
+            lLayer.URL = "http://tiler/" + lLayer.FieldType;
+            lLayer.Extent = new TWDExtent(1, 2, 3, 4);
+            lIDs.Add(Guid.NewGuid());
+            lWriter.EventEntry.SignalEvent(TByteBuffer.BB_join(
+               TByteBuffer.BB_key_string(IMB5ProtocolEntities.TypeClass, lLayer.FieldType),
+               TByteBuffer.BB_key_guid(IMB5ProtocolEntities.ID, lIDs[^1]),
+               lLayer.Encode()));
+         }
+         // a request on the writer's connection comes back after its events reached the store
+         Assert.True(lWriter.Inquire());
+
+         TWDCollection<Layer> lReader = TilerLayers(fHub.Connect(), lBin);
+         Assert.True(lReader.Inquire());
+         Assert.Equal(lLayers.Count, lReader.Objects.Count);
+         for (int i = 0; i < lLayers.Count; i++)
+         {
+            Layer lRead = lReader.Objects[lIDs[i]];
+            Assert.IsType(lLayers[i].GetType(), lRead);
+            Assert.Equal(lLayers[i].Encode(), lRead.Encode());
+         }
+         Assert.Equal(0xFF808080u, ((TRampPalette)lReader.Objects[lIDs[0]].Palette).ValueToColors(5).Fill.Color);
+      }
+
+      [Fact]
+      public void TilerInstancesArriveWithTheirSetupAndNodeKnown()
+      {
+         MCControl lWriter = new MCControl(fHub.Connect());
+         Guid lNodeID = Guid.NewGuid(), lSetupID = Guid.NewGuid(), lInstanceID = Guid.NewGuid();
+         string lBin = NewBin();
+         lWriter.AddNode(lNodeID, "node1", "");
+         lWriter.AddSetup(lSetupID, lNodeID, "tiler-web", "2.0", 0, "", "", "");
+         lWriter.AddInstance(lInstanceID, lNodeID, lSetupID, MCInstance.msReady, MCInstance.msReady, 0, lBin);
+         lWriter.Inquire();
+
+         // as MainWindow connects: what AddModel reads when OnInstance tells of an instance
+         MCControl lControl = new MCControl(fHub.Connect(), false, true);
+         string? lModel = null;
+         lControl.OnInstance += (aControl, aID, aInstance, aNewOrChanged) =>
+         {
+            if (aID == lInstanceID && aControl.Setups.Objects.TryGetValue(aInstance.SetupID, out MCSetup? lSetup) && aControl.Nodes.Objects.TryGetValue(aInstance.NodeID, out MCNode? lNode))
+               lModel = $"{lSetup.Name} {lSetup.Version} {lNode.Name} {aInstance.Bin}";
+         };
+         lControl.Inquire(15);
+         Assert.Equal("tiler-web 2.0 node1 " + lBin, lModel);
+      }
+   }
+}
