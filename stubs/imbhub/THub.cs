@@ -1,5 +1,5 @@
 // Stand-in for the message hub that the suite's programs connect to through TConnection. It
-// listens on 127.0.0.1, routes events to subscribers (not back to the sender), passes requests to
+// listens on 127.0.0.1, routes events to subscribers (the sender too when subscribed), passes requests to
 // an event's responders and collects their answers, tells wildcard subscribers of new
 // subscriptions, and signals "Clients" when a client connects or leaves. It speaks the framing of
 // the core's IMB5Protocol, and hosts the world store (TWorldStore): the store answers the requests
@@ -206,18 +206,15 @@ namespace imbhub
       }
 
       /// <summary>
-      /// Sends an event to its subscribers, except aSender.
+      /// Sends an event to its subscribers, the sender among them when it subscribed.
       /// </summary>
-      public void Signal(THubEvent aEvent, byte[] aPayload, THubClient? aSender = null)
+      public void Signal(THubEvent aEvent, byte[] aPayload)
       {
          List<THubClient> lSubscribers;
          lock (fEvents)
             lSubscribers = new List<THubClient>(aEvent.Subscribers);
          foreach (THubClient lSubscriber in lSubscribers)
-         {
-            if (lSubscriber != aSender)
-               lSubscriber.WriteEvent(aEvent, aPayload);
-         }
+            lSubscriber.WriteEvent(aEvent, aPayload);
       }
 
       /// <summary>
@@ -417,7 +414,7 @@ namespace imbhub
                   else if (lEvent != null)
                   {
                      byte[] lPayload = lBody[lBuffer.Offset..];
-                     Signal(lEvent, lPayload, aClient);
+                     Signal(lEvent, lPayload);
                      Store.HandleEvent(lEvent.Name, lPayload);
                   }
                }
