@@ -4,7 +4,8 @@
 // subscriptions, and signals "Clients" when a client connects or leaves. It speaks the framing of
 // the core's IMB5Protocol, and hosts the world store (TWorldStore): the store answers the requests
 // on the names it serves beside the client responders, and takes every event clients signal.
-// With a REST port it also serves the REST API over the same store (TRestServer).
+// With a REST port it also serves the REST API over the same store (TRestServer). It answers hub
+// locators (TLocator, as mccontrol's) on the UDP port of its own number.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -123,6 +124,7 @@ namespace imbhub
       private readonly Dictionary<string, THubEvent> fEvents = new Dictionary<string, THubEvent>(StringComparer.OrdinalIgnoreCase);
       private readonly Dictionary<Guid, TPendingRequest> fRequests = new Dictionary<Guid, TPendingRequest>();
       private readonly int fRestPort;
+      private TLocator? fLocator;
       private uint fLastEventID = 0;
       private bool fStopped = false;
 
@@ -149,6 +151,14 @@ namespace imbhub
       {
          fListener.Start();
          new Thread(AcceptClients) { IsBackground = true, Name = "hub listener" }.Start();
+         try
+         {
+            fLocator = new TLocator(new ManualResetEvent(false), Guid.NewGuid(), TLocatorMode.lmHubServer, "imbhub", "tcp://127.0.0.1:" + Port, "", Port, AddressFamily.InterNetwork);
+         }
+         catch (SocketException)
+         {
+            // the UDP port is taken: the hub runs without answering locators
+         }
          if (fRestPort >= 0)
          {
             Rest = new TRestServer(this, fRestPort);
@@ -159,6 +169,7 @@ namespace imbhub
       public void Dispose()
       {
          fStopped = true;
+         fLocator?.Terminate();
          Rest?.Dispose();
          fListener.Stop();
          lock (fClients)
