@@ -779,7 +779,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
       if (d.ShowDialog() == true)
       {
-        AddNewHubNode(d.URI, "1;;;"+d.UserName, false, true, d.Password.Password);
+        AddNewHubNode(d.URI, "1;;;;;"+d.UserName, false, true, d.Password.Password);
         SaveConfig(d.URIHistory);
       }
     }

@@ -132,7 +132,7 @@ namespace mccontrol
         /// beim Erstellen des Objektes.
         /// </summary>
         /// <param name="aRecursive"> Wenn true, dann wird auch bei den Post dieses Post gesetzt</param>
-        public void SetExpanded(bool aExpanded, bool aRecursive)
+        public void SetExpanded(bool aExpanded, bool aRecursive = false)
         {
             // Recursion reaches every descendant, including collapsed ones.
             IsExpanded = aExpanded;
@@ -188,7 +188,7 @@ namespace mccontrol
         /// Depth-first, pre-order search: each child is checked before its own subtree, then the
         /// next sibling. Only the first match is returned, or null if there is none.
         /// </summary>
-        public TreeNodeBase? FindChild(Guid aID, bool aRecursive)
+        public TreeNodeBase? FindChild(Guid aID, bool aRecursive = false)
         {
             foreach (var item in Children)              // Checke, ob es diesen Knoten schon gibt
             {

@@ -17,7 +17,7 @@ namespace mccontrol
 	{
 		public SELLEVEX.TConnection Connection;
 		public SELLEVEX.MCControl MCControl;
-		public SELLEVEX.TWDBins WDBins;
+		public SELLEVEX.TWDData WDBins;
 
 		// LogEvent
 		protected SELLEVEX.TEventEntry fCoreLogEvent;
@@ -48,7 +48,7 @@ namespace mccontrol
 					// Create an MC object for fiddling with setups and instances
 					MCControl = new SELLEVEX.MCControl(Connection, false, true);
 
-					WDBins = new SELLEVEX.TWDBins(Connection, "data");
+					WDBins = new SELLEVEX.TWDData(Connection, "data");
 
 					// Clear list of bins with console logging - reset in DefaultHubSetup
 					fEnabledBinLogging.Clear();
@@ -146,10 +146,10 @@ namespace mccontrol
 					};
 
 					// Inquire current state
-					_ = MCControl.Inquire(15);
+					MCControl.Inquire(15);
 
 					// Set up bin event
-					WDBins.OnBin += (SELLEVEX.TWDBins aWDBins, string aBinName, int aLoaded) =>
+					WDBins.OnBinState += (string aBinName, bool? aLoaded) =>
 					{
 						// Bin events arrive off the UI thread; tree nodes are only touched through
 						// the dispatcher so the bound collections change on the UI thread.
@@ -157,7 +157,7 @@ namespace mccontrol
 						{
 							// 0 and 1 both keep the bin in the selection list, since only its
 							// loaded state differs; -1 removes it. Any other value is ignored.
-							switch (aLoaded)
+							switch (aLoaded == null ? -1 : aLoaded.Value ? 1 : 0)
 							{
 								case 0:
 								case 1:
@@ -172,7 +172,7 @@ namespace mccontrol
 						});
 					};
 
-					// Bins already known at connect time raise no OnBin event, so they are added
+					// Bins already known at connect time raise no OnBinState event, so they are added
 					// here directly under the collection lock.
 					lock (WDBins.BinStates)
 					{
@@ -314,7 +314,7 @@ namespace mccontrol
 							// node shows before the hub reports it.
 							MCControl.OnInstance?.Invoke(MCControl, lNewInstance.Item1, lNewInstance.Item2, true);
 
-							_ = lBin.AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Model start: {lSetup.Name} ({lSetup.Version})", SELLEVEX.LogLevel.llNormal);
+							lBin.AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Model start: {lSetup.Name} ({lSetup.Version})", SELLEVEX.LogLevel.llNormal);
 						}
 						else
 						{
@@ -324,7 +324,7 @@ namespace mccontrol
 								Tuple<Guid, SELLEVEX.MCInstance> lNewInstance = MCControl.StartInstance(aTreeNodeSetup.ID, lSetup, aStopAt, SelectedBin, lInstanceID, -1, -1, -1, 0, -1, 0.0, aEnableSchemaUpdates, "", lMCSuffix, "");
 								MCControl.OnInstance?.Invoke(MCControl, lNewInstance.Item1, lNewInstance.Item2, true);
 
-								_ = lBin.AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Model start: {lSetup.Name}.{lMCSuffix} ({lSetup.Version})", SELLEVEX.LogLevel.llNormal);
+								lBin.AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Model start: {lSetup.Name}.{lMCSuffix} ({lSetup.Version})", SELLEVEX.LogLevel.llNormal);
 							}
 						}
 
@@ -352,7 +352,7 @@ namespace mccontrol
 
 						// Write tool start to bin log
 						SELLEVEX.TWDData lData = new(Connection, "data");
-						_ = lData.GetBin(SelectedBin).AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Tool start: {lSetup.Name} ({lSetup.Version})", SELLEVEX.LogLevel.llNormal);
+						lData.GetBin(SelectedBin).AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Tool start: {lSetup.Name} ({lSetup.Version})", SELLEVEX.LogLevel.llNormal);
 
 						lData.Cleanup();
 						return true;
@@ -409,7 +409,7 @@ namespace mccontrol
 					{
 						SELLEVEX.TWDData lData = new(Connection, "data");
 						SELLEVEX.TWDBin lBin = lData.GetBin(lInstance.Bin);
-						_ = lBin.AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Model stop: {lSetup?.Name}", SELLEVEX.LogLevel.llNormal);
+						lBin.AddToBinLog("MCC", SELLEVEX.Log.UserName, $"Model stop: {lSetup?.Name}", SELLEVEX.LogLevel.llNormal);
 
 						lData.Cleanup();
 
@@ -463,7 +463,7 @@ namespace mccontrol
 					// Calculate the OA date to stop at (or nil) and set it on the instance - must use datetime for any db io
 					double lNewStopAt = (aHoursToKeepRunning > 0) ? DateTime.UtcNow.ToOADate() + (aHoursToKeepRunning / 24) : 0;
 					_ = MCControl.Instances.SetValue(aTreeNodeInstance.ID, SELLEVEX.MCInstance.KeyStopAt, ref lInstance.StopAt, lNewStopAt, double.NaN);
-					_ = MCControl.Instances.Commit();
+					MCControl.Instances.Commit();
 
 					MCControl.OnInstance?.Invoke(MCControl, aTreeNodeInstance.ID, lInstance, true);
 					return true;
@@ -526,7 +526,7 @@ namespace mccontrol
 									fInstanceLogEntries[aSource] = lLogInstance;
 								}
 
-								_ = lLogInstance.Add(lLogEntry);
+								lLogInstance.Add(lLogEntry);
 								// Each instance log is capped at MAX_BIN_LOG_ENTRIES lines so a
 								// long run cannot grow it without bound.
 								lLogInstance.Limit(MAX_BIN_LOG_ENTRIES);

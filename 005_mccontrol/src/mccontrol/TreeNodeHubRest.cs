@@ -39,7 +39,7 @@ public class TreeNodeHubRest : TreeNodeHub
     string aPassword
   )
     : base(aHubURI, aDispatcher, aHubConfig, aDefaultTimeLimited, aParentsChildren, aMenuItems, false, false) {
-    fUserName = "";
+    fUserName ??= "";
     fPassword = aPassword;
 
     // empty list of all instances on all bins
