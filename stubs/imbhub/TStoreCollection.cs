@@ -107,6 +107,48 @@ namespace imbhub
       }
 
       /// <summary>
+      /// Moves the values of field aOldKey, read as aOldType, to aNewKey as aNewType; both types
+      /// are numbers (see Schema.IsDataMigrationSupported), else the values are left as they are.
+      /// </summary>
+      public void Migrate(uint aOldKey, string aOldType, uint aNewKey, string aNewType)
+      {
+         if (!Schema.IsDataMigrationSupported(aOldType, aNewType))
+            return;
+         foreach (List<TStoreValue> lValues in fObjects.Values)
+         {
+            for (int lIndex = 0; lIndex < lValues.Count; lIndex++)
+            {
+               if (lValues[lIndex].Key != aOldKey)
+                  continue;
+               TByteBuffer lBuffer = new TByteBuffer(lValues[lIndex].Bytes);
+               lBuffer.BB_read_uint32();
+               double lDouble;
+               long lLong;
+               switch (aOldType.ToLowerInvariant())
+               {
+                  case "double": lDouble = lBuffer.BB_read_double(); lLong = (long)lDouble; break;
+                  case "single": lDouble = lBuffer.BB_read_single(); lLong = (long)lDouble; break;
+                  case "int32": lLong = lBuffer.BB_read_int32(); lDouble = lLong; break;
+                  case "uint32": lLong = lBuffer.BB_read_uint32(); lDouble = lLong; break;
+                  case "int64": lLong = lBuffer.BB_read_int64(); lDouble = lLong; break;
+                  default: lLong = (long)lBuffer.BB_read_uint64(); lDouble = lLong; break;
+               }
+               byte[] lBytes;
+               switch (aNewType.ToLowerInvariant())
+               {
+                  case "double": lBytes = TByteBuffer.BB_key_double(aNewKey, lDouble); break;
+                  case "single": lBytes = TByteBuffer.BB_key_single(aNewKey, (float)lDouble); break;
+                  case "int32": lBytes = TByteBuffer.BB_key_int32(aNewKey, (int)lLong); break;
+                  case "uint32": lBytes = TByteBuffer.BB_key_uint32(aNewKey, (uint)lLong); break;
+                  case "int64": lBytes = TByteBuffer.BB_key_int64(aNewKey, lLong); break;
+                  default: lBytes = TByteBuffer.BB_key_uint64(aNewKey, (ulong)lLong); break;
+               }
+               lValues[lIndex] = lValues[lIndex] with { Key = aNewKey, Bytes = lBytes };
+            }
+         }
+      }
+
+      /// <summary>
       /// Inquire answers the objects (with a timestamp range only the values in it and the untimed
       /// ones), in payloads of about ANSWER_SIZE; QueryTimestamp answers the distinct timestamps.
       /// </summary>

@@ -203,6 +203,8 @@ namespace imbhub
             if (lBins.Remove(lName))
                Signal(lDomainEvent, TByteBuffer.BB_key_string(IMB5ProtocolWorld.IMB5_REMOVEBIN, lName));
          }
+         else if (FindKey(aRequest, Schema.keyMigrateData, out lValue))
+            MigrateData(lBins, lValue.BB_read_string());
          else if (FindKey(aRequest, (uint)IMB5ProtocolWorld.EventKeys.DeleteBin, out lValue))
          {
             string lName = lValue.BB_read_string();
@@ -215,6 +217,32 @@ namespace imbhub
             }
          }
          return new List<byte[]>();
+      }
+
+      /// <summary>
+      /// Moves the values of the fields named in aRequest ("schema|oldkey:oldtype->newkey:newtype|…",
+      /// see Schema) to their new keys and types, in the collections of aBins whose schema it is.
+      /// </summary>
+      private static void MigrateData(Dictionary<string, TStoreBin> aBins, string aRequest)
+      {
+         string[] lParts = aRequest.Split('|');
+         string lSchema = IMB5ProtocolWorld.CollectionNameToSchemaName(lParts[0], true);
+         foreach (string lChange in lParts.Skip(1))
+         {
+            string[] lOldAndNew = lChange.Split("->");
+            string[] lOld = lOldAndNew[0].Split(':', 2);
+            string[] lNew = lOldAndNew[1].Split(':', 2);
+            uint lOldKey = uint.Parse(lOld[0]);
+            uint lNewKey = lNew[0].Length > 0 ? uint.Parse(lNew[0]) : lOldKey;
+            foreach (TStoreBin lBin in aBins.Values)
+            {
+               foreach (KeyValuePair<string, TStoreItem> lItem in lBin.Items[IMB5ProtocolWorld.keyCollection])
+               {
+                  if (IMB5ProtocolWorld.CollectionNameToSchemaName(lItem.Key, true) == lSchema)
+                     ((TStoreCollection)lItem.Value).Migrate(lOldKey, lOld[1], lNewKey, lNew[1]);
+               }
+            }
+         }
       }
 
       /// <summary>
@@ -363,12 +391,14 @@ namespace imbhub
       #region schemas
 
       /// <summary>
-      /// "schema" lists the schemas; a schema event answers its records, or the record of the field
-      /// asked for by name, which is added (and signalled) when new.
+      /// "schema" lists the schemas and removes one (Schema.keyRemove). A schema event answers its
+      /// records to an Inquire; any other request makes the schema when new and is read as records
+      /// (see Schema): each record with a Name answers the field's record.
       /// </summary>
       private List<byte[]> SchemaRequest(string aPrefix, string aSchema, byte[] aRequest)
       {
          List<byte[]> lAnswers = new List<byte[]>();
+         TByteBuffer lValue;
          if (aSchema.Length == 0)
          {
             if (FindKey(aRequest, IMB5ProtocolWorld.keyInquire, out _))
@@ -378,43 +408,110 @@ namespace imbhub
                   lAnswer.Add(TByteBuffer.BB_key_string(IMB5ProtocolWorld.keySchemaName, lName));
                lAnswers.Add(lAnswer.Join());
             }
+            else if (FindKey(aRequest, Schema.keyRemove, out lValue))
+            {
+               string lName = IMB5ProtocolWorld.CollectionNameToSchemaName(lValue.BB_read_string(), true);
+               if (fSchemas.Remove(lName))
+                  Signal(aPrefix + "." + IMB5ProtocolWorld.SchemaDomain, TByteBuffer.BB_key_string(Schema.keyRemove, lName));
+            }
             return lAnswers;
          }
          fSchemas.TryGetValue(aSchema, out List<TWDSchemaEntry>? lRecords);
-         if (FindKey(aRequest, IMB5ProtocolEntities.Name, out TByteBuffer lValue))
+         if (FindKey(aRequest, IMB5ProtocolWorld.keyInquire, out _))
          {
-            string lName = lValue.BB_read_string();
-            if (lRecords == null)
+            if (lRecords != null)
+               lAnswers.Add(TByteBuffer.BB_join(lRecords.Select(Record).ToList()));
+            return lAnswers;
+         }
+         if (lRecords == null)
+         {
+            lRecords = new List<TWDSchemaEntry>();
+            fSchemas[aSchema] = lRecords;
+         }
+         string lSchemaEvent = aPrefix + "." + IMB5ProtocolWorld.EventNameCollection(IMB5ProtocolWorld.SchemaDomain, aSchema);
+         // the record read so far: a field's name, then what the request gives of it
+         string? lField = null;
+         string? lType = null;
+         string? lOptions = null;
+         uint? lKey = null;
+         uint? lWireType = null;
+         uint lPreferredTag = 0;
+         void SetRecord()
+         {
+            if (lField != null)
+               lAnswers.Add(Record(SetField(lRecords, lSchemaEvent, lField, lType, lOptions, lKey, lWireType, lPreferredTag)));
+            lField = lType = lOptions = null;
+            lKey = lWireType = null;
+            lPreferredTag = 0;
+         }
+         TByteBuffer lBuffer = new TByteBuffer(aRequest);
+         while (lBuffer.Remaining > 0)
+         {
+            uint lFieldKey = lBuffer.BB_read_uint32();
+            switch (lFieldKey)
             {
-               lRecords = new List<TWDSchemaEntry>();
-               fSchemas[aSchema] = lRecords;
+               case IMB5ProtocolEntities.Name:
+                  SetRecord();
+                  lField = lBuffer.BB_read_string();
+                  break;
+               case IMB5ProtocolEntities.Type: lType = lBuffer.BB_read_string(); break;
+               case IMB5ProtocolEntities.Options: lOptions = lBuffer.BB_read_string(); break;
+               case IMB5ProtocolEntities.Key: lKey = lBuffer.BB_read_uint32(); break;
+               case IMB5ProtocolWorld.keySchemaWireType: lWireType = lBuffer.BB_read_uint32(); break;
+               case IMB5ProtocolWorld.keySchemaPreferredTag: lPreferredTag = lBuffer.BB_read_uint32(); break;
+               case Schema.keyRemove:
+                  SetRecord();
+                  string lRemoved = lBuffer.BB_read_string();
+                  if (lRecords.RemoveAll((r) => r.name == lRemoved) > 0)
+                     Signal(lSchemaEvent, TByteBuffer.BB_key_string(Schema.keyRemove, lRemoved));
+                  break;
+               default: lBuffer.BB_read_skip(lFieldKey); break;
             }
-            TWDSchemaEntry? lRecord = lRecords.Find((r) => r.name == lName);
-            if (lRecord == null)
+         }
+         SetRecord();
+         return lAnswers;
+      }
+
+      /// <summary>
+      /// Field aName of a schema. Asked with a wire type it is made when new and else left as it
+      /// is; otherwise it is made when new and given the type, options and key (not 0) that are
+      /// not null. A new field without a key gets the preferred tag when that is free, else the
+      /// lowest free tag from FIRST_FREE_TAG, with the wire type asked for or that of its type.
+      /// A made or set field is signalled on the schema event.
+      /// </summary>
+      private TWDSchemaEntry SetField(List<TWDSchemaEntry> aRecords, string aSchemaEvent, string aName, string? aType, string? aOptions, uint? aKey, uint? aWireType, uint aPreferredTag)
+      {
+         TWDSchemaEntry? lRecord = aRecords.Find((r) => r.name == aName);
+         if (lRecord != null && aWireType.HasValue)
+            return lRecord;
+         if (lRecord == null)
+         {
+            lRecord = new TWDSchemaEntry { name = aName, type = aType ?? "", options = aOptions ?? "" };
+            if (aKey > 0)
+               lRecord.key = aKey.Value;
+            else
             {
-               uint lTag = FindKey(aRequest, IMB5ProtocolWorld.keySchemaPreferredTag, out lValue) ? lValue.BB_read_uint32() : 0;
-               HashSet<uint> lUsed = lRecords.Select((r) => TByteBuffer.KeyToTag(r.key)).ToHashSet();
+               HashSet<uint> lUsed = aRecords.Select((r) => TByteBuffer.KeyToTag(r.key)).ToHashSet();
+               uint lTag = aPreferredTag;
                if (lTag == 0 || ReservedTags.Contains(lTag) || lUsed.Contains(lTag))
                {
                   lTag = FIRST_FREE_TAG;
                   while (lUsed.Contains(lTag))
                      lTag++;
                }
-               lRecord = new TWDSchemaEntry
-               {
-                  name = lName,
-                  type = FindKey(aRequest, IMB5ProtocolEntities.Type, out lValue) ? lValue.BB_read_string() : "",
-                  options = FindKey(aRequest, IMB5ProtocolEntities.Options, out lValue) ? lValue.BB_read_string() : "",
-                  key = TByteBuffer.TagAndWireTypeToKey(lTag, FindKey(aRequest, IMB5ProtocolWorld.keySchemaWireType, out lValue) ? lValue.BB_read_uint32() : 0)
-               };
-               lRecords.Add(lRecord);
-               Signal(aPrefix + "." + IMB5ProtocolWorld.EventNameCollection(IMB5ProtocolWorld.SchemaDomain, aSchema), Record(lRecord));
+               lRecord.key = TByteBuffer.TagAndWireTypeToKey(lTag, aWireType ?? IMB5ProtocolWorld.WorldTypeToWireType(lRecord.type));
             }
-            lAnswers.Add(Record(lRecord));
+            aRecords.Add(lRecord);
          }
-         else if (lRecords != null && FindKey(aRequest, IMB5ProtocolWorld.keyInquire, out _))
-            lAnswers.Add(TByteBuffer.BB_join(lRecords.Select(Record).ToList()));
-         return lAnswers;
+         else
+         {
+            lRecord.type = aType ?? lRecord.type;
+            lRecord.options = aOptions ?? lRecord.options;
+            if (aKey > 0)
+               lRecord.key = aKey.Value;
+         }
+         Signal(aSchemaEvent, Record(lRecord));
+         return lRecord;
       }
 
       private static byte[] Record(TWDSchemaEntry aRecord)

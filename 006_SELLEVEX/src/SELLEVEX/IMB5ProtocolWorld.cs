@@ -36,7 +36,7 @@ namespace SELLEVEX
    /// name before its first dot: records Name, Type, Options, Key. A request with a Name, Type,
    /// wire type (176) and preferred tag (168) answers the field's record, giving it a key when
    /// new; the store signals each new record on the schema event. "schema" lists the schemas
-   /// (98).</item>
+   /// (98). Setting and removing fields and schemas, and moving their data: see Schema.</item>
    /// </list>
    /// </summary>
    public static class IMB5ProtocolWorld

@@ -96,17 +96,17 @@ namespace SELLEVEX
         uint lKey = aBuffer.BB_read_uint32();
         switch (lKey)
         {
-          case ((1 << 3) | TByteBuffer.BB_VALUETYPE_STRING):
+          case ((1 << 3) | TByteBuffer.wtLengthDelimited):
             {
               lModel = aBuffer.BB_read_string();
               break;
             }
-          case ((16 << 3) | TByteBuffer.BB_VALUETYPE_STRING):
+          case ((16 << 3) | TByteBuffer.wtLengthDelimited):
             {
               lFieldType = aBuffer.BB_read_string();
               break;
             }
-          case ((12 << 3) | TByteBuffer.BB_VALUETYPE_STRING):
+          case ((12 << 3) | TByteBuffer.wtLengthDelimited):
             {
               lFieldName = aBuffer.BB_read_string();
               // Fires once per field-name key, with whatever type and model were last read from

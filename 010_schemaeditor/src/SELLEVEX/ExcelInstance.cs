@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace SELLEVEX
 {
@@ -150,7 +151,7 @@ namespace SELLEVEX
     {
       // The search only covers A2:A200, so fields below row 200 are not found and FindFieldRow
       // returns -1.
-      Range lRange = aWorksheet.Cells.Range["A2", "A200"].Find(
+      Range lRange = aWorksheet.Cells.get_Range("A2", "A200").Find(
         aFieldName, Type.Missing, Type.Missing, XlLookAt.xlWhole,  Type.Missing, XlSearchDirection.xlNext,
         Type.Missing, Type.Missing, Type.Missing);
       if (lRange != null)
@@ -210,7 +211,7 @@ namespace SELLEVEX
     public static int FindModelColumn(Worksheet aWorksheet, string aModelName)
     {
       // Headers are searched only in C1 to AAA1.
-      Range lRange = aWorksheet.Cells.Range["C1", "AAA1"].Find(
+      Range lRange = aWorksheet.Cells.get_Range("C1", "AAA1").Find(
         aModelName, Type.Missing, Type.Missing, XlLookAt.xlWhole, Type.Missing, XlSearchDirection.xlNext,
         Type.Missing, Type.Missing, Type.Missing);
       if (lRange != null)

@@ -22,7 +22,7 @@ using Action = System.Action;
 namespace schemaeditor
 {
     /// <summary>
-    /// Interaction logic for ExcelDataModel.xaml
+    /// Interaction logic for ExcelDataModelWindow.xaml
     /// </summary>
     public partial class ExcelDataModelWindow : Window, INotifyPropertyChanged
     {

@@ -129,7 +129,7 @@ namespace schemaeditor {
     public void Link(TConnection aConnection) {
       // Subscribes only once, so the handler is never attached twice.
       if (fSchemaEventEntry == null) {
-        fSchemaEventEntry = aConnection.EventEntry(IMB5ProtocolWorld.EventNameCollection("schema", Name), aCreate: true, aRegister: true).Subscribe();
+        fSchemaEventEntry = aConnection.EventEntry(IMB5ProtocolWorld.EventNameCollection("schema", Name), create: true, register: true).Subscribe();
         fSchemaEventEntry.OnEvent += new Action<TEventEntry, TByteBuffer>(HandleSchemaEvent);
       }
     }
@@ -158,12 +158,12 @@ namespace schemaeditor {
               break;
             }
 
-          case 138: {// options
+          case IMB5ProtocolEntities.Options: {// options
               lOptions = aBuffer.BB_read_string();
               break;
             }
 
-          case 120: { // key
+          case IMB5ProtocolEntities.Key: { // key
               uint lKey = aBuffer.BB_read_uint32();
 
               fDispatcher.BeginInvoke(() => {

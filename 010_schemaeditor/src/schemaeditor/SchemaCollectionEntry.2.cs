@@ -2,6 +2,8 @@ using SELLEVEX;
 
 using Newtonsoft.Json.Linq;
 
+using System.Collections.Generic;
+
 namespace schemaeditor {
   /// <summary>
   /// One field of a collection. Each setter raises a change notification so bound views update.
@@ -90,6 +92,25 @@ namespace schemaeditor {
     }
 
     /// <summary>
+    /// An entry has no children; the tree's entry template binds them.
+    /// </summary>
+    public List<SchemaCollectionEntry> Children { get; } = new List<SchemaCollectionEntry>();
+
+    /// <summary>
+    /// The sum the tree shows beside the entry.
+    /// </summary>
+    public double TotalSum {
+      get {
+        return fTotalSum;
+      }
+
+      set {
+        fTotalSum = value;
+        NotifyPropertyChanged("TotalSum");
+      }
+    }
+
+    /// <summary>
     /// Name is left out because the parent uses it as the property key.
     /// </summary>
     public JObject JSON {
@@ -115,5 +136,6 @@ namespace schemaeditor {
     private string fOptions;
     private bool fIsSelected;
     private bool fIsExpanded;
+    private double fTotalSum;
   }
 }
