@@ -7,10 +7,10 @@ namespace SELLEVEX
    /// </summary>
    public class GuidMembers
    {
-      public readonly uint Data1;
-      public readonly ushort Data2;
-      public readonly ushort Data3;
-      public readonly byte[] Data4 = new byte[8];
+      public uint Data1;
+      public ushort Data2;
+      public ushort Data3;
+      public byte[] Data4 = new byte[8];
 
       public GuidMembers(Guid aID)
       {
@@ -19,6 +19,14 @@ namespace SELLEVEX
          Data2 = BitConverter.ToUInt16(lBytes, 4);
          Data3 = BitConverter.ToUInt16(lBytes, 6);
          Array.Copy(lBytes, 8, Data4, 0, 8);
+      }
+
+      /// <summary>
+      /// The Guid of the (changed) parts.
+      /// </summary>
+      public Guid ToGuid()
+      {
+         return new Guid(unchecked((int)Data1), unchecked((short)Data2), unchecked((short)Data3), Data4);
       }
    }
 }

@@ -399,7 +399,7 @@ namespace SELLEVEX
          }
       }
 
-      internal TByteBuffers Request(TEventEntry aEventEntry, byte[] aRequest, out int aResult, int aTimeoutSeconds, CancellationTokenSource? aCancel)
+      internal TByteBuffers Request(TEventEntry aEventEntry, byte[] aRequest, out int aResult, int aTimeoutSeconds, CancellationTokenSource? aCancel, Action<TRequest, int, int>? aOnProgress = null)
       {
          if (Thread.CurrentThread == fReaderThread)
          {
@@ -413,7 +413,22 @@ namespace SELLEVEX
             return new TByteBuffers();
          }
          WaitHandle[] lWaitHandles = aCancel != null ? new WaitHandle[] { lRequest.RequestComplete, aCancel.Token.WaitHandle } : new WaitHandle[] { lRequest.RequestComplete };
-         int lSignalled = WaitHandle.WaitAny(lWaitHandles, aTimeoutSeconds > 0 ? aTimeoutSeconds * 1000 : Timeout.Infinite);
+         int lSignalled;
+         if (aOnProgress == null)
+            lSignalled = WaitHandle.WaitAny(lWaitHandles, aTimeoutSeconds > 0 ? aTimeoutSeconds * 1000 : Timeout.Infinite);
+         else
+         {
+            // aOnProgress gets the request (its answers so far), the time-out and the seconds
+            // waited, once a second while waiting
+            int lWaited = 0;
+            while ((lSignalled = WaitHandle.WaitAny(lWaitHandles, 1000)) == WaitHandle.WaitTimeout)
+            {
+               lWaited++;
+               if (aTimeoutSeconds > 0 && lWaited >= aTimeoutSeconds)
+                  break;
+               aOnProgress(lRequest, aTimeoutSeconds, lWaited);
+            }
+         }
          if (lSignalled != 0 && TakeRequest(lRequest.RequestID) != null)
          {
             aResult = lSignalled == WaitHandle.WaitTimeout ? TRequest.reTimedOut : TRequest.reCancelled;

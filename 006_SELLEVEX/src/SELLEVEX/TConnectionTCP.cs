@@ -10,7 +10,7 @@ namespace SELLEVEX
    {
       public const string Scheme = "tcp";
 
-      public TConnectionTCP(string aModelName, string aModelVersion, string aPrefix, string aEventNameFilter, string aRemoteHost, int aRemotePort, bool aIsEventCounter)
+      public TConnectionTCP(string aModelName, string aModelVersion, string aPrefix, string aEventNameFilter, string aRemoteHost, int aRemotePort, bool aIsEventCounter = false)
          : base(aModelName, aModelVersion, aPrefix, aEventNameFilter, aRemoteHost, aRemotePort, aIsEventCounter)
       {
       }

@@ -20,7 +20,7 @@ namespace SELLEVEX
       private readonly bool fStrictCertificateCheck;
 
       public TConnectionTLS(string aCertFile, string aCertPassword, string aRootCertFile, bool aStrictCertificateCheck,
-                            string aModelName, string aModelVersion, string aPrefix, string aEventNameFilter, string aRemoteHost, int aRemotePort, bool aIsEventCounter)
+                            string aModelName, string aModelVersion, string aPrefix, string aEventNameFilter, string aRemoteHost, int aRemotePort, bool aIsEventCounter = false)
          : base(aModelName, aModelVersion, aPrefix, aEventNameFilter, aRemoteHost, aRemotePort, aIsEventCounter)
       {
          fCertFile = aCertFile;

@@ -121,6 +121,15 @@ namespace SELLEVEX
          UnPublish();
       }
 
+      /// <summary>
+      /// Drops the handlers of incoming streams.
+      /// </summary>
+      public void ClearStreamEventHandlers()
+      {
+         OnStreamCreate = null;
+         OnStreamEnd = null;
+      }
+
       public void ClearAllEventHandlers()
       {
          OnEvent = null;
@@ -194,9 +203,9 @@ namespace SELLEVEX
       /// limit), reCancelled, or reRequestOnIMBReaderThread when called from an event handler, where
       /// waiting would block the answer. The answers are returned, an empty list when there are none.
       /// </summary>
-      public TByteBuffers Request(byte[] aRequest, out int aResult, int aTimeoutSeconds = 0, CancellationTokenSource? aCancel = null)
+      public TByteBuffers Request(byte[] aRequest, out int aResult, int aTimeoutSeconds = 0, CancellationTokenSource? aCancel = null, Action<TRequest, int, int>? aOnProgress = null)
       {
-         return fConnection.Request(this, aRequest, out aResult, aTimeoutSeconds, aCancel);
+         return fConnection.Request(this, aRequest, out aResult, aTimeoutSeconds, aCancel, aOnProgress);
       }
 
       /// <summary>

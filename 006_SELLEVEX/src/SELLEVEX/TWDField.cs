@@ -11,6 +11,7 @@ namespace SELLEVEX
     {
         private readonly TEventEntry fEventEntry;
         private readonly T fInitialValue;
+        private readonly TByteBuffers fCommitBuffer = new TByteBuffers();
 
         public uint Key { get; }
         public T[] Data { get; set; }
@@ -119,6 +120,43 @@ namespace SELLEVEX
         public T GetValueOnIndex_nl(int aIndex)
         {
             return Data[aIndex];
+        }
+
+        /// <summary>
+        /// Buffers aCount values aValue from index aStart, to be sent by Commit.
+        /// </summary>
+        public void AddToCommitBuffer(int aStart, int aCount, T aValue)
+        {
+            T[] lValues = new T[aCount];
+            Array.Fill(lValues, aValue);
+            lock (fCommitBuffer)
+                fCommitBuffer.Add(TByteBuffer.BB_join(
+                    TByteBuffer.BB_key_uint32(IMB5ProtocolWorld.keyFieldKey, Key),
+                    TByteBuffer.BB_key_uint32(IMB5ProtocolWorld.keyFieldStart, (uint)aStart),
+                    TByteBuffer.BB_key_vector_data(IMB5ProtocolWorld.keyFieldData, lValues)));
+        }
+
+        /// <summary>
+        /// Sends the values buffered by AddToCommitBuffer.
+        /// </summary>
+        public void Commit()
+        {
+            lock (fCommitBuffer)
+            {
+                if (fCommitBuffer.TotalRemaining > 0)
+                    fEventEntry.SignalEventOrStream(fCommitBuffer.Join());
+                fCommitBuffer.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Sets all values to aValue and sends them.
+        /// </summary>
+        public void Clear(T aValue)
+        {
+            lock (this)
+                Array.Fill(Data, aValue);
+            SignalAllData();
         }
 
         public void UnLink()

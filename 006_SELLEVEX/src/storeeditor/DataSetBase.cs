@@ -4,7 +4,7 @@ using System.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Timer = IMB.Timer;
+using Timer = SELLEVEX.Timer;
 
 namespace storeeditor
 {
@@ -142,7 +142,7 @@ namespace storeeditor
             }
         }
 
-        public virtual void Disable( System.Windows.Threading.Dispatcher aDispatcher, double aMinWaitMS, double aMaxWaitMS )
+        public virtual void Disable( System.Windows.Threading.Dispatcher aDispatcher, double aMinWaitMS = 300000, double aMaxWaitMS = 300000 )
         {
             if( DataView != null )
             {

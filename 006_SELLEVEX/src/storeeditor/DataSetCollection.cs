@@ -11,11 +11,8 @@ using System.Xml.Serialization;
 using System.Data;
 using System.Data.Common;
 
-using M4DLib;
 using System.Windows.Documents;
 using SELLEVEX;
-using static SELLEVEX.CSV;
-using static SELLEVEX.JSON;
 using NetTopologySuite.Index.HPRtree;
 using System.Reflection.Emit;
 using NetTopologySuite.Geometries;

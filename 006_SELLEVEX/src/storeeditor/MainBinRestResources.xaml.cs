@@ -4,17 +4,12 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Collections.Concurrent;
 
-using M4DLib;
 using SELLEVEX;
-using static M4DBinTools.TreeNodeBin;
-using static SELLEVEX.JSON;
 using Microsoft.CSharp.RuntimeBinder;
-using NetTopologySuite.CoordinateSystems;
 using System.Runtime.InteropServices.JavaScript;
 using DotSpatial.Data;
 using System.Windows.Controls.Primitives;
 using System.Windows.Ink;
-using static M4DLib.Thesaurus;
 
 namespace storeeditor
 {

@@ -3195,7 +3195,7 @@ namespace storeeditor
 				ProcessResponseData(CollectionEvent, new TByteBuffer(buffer));
 			}
 
-			Dataset?.Rearm(500, n: 300000);
+			Dataset?.Rearm(500, 300000);
 			swProcess.Stop();
 			swTotal.Stop();
 			RemoteUpdate = false;
@@ -3217,7 +3217,7 @@ namespace storeeditor
 					{
 						Dataset?.Disable(fDispatcher);
 						ProcessResponseData(CollectionEvent, aBuffer);
-						Dataset?.Rearm(500, n: 300000);
+						Dataset?.Rearm(500, 300000);
 					}
 					finally
 					{
@@ -3227,7 +3227,7 @@ namespace storeeditor
 			};
 			fDispatcher.BeginInvoke(new Action(() =>
 			{
-				aDatasetCollection.Link();
+				aDatasetCollection.Link(true);
 				aDatasetCollection.UpdateProperties();
 				if (Dataset != null)
 					Dataset.Cursor = Cursors.Arrow;

@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Microsoft.CSharp.RuntimeBinder;
 
 using SELLEVEX;
-using M4DLib;
 using storeeditor.ViewerEditor;
 using System.Collections.ObjectModel;
 

@@ -1012,11 +1012,11 @@ namespace storeeditor
             if (!Connection.Connected)
                 MIOpen();
 
-            UploaderWindow window = new UploaderWindow()
+            UploaderStatusWindow window = new UploaderStatusWindow()
             {
                 Owner = Application.Current.MainWindow,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                DstConnection = Connection
+                DestinationUri = Connection.RemoteURI().ToString()
             };
             window.Show();
         }

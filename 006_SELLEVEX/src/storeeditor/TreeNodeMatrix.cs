@@ -57,7 +57,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
         Dataset = OpenDataSet();
         // The dataset is added to the hub before it is selected and linked, so the tab control can
         // find it as a value.
-        _ = Hub.DataSets.Add(Dataset);
+        Hub.DataSets.Add(Dataset);
         Hub.DataSetsTabControl.SelectedValue = Dataset;
         Dataset.Link(true);
         Dataset.Enable();
@@ -109,7 +109,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
             };
             foreach (TreeNodeBinGroup lGroup in lNativeHub.BinGroups.OrderBy(b => b.Header)) {
                 foreach (TreeNodeBin lBin in lGroup.Bins.OrderBy(b => b.Header)) {
-                    _ = lChangeValDialog.ComboOptions.Add(lBin.Header);
+                    lChangeValDialog.ComboOptions.Add(lBin.Header);
                 }
             }
             string lSourceBin = Bin.Header; // store current for future reference
@@ -153,7 +153,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
                 // Only other bins in the same group whose names contain a dot are offered as
                 // targets.
                 if (lBin != Bin && lBin.Header.Contains('.')) {
-                    _ = lChooseBins.Bins.Add(new BinSelected() {
+                    lChooseBins.Bins.Add(new BinSelected() {
                         IsChecked = false,
                         Name = lBin.Header
                     });
@@ -553,7 +553,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
                                                         // is filled, unlike the text path, which signals a
                                                         // field when the next one starts.
                                                         lTarget.SignalAllData();
-                                                        _ = lTarget.UnLink();
+                                                        lTarget.UnLink();
                                                     }
                                                 }
                                             }
@@ -573,7 +573,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
                                                         }
                                                     }
                                                     lTarget.SignalAllData();
-                                                    _ = lTarget.UnLink();
+                                                    lTarget.UnLink();
                                                 }
                                             }
                                         }                                        

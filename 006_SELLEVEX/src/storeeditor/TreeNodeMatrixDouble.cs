@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System.Globalization;
 using System.Windows.Threading;
-using static SELLEVEX.TWDBase;
 
 namespace storeeditor
 {

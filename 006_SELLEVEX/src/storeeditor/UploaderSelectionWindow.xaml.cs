@@ -152,7 +152,7 @@ namespace storeeditor
 		/// </summary>
 		public void UpdateColorOnConnectionState()
 		{
-			FontColor = (Connection != null) ? (Connection.Connected ? BrushBlack : BrushRed) : BrushGray;
+			FontColor = (Connection != null) ? (Connection.Connected ? TreeNodeBase.BrushBlack : TreeNodeBase.BrushRed) : TreeNodeBase.BrushGray;
 			CheckMarkEnabled = Connection?.Connected ?? false;
 		}
 	}
