@@ -58,7 +58,7 @@ namespace imbhub
       /// <summary>
       /// An answer: its HTTP status, body and content type.
       /// </summary>
-      private record TAnswer(int Status, string Body, string ContentType = "application/json");
+      private record TAnswer(int Status, string Body, string ContentType = "application/json", byte[]? Data = null);
 
       /// <summary>
       /// Ends a call with an HTTP error status and its message.
@@ -173,9 +173,9 @@ namespace imbhub
          }
          try
          {
-            byte[] lBody = Encoding.UTF8.GetBytes(lAnswer.Body);
+            byte[] lBody = lAnswer.Data ?? Encoding.UTF8.GetBytes(lAnswer.Body);
             aContext.Response.StatusCode = lAnswer.Status;
-            aContext.Response.ContentType = lAnswer.ContentType + "; charset=utf-8";
+            aContext.Response.ContentType = lAnswer.Data != null ? lAnswer.ContentType : lAnswer.ContentType + "; charset=utf-8";
             aContext.Response.ContentLength64 = lBody.Length;
             aContext.Response.OutputStream.Write(lBody);
             aContext.Response.Close();
@@ -290,7 +290,7 @@ namespace imbhub
                 "data/bins, data/bins/*/statistics, data/bins/*/commit\n" +
                 "data/bin/{bin}/get|remove|unload|statistics, data/bin/{bin}/copy|rename/{newbin}\n" +
                 "data/schema/{schema}/get, POST data/schema/{schema}/set {request:{data:{name:type}}}\n" +
-                "data/collection/{bin}/get/{collection}[?format=json|ndjson][&geometry=n][&id=id][&count=n]\n" +
+                "data/collection/{bin}/get/{collection}[?format=json|ndjson|gpkg][&geometry=n][&id=id][&count=n]\n" +
                 "POST data/collection/{bin}/set/{collection}[?timestamp=t] {request:{data:[rows]}}, PUT: tab-separated rows with a header line\n" +
                 "data/collection/{bin}/remove|truncate|unload|fingerprint/{collection}\n" +
                 "data/collection/{bin}/copy/{collection}?newbinname=bin[&newcollectionname=name]\n" +
@@ -609,8 +609,8 @@ namespace imbhub
          {
             case "get":
                string lFormat = aRequest.QueryString["format"] ?? "json";
-               if (lFormat != "json" && lFormat != "ndjson")
-                  throw new TRestException(400, $"format {lFormat} is not served by the stand-in store: use json or ndjson");
+               if (lFormat != "json" && lFormat != "ndjson" && lFormat != "gpkg")
+                  throw new TRestException(400, $"format {lFormat} is not served by the stand-in store: use json, ndjson or gpkg");
                if (aRequest.QueryString["filter"] != null)
                   throw new TRestException(400, "filter is not served by the stand-in store");
                string? lGeometry = aRequest.QueryString["geometry"];
@@ -618,9 +618,12 @@ namespace imbhub
                string? lID = aRequest.QueryString["id"];
                if (lID != null)
                   lRows = lRows.Where((r) => Guid.Parse((string)r[TRestRows.ID]!) == Guid.Parse(lID));
+               int lTotalCount = lRows.Count();
                string? lCount = aRequest.QueryString["count"];
                if (lCount != null)
                   lRows = lRows.Take(int.Parse(lCount));
+               if (lFormat == "gpkg")
+                  return new TAnswer(200, "", "application/geopackage+sqlite3", TRestGeoPackage.Write(aBin, aName, Schema(aName), lRows.ToList(), lTotalCount));
                if (lFormat == "ndjson")
                   return new TAnswer(200, string.Concat(lRows.Select((r) => r.ToString(Formatting.None) + "\n")), "application/x-ndjson");
                return Json(new JArray(lRows));

@@ -231,6 +231,9 @@ namespace storeeditor
 						removed.Add(dataRow.Field<Guid>("id"));
 					}
 				}
+				// Deleting a row removes its object from the collection (Data_RowDeleting).
+				foreach (var id in removed)
+					Data.Rows.Find(id)?.Delete();
 			}
 		}
 

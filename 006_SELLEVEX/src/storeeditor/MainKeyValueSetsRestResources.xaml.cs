@@ -162,7 +162,7 @@ namespace storeeditor
                             var parametersInstance = JArray.Parse(rowValue);
 
                             var parameters = new List<Parameter>();
-                            TreeNodeBin binNode = ds.TreeNode.Bin;
+                            TreeNodeBinRest binNode = ds.TreeNode.BinRest;
                             foreach (var e1 in parametersInstance)
                             {
                                 var e2 = e1.ToObject<Parameter>();

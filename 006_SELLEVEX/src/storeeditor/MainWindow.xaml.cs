@@ -219,7 +219,7 @@ namespace storeeditor
         {
             if (e.LeftButton == MouseButtonState.Pressed && e.ClickCount == 2)
             {
-                if (sender is TextBlock textBlock && textBlock.Tag is TreeNodeBase node)
+                if (sender is TextBlock textBlock && textBlock.DataContext is TreeNodeBase node)
                     e.Handled = node.Default();
             }
         }

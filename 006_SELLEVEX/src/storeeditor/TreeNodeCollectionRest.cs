@@ -4,14 +4,18 @@ using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using DotSpatial.Data;
+using Microsoft.Win32;
 using NetTopologySuite.Geometries;
 using Newtonsoft.Json.Linq;
 using SELLEVEX;
+using SELLEVEX.usercontrols.dialogs;
 
 namespace storeeditor
 {
@@ -88,22 +92,224 @@ namespace storeeditor
         {
         }
 
+        /// <summary>
+        /// Copies the collection in the store to a bin of the hub chosen, under the name given.
+        /// </summary>
         public void MICopyToOtherBin()
         {
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                TwoQuestionDialogWithCombo __Dialog = new TwoQuestionDialogWithCombo
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Title = "Copy collection to other bin",
+                    DialogQuestion = $"Select the destination bin and specify how the copy of collection {Header} from bin {BinRest.Header} should be named",
+                    DialogAnswer = Header
+                };
+                foreach (TreeNodeBinGroupRest __Group in __Hub.BinGroups.OrderBy(g => g.Header))
+                {
+                    foreach (TreeNodeBinRest __Bin in __Group.Bins.OrderBy(b => b.Header))
+                    {
+                        __Dialog.ComboOptions.Add(__Bin.Header);
+                    }
+                }
+                __Dialog.SelectedComboOption = BinRest.Header;
+                if (__Dialog.ShowDialog() == true)
+                {
+                    if (!__Dialog.DialogAnswer.Equals(Header, StringComparison.OrdinalIgnoreCase) || !__Dialog.SelectedComboOption.Equals(BinRest.Header))
+                    {
+                        if (!__Hub.Connection.CollectionCopy(BinRest.Header, Header, __Dialog.SelectedComboOption, __Dialog.DialogAnswer))
+                        {
+                            MessageBoxes.ShowMessageBoxError($"Could not copy collection {Header} to {__Dialog.DialogAnswer} in bin {__Dialog.SelectedComboOption}", "Could not copy collection");
+                        }
+                    }
+                    else
+                    {
+                        MessageBoxes.ShowMessageBoxError("Cannot copy collection to itself", "Cannot not copy collection");
+                    }
+                }
+            }
         }
 
+        /// <summary>
+        /// Copies the collection, under its name, to each bin checked of the bins of its group
+        /// (those with a dot in their name); with RemoveBeforeCopy an existing collection of that
+        /// name is removed first.
+        /// </summary>
         public void MICopyToMultipleBins()
         {
             string __Name = Header;
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                CopyCollectionToMultipleBinsWindow __Dialog = new CopyCollectionToMultipleBinsWindow
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Header = $"Copy collection {__Name} from bin {BinRest.Header} to the selected bins"
+                };
+                foreach (TreeNodeBinRest __Bin in BinRest.BinGroup.Bins.OrderBy(b => b.Header))
+                {
+                    if (__Bin != BinRest && __Bin.Header.Contains('.'))
+                    {
+                        __Dialog.Bins.Add(new BinSelected { IsChecked = false, Name = __Bin.Header });
+                    }
+                }
+                if (__Dialog.ShowDialog() == true)
+                {
+                    int __CopyCount = 0;
+                    int __ErrorCount = 0;
+                    foreach (BinSelected __Bin in __Dialog.Bins)
+                    {
+                        if (__Bin.IsChecked)
+                        {
+                            __CopyCount++;
+                            if (__Dialog.RemoveBeforeCopy && __Hub.Connection.BinGet(__Bin.Name).Item1.Contains(__Name))
+                            {
+                                __Hub.Connection.CollectionRemove(__Bin.Name, __Name);
+                            }
+                            if (!__Hub.Connection.CollectionCopy(BinRest.Header, __Name, __Bin.Name, __Name))
+                            {
+                                __ErrorCount++;
+                                MessageBoxes.ShowMessageBoxError($"Could not copy collection {__Name} to bin {__Bin.Name}", "Could not copy collection");
+                            }
+                        }
+                    }
+                    if (__ErrorCount == 0)
+                    {
+                        MessageBoxes.ShowMessageBoxInfo($"Copied collection to {__CopyCount} bins", "Copied collection");
+                    }
+                }
+            }
         }
 
+        /// <summary>
+        /// Splits the collection into one copy per DIMENSION_ID, named "name.d{dimension}": each
+        /// copy is a copy of the whole collection from which the objects of the other dimensions are
+        /// removed.
+        /// </summary>
         public void MISplitIntoDimensions()
         {
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                JArray __Rows = ReadRows();
+                if (__Rows == null)
+                {
+                    MessageBoxes.ShowMessageBoxError("Could not retrieve collection " + Header, "Error in REST call");
+                    return;
+                }
+                Dictionary<int, List<string>> __IDsOfDimension = new Dictionary<int, List<string>>();
+                foreach (JObject __Row in __Rows.OfType<JObject>())
+                {
+                    if (__Row.TryGetValue("DIMENSION_ID", StringComparison.OrdinalIgnoreCase, out JToken __Dimension) && __Dimension.Type == JTokenType.Integer)
+                    {
+                        if (!__IDsOfDimension.TryGetValue((int)__Dimension, out List<string> __IDs))
+                        {
+                            __IDs = new List<string>();
+                            __IDsOfDimension[(int)__Dimension] = __IDs;
+                        }
+                        __IDs.Add((string)__Row["id"]);
+                    }
+                }
+                foreach (int __Dimension in __IDsOfDimension.Keys.OrderBy(d => d))
+                {
+                    string __DestinationName = $"{Header}.d{__Dimension}";
+                    if (!__Hub.Connection.CollectionCopy(BinRest.Header, Header, BinRest.Header, __DestinationName))
+                    {
+                        MessageBoxes.ShowMessageBoxError($"Could not copy collection {Header} to {__DestinationName}", "Could not copy collection");
+                        break;
+                    }
+                    JArray __Removals = new JArray();
+                    foreach (KeyValuePair<int, List<string>> __Other in __IDsOfDimension)
+                    {
+                        if (__Other.Key != __Dimension)
+                        {
+                            foreach (string __ID in __Other.Value)
+                            {
+                                __Removals.Add(new JObject { ["noid"] = __ID });
+                            }
+                        }
+                    }
+                    if (__Removals.Count > 0)
+                    {
+                        __Hub.Connection.CollectionSet(BinRest.Header, __DestinationName, __Removals);
+                    }
+                }
+            }
         }
 
+        /// <summary>
+        /// Copies the collection to "name.suffix" for each suffix given (separated by ; or ,); the
+        /// first failure stops the rest.
+        /// </summary>
         public void MICopyToSuffixes()
         {
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                OneQuestionDialog __Dialog = new OneQuestionDialog
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Title = "Copy collection to suffixes",
+                    DialogQuestion = "What are the suffixes to copy the collection to (separate by ; or ,)",
+                    DialogAnswer = "AM,IP,PM,OM"
+                };
+                if (__Dialog.ShowDialog() == true)
+                {
+                    foreach (string __Suffix in MCParameter.SplitStr(__Dialog.DialogAnswer))
+                    {
+                        string __DestinationName = Header + "." + __Suffix;
+                        if (!__Hub.Connection.CollectionCopy(BinRest.Header, Header, BinRest.Header, __DestinationName))
+                        {
+                            MessageBoxes.ShowMessageBoxError($"Could not copy collection {Header} to {__DestinationName}", "Could not copy collection");
+                            break;
+                        }
+                    }
+                }
+            }
         }
+
+        /// <summary>
+        /// All objects of the collection as the store gives them (JSON rows), or null when the store
+        /// does not answer.
+        /// </summary>
+        private JArray ReadRows()
+        {
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                using (Stream __Stream = __Hub.Connection.CollectionGet(BinRest.Header, Header))
+                {
+                    if (__Stream != null)
+                    {
+                        __Stream.Position = 0;
+                        return JArray.Parse(new StreamReader(__Stream).ReadToEnd());
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Sends aRows (objects with their id and changed values, or {"noid": id} to remove one) to
+        /// the store in parts; false when the store refused a part.
+        /// </summary>
+        private bool SetRows(JArray aRows)
+        {
+            bool __OK = true;
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                for (int __Start = 0; __Start < aRows.Count; __Start += ROWS_PER_SET)
+                {
+                    if (!__Hub.Connection.CollectionSet(BinRest.Header, Header, new JArray(aRows.Skip(__Start).Take(ROWS_PER_SET))))
+                    {
+                        __OK = false;
+                    }
+                }
+            }
+            return __OK;
+        }
+
+        private const int ROWS_PER_SET = 1000;
 
         public void MICompact()
         {
@@ -111,22 +317,440 @@ namespace storeeditor
 
         public void MIRemove()
         {
+            if (Hub is TreeNodeHubRest __Hub && MessageBoxes.ShowMessageBoxConfirm($"Are you sure you want to remove collection {Header} from bin {BinRest.Header} ?", "Remove collection", MessageBoxImage.Warning, MessageBoxResult.No))
+            {
+                if (__Hub.Connection.CollectionRemove(BinRest.Header, Header))
+                {
+                    if (Dataset != null)
+                    {
+                        DataSetBase __DataSet = Dataset;
+                        Dataset.Unlink();
+                        Hub.DataSets.Remove(__DataSet);
+                    }
+                    (ParentNode as TreeNodeCollectionsRest)?.Collections.Remove(this);
+                }
+                else
+                {
+                    MessageBoxes.ShowMessageBoxError("Could not remove collection " + Header + " from bin " + BinRest.Header, "Could not remove collection");
+                }
+            }
         }
 
+        /// <summary>
+        /// The rows shown are cleared first, so an open tab shows the collection as empty.
+        /// </summary>
         public void MITruncate()
         {
+            if (MessageBoxes.ShowMessageBoxConfirm($"Are you sure you want to truncate collection {Header}\nin bin {BinRest.Header} ?", "Truncate collection", MessageBoxImage.Warning, MessageBoxResult.No))
+            {
+                if (Dataset is DataSetCollectionRest __DataSet)
+                {
+                    RemoteUpdate = true;
+                    __DataSet.Data.Clear();
+                    RemoteUpdate = false;
+                    __DataSet.UpdateProperties();
+                }
+                Truncate();
+            }
         }
 
         public void MIUnload()
         {
+            if (!(Hub is TreeNodeHubRest __Hub) || !__Hub.Connection.CollectionUnload(BinRest.Header, Header))
+            {
+                MessageBoxes.ShowMessageBoxError("Could not unload collection " + Header + " from bin " + BinRest.Header, "Could not unload collection");
+            }
         }
 
+        /// <summary>
+        /// Reads objects from a file (or the clipboard) and sets them in the collection: text with
+        /// a header line of field names (WKT geometries; semicolon, tab or comma separated), a JSON
+        /// array of objects, GeoJSON features or a shape file. Geometry fields become
+        /// complex:geometry fields of the schema.
+        /// </summary>
         public void MIImport()
         {
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                ImportDialog __Dialog = new ImportDialog
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Title = "Import data into collection: " + Header,
+                    DstEPSG = ""
+                };
+                foreach (TWDSchemaEntry __Entry in __Hub.Connection.SchemaGet(SchemaName) ?? Array.Empty<TWDSchemaEntry>())
+                {
+                    __Dialog.OverrideFields.Add(new OverrideField { Name = __Entry.name, Type = __Entry.type, Key = __Entry.key });
+                }
+                __Dialog.OnAnalyse = (aDialog) =>
+                {
+                    aDialog.Fields.Clear();
+                    try
+                    {
+                        DataTable __Table = ReadImport(aDialog, 10);
+                        foreach (DataColumn __Column in __Table.Columns)
+                        {
+                            aDialog.Fields.Add(new ImportField { Name = __Column.ColumnName, Type = (string)__Column.ExtendedProperties["type"], IsGeometry = (string)__Column.ExtendedProperties["type"] == "complex:geometry" });
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBoxes.ShowMessageBoxError("Could not analyse the data to import: " + e.Message, "Import");
+                    }
+                };
+                if (__Dialog.ShowDialog() == true)
+                {
+                    try
+                    {
+                        if (__Dialog.Fields.Count == 0)
+                        {
+                            __Dialog.OnAnalyse(__Dialog);
+                        }
+                        DataTable __Table = ReadImport(__Dialog, int.MaxValue);
+                        Projection __Projection = __Dialog.SrcEPSG.Length > 0 && __Dialog.DstEPSG.Length > 0 && !__Dialog.SrcEPSG.Equals(__Dialog.DstEPSG, StringComparison.OrdinalIgnoreCase) ? new Projection(__Dialog.SrcEPSG, __Dialog.DstEPSG) : null;
+                        Dictionary<string, string> __GeometryFields = new Dictionary<string, string>();
+                        foreach (ImportField __Field in __Dialog.Fields)
+                        {
+                            if (__Field.IsChecked && __Field.IsGeometry)
+                            {
+                                __GeometryFields[__Field.OverrideName.Length > 0 ? __Field.OverrideName : __Field.Name] = "complex:geometry";
+                            }
+                        }
+                        if (__GeometryFields.Count > 0)
+                        {
+                            __Hub.Connection.SchemaSet(SchemaName, __GeometryFields);
+                        }
+                        JArray __Rows = new JArray();
+                        foreach (DataRow __Row in __Table.Rows)
+                        {
+                            JObject __Object = new JObject();
+                            foreach (ImportField __Field in __Dialog.Fields)
+                            {
+                                if (__Field.IsChecked && __Table.Columns.Contains(__Field.Name) && !__Row.IsNull(__Field.Name))
+                                {
+                                    object __Value = __Row[__Field.Name];
+                                    string __Name = __Field.OverrideName.Length > 0 ? __Field.OverrideName : __Field.Name;
+                                    if (__Field.IsGeometry)
+                                    {
+                                        TWDGeometry __Geometry = TWDGeometry.CreateFromString(__Value.ToString());
+                                        __Object[__Name] = (__Projection?.ProjectGeometry(__Geometry) ?? __Geometry).GetJSON();
+                                    }
+                                    else
+                                    {
+                                        __Object[__Name] = JToken.FromObject(__Value);
+                                    }
+                                }
+                            }
+                            __Rows.Add(__Object);
+                        }
+                        if (__Dialog.DoTruncate)
+                        {
+                            Truncate();
+                        }
+                        if (SetRows(__Rows))
+                        {
+                            MessageBoxes.ShowMessageBoxInfo($"Imported {__Rows.Count} objects into collection {Header}.\nPlease reload the collection to view them..", "Import");
+                        }
+                        else
+                        {
+                            MessageBoxes.ShowMessageBoxError($"Could not import all objects into collection {Header}", "Import");
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBoxes.ShowMessageBoxError("Could not import: " + e.Message, "Import");
+                    }
+                }
+            }
         }
 
+        /// <summary>
+        /// At most aMaxCount rows of the import that aDialog chose, a column per field; each
+        /// column's ExtendedProperties["type"] holds its schema type (complex:geometry for
+        /// geometries).
+        /// </summary>
+        private static DataTable ReadImport(ImportDialog aDialog, int aMaxCount)
+        {
+            DataTable __Table = new DataTable();
+            if (aDialog.ImportFormat == ImportDialog.IF_SHAPE)
+            {
+                Shapefile __ShapeFile = Shapefile.OpenFile(aDialog.FileName) ?? throw new FileNotFoundException("no shape file " + aDialog.FileName);
+                if (__ShapeFile.Projection?.Name != null && __ShapeFile.Projection.Name.Length > 0)
+                {
+                    aDialog.SrcEPSG = __ShapeFile.Projection.Name;
+                }
+                AddImportColumn(__Table, "SHAPE", "complex:geometry");
+                foreach (DataColumn __Column in __ShapeFile.Attributes.Table.Columns)
+                {
+                    AddImportColumn(__Table, __Column.ColumnName, "string");
+                }
+                foreach (IFeature __Feature in __ShapeFile.Features.Take(aMaxCount))
+                {
+                    DataRow __Row = __Table.NewRow();
+                    __Row["SHAPE"] = __Feature.Geometry.AsText();
+                    foreach (DataColumn __Column in __ShapeFile.Attributes.Table.Columns)
+                    {
+                        __Row[__Column.ColumnName] = __Feature.DataRow[__Column.ColumnName];
+                    }
+                    __Table.Rows.Add(__Row);
+                }
+                return __Table;
+            }
+            string __Text = aDialog.ImportFrom == ImportDialog.IF_Clipboard ? Clipboard.GetText() : File.ReadAllText(aDialog.FileName);
+            if (aDialog.ImportFormat == ImportDialog.IF_JSON || aDialog.ImportFormat == ImportDialog.IF_GEO_JSON)
+            {
+                JToken __JSON = JToken.Parse(__Text);
+                IEnumerable<JToken> __Objects = aDialog.ImportFormat == ImportDialog.IF_GEO_JSON ? (__JSON["features"] as JArray ?? new JArray()) : (__JSON as JArray ?? new JArray(__JSON));
+                foreach (JObject __Object in __Objects.OfType<JObject>().Take(aMaxCount))
+                {
+                    JObject __Properties = aDialog.ImportFormat == ImportDialog.IF_GEO_JSON ? (__Object["properties"] as JObject ?? new JObject()) : __Object;
+                    DataRow __Row = __Table.NewRow();
+                    if (aDialog.ImportFormat == ImportDialog.IF_GEO_JSON && __Object["geometry"] is JObject __GeoJSONGeometry)
+                    {
+                        AddImportColumn(__Table, "SHAPE", "complex:geometry");
+                        TWDGeometry __Geometry = new TWDGeometry();
+                        __Geometry.SetFromGeoJSON(__GeoJSONGeometry);
+                        __Row["SHAPE"] = __Geometry.GetJSON();
+                    }
+                    foreach (JProperty __Property in __Properties.Properties())
+                    {
+                        AddImportColumn(__Table, __Property.Name, __Property.Value.Type == JTokenType.Integer ? "int64" : __Property.Value.Type == JTokenType.Float ? "double" : "string");
+                        __Row[__Property.Name] = __Property.Value.Type == JTokenType.Null ? DBNull.Value : __Property.Value is JValue __Value ? __Value.Value : __Property.Value.ToString(Newtonsoft.Json.Formatting.None);
+                    }
+                    __Table.Rows.Add(__Row);
+                }
+                return __Table;
+            }
+            string __Separator = aDialog.ImportFormat == ImportDialog.IF_WKT_SemiColon ? ";" : aDialog.ImportFormat == ImportDialog.IF_WKT_Comma ? "," : "\t";
+            CultureInfo __Culture = aDialog.FloatFormat == ImportDialog.FF_Comma ? CultureInfo.CreateSpecificCulture("nl-NL") : CultureInfo.InvariantCulture;
+            string[] __Lines = __Text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            if (__Lines.Length > 0)
+            {
+                string[] __Names = __Lines[0].Split(__Separator);
+                List<string[]> __Values = __Lines.Skip(1).Take(aMaxCount).Select(l => l.Split(__Separator)).ToList();
+                for (int __Index = 0; __Index < __Names.Length; __Index++)
+                {
+                    List<string> __Texts = __Values.Where(v => __Index < v.Length && v[__Index].Length > 0).Select(v => v[__Index].Trim('"')).ToList();
+                    string __Type = __Texts.Count > 0 && __Texts.All(t => long.TryParse(t, NumberStyles.Integer, __Culture, out _)) ? "int64"
+                        : __Texts.Count > 0 && __Texts.All(t => double.TryParse(t, NumberStyles.Float, __Culture, out _)) ? "double"
+                        : __Texts.Count > 0 && __Texts.All(t => t.TrimStart().StartsWith("POINT", StringComparison.OrdinalIgnoreCase) || t.TrimStart().StartsWith("LINESTRING", StringComparison.OrdinalIgnoreCase) || t.TrimStart().StartsWith("MULTI", StringComparison.OrdinalIgnoreCase) || t.TrimStart().StartsWith("POLYGON", StringComparison.OrdinalIgnoreCase)) ? "complex:geometry"
+                        : "string";
+                    AddImportColumn(__Table, __Names[__Index].Trim('"'), __Type);
+                }
+                foreach (string[] __Line in __Values)
+                {
+                    DataRow __Row = __Table.NewRow();
+                    for (int __Index = 0; __Index < __Names.Length && __Index < __Line.Length; __Index++)
+                    {
+                        string __Value = __Line[__Index].Trim('"');
+                        if (__Value.Length > 0)
+                        {
+                            DataColumn __Column = __Table.Columns[__Index];
+                            __Row[__Column] = (string)__Column.ExtendedProperties["type"] switch
+                            {
+                                "int64" => long.Parse(__Value, NumberStyles.Integer, __Culture),
+                                "double" => double.Parse(__Value, NumberStyles.Float, __Culture),
+                                _ => __Value
+                            };
+                        }
+                    }
+                    __Table.Rows.Add(__Row);
+                }
+            }
+            return __Table;
+        }
+
+        /// <summary>
+        /// Adds column aName (when not there yet) of values of schema type aType.
+        /// </summary>
+        private static void AddImportColumn(DataTable aTable, string aName, string aType)
+        {
+            if (!aTable.Columns.Contains(aName))
+            {
+                DataColumn __Column = aTable.Columns.Add(aName, typeof(object));
+                __Column.ExtendedProperties["type"] = aType;
+            }
+        }
+
+        /// <summary>
+        /// Writes the collection (the rows loaded, or else all rows of the store) to a file or the
+        /// clipboard: text with WKT geometries (semicolon, tab or comma separated), GeoJSON, JSON,
+        /// a shape file or a GeoPackage, with the fields checked, optionally filtered and
+        /// projected.
+        /// </summary>
         public void MIExport()
         {
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                ExportDialog __Dialog = new ExportDialog
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Title = "Export data from collection: " + Header,
+                    GeometryType = GEOMETRY_TYPE_POINT,
+                    VisibilityEPSGs = Visibility.Collapsed,
+                    SrcEPSG = BinRest.DstEPSG != "" ? BinRest.DstEPSG : BinRest.FindBaseProjectEPSG(),
+                    DstEPSG = BinRest.SrcEPSG
+                };
+                DataSetCollectionRest __DataSet = Dataset as DataSetCollectionRest;
+                __Dialog.Filter = __DataSet?.Filter ?? "";
+                __Dialog.Fields.Add(new ExportField { Name = "id", Type = "guid", IsChecked = true });
+                Dictionary<string, TWDSchemaEntry> __Schema = new Dictionary<string, TWDSchemaEntry>();
+                foreach (TWDSchemaEntry __Entry in __Hub.Connection.SchemaGet(SchemaName) ?? Array.Empty<TWDSchemaEntry>())
+                {
+                    __Schema[__Entry.name] = __Entry;
+                    bool __IsGeometry = __Entry.name.Equals("SHAPE", StringComparison.OrdinalIgnoreCase) || __Entry.type.Equals("complex:geometry", StringComparison.OrdinalIgnoreCase);
+                    __Dialog.Fields.Add(new ExportField { Name = __Entry.name, Type = __Entry.type, Key = __Entry.key, IsChecked = true, IsGeometry = __IsGeometry, Options = __Entry.options });
+                    if (__IsGeometry)
+                    {
+                        __Dialog.GeometryType = Header.Contains("road", StringComparison.OrdinalIgnoreCase) || Header.Contains("line", StringComparison.OrdinalIgnoreCase) ? GEOMETRY_TYPE_ARC : GEOMETRY_TYPE_POLYGON;
+                        __Dialog.VisibilityEPSGs = Visibility.Visible;
+                    }
+                }
+                if (__Dialog.ShowDialog() == true)
+                {
+                    try
+                    {
+                        DataTable __Table;
+                        if (__DataSet != null && __DataSet.TotalCount == __DataSet.LoadedCount)
+                        {
+                            __Table = __DataSet.Data.Copy();
+                        }
+                        else
+                        {
+                            using (Stream __Stream = __Hub.Connection.CollectionGet(BinRest.Header, Header, null, "gpkg", GeometryFormat.Invariant) ?? throw new IOException("could not retrieve collection " + Header))
+                            {
+                                __Table = ConvertGeoPackage(GeoPackageReader.ReadFromStream(__Stream, BinRest.Header + "/" + Header, out _, null), __Schema);
+                            }
+                        }
+                        if (__Dialog.Filter.Length > 0)
+                        {
+                            __Table = new DataView(__Table) { RowFilter = __Dialog.Filter }.ToTable();
+                        }
+                        HashSet<string> __Checked = new HashSet<string>(__Dialog.Fields.Where(f => f.IsChecked).Select(f => f.Name), StringComparer.OrdinalIgnoreCase);
+                        foreach (DataColumn __Column in __Table.Columns.Cast<DataColumn>().ToArray())
+                        {
+                            if (!__Checked.Contains(__Column.ColumnName) && !(__Column.ColumnName == "id10" && __Dialog.ExportDecimalFields))
+                            {
+                                __Table.Columns.Remove(__Column);
+                            }
+                        }
+                        ExportField __GeometryField = __Dialog.Fields.FirstOrDefault(f => f.IsChecked && f.IsGeometry && __Table.Columns.Contains(f.Name));
+                        DataColumn __GeometryColumn = __GeometryField != null ? __Table.Columns[__GeometryField.Name] : null;
+                        Projection __Projection = __Dialog.SrcEPSG.Length > 0 && __Dialog.DstEPSG.Length > 0 && !__Dialog.SrcEPSG.Equals(__Dialog.DstEPSG, StringComparison.OrdinalIgnoreCase) ? new Projection(__Dialog.SrcEPSG, __Dialog.DstEPSG) : null;
+                        CultureInfo __Culture = __Dialog.FloatFormat == ExportDialog.FF_Dot ? CultureInfo.InvariantCulture : CultureInfo.CreateSpecificCulture("sv-SE");
+                        GeometryFormat __GeometryFormat = __Dialog.GeometryType switch
+                        {
+                            GEOMETRY_TYPE_ARC => GeometryFormat.Line,
+                            GEOMETRY_TYPE_POINT => GeometryFormat.Point,
+                            ExportDialog.GT_XY => GeometryFormat.Point,
+                            _ => GeometryFormat.Polygon
+                        };
+                        switch (__Dialog.ExportFormat)
+                        {
+                            case ExportDialog.EF_SHAPE:
+                                ExportShape(__Dialog, __Table, __GeometryColumn, __Projection);
+                                break;
+                            case ExportDialog.EF_GDAL_GPKG:
+                                string __EPSG = new string((__Dialog.DstEPSG.Length > 0 ? __Dialog.DstEPSG : __Dialog.SrcEPSG).Where(char.IsDigit).ToArray());
+                                GDALDataTable.ConvertFromDataTable(__Table, BinRest.Header, Header, __Dialog.FileName, __EPSG.Length > 0 ? int.Parse(__EPSG) : 4326, true, GeometryFormat.None, int.MaxValue, __Schema);
+                                break;
+                            default:
+                                StringBuilder __Output = new StringBuilder();
+                                string __Separator = __Dialog.ExportFormat == ExportDialog.EF_WKT_SemiColon ? ";" : __Dialog.ExportFormat == ExportDialog.EF_WKT_Comma ? "," : "\t";
+                                if (__Dialog.ExportFormat == ExportDialog.EF_GEO_JSON)
+                                {
+                                    __Output.AppendLine("{\"type\":\"FeatureCollection\",\"features\":[");
+                                    __Output.AppendJoin(",\n", __Table.Rows.Cast<DataRow>().Select(r => TWDDataTable.RowToGeoJSON(r, __Table.Columns, __Culture, __GeometryFormat, "", __Projection, __GeometryColumn)));
+                                    __Output.AppendLine("\n]}");
+                                }
+                                else if (__Dialog.ExportFormat == ExportDialog.EF_JSON)
+                                {
+                                    __Output.AppendLine("[");
+                                    __Output.AppendJoin(",\n", __Table.Rows.Cast<DataRow>().Select(r => TWDDataTable.RowToJSON(r, __Table.Columns, __Culture, __GeometryFormat, "", __Projection, __GeometryColumn)));
+                                    __Output.AppendLine("\n]");
+                                }
+                                else
+                                {
+                                    __Output.AppendLine(TWDDataTable.RowToCSVHeaders(__Table.Columns, __Separator));
+                                    foreach (DataRow __Row in __Table.Rows)
+                                    {
+                                        __Output.AppendLine(TWDDataTable.RowToCSV(__Row, __Table.Columns, __Culture, __GeometryFormat, __Separator, __Projection, __GeometryColumn));
+                                    }
+                                }
+                                if (__Dialog.OutputTo == ExportDialog.OT_Clipboard)
+                                {
+                                    Clipboard.SetText(__Output.ToString());
+                                }
+                                else
+                                {
+                                    File.WriteAllText(__Dialog.FileName, __Output.ToString());
+                                }
+                                break;
+                        }
+                        MessageBoxes.ShowMessageBoxInfo($"Exported {__Table.Rows.Count} objects of collection {Header}", "Export");
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBoxes.ShowMessageBoxError("Could not export: " + e.Message, "Export");
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes aTable as a shape file of the dialog's geometry type: the geometries of
+        /// aGeometryColumn (or, for points, the X and Y columns) with the other columns as
+        /// attributes; invalid geometries are skipped.
+        /// </summary>
+        private static void ExportShape(ExportDialog aDialog, DataTable aTable, DataColumn aGeometryColumn, Projection aProjection)
+        {
+            Shapefile __ShapeFile = aDialog.GeometryType == GEOMETRY_TYPE_POLYGON ? new PolygonShapefile() : aDialog.GeometryType == GEOMETRY_TYPE_ARC ? new LineShapefile() : new PointShapefile();
+            __ShapeFile.Filename = aDialog.FileName;
+            DataColumn __XColumn = aTable.Columns.Contains("X") ? aTable.Columns["X"] : null;
+            DataColumn __YColumn = aTable.Columns.Contains("Y") ? aTable.Columns["Y"] : null;
+            List<DataColumn> __Attributes = aTable.Columns.Cast<DataColumn>().Where(c => c != aGeometryColumn).ToList();
+            foreach (DataColumn __Column in __Attributes)
+            {
+                __ShapeFile.Attributes.Table.Columns.Add(__Column.DataType == typeof(Guid) ? new DataColumn(__Column.ColumnName) : new DataColumn(__Column.ColumnName, __Column.DataType));
+            }
+            foreach (DataRow __Row in aTable.Rows)
+            {
+                Shape __Shape = null;
+                if (aDialog.GeometryType != ExportDialog.GT_XY && aGeometryColumn != null && !__Row.IsNull(aGeometryColumn))
+                {
+                    TWDGeometry __Geometry = new TWDGeometry(__Row[aGeometryColumn].ToString());
+                    if (IsValidGeometry(__Geometry, aDialog.GeometryType))
+                    {
+                        if (aDialog.GeometryType == GEOMETRY_TYPE_POINT)
+                        {
+                            TWDGeometryPoint __Point = (aProjection?.ProjectGeometry(__Geometry) ?? __Geometry).Parts[0].Points[0];
+                            __Shape = new Shape(new Coordinate(__Point.x, __Point.y));
+                        }
+                        else
+                        {
+                            __Shape = new Shape(aDialog.GeometryType == GEOMETRY_TYPE_POLYGON ? FeatureType.Polygon : FeatureType.Line);
+                            ConvertWDGeometryToShape(aDialog, aProjection, __Geometry, __Shape);
+                        }
+                    }
+                }
+                if (__Shape == null && aDialog.GeometryType >= GEOMETRY_TYPE_POINT && __XColumn != null && __YColumn != null && !__Row.IsNull(__XColumn) && !__Row.IsNull(__YColumn))
+                {
+                    double __X = Convert.ToDouble(__Row[__XColumn]), __Y = Convert.ToDouble(__Row[__YColumn]);
+                    aProjection?.ProjectGeometryPoint(ref __X, ref __Y);
+                    __Shape = new Shape(new Coordinate(__X, __Y));
+                }
+                if (__Shape != null)
+                {
+                    IFeature __Feature = __ShapeFile.AddFeature(__Shape.ToGeometry());
+                    foreach (DataColumn __Column in __Attributes)
+                    {
+                        __Feature.DataRow[__Column.ColumnName] = __Row.IsNull(__Column) ? DBNull.Value : __Column.DataType == typeof(Guid) ? __Row[__Column].ToString() : __Row[__Column];
+                    }
+                }
+            }
+            __ShapeFile.Save();
         }
 
         /// <summary>
@@ -254,8 +878,74 @@ namespace storeeditor
             }
         }
 
+        /// <summary>
+        /// Reprojects the geometry field, or the X and Y fields, of all objects (the collection must
+        /// be fully loaded) and sends the new values.
+        /// </summary>
         public void MIReProject()
         {
+            if (Dataset is DataSetCollectionRest __DataSet && __DataSet.TotalCount == __DataSet.LoadedCount)
+            {
+                ReProjectParameters __Dialog = new ReProjectParameters
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner
+                };
+                foreach (string __Name in fSchema.Keys.OrderBy(n => n))
+                {
+                    if (fSchema[__Name].type == "complex:geometry" && !__Dialog.ShapeFieldChecked && __DataSet.Data.Columns.Contains(__Name))
+                    {
+                        __Dialog.ShapeFieldChecked = true;
+                        __Dialog.ShapeFieldName = __Name;
+                    }
+                    __Dialog.FieldNames.Add(__Name);
+                }
+                __Dialog.XYFieldsChecked = !__Dialog.ShapeFieldChecked;
+                if (BinRest.SrcEPSG != "")
+                {
+                    __Dialog.SrcEPSG = BinRest.SrcEPSG;
+                }
+                __Dialog.DstEPSG = BinRest.DstEPSG != "" ? BinRest.DstEPSG : BinRest.FindBaseProjectEPSG();
+                if (__Dialog.ShowDialog() == true)
+                {
+                    try
+                    {
+                        Projection __Projection = new Projection(__Dialog.SrcEPSG, __Dialog.DstEPSG);
+                        JArray __Rows = new JArray();
+                        foreach (DataRow __Row in __DataSet.Data.Rows)
+                        {
+                            JObject __Object = new JObject { ["id"] = __Row["id"].ToString() };
+                            if (__Dialog.XYFieldsChecked)
+                            {
+                                if (__Row.IsNull(__Dialog.XFieldName) || __Row.IsNull(__Dialog.YFieldName))
+                                    continue;
+                                Proj4Net.Core.Coordinate __Point = __Projection.SourceToDest(Convert.ToDouble(__Row[__Dialog.XFieldName]), Convert.ToDouble(__Row[__Dialog.YFieldName]));
+                                __Object[__Dialog.XFieldName] = __Point.X;
+                                __Object[__Dialog.YFieldName] = __Point.Y;
+                            }
+                            else
+                            {
+                                if (__Row.IsNull(__Dialog.ShapeFieldName))
+                                    continue;
+                                __Object[__Dialog.ShapeFieldName] = __Projection.ProjectGeometry(new TWDGeometry(__Row[__Dialog.ShapeFieldName].ToString())).GetJSON();
+                            }
+                            __Rows.Add(__Object);
+                        }
+                        SetRows(__Rows);
+                        BinRest.SrcEPSG = __Dialog.SrcEPSG;
+                        BinRest.DstEPSG = __Dialog.DstEPSG;
+                        MessageBoxes.ShowMessageBoxInfo("Please reload the collection to view the changed values..", "Reload collection");
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBoxes.ShowMessageBoxError($"Exception re-projecting geometries: {e}", "Exception during re-projection");
+                    }
+                }
+            }
+            else
+            {
+                MessageBoxes.ShowMessageBoxWarning("Please make sure the collection is fully loaded..", "Collection not fully loaded");
+            }
         }
 
         public void MIReverseGeometries()
@@ -458,20 +1148,131 @@ namespace storeeditor
             });
         }
 
+        /// <summary>
+        /// Runs aFixGeometry on the geometries (of the complex:geometry fields) of the loaded
+        /// objects, after a confirmation when the collection is not fully loaded, and sends the
+        /// geometries it processed.
+        /// </summary>
         protected void LoopGeometries(string aActionDescription, Func<TWDGeometry, LGR_Result> aFixGeometry)
         {
+            if (Dataset is DataSetCollectionRest __DataSet)
+            {
+                if (__DataSet.TotalCount == __DataSet.LoadedCount || MessageBoxes.ShowMessageBoxConfirm("The collection is not fully loaded, only loaded objects will be affected.\nOnly press OK if this was the intention..", "Collection not fully loaded", MessageBoxImage.Warning, MessageBoxResult.No))
+                {
+                    List<string> __Fields = fSchema.Values.Where(e => e.type == "complex:geometry" && __DataSet.Data.Columns.Contains(e.name)).Select(e => e.name).ToList();
+                    if (__Fields.Count > 0)
+                    {
+                        int __ProcessedCount = 0;
+                        int __ErrorCount = 0;
+                        JArray __Rows = new JArray();
+                        foreach (DataRow __Row in __DataSet.Data.Rows)
+                        {
+                            JObject __Object = new JObject { ["id"] = __Row["id"].ToString() };
+                            foreach (string __Field in __Fields)
+                            {
+                                if (!__Row.IsNull(__Field))
+                                {
+                                    TWDGeometry __Geometry = new TWDGeometry(__Row[__Field].ToString());
+                                    switch (aFixGeometry(__Geometry))
+                                    {
+                                        case LGR_Result.PROCESSED:
+                                            __ProcessedCount++;
+                                            __Object[__Field] = __Geometry.GetJSON();
+                                            break;
+                                        case LGR_Result.ERROR:
+                                            __ErrorCount++;
+                                            break;
+                                    }
+                                }
+                            }
+                            if (__Object.Count > 1)
+                            {
+                                __Rows.Add(__Object);
+                            }
+                        }
+                        SetRows(__Rows);
+                        if (__ErrorCount == 0)
+                            MessageBoxes.ShowMessageBoxInfo($"Done {aActionDescription} of {__ProcessedCount} geometries.\nPlease reload the collection to view the changed values..", "Reload collection");
+                        else
+                            MessageBoxes.ShowMessageBoxWarning($"Done {aActionDescription} of {__ProcessedCount} geometries.\n{__ErrorCount} geometries had errors processing.\nPlease reload the collection to view the changed values..", "Reload collection");
+                    }
+                    else
+                    {
+                        MessageBoxes.ShowMessageBoxError("Could not find a geometry field", "Error " + aActionDescription + " of geometries");
+                    }
+                }
+            }
+            else
+            {
+                MessageBoxes.ShowMessageBoxWarning("Please make sure the collection is loaded..", "Collection not loaded");
+            }
         }
 
         public void MIReCalculateTimestamps()
         {
         }
 
+        /// <summary>
+        /// Removes the objects whose OBJECT_ID is listed in a file (one a line), or with
+        /// aKeepEntriesInFile those not listed; the collection must be fully loaded.
+        /// </summary>
         internal void MIFilterOnRefInFile(bool aKeepEntriesInFile)
         {
+            if (Dataset is DataSetCollectionRest __DataSet && __DataSet.TotalCount == __DataSet.LoadedCount)
+            {
+                OpenFileDialog __Dialog = new OpenFileDialog
+                {
+                    InitialDirectory = "",
+                    CheckFileExists = true,
+                    CheckPathExists = true,
+                    DefaultExt = ".csv",
+                    Filter = "CSV file (*.csv)|*.csv|Text file (*.txt)|*.txt|All files (*.*)|*.*"
+                };
+                if (__Dialog.ShowDialog() == true)
+                {
+                    DataColumn __Column = __DataSet.Data.Columns["OBJECT_ID"];
+                    if (__Column != null)
+                    {
+                        HashSet<long> __References = new HashSet<long>();
+                        foreach (string __Line in File.ReadAllLines(__Dialog.FileName))
+                        {
+                            if (long.TryParse(__Line, out long __Reference))
+                                __References.Add(__Reference);
+                        }
+                        if (MessageBoxes.ShowMessageBoxConfirm($"Remove {__References.Count} unique object IDs from {__DataSet.Data.Rows.Count} objects in collection?", "Remove objects", MessageBoxImage.Warning, MessageBoxResult.No))
+                        {
+                            JArray __Removals = new JArray();
+                            foreach (DataRow __Row in __DataSet.Data.Rows)
+                            {
+                                if (!__Row.IsNull(__Column) && (aKeepEntriesInFile ^ __References.Contains(Convert.ToInt64(__Row[__Column]))))
+                                {
+                                    __Removals.Add(new JObject { ["noid"] = __Row["id"].ToString() });
+                                }
+                            }
+                            SetRows(__Removals);
+                            MessageBoxes.ShowMessageBoxOK($"Removed {__Removals.Count} objects", "Removed objects");
+                        }
+                    }
+                    else
+                    {
+                        MessageBoxes.ShowMessageBoxError("## Could not find object_id field in collection!", "Could not find object");
+                    }
+                }
+            }
+            else
+            {
+                MessageBoxes.ShowMessageBoxWarning("Please make sure the collection is fully loaded..", "Collection not fully loaded");
+            }
         }
 
         internal void MIFingerprint()
         {
+            if (Hub is TreeNodeHubRest __Hub)
+            {
+                string __FingerPrint = __Hub.Connection.CollectionFingerprint(BinRest.Header, Header);
+                Clipboard.SetText(__FingerPrint);
+                MessageBoxes.ShowMessageBoxInfo($"Finger print for collection '{Header}' in '{BinRest.Header}': {__FingerPrint}\na copy is put on the clipboard", "Collection fingerprint");
+            }
         }
 
         /// <summary>
@@ -1147,8 +1948,44 @@ namespace storeeditor
             }
         }
 
+        /// <summary>
+        /// Removes the loaded objects that lie outside aExtent: by their geometries, or, without a
+        /// geometry field, by their X and Y.
+        /// </summary>
         public void FilterOnGeometry(TWDExtent aExtent)
         {
+            if (Dataset is DataSetCollectionRest __DataSet)
+            {
+                JArray __Removals = new JArray();
+                List<string> __Fields = fSchema.Values.Where(e => e.type == "complex:geometry" && __DataSet.Data.Columns.Contains(e.name)).Select(e => e.name).ToList();
+                foreach (DataRow __Row in __DataSet.Data.Rows)
+                {
+                    bool __Outside = false;
+                    bool __HasGeometry = false;
+                    foreach (string __Field in __Fields)
+                    {
+                        if (!__Row.IsNull(__Field))
+                        {
+                            __HasGeometry = true;
+                            __Outside |= !aExtent.Intersects(new TWDExtent(new TWDGeometry(__Row[__Field].ToString())));
+                        }
+                    }
+                    if (!__HasGeometry && __DataSet.Data.Columns.Contains("X") && __DataSet.Data.Columns.Contains("Y") && !__Row.IsNull("X") && !__Row.IsNull("Y"))
+                    {
+                        __Outside = !aExtent.Contains(Convert.ToDouble(__Row["X"]), Convert.ToDouble(__Row["Y"]));
+                    }
+                    if (__Outside)
+                    {
+                        __Removals.Add(new JObject { ["noid"] = __Row["id"].ToString() });
+                    }
+                }
+                SetRows(__Removals);
+                MessageBoxes.ShowMessageBoxOK($"Removed {__Removals.Count} objects outside the extent", "Filter on geometry");
+            }
+            else
+            {
+                MessageBoxes.ShowMessageBoxWarning("Please make sure the collection is loaded..", "Collection not loaded");
+            }
         }
     }
 }

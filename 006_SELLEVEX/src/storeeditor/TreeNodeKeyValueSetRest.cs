@@ -7,6 +7,8 @@ using SELLEVEX;
 using System;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
+using System.Linq;
+using SELLEVEX.usercontrols.dialogs;
 
 
 namespace storeeditor
@@ -56,22 +58,112 @@ namespace storeeditor
         {
         }
 
+        /// <summary>
+        /// Copies the set's pairs to a set of the name given in a bin of the hub chosen.
+        /// </summary>
         public void MICopyToOtherBin()
         {
+            if (Hub is TreeNodeHubRest hub)
+            {
+                TwoQuestionDialogWithCombo dialog = new TwoQuestionDialogWithCombo
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Title = "Copy key/value set to other bin",
+                    DialogQuestion = $"Select the destination bin and specify how the copy of key/value set {Header} from bin {BinRest.Header} should be named",
+                    DialogAnswer = Header
+                };
+                foreach (TreeNodeBinGroupRest group in hub.BinGroups.OrderBy(g => g.Header))
+                {
+                    foreach (TreeNodeBinRest bin in group.Bins.OrderBy(b => b.Header))
+                        dialog.ComboOptions.Add(bin.Header);
+                }
+                dialog.SelectedComboOption = BinRest.Header;
+                if (dialog.ShowDialog() == true)
+                {
+                    if (!dialog.DialogAnswer.Equals(Header, StringComparison.OrdinalIgnoreCase) || !dialog.SelectedComboOption.Equals(BinRest.Header))
+                    {
+                        if (!CopyTo(hub, dialog.SelectedComboOption, dialog.DialogAnswer))
+                            MessageBoxes.ShowMessageBoxError($"Could not copy key/value set {Header} to {dialog.DialogAnswer} in bin {dialog.SelectedComboOption}", "Could not copy key/value set");
+                    }
+                    else
+                        MessageBoxes.ShowMessageBoxError("Cannot copy key/value set to itself", "Cannot not copy key/value set");
+                }
+            }
         }
 
+        /// <summary>
+        /// Copies the set, under its name, to each bin checked of the bins of its group (those with
+        /// a dot in their name); with RemoveBeforeCopy the set there is removed first.
+        /// </summary>
         public void MICopyToMultipleBins()
         {
+            if (Hub is TreeNodeHubRest hub)
+            {
+                CopyCollectionToMultipleBinsWindow dialog = new CopyCollectionToMultipleBinsWindow
+                {
+                    Owner = Application.Current.MainWindow,
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    Title = "Copy key/value set to multiple bins",
+                    Header = $"Copy key/value set {Header} from bin {BinRest.Header} to the selected bins"
+                };
+                foreach (TreeNodeBinRest bin in BinRest.BinGroup.Bins.OrderBy(b => b.Header))
+                {
+                    if (bin != BinRest && bin.Header.Contains('.'))
+                        dialog.Bins.Add(new BinSelected { IsChecked = false, Name = bin.Header });
+                }
+                if (dialog.ShowDialog() == true)
+                {
+                    int copyCount = 0;
+                    int errorCount = 0;
+                    foreach (BinSelected bin in dialog.Bins)
+                    {
+                        if (bin.IsChecked)
+                        {
+                            copyCount++;
+                            if (dialog.RemoveBeforeCopy && hub.Connection.BinGet(bin.Name).Item2.Contains(Header))
+                                hub.Connection.KeyValueSetRemove(bin.Name, Header);
+                            if (!CopyTo(hub, bin.Name, Header))
+                            {
+                                errorCount++;
+                                MessageBoxes.ShowMessageBoxError($"Could not copy key/value set {Header} to bin {bin.Name}", "Could not copy key/value set");
+                            }
+                        }
+                    }
+                    if (errorCount == 0)
+                        MessageBoxes.ShowMessageBoxInfo($"Copied key/value set to {copyCount} bins", "Copied key/value set");
+                }
+            }
         }
 
+        /// <summary>
+        /// Sets the pairs of this set in set aName of bin aBin; false when they could not be read or
+        /// set.
+        /// </summary>
+        private bool CopyTo(TreeNodeHubRest aHub, string aBin, string aName)
+        {
+            return aHub.Connection.KeyValueSetGet(BinRest.Header, Header) is JObject values && aHub.Connection.KeyValueSetSet(aBin, aName, values);
+        }
 
         public void MIRemove()
         {
-            // The confirmation result is not acted on here, so nothing is removed on the server by
-            // this call.
-            MessageBoxes.ShowMessageBoxConfirm("Are you sure you want to remove key/value set " + this.Header + " ?",
+            if (MessageBoxes.ShowMessageBoxConfirm("Are you sure you want to remove key/value set " + this.Header + " ?",
                                                "Remove key/value set", 
-                                               System.Windows.MessageBoxImage.Warning, MessageBoxResult.Cancel);
+                                               System.Windows.MessageBoxImage.Warning, MessageBoxResult.Cancel) && Hub is TreeNodeHubRest hub)
+            {
+                if (hub.Connection.KeyValueSetRemove(BinRest.Header, Header))
+                {
+                    if (Dataset != null)
+                    {
+                        DataSetBase removeSet = Dataset;
+                        Dataset.Unlink();
+                        Hub.DataSets.Remove(removeSet);
+                    }
+                    (ParentNode as TreeNodeKeyValueSetsRest)?.KeyValueSets.Remove(this);
+                }
+                else
+                    MessageBoxes.ShowMessageBoxError($"Could not remove key/value set {Header} from bin {BinRest.Header}", "Could not remove key/value set");
+            }
         }
 
         /// <summary>
@@ -89,6 +181,12 @@ namespace storeeditor
 
         internal void MIFingerprint()
         {
+            if (Hub is TreeNodeHubRest hub)
+            {
+                string fingerprint = hub.Connection.KeyValueSetFingerprint(BinRest.Header, Header);
+                Clipboard.SetText(fingerprint);
+                MessageBoxes.ShowMessageBoxInfo($"Finger print for key/value set '{Header}' in '{BinRest.Header}': {fingerprint}\na copy is put on the clipboard", "Key/value set fingerprint");
+            }
         }
 
         /// <summary>
@@ -250,6 +348,8 @@ namespace storeeditor
         {
             if (Hub is TreeNodeHubRest hub)
             {
+                // A null value removes the key.
+                hub.Connection.KeyValueSetSet(BinRest.Header, Header, new JObject { [aName] = null });
             }
         }
 

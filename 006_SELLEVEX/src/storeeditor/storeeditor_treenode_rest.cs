@@ -446,16 +446,15 @@ namespace storeeditor
     {
       if (Hub is TreeNodeHubRest hubRest)
       {
-        // Items are appended without checking for existing ones, so a second Open without
-        // unloading adds duplicates.
+        // Items already listed are kept, so a second Open adds only the new ones.
         var (collections, keyvaluesets, _) = hubRest.Connection.BinGet(Header);
         foreach (var collection in collections)
         {
-          Collections.Collections.Add(new TreeNodeCollectionRest(Collections, fDispatcher, collection));
+          AddOrGetCollection(collection, false);
         }
         foreach (var keyvalueset in keyvaluesets)
         {
-          KeyValueSets.KeyValueSets.Add(new TreeNodeKeyValueSetRest(KeyValueSets, fDispatcher, keyvalueset));
+          AddOrGetKeyValueSet(keyvalueset, false);
         }
       }
     }
