@@ -1,10 +1,12 @@
 // Part of the stand-in hub (stubs/imbhub): the GeoPackage form of a collection that the REST API
 // gives for data/collection/{bin}/get/{collection}?format=gpkg, as the store editor reads it
 // (GeoPackageReader): one layer named "{bin}/{collection}" with the column "id" and a column per
-// schema field, the fields' schema entries as JSON in gpkg_data_columns, and the number of objects
-// before ?count in gpkg_contents ("ORIGINAL_RECORD_COUNT:n"). The rows are written by the core's
-// GeoPackageWriter; the stand-in keeps geometry fields as their text in their own columns (in the
-// requested geometry format) and leaves the layer's SHAPE geometry empty.
+// schema field, and the number of objects before ?count in gpkg_contents ("ORIGINAL_RECORD_COUNT:n").
+// The field named SHAPE, when it is a geometry, is the layer's geometry (a GeoPackage blob, its
+// parts as polygon rings, or a point); the schema entries of the fields of plain types (numbers,
+// bools, strings) are JSON in gpkg_data_columns; other fields (guids, other geometries in the
+// requested geometry format, bytes in base64) are text columns without an entry. The rows are
+// written by the core's GeoPackageWriter.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -28,7 +30,8 @@ namespace imbhub
       /// </summary>
       public static byte[] Write(string aBin, string aCollection, Dictionary<string, TWDSchemaEntry> aSchema, List<JObject> aRows, int aTotalCount)
       {
-         List<TWDSchemaEntry> lFields = aSchema.Values.Where((f) => f.name != TRestRows.ID && !f.name.Equals("SHAPE", StringComparison.OrdinalIgnoreCase)).OrderBy((f) => f.name, StringComparer.Ordinal).ToList();
+         TWDSchemaEntry? lShape = aSchema.Values.FirstOrDefault((f) => f.name.Equals("SHAPE", StringComparison.OrdinalIgnoreCase) && f.type == GeometryType);
+         List<TWDSchemaEntry> lFields = aSchema.Values.Where((f) => f.name != TRestRows.ID && f != lShape).OrderBy((f) => f.name, StringComparer.Ordinal).ToList();
          DataTable lTable = new DataTable();
          lTable.Columns.Add("SHAPE", typeof(byte[]));
          lTable.Columns.Add(TRestRows.ID, typeof(string));
@@ -37,7 +40,7 @@ namespace imbhub
          foreach (JObject lRow in aRows)
          {
             DataRow lDataRow = lTable.NewRow();
-            lDataRow["SHAPE"] = Array.Empty<byte>();
+            lDataRow["SHAPE"] = lShape != null && lRow.TryGetValue(lShape.name, out JToken? lShapeValue) && lShapeValue.Type == JTokenType.String ? GeometryBlob((string)lShapeValue!) : Array.Empty<byte>();
             lDataRow[TRestRows.ID] = (string?)lRow[TRestRows.ID];
             foreach (TWDSchemaEntry lField in lFields)
             {
@@ -60,7 +63,7 @@ namespace imbhub
                Execute(lDataBase, "ALTER TABLE features RENAME TO \"" + lLayer.Replace("\"", "\"\"") + "\";");
                Execute(lDataBase, "UPDATE gpkg_contents SET table_name = ?, identifier = ?, description = ? WHERE table_name = 'features';", lLayer, lLayer, "ORIGINAL_RECORD_COUNT:" + aTotalCount);
                Execute(lDataBase, "UPDATE gpkg_geometry_columns SET table_name = ? WHERE table_name = 'features';", lLayer);
-               foreach (TWDSchemaEntry lField in lFields)
+               foreach (TWDSchemaEntry lField in lFields.Where((f) => PlainTypes.Contains(f.type)))
                   Execute(lDataBase, "INSERT INTO gpkg_data_columns (table_name, column_name, name, description) VALUES (?, ?, ?, ?);", lLayer, lField.name, lField.name,
                           new JObject { ["key"] = lField.key, ["type"] = lField.type, ["options"] = lField.options ?? "", ["name"] = lField.name }.ToString(Formatting.None));
             }
@@ -74,6 +77,47 @@ namespace imbhub
          {
             File.Delete(lFileName);
          }
+      }
+
+      private const string GeometryType = "complex:geometry";
+      private static readonly HashSet<string> PlainTypes = new HashSet<string> { "double", "single", "float", "int32", "int64", "uint32", "uint64", "bool", "string" };
+
+      /// <summary>
+      /// The GeoPackage blob (little endian, no envelope, srs 0) of a geometry's text: a point
+      /// for one part of one point, else a polygon with a ring per part.
+      /// </summary>
+      private static byte[] GeometryBlob(string aGeometry)
+      {
+         TWDGeometry lGeometry = aGeometry.Trim() == "[]" ? new TWDGeometry() : TWDGeometry.CreateFromString(aGeometry);
+         if (lGeometry.Parts.Count == 0)
+            return Array.Empty<byte>();
+         using MemoryStream lStream = new MemoryStream();
+         using BinaryWriter lWriter = new BinaryWriter(lStream);
+         lWriter.Write(new byte[] { (byte)'G', (byte)'P', 0, 1 });
+         lWriter.Write(0);
+         lWriter.Write((byte)1);
+         if (lGeometry.Parts.Count == 1 && lGeometry.Parts[0].Points.Count == 1)
+         {
+            lWriter.Write(1u);
+            lWriter.Write(lGeometry.Parts[0].Points[0].x);
+            lWriter.Write(lGeometry.Parts[0].Points[0].y);
+         }
+         else
+         {
+            lWriter.Write(3u);
+            lWriter.Write((uint)lGeometry.Parts.Count);
+            foreach (TWDGeometryPart lPart in lGeometry.Parts)
+            {
+               lWriter.Write((uint)lPart.Points.Count);
+               foreach (TWDGeometryPoint lPoint in lPart.Points)
+               {
+                  lWriter.Write(lPoint.x);
+                  lWriter.Write(lPoint.y);
+               }
+            }
+         }
+         lWriter.Flush();
+         return lStream.ToArray();
       }
 
       /// <summary>
