@@ -226,7 +226,58 @@ namespace storeeditor
                     };
                     menu.Items.Add(item);
                 }
+                menu.Items.Add(new Separator());
+                MenuItem gotoItem = new MenuItem { Header = "Go to OD..." };
+                gotoItem.Click += (s, a) => GotoOD();
+                menu.Items.Add(gotoItem);
+                MenuItem adjustItem = new MenuItem { Header = "Adjust values..." };
+                adjustItem.Click += (s, a) => AdjustValues();
+                menu.Items.Add(adjustItem);
                 element.ContextMenu = menu;
+            }
+        }
+
+        /// <summary>
+        /// Asks for an origin and destination (MatrixGotoOD) and shows the value of that cell of
+        /// the selected field; the cell becomes the selected one for AdjustValues.
+        /// </summary>
+        public void GotoOD()
+        {
+            MatrixField<T> field = SelectedField;
+            ViewerEditor.MatrixGotoOD dialog = new ViewerEditor.MatrixGotoOD { Owner = Application.Current.MainWindow };
+            if (field != null && dialog.ShowDialog() == true)
+            {
+                if (Matrix.FindIndexY(dialog.Origin, out int iy) && Matrix.FindIndexX(dialog.Destination, out int ix))
+                {
+                    fMouseIndex = iy * Matrix.CountX + ix;
+                    ToolTipText = $"{dialog.Origin} -> {dialog.Destination}: {GetValueOnIndexAsString(field.WDField, fMouseIndex)}";
+                }
+                else
+                    MessageBoxes.ShowMessageBoxWarning($"No cell {dialog.Origin} -> {dialog.Destination} in matrix {Matrix.Name}", "Go to OD");
+            }
+        }
+
+        /// <summary>
+        /// Multiplies the values of the selected field by a factor and adds an offset
+        /// (MatrixAdjustValue): all values, or only the selected cell (the one under the mouse or
+        /// gone to); the field is then sent to the store.
+        /// </summary>
+        public void AdjustValues()
+        {
+            MatrixField<T> field = SelectedField;
+            ViewerEditor.MatrixAdjustValue dialog = new ViewerEditor.MatrixAdjustValue { Owner = Application.Current.MainWindow, SubTitle = field?.FieldName ?? "" };
+            if (field != null && dialog.ShowDialog() == true)
+            {
+                if (dialog.Affecting == 0)
+                {
+                    for (int i = 0; i < Matrix.DataSize; i++)
+                        HandleAdjustOnIndex(field.WDField, i, dialog.Factor, dialog.Offset);
+                }
+                else if (fMouseIndex >= 0)
+                    HandleAdjustOnIndex(field.WDField, fMouseIndex, dialog.Factor, dialog.Offset);
+                field.WDField.SignalAllData();
+                ClearSummary();
+                Refresh();
             }
         }
 

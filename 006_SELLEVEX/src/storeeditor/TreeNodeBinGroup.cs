@@ -41,6 +41,15 @@ namespace storeeditor
             return bin;
         }
 
+        /// <summary>
+        /// Offers the bins of this group for removal (the hub's RemoveGroup).
+        /// </summary>
+        public void MIRemove()
+        {
+            if (Hub is TreeNodeHubNative hub)
+                hub.RemoveGroup(Header, Bins.Select(b => b.Header));
+        }
+
         protected override void ExpandChildren(bool aExpand)
         {
             foreach (TreeNodeBin bin in Bins)

@@ -1018,7 +1018,10 @@ namespace storeeditor
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 DestinationUri = Connection.RemoteURI().ToString()
             };
-            window.Show();
+            if (window.SelectSources())
+                window.Show();
+            else
+                window.Close();
         }
 
         public void RemoveEmptyGroups()

@@ -287,6 +287,7 @@ namespace storeeditor
 
 		private void Button_Upload_Click(object sender, RoutedEventArgs e)
 		{
+			UploadTasks.Add(Task.Run(() => UploadCheckedLines()));
 		}
 
 		/// <summary>
