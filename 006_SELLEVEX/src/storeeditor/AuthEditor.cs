@@ -18,7 +18,7 @@ namespace storeeditor
 
         public AuthEditor(TreeNodeHub aTreeNodeHub, Dispatcher aDispatcher) : base(aDispatcher) {
             TreeNode      = aTreeNodeHub;
-            fConnection   = aTreeNodeHub.Connection;
+            fConnection   = ((TreeNodeHubNative)aTreeNodeHub).Connection;
             Name          = $"{aTreeNodeHub.Header} - auth editor";
             Init();
             fInitialised = true;
@@ -37,6 +37,10 @@ namespace storeeditor
         public ObservableCollection<ApiToken> TokensForSelectedUser { get; } = new ObservableCollection<ApiToken>();
 
         #region ### DataSetBase interface ####################
+        protected override void Data_ColumnChanged(object                    sender,
+                                                   DataColumnChangeEventArgs e) {
+        }
+
         protected override void Data_RowChanged(object                 sender,
                                                 DataRowChangeEventArgs e) {
             // we do not edit on the auth database, so we do not need to anything here except only prevent the BaseClass from calling SetModified()
