@@ -15,7 +15,6 @@ using Microsoft.Win32;
 using NetTopologySuite.Geometries;
 using Newtonsoft.Json.Linq;
 using SELLEVEX;
-using SELLEVEX.usercontrols.dialogs;
 
 namespace storeeditor
 {
@@ -97,37 +96,11 @@ namespace storeeditor
         /// </summary>
         public void MICopyToOtherBin()
         {
-            if (Hub is TreeNodeHubRest __Hub)
+            if (Hub is TreeNodeHubRest __Hub && BinRest.AskCopyTarget(__Hub, "collection", Header, out string __Bin, out string __Name))
             {
-                TwoQuestionDialogWithCombo __Dialog = new TwoQuestionDialogWithCombo
+                if (!__Hub.Connection.CollectionCopy(BinRest.Header, Header, __Bin, __Name))
                 {
-                    Owner = Application.Current.MainWindow,
-                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    Title = "Copy collection to other bin",
-                    DialogQuestion = $"Select the destination bin and specify how the copy of collection {Header} from bin {BinRest.Header} should be named",
-                    DialogAnswer = Header
-                };
-                foreach (TreeNodeBinGroupRest __Group in __Hub.BinGroups.OrderBy(g => g.Header))
-                {
-                    foreach (TreeNodeBinRest __Bin in __Group.Bins.OrderBy(b => b.Header))
-                    {
-                        __Dialog.ComboOptions.Add(__Bin.Header);
-                    }
-                }
-                __Dialog.SelectedComboOption = BinRest.Header;
-                if (__Dialog.ShowDialog() == true)
-                {
-                    if (!__Dialog.DialogAnswer.Equals(Header, StringComparison.OrdinalIgnoreCase) || !__Dialog.SelectedComboOption.Equals(BinRest.Header))
-                    {
-                        if (!__Hub.Connection.CollectionCopy(BinRest.Header, Header, __Dialog.SelectedComboOption, __Dialog.DialogAnswer))
-                        {
-                            MessageBoxes.ShowMessageBoxError($"Could not copy collection {Header} to {__Dialog.DialogAnswer} in bin {__Dialog.SelectedComboOption}", "Could not copy collection");
-                        }
-                    }
-                    else
-                    {
-                        MessageBoxes.ShowMessageBoxError("Cannot copy collection to itself", "Cannot not copy collection");
-                    }
+                    MessageBoxes.ShowMessageBoxError($"Could not copy collection {Header} to {__Name} in bin {__Bin}", "Could not copy collection");
                 }
             }
         }
@@ -139,47 +112,12 @@ namespace storeeditor
         /// </summary>
         public void MICopyToMultipleBins()
         {
-            string __Name = Header;
             if (Hub is TreeNodeHubRest __Hub)
             {
-                CopyCollectionToMultipleBinsWindow __Dialog = new CopyCollectionToMultipleBinsWindow
-                {
-                    Owner = Application.Current.MainWindow,
-                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    Header = $"Copy collection {__Name} from bin {BinRest.Header} to the selected bins"
-                };
-                foreach (TreeNodeBinRest __Bin in BinRest.BinGroup.Bins.OrderBy(b => b.Header))
-                {
-                    if (__Bin != BinRest && __Bin.Header.Contains('.'))
-                    {
-                        __Dialog.Bins.Add(new BinSelected { IsChecked = false, Name = __Bin.Header });
-                    }
-                }
-                if (__Dialog.ShowDialog() == true)
-                {
-                    int __CopyCount = 0;
-                    int __ErrorCount = 0;
-                    foreach (BinSelected __Bin in __Dialog.Bins)
-                    {
-                        if (__Bin.IsChecked)
-                        {
-                            __CopyCount++;
-                            if (__Dialog.RemoveBeforeCopy && __Hub.Connection.BinGet(__Bin.Name).Item1.Contains(__Name))
-                            {
-                                __Hub.Connection.CollectionRemove(__Bin.Name, __Name);
-                            }
-                            if (!__Hub.Connection.CollectionCopy(BinRest.Header, __Name, __Bin.Name, __Name))
-                            {
-                                __ErrorCount++;
-                                MessageBoxes.ShowMessageBoxError($"Could not copy collection {__Name} to bin {__Bin.Name}", "Could not copy collection");
-                            }
-                        }
-                    }
-                    if (__ErrorCount == 0)
-                    {
-                        MessageBoxes.ShowMessageBoxInfo($"Copied collection to {__CopyCount} bins", "Copied collection");
-                    }
-                }
+                BinRest.CopyToMultipleBins("collection", Header, null,
+                    (__Bin) => __Hub.Connection.BinGet(__Bin).Item1.Contains(Header),
+                    (__Bin) => __Hub.Connection.CollectionRemove(__Bin, Header),
+                    (__Bin) => __Hub.Connection.CollectionCopy(BinRest.Header, Header, __Bin, Header));
             }
         }
 

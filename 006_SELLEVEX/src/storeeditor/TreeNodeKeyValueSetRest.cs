@@ -8,7 +8,6 @@ using System;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Linq;
-using SELLEVEX.usercontrols.dialogs;
 
 
 namespace storeeditor
@@ -63,32 +62,10 @@ namespace storeeditor
         /// </summary>
         public void MICopyToOtherBin()
         {
-            if (Hub is TreeNodeHubRest hub)
+            if (Hub is TreeNodeHubRest hub && BinRest.AskCopyTarget(hub, "key/value set", Header, out string bin, out string name))
             {
-                TwoQuestionDialogWithCombo dialog = new TwoQuestionDialogWithCombo
-                {
-                    Owner = Application.Current.MainWindow,
-                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    Title = "Copy key/value set to other bin",
-                    DialogQuestion = $"Select the destination bin and specify how the copy of key/value set {Header} from bin {BinRest.Header} should be named",
-                    DialogAnswer = Header
-                };
-                foreach (TreeNodeBinGroupRest group in hub.BinGroups.OrderBy(g => g.Header))
-                {
-                    foreach (TreeNodeBinRest bin in group.Bins.OrderBy(b => b.Header))
-                        dialog.ComboOptions.Add(bin.Header);
-                }
-                dialog.SelectedComboOption = BinRest.Header;
-                if (dialog.ShowDialog() == true)
-                {
-                    if (!dialog.DialogAnswer.Equals(Header, StringComparison.OrdinalIgnoreCase) || !dialog.SelectedComboOption.Equals(BinRest.Header))
-                    {
-                        if (!CopyTo(hub, dialog.SelectedComboOption, dialog.DialogAnswer))
-                            MessageBoxes.ShowMessageBoxError($"Could not copy key/value set {Header} to {dialog.DialogAnswer} in bin {dialog.SelectedComboOption}", "Could not copy key/value set");
-                    }
-                    else
-                        MessageBoxes.ShowMessageBoxError("Cannot copy key/value set to itself", "Cannot not copy key/value set");
-                }
+                if (!CopyTo(hub, bin, name))
+                    MessageBoxes.ShowMessageBoxError($"Could not copy key/value set {Header} to {name} in bin {bin}", "Could not copy key/value set");
             }
         }
 
@@ -99,41 +76,10 @@ namespace storeeditor
         public void MICopyToMultipleBins()
         {
             if (Hub is TreeNodeHubRest hub)
-            {
-                CopyCollectionToMultipleBinsWindow dialog = new CopyCollectionToMultipleBinsWindow
-                {
-                    Owner = Application.Current.MainWindow,
-                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                    Title = "Copy key/value set to multiple bins",
-                    Header = $"Copy key/value set {Header} from bin {BinRest.Header} to the selected bins"
-                };
-                foreach (TreeNodeBinRest bin in BinRest.BinGroup.Bins.OrderBy(b => b.Header))
-                {
-                    if (bin != BinRest && bin.Header.Contains('.'))
-                        dialog.Bins.Add(new BinSelected { IsChecked = false, Name = bin.Header });
-                }
-                if (dialog.ShowDialog() == true)
-                {
-                    int copyCount = 0;
-                    int errorCount = 0;
-                    foreach (BinSelected bin in dialog.Bins)
-                    {
-                        if (bin.IsChecked)
-                        {
-                            copyCount++;
-                            if (dialog.RemoveBeforeCopy && hub.Connection.BinGet(bin.Name).Item2.Contains(Header))
-                                hub.Connection.KeyValueSetRemove(bin.Name, Header);
-                            if (!CopyTo(hub, bin.Name, Header))
-                            {
-                                errorCount++;
-                                MessageBoxes.ShowMessageBoxError($"Could not copy key/value set {Header} to bin {bin.Name}", "Could not copy key/value set");
-                            }
-                        }
-                    }
-                    if (errorCount == 0)
-                        MessageBoxes.ShowMessageBoxInfo($"Copied key/value set to {copyCount} bins", "Copied key/value set");
-                }
-            }
+                BinRest.CopyToMultipleBins("key/value set", Header, "Copy key/value set to multiple bins",
+                    (bin) => hub.Connection.BinGet(bin).Item2.Contains(Header),
+                    (bin) => hub.Connection.KeyValueSetRemove(bin, Header),
+                    (bin) => CopyTo(hub, bin, Header));
         }
 
         /// <summary>

@@ -392,6 +392,83 @@ namespace storeeditor
       }
     }
 
+    /// <summary>
+    /// Asks for a bin of the hub and the name to copy item aName of this bin to (aKind names the
+    /// item's kind in the texts); false when cancelled, or when that is the item itself.
+    /// </summary>
+    public bool AskCopyTarget(TreeNodeHubRest aHub, string aKind, string aName, out string aBin, out string aNewName)
+    {
+      var dialog = new SELLEVEX.usercontrols.dialogs.TwoQuestionDialogWithCombo
+      {
+        Owner = System.Windows.Application.Current.MainWindow,
+        WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner,
+        Title = $"Copy {aKind} to other bin",
+        DialogQuestion = $"Select the destination bin and specify how the copy of {aKind} {aName} from bin {Header} should be named",
+        DialogAnswer = aName
+      };
+      foreach (TreeNodeBinGroupRest group in aHub.BinGroups.OrderBy(g => g.Header))
+      {
+        foreach (TreeNodeBinRest bin in group.Bins.OrderBy(b => b.Header))
+          dialog.ComboOptions.Add(bin.Header);
+      }
+      dialog.SelectedComboOption = Header;
+      aBin = "";
+      aNewName = "";
+      if (dialog.ShowDialog() != true)
+        return false;
+      if (dialog.DialogAnswer.Equals(aName, StringComparison.OrdinalIgnoreCase) && dialog.SelectedComboOption.Equals(Header))
+      {
+        SELLEVEX.MessageBoxes.ShowMessageBoxError($"Cannot copy {aKind} to itself", $"Cannot not copy {aKind}");
+        return false;
+      }
+      aBin = dialog.SelectedComboOption;
+      aNewName = dialog.DialogAnswer;
+      return true;
+    }
+
+    /// <summary>
+    /// Copies item aName, under its name, to each bin checked of the bins of this bin's group
+    /// (those with a dot in their name): aCopy copies it to a bin; with RemoveBeforeCopy an item of
+    /// that name there (aExists) is removed first (aRemove). aTitle, when given, titles the window.
+    /// </summary>
+    public void CopyToMultipleBins(string aKind, string aName, string? aTitle, Func<string, bool> aExists, Action<string> aRemove, Func<string, bool> aCopy)
+    {
+      CopyCollectionToMultipleBinsWindow dialog = new CopyCollectionToMultipleBinsWindow
+      {
+        Owner = System.Windows.Application.Current.MainWindow,
+        WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner,
+        Header = $"Copy {aKind} {aName} from bin {Header} to the selected bins"
+      };
+      if (aTitle != null)
+        dialog.Title = aTitle;
+      foreach (TreeNodeBinRest bin in BinGroup.Bins.OrderBy(b => b.Header))
+      {
+        if (bin != this && bin.Header.Contains('.'))
+          dialog.Bins.Add(new BinSelected { IsChecked = false, Name = bin.Header });
+      }
+      if (dialog.ShowDialog() == true)
+      {
+        int copyCount = 0;
+        int errorCount = 0;
+        foreach (BinSelected bin in dialog.Bins)
+        {
+          if (bin.IsChecked)
+          {
+            copyCount++;
+            if (dialog.RemoveBeforeCopy && aExists(bin.Name))
+              aRemove(bin.Name);
+            if (!aCopy(bin.Name))
+            {
+              errorCount++;
+              SELLEVEX.MessageBoxes.ShowMessageBoxError($"Could not copy {aKind} {aName} to bin {bin.Name}", $"Could not copy {aKind}");
+            }
+          }
+        }
+        if (errorCount == 0)
+          SELLEVEX.MessageBoxes.ShowMessageBoxInfo($"Copied {aKind} to {copyCount} bins", $"Copied {aKind}");
+      }
+    }
+
     public void MIRename()
     {
       var dialog = new OneQuestionDialog()
