@@ -139,7 +139,8 @@ namespace storeeditor
                 Dictionary<int, List<string>> __IDsOfDimension = new Dictionary<int, List<string>>();
                 foreach (JObject __Row in __Rows.OfType<JObject>())
                 {
-                    if (__Row.TryGetValue("DIMENSION_ID", StringComparison.OrdinalIgnoreCase, out JToken __Dimension) && __Dimension.Type == JTokenType.Integer)
+                    if (__Row.TryGetValue("DIMENSION_ID", StringComparison.OrdinalIgnoreCase, out JToken __Dimension)
+                        && __Dimension.Type == JTokenType.Integer)
                     {
                         if (!__IDsOfDimension.TryGetValue((int)__Dimension, out List<string> __IDs))
                         {
@@ -238,7 +239,8 @@ namespace storeeditor
             {
                 for (int __Start = 0; __Start < aRows.Count; __Start += ROWS_PER_SET)
                 {
-                    if (!__Hub.Connection.CollectionSet(BinRest.Header, Header, new JArray(aRows.Skip(__Start).Take(ROWS_PER_SET))))
+                    JArray __Part = new JArray(aRows.Skip(__Start).Take(ROWS_PER_SET));
+                    if (!__Hub.Connection.CollectionSet(BinRest.Header, Header, __Part))
                     {
                         __OK = false;
                     }
@@ -255,21 +257,25 @@ namespace storeeditor
 
         public void MIRemove()
         {
-            if (Hub is TreeNodeHubRest __Hub && MessageBoxes.ShowMessageBoxConfirm($"Are you sure you want to remove collection {Header} from bin {BinRest.Header} ?", "Remove collection", MessageBoxImage.Warning, MessageBoxResult.No))
+            if (Hub is TreeNodeHubRest __Hub)
             {
-                if (__Hub.Connection.CollectionRemove(BinRest.Header, Header))
+                string __Question = $"Are you sure you want to remove collection {Header} from bin {BinRest.Header} ?";
+                if (MessageBoxes.ShowMessageBoxConfirm(__Question, "Remove collection", MessageBoxImage.Warning, MessageBoxResult.No))
                 {
-                    if (Dataset != null)
+                    if (__Hub.Connection.CollectionRemove(BinRest.Header, Header))
                     {
-                        DataSetBase __DataSet = Dataset;
-                        Dataset.Unlink();
-                        Hub.DataSets.Remove(__DataSet);
+                        if (Dataset != null)
+                        {
+                            DataSetBase __DataSet = Dataset;
+                            Dataset.Unlink();
+                            Hub.DataSets.Remove(__DataSet);
+                        }
+                        (ParentNode as TreeNodeCollectionsRest)?.Collections.Remove(this);
                     }
-                    (ParentNode as TreeNodeCollectionsRest)?.Collections.Remove(this);
-                }
-                else
-                {
-                    MessageBoxes.ShowMessageBoxError("Could not remove collection " + Header + " from bin " + BinRest.Header, "Could not remove collection");
+                    else
+                    {
+                        MessageBoxes.ShowMessageBoxError("Could not remove collection " + Header + " from bin " + BinRest.Header, "Could not remove collection");
+                    }
                 }
             }
         }
@@ -279,7 +285,8 @@ namespace storeeditor
         /// </summary>
         public void MITruncate()
         {
-            if (MessageBoxes.ShowMessageBoxConfirm($"Are you sure you want to truncate collection {Header}\nin bin {BinRest.Header} ?", "Truncate collection", MessageBoxImage.Warning, MessageBoxResult.No))
+            string __Question = $"Are you sure you want to truncate collection {Header}\nin bin {BinRest.Header} ?";
+            if (MessageBoxes.ShowMessageBoxConfirm(__Question, "Truncate collection", MessageBoxImage.Warning, MessageBoxResult.No))
             {
                 if (Dataset is DataSetCollectionRest __DataSet)
                 {
@@ -329,7 +336,8 @@ namespace storeeditor
                         DataTable __Table = ReadImport(aDialog, 10);
                         foreach (DataColumn __Column in __Table.Columns)
                         {
-                            aDialog.Fields.Add(new ImportField { Name = __Column.ColumnName, Type = (string)__Column.ExtendedProperties["type"], IsGeometry = (string)__Column.ExtendedProperties["type"] == "complex:geometry" });
+                            string __Type = (string)__Column.ExtendedProperties["type"];
+                            aDialog.Fields.Add(new ImportField { Name = __Column.ColumnName, Type = __Type, IsGeometry = __Type == "complex:geometry" });
                         }
                     }
                     catch (Exception e)
@@ -346,7 +354,12 @@ namespace storeeditor
                             __Dialog.OnAnalyse(__Dialog);
                         }
                         DataTable __Table = ReadImport(__Dialog, int.MaxValue);
-                        Projection __Projection = __Dialog.SrcEPSG.Length > 0 && __Dialog.DstEPSG.Length > 0 && !__Dialog.SrcEPSG.Equals(__Dialog.DstEPSG, StringComparison.OrdinalIgnoreCase) ? new Projection(__Dialog.SrcEPSG, __Dialog.DstEPSG) : null;
+                        Projection __Projection = null;
+                        if (__Dialog.SrcEPSG.Length > 0 && __Dialog.DstEPSG.Length > 0
+                            && !__Dialog.SrcEPSG.Equals(__Dialog.DstEPSG, StringComparison.OrdinalIgnoreCase))
+                        {
+                            __Projection = new Projection(__Dialog.SrcEPSG, __Dialog.DstEPSG);
+                        }
                         Dictionary<string, string> __GeometryFields = new Dictionary<string, string>();
                         foreach (ImportField __Field in __Dialog.Fields)
                         {
@@ -439,10 +452,26 @@ namespace storeeditor
             if (aDialog.ImportFormat == ImportDialog.IF_JSON || aDialog.ImportFormat == ImportDialog.IF_GEO_JSON)
             {
                 JToken __JSON = JToken.Parse(__Text);
-                IEnumerable<JToken> __Objects = aDialog.ImportFormat == ImportDialog.IF_GEO_JSON ? (__JSON["features"] as JArray ?? new JArray()) : (__JSON as JArray ?? new JArray(__JSON));
+                IEnumerable<JToken> __Objects;
+                if (aDialog.ImportFormat == ImportDialog.IF_GEO_JSON)
+                {
+                    __Objects = __JSON["features"] as JArray ?? new JArray();
+                }
+                else
+                {
+                    __Objects = __JSON as JArray ?? new JArray(__JSON);
+                }
                 foreach (JObject __Object in __Objects.OfType<JObject>().Take(aMaxCount))
                 {
-                    JObject __Properties = aDialog.ImportFormat == ImportDialog.IF_GEO_JSON ? (__Object["properties"] as JObject ?? new JObject()) : __Object;
+                    JObject __Properties;
+                    if (aDialog.ImportFormat == ImportDialog.IF_GEO_JSON)
+                    {
+                        __Properties = __Object["properties"] as JObject ?? new JObject();
+                    }
+                    else
+                    {
+                        __Properties = __Object;
+                    }
                     DataRow __Row = __Table.NewRow();
                     if (aDialog.ImportFormat == ImportDialog.IF_GEO_JSON && __Object["geometry"] is JObject __GeoJSONGeometry)
                     {
@@ -453,27 +482,86 @@ namespace storeeditor
                     }
                     foreach (JProperty __Property in __Properties.Properties())
                     {
-                        AddImportColumn(__Table, __Property.Name, __Property.Value.Type == JTokenType.Integer ? "int64" : __Property.Value.Type == JTokenType.Float ? "double" : "string");
-                        __Row[__Property.Name] = __Property.Value.Type == JTokenType.Null ? DBNull.Value : __Property.Value is JValue __Value ? __Value.Value : __Property.Value.ToString(Newtonsoft.Json.Formatting.None);
+                        string __Type;
+                        if (__Property.Value.Type == JTokenType.Integer)
+                        {
+                            __Type = "int64";
+                        }
+                        else if (__Property.Value.Type == JTokenType.Float)
+                        {
+                            __Type = "double";
+                        }
+                        else
+                        {
+                            __Type = "string";
+                        }
+                        AddImportColumn(__Table, __Property.Name, __Type);
+                        if (__Property.Value.Type == JTokenType.Null)
+                        {
+                            __Row[__Property.Name] = DBNull.Value;
+                        }
+                        else if (__Property.Value is JValue __Value)
+                        {
+                            __Row[__Property.Name] = __Value.Value;
+                        }
+                        else
+                        {
+                            __Row[__Property.Name] = __Property.Value.ToString(Newtonsoft.Json.Formatting.None);
+                        }
                     }
                     __Table.Rows.Add(__Row);
                 }
                 return __Table;
             }
-            string __Separator = aDialog.ImportFormat == ImportDialog.IF_WKT_SemiColon ? ";" : aDialog.ImportFormat == ImportDialog.IF_WKT_Comma ? "," : "\t";
+            string __Separator;
+            if (aDialog.ImportFormat == ImportDialog.IF_WKT_SemiColon)
+            {
+                __Separator = ";";
+            }
+            else if (aDialog.ImportFormat == ImportDialog.IF_WKT_Comma)
+            {
+                __Separator = ",";
+            }
+            else
+            {
+                __Separator = "\t";
+            }
             CultureInfo __Culture = aDialog.FloatFormat == ImportDialog.FF_Comma ? CultureInfo.CreateSpecificCulture("nl-NL") : CultureInfo.InvariantCulture;
             string[] __Lines = __Text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             if (__Lines.Length > 0)
             {
                 string[] __Names = __Lines[0].Split(__Separator);
-                List<string[]> __Values = __Lines.Skip(1).Take(aMaxCount).Select(l => l.Split(__Separator)).ToList();
+                List<string[]> __Values = new List<string[]>();
+                for (int __LineIndex = 1; __LineIndex < __Lines.Length && __Values.Count < aMaxCount; __LineIndex++)
+                {
+                    __Values.Add(__Lines[__LineIndex].Split(__Separator));
+                }
                 for (int __Index = 0; __Index < __Names.Length; __Index++)
                 {
-                    List<string> __Texts = __Values.Where(v => __Index < v.Length && v[__Index].Length > 0).Select(v => v[__Index].Trim('"')).ToList();
-                    string __Type = __Texts.Count > 0 && __Texts.All(t => long.TryParse(t, NumberStyles.Integer, __Culture, out _)) ? "int64"
-                        : __Texts.Count > 0 && __Texts.All(t => double.TryParse(t, NumberStyles.Float, __Culture, out _)) ? "double"
-                        : __Texts.Count > 0 && __Texts.All(t => t.TrimStart().StartsWith("POINT", StringComparison.OrdinalIgnoreCase) || t.TrimStart().StartsWith("LINESTRING", StringComparison.OrdinalIgnoreCase) || t.TrimStart().StartsWith("MULTI", StringComparison.OrdinalIgnoreCase) || t.TrimStart().StartsWith("POLYGON", StringComparison.OrdinalIgnoreCase)) ? "complex:geometry"
-                        : "string";
+                    List<string> __Texts = new List<string>();
+                    foreach (string[] __LineValues in __Values)
+                    {
+                        if (__Index < __LineValues.Length && __LineValues[__Index].Length > 0)
+                        {
+                            __Texts.Add(__LineValues[__Index].Trim('"'));
+                        }
+                    }
+                    string __Type = "string";
+                    if (__Texts.Count > 0)
+                    {
+                        if (__Texts.All(t => long.TryParse(t, NumberStyles.Integer, __Culture, out _)))
+                        {
+                            __Type = "int64";
+                        }
+                        else if (__Texts.All(t => double.TryParse(t, NumberStyles.Float, __Culture, out _)))
+                        {
+                            __Type = "double";
+                        }
+                        else if (__Texts.All(StartsAsWKT))
+                        {
+                            __Type = "complex:geometry";
+                        }
+                    }
                     AddImportColumn(__Table, __Names[__Index].Trim('"'), __Type);
                 }
                 foreach (string[] __Line in __Values)
@@ -497,6 +585,19 @@ namespace storeeditor
                 }
             }
             return __Table;
+        }
+
+        /// <summary>
+        /// True when aText, white space at its start left out, starts as a WKT geometry: POINT,
+        /// LINESTRING, MULTI... or POLYGON, in any case.
+        /// </summary>
+        private static bool StartsAsWKT(string aText)
+        {
+            string __Text = aText.TrimStart();
+            return __Text.StartsWith("POINT", StringComparison.OrdinalIgnoreCase)
+                || __Text.StartsWith("LINESTRING", StringComparison.OrdinalIgnoreCase)
+                || __Text.StartsWith("MULTI", StringComparison.OrdinalIgnoreCase)
+                || __Text.StartsWith("POLYGON", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -538,11 +639,28 @@ namespace storeeditor
                 foreach (TWDSchemaEntry __Entry in __Hub.Connection.SchemaGet(SchemaName) ?? Array.Empty<TWDSchemaEntry>())
                 {
                     __Schema[__Entry.name] = __Entry;
-                    bool __IsGeometry = __Entry.name.Equals("SHAPE", StringComparison.OrdinalIgnoreCase) || __Entry.type.Equals("complex:geometry", StringComparison.OrdinalIgnoreCase);
-                    __Dialog.Fields.Add(new ExportField { Name = __Entry.name, Type = __Entry.type, Key = __Entry.key, IsChecked = true, IsGeometry = __IsGeometry, Options = __Entry.options });
+                    bool __IsGeometry = __Entry.name.Equals("SHAPE", StringComparison.OrdinalIgnoreCase)
+                        || __Entry.type.Equals("complex:geometry", StringComparison.OrdinalIgnoreCase);
+                    ExportField __Field = new ExportField
+                    {
+                        Name = __Entry.name,
+                        Type = __Entry.type,
+                        Key = __Entry.key,
+                        IsChecked = true,
+                        IsGeometry = __IsGeometry,
+                        Options = __Entry.options
+                    };
+                    __Dialog.Fields.Add(__Field);
                     if (__IsGeometry)
                     {
-                        __Dialog.GeometryType = Header.Contains("road", StringComparison.OrdinalIgnoreCase) || Header.Contains("line", StringComparison.OrdinalIgnoreCase) ? GEOMETRY_TYPE_ARC : GEOMETRY_TYPE_POLYGON;
+                        if (Header.Contains("road", StringComparison.OrdinalIgnoreCase) || Header.Contains("line", StringComparison.OrdinalIgnoreCase))
+                        {
+                            __Dialog.GeometryType = GEOMETRY_TYPE_ARC;
+                        }
+                        else
+                        {
+                            __Dialog.GeometryType = GEOMETRY_TYPE_POLYGON;
+                        }
                         __Dialog.VisibilityEPSGs = Visibility.Visible;
                     }
                 }
@@ -557,16 +675,29 @@ namespace storeeditor
                         }
                         else
                         {
-                            using (Stream __Stream = __Hub.Connection.CollectionGet(BinRest.Header, Header, null, "gpkg", GeometryFormat.Invariant) ?? throw new IOException("could not retrieve collection " + Header))
+                            Stream __Stream = __Hub.Connection.CollectionGet(BinRest.Header, Header, null, "gpkg", GeometryFormat.Invariant);
+                            if (__Stream == null)
                             {
-                                __Table = ConvertGeoPackage(GeoPackageReader.ReadFromStream(__Stream, BinRest.Header + "/" + Header, out _, null), __Schema);
+                                throw new IOException("could not retrieve collection " + Header);
+                            }
+                            using (__Stream)
+                            {
+                                DataTable __GeoPackageTable = GeoPackageReader.ReadFromStream(__Stream, BinRest.Header + "/" + Header, out _, null);
+                                __Table = ConvertGeoPackage(__GeoPackageTable, __Schema);
                             }
                         }
                         if (__Dialog.Filter.Length > 0)
                         {
                             __Table = new DataView(__Table) { RowFilter = __Dialog.Filter }.ToTable();
                         }
-                        HashSet<string> __Checked = new HashSet<string>(__Dialog.Fields.Where(f => f.IsChecked).Select(f => f.Name), StringComparer.OrdinalIgnoreCase);
+                        HashSet<string> __Checked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                        foreach (ExportField __Field in __Dialog.Fields)
+                        {
+                            if (__Field.IsChecked)
+                            {
+                                __Checked.Add(__Field.Name);
+                            }
+                        }
                         foreach (DataColumn __Column in __Table.Columns.Cast<DataColumn>().ToArray())
                         {
                             if (!__Checked.Contains(__Column.ColumnName) && !(__Column.ColumnName == "id10" && __Dialog.ExportDecimalFields))
@@ -574,9 +705,22 @@ namespace storeeditor
                                 __Table.Columns.Remove(__Column);
                             }
                         }
-                        ExportField __GeometryField = __Dialog.Fields.FirstOrDefault(f => f.IsChecked && f.IsGeometry && __Table.Columns.Contains(f.Name));
+                        ExportField __GeometryField = null;
+                        foreach (ExportField __Field in __Dialog.Fields)
+                        {
+                            if (__Field.IsChecked && __Field.IsGeometry && __Table.Columns.Contains(__Field.Name))
+                            {
+                                __GeometryField = __Field;
+                                break;
+                            }
+                        }
                         DataColumn __GeometryColumn = __GeometryField != null ? __Table.Columns[__GeometryField.Name] : null;
-                        Projection __Projection = __Dialog.SrcEPSG.Length > 0 && __Dialog.DstEPSG.Length > 0 && !__Dialog.SrcEPSG.Equals(__Dialog.DstEPSG, StringComparison.OrdinalIgnoreCase) ? new Projection(__Dialog.SrcEPSG, __Dialog.DstEPSG) : null;
+                        Projection __Projection = null;
+                        if (__Dialog.SrcEPSG.Length > 0 && __Dialog.DstEPSG.Length > 0
+                            && !__Dialog.SrcEPSG.Equals(__Dialog.DstEPSG, StringComparison.OrdinalIgnoreCase))
+                        {
+                            __Projection = new Projection(__Dialog.SrcEPSG, __Dialog.DstEPSG);
+                        }
                         CultureInfo __Culture = __Dialog.FloatFormat == ExportDialog.FF_Dot ? CultureInfo.InvariantCulture : CultureInfo.CreateSpecificCulture("sv-SE");
                         GeometryFormat __GeometryFormat = __Dialog.GeometryType switch
                         {
@@ -591,22 +735,56 @@ namespace storeeditor
                                 ExportShape(__Dialog, __Table, __GeometryColumn, __Projection);
                                 break;
                             case ExportDialog.EF_GDAL_GPKG:
-                                string __EPSG = new string((__Dialog.DstEPSG.Length > 0 ? __Dialog.DstEPSG : __Dialog.SrcEPSG).Where(char.IsDigit).ToArray());
-                                GDALDataTable.ConvertFromDataTable(__Table, BinRest.Header, Header, __Dialog.FileName, __EPSG.Length > 0 ? int.Parse(__EPSG) : 4326, true, GeometryFormat.None, int.MaxValue, __Schema);
+                                string __EPSGName = __Dialog.DstEPSG.Length > 0 ? __Dialog.DstEPSG : __Dialog.SrcEPSG;
+                                string __EPSG = new string(__EPSGName.Where(char.IsDigit).ToArray());
+                                int __EPSGCode = 4326;
+                                if (__EPSG.Length > 0)
+                                {
+                                    __EPSGCode = int.Parse(__EPSG);
+                                }
+                                GDALDataTable.ConvertFromDataTable(__Table, BinRest.Header, Header, __Dialog.FileName, __EPSGCode, true, GeometryFormat.None, int.MaxValue, __Schema);
                                 break;
                             default:
                                 StringBuilder __Output = new StringBuilder();
-                                string __Separator = __Dialog.ExportFormat == ExportDialog.EF_WKT_SemiColon ? ";" : __Dialog.ExportFormat == ExportDialog.EF_WKT_Comma ? "," : "\t";
+                                string __Separator;
+                                if (__Dialog.ExportFormat == ExportDialog.EF_WKT_SemiColon)
+                                {
+                                    __Separator = ";";
+                                }
+                                else if (__Dialog.ExportFormat == ExportDialog.EF_WKT_Comma)
+                                {
+                                    __Separator = ",";
+                                }
+                                else
+                                {
+                                    __Separator = "\t";
+                                }
                                 if (__Dialog.ExportFormat == ExportDialog.EF_GEO_JSON)
                                 {
                                     __Output.AppendLine("{\"type\":\"FeatureCollection\",\"features\":[");
-                                    __Output.AppendJoin(",\n", __Table.Rows.Cast<DataRow>().Select(r => TWDDataTable.RowToGeoJSON(r, __Table.Columns, __Culture, __GeometryFormat, "", __Projection, __GeometryColumn)));
+                                    for (int __Index = 0; __Index < __Table.Rows.Count; __Index++)
+                                    {
+                                        DataRow __Row = __Table.Rows[__Index];
+                                        if (__Index > 0)
+                                        {
+                                            __Output.Append(",\n");
+                                        }
+                                        __Output.Append(TWDDataTable.RowToGeoJSON(__Row, __Table.Columns, __Culture, __GeometryFormat, "", __Projection, __GeometryColumn));
+                                    }
                                     __Output.AppendLine("\n]}");
                                 }
                                 else if (__Dialog.ExportFormat == ExportDialog.EF_JSON)
                                 {
                                     __Output.AppendLine("[");
-                                    __Output.AppendJoin(",\n", __Table.Rows.Cast<DataRow>().Select(r => TWDDataTable.RowToJSON(r, __Table.Columns, __Culture, __GeometryFormat, "", __Projection, __GeometryColumn)));
+                                    for (int __Index = 0; __Index < __Table.Rows.Count; __Index++)
+                                    {
+                                        DataRow __Row = __Table.Rows[__Index];
+                                        if (__Index > 0)
+                                        {
+                                            __Output.Append(",\n");
+                                        }
+                                        __Output.Append(TWDDataTable.RowToJSON(__Row, __Table.Columns, __Culture, __GeometryFormat, "", __Projection, __GeometryColumn));
+                                    }
                                     __Output.AppendLine("\n]");
                                 }
                                 else
@@ -644,14 +822,40 @@ namespace storeeditor
         /// </summary>
         private static void ExportShape(ExportDialog aDialog, DataTable aTable, DataColumn aGeometryColumn, Projection aProjection)
         {
-            Shapefile __ShapeFile = aDialog.GeometryType == GEOMETRY_TYPE_POLYGON ? new PolygonShapefile() : aDialog.GeometryType == GEOMETRY_TYPE_ARC ? new LineShapefile() : new PointShapefile();
+            Shapefile __ShapeFile;
+            if (aDialog.GeometryType == GEOMETRY_TYPE_POLYGON)
+            {
+                __ShapeFile = new PolygonShapefile();
+            }
+            else if (aDialog.GeometryType == GEOMETRY_TYPE_ARC)
+            {
+                __ShapeFile = new LineShapefile();
+            }
+            else
+            {
+                __ShapeFile = new PointShapefile();
+            }
             __ShapeFile.Filename = aDialog.FileName;
             DataColumn __XColumn = aTable.Columns.Contains("X") ? aTable.Columns["X"] : null;
             DataColumn __YColumn = aTable.Columns.Contains("Y") ? aTable.Columns["Y"] : null;
-            List<DataColumn> __Attributes = aTable.Columns.Cast<DataColumn>().Where(c => c != aGeometryColumn).ToList();
+            List<DataColumn> __Attributes = new List<DataColumn>();
+            foreach (DataColumn __Column in aTable.Columns)
+            {
+                if (__Column != aGeometryColumn)
+                {
+                    __Attributes.Add(__Column);
+                }
+            }
             foreach (DataColumn __Column in __Attributes)
             {
-                __ShapeFile.Attributes.Table.Columns.Add(__Column.DataType == typeof(Guid) ? new DataColumn(__Column.ColumnName) : new DataColumn(__Column.ColumnName, __Column.DataType));
+                if (__Column.DataType == typeof(Guid))
+                {
+                    __ShapeFile.Attributes.Table.Columns.Add(new DataColumn(__Column.ColumnName));
+                }
+                else
+                {
+                    __ShapeFile.Attributes.Table.Columns.Add(new DataColumn(__Column.ColumnName, __Column.DataType));
+                }
             }
             foreach (DataRow __Row in aTable.Rows)
             {
@@ -673,9 +877,11 @@ namespace storeeditor
                         }
                     }
                 }
-                if (__Shape == null && aDialog.GeometryType >= GEOMETRY_TYPE_POINT && __XColumn != null && __YColumn != null && !__Row.IsNull(__XColumn) && !__Row.IsNull(__YColumn))
+                if (__Shape == null && aDialog.GeometryType >= GEOMETRY_TYPE_POINT
+                    && __XColumn != null && __YColumn != null && !__Row.IsNull(__XColumn) && !__Row.IsNull(__YColumn))
                 {
-                    double __X = Convert.ToDouble(__Row[__XColumn]), __Y = Convert.ToDouble(__Row[__YColumn]);
+                    double __X = Convert.ToDouble(__Row[__XColumn]);
+                    double __Y = Convert.ToDouble(__Row[__YColumn]);
                     aProjection?.ProjectGeometryPoint(ref __X, ref __Y);
                     __Shape = new Shape(new Coordinate(__X, __Y));
                 }
@@ -684,7 +890,18 @@ namespace storeeditor
                     IFeature __Feature = __ShapeFile.AddFeature(__Shape.ToGeometry());
                     foreach (DataColumn __Column in __Attributes)
                     {
-                        __Feature.DataRow[__Column.ColumnName] = __Row.IsNull(__Column) ? DBNull.Value : __Column.DataType == typeof(Guid) ? __Row[__Column].ToString() : __Row[__Column];
+                        if (__Row.IsNull(__Column))
+                        {
+                            __Feature.DataRow[__Column.ColumnName] = DBNull.Value;
+                        }
+                        else if (__Column.DataType == typeof(Guid))
+                        {
+                            __Feature.DataRow[__Column.ColumnName] = __Row[__Column].ToString();
+                        }
+                        else
+                        {
+                            __Feature.DataRow[__Column.ColumnName] = __Row[__Column];
+                        }
                     }
                 }
             }
@@ -857,7 +1074,9 @@ namespace storeeditor
                             {
                                 if (__Row.IsNull(__Dialog.XFieldName) || __Row.IsNull(__Dialog.YFieldName))
                                     continue;
-                                Proj4Net.Core.Coordinate __Point = __Projection.SourceToDest(Convert.ToDouble(__Row[__Dialog.XFieldName]), Convert.ToDouble(__Row[__Dialog.YFieldName]));
+                                double __X = Convert.ToDouble(__Row[__Dialog.XFieldName]);
+                                double __Y = Convert.ToDouble(__Row[__Dialog.YFieldName]);
+                                Proj4Net.Core.Coordinate __Point = __Projection.SourceToDest(__X, __Y);
                                 __Object[__Dialog.XFieldName] = __Point.X;
                                 __Object[__Dialog.YFieldName] = __Point.Y;
                             }
@@ -865,7 +1084,8 @@ namespace storeeditor
                             {
                                 if (__Row.IsNull(__Dialog.ShapeFieldName))
                                     continue;
-                                __Object[__Dialog.ShapeFieldName] = __Projection.ProjectGeometry(new TWDGeometry(__Row[__Dialog.ShapeFieldName].ToString())).GetJSON();
+                                TWDGeometry __Geometry = new TWDGeometry(__Row[__Dialog.ShapeFieldName].ToString());
+                                __Object[__Dialog.ShapeFieldName] = __Projection.ProjectGeometry(__Geometry).GetJSON();
                             }
                             __Rows.Add(__Object);
                         }
@@ -1095,9 +1315,15 @@ namespace storeeditor
         {
             if (Dataset is DataSetCollectionRest __DataSet)
             {
-                if (__DataSet.TotalCount == __DataSet.LoadedCount || MessageBoxes.ShowMessageBoxConfirm("The collection is not fully loaded, only loaded objects will be affected.\nOnly press OK if this was the intention..", "Collection not fully loaded", MessageBoxImage.Warning, MessageBoxResult.No))
+                bool __Affect = __DataSet.TotalCount == __DataSet.LoadedCount;
+                if (!__Affect)
                 {
-                    List<string> __Fields = fSchema.Values.Where(e => e.type == "complex:geometry" && __DataSet.Data.Columns.Contains(e.name)).Select(e => e.name).ToList();
+                    string __Question = "The collection is not fully loaded, only loaded objects will be affected.\nOnly press OK if this was the intention..";
+                    __Affect = MessageBoxes.ShowMessageBoxConfirm(__Question, "Collection not fully loaded", MessageBoxImage.Warning, MessageBoxResult.No);
+                }
+                if (__Affect)
+                {
+                    List<string> __Fields = GeometryFields(__DataSet.Data);
                     if (__Fields.Count > 0)
                     {
                         int __ProcessedCount = 0;
@@ -1129,10 +1355,16 @@ namespace storeeditor
                             }
                         }
                         SetRows(__Rows);
+                        string __Done = $"Done {aActionDescription} of {__ProcessedCount} geometries.\n";
+                        string __Reload = "Please reload the collection to view the changed values..";
                         if (__ErrorCount == 0)
-                            MessageBoxes.ShowMessageBoxInfo($"Done {aActionDescription} of {__ProcessedCount} geometries.\nPlease reload the collection to view the changed values..", "Reload collection");
+                        {
+                            MessageBoxes.ShowMessageBoxInfo(__Done + __Reload, "Reload collection");
+                        }
                         else
-                            MessageBoxes.ShowMessageBoxWarning($"Done {aActionDescription} of {__ProcessedCount} geometries.\n{__ErrorCount} geometries had errors processing.\nPlease reload the collection to view the changed values..", "Reload collection");
+                        {
+                            MessageBoxes.ShowMessageBoxWarning(__Done + $"{__ErrorCount} geometries had errors processing.\n" + __Reload, "Reload collection");
+                        }
                     }
                     else
                     {
@@ -1144,6 +1376,22 @@ namespace storeeditor
             {
                 MessageBoxes.ShowMessageBoxWarning("Please make sure the collection is loaded..", "Collection not loaded");
             }
+        }
+
+        /// <summary>
+        /// The names of the complex:geometry fields of the schema that aData has a column of.
+        /// </summary>
+        private List<string> GeometryFields(DataTable aData)
+        {
+            List<string> __Fields = new List<string>();
+            foreach (TWDSchemaEntry __Entry in fSchema.Values)
+            {
+                if (__Entry.type == "complex:geometry" && aData.Columns.Contains(__Entry.name))
+                {
+                    __Fields.Add(__Entry.name);
+                }
+            }
+            return __Fields;
         }
 
         public void MIReCalculateTimestamps()
@@ -1177,7 +1425,8 @@ namespace storeeditor
                             if (long.TryParse(__Line, out long __Reference))
                                 __References.Add(__Reference);
                         }
-                        if (MessageBoxes.ShowMessageBoxConfirm($"Remove {__References.Count} unique object IDs from {__DataSet.Data.Rows.Count} objects in collection?", "Remove objects", MessageBoxImage.Warning, MessageBoxResult.No))
+                        string __Question = $"Remove {__References.Count} unique object IDs from {__DataSet.Data.Rows.Count} objects in collection?";
+                        if (MessageBoxes.ShowMessageBoxConfirm(__Question, "Remove objects", MessageBoxImage.Warning, MessageBoxResult.No))
                         {
                             JArray __Removals = new JArray();
                             foreach (DataRow __Row in __DataSet.Data.Rows)
@@ -1895,7 +2144,7 @@ namespace storeeditor
             if (Dataset is DataSetCollectionRest __DataSet)
             {
                 JArray __Removals = new JArray();
-                List<string> __Fields = fSchema.Values.Where(e => e.type == "complex:geometry" && __DataSet.Data.Columns.Contains(e.name)).Select(e => e.name).ToList();
+                List<string> __Fields = GeometryFields(__DataSet.Data);
                 foreach (DataRow __Row in __DataSet.Data.Rows)
                 {
                     bool __Outside = false;
@@ -1908,7 +2157,8 @@ namespace storeeditor
                             __Outside |= !aExtent.Intersects(new TWDExtent(new TWDGeometry(__Row[__Field].ToString())));
                         }
                     }
-                    if (!__HasGeometry && __DataSet.Data.Columns.Contains("X") && __DataSet.Data.Columns.Contains("Y") && !__Row.IsNull("X") && !__Row.IsNull("Y"))
+                    if (!__HasGeometry && __DataSet.Data.Columns.Contains("X") && __DataSet.Data.Columns.Contains("Y")
+                        && !__Row.IsNull("X") && !__Row.IsNull("Y"))
                     {
                         __Outside = !aExtent.Contains(Convert.ToDouble(__Row["X"]), Convert.ToDouble(__Row["Y"]));
                     }
