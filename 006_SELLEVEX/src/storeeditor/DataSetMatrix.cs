@@ -45,7 +45,13 @@ namespace storeeditor
         protected readonly CancellationTokenSource fSummaryCanellationSource = new CancellationTokenSource();
         protected readonly SELLEVEX.Timer fRefreshTimer;
 
-        protected TextBox fInplaceEdit = new TextBox();
+        protected TextBox fInplaceEdit = new TextBox
+        {
+            MinWidth = 60,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
+            Visibility = Visibility.Collapsed
+        };
         protected MatrixField<T> fInplaceEditField;
         protected int fInplaceEditIndex = -1;
 
@@ -102,10 +108,11 @@ namespace storeeditor
 
         /// <summary>
         /// Draws the selected field in the image, scaled from its lowest (white) to its highest
-        /// (black) value.
+        /// (black) value; the text of the cell under the mouse is renewed, as sums may have come.
         /// </summary>
         public void Refresh()
         {
+            ToolTipOpening();
             MatrixField<T> field = SelectedField;
             if (field == null || Matrix.CountX == 0 || Matrix.CountY == 0)
             {
@@ -128,6 +135,9 @@ namespace storeeditor
         public void Loaded(Image aImage)
         {
             fImage = aImage;
+            // The edit box goes over the image shown now, in the panel that holds it.
+            (fInplaceEdit.Parent as Panel)?.Children.Remove(fInplaceEdit);
+            (aImage?.Parent as Panel)?.Children.Add(fInplaceEdit);
             Refresh();
         }
 
@@ -148,13 +158,53 @@ namespace storeeditor
             return x >= 0 && x < Matrix.CountX && y >= 0 && y < Matrix.CountY ? y * Matrix.CountX + x : -1;
         }
 
+        /// <summary>
+        /// The text of the tool tip and the top bar: the cell under the mouse, its value and the
+        /// sums of the selected fields over its row, its column and the whole matrix.
+        /// </summary>
         public void ToolTipOpening()
         {
             MatrixField<T> field = SelectedField;
-            if (field != null && fMouseIndex >= 0)
-                ToolTipText = $"{Matrix.index2y[fMouseIndex / Matrix.CountX]} -> {Matrix.index2x[fMouseIndex % Matrix.CountX]}: {GetValueOnIndexAsString(field.WDField, fMouseIndex)}";
+            if (field != null && fMouseIndex >= 0 && fMouseIndex < Matrix.DataSize)
+            {
+                int y = fMouseIndex / Matrix.CountX;
+                int x = fMouseIndex % Matrix.CountX;
+                string row = SummaryText(SummaryFieldsX, SummaryType.stX, y);
+                string column = SummaryText(SummaryFieldsY, SummaryType.stY, x);
+                string total = SummaryText(SummaryFieldsXY);
+                string value = GetValueOnIndexAsString(field.WDField, fMouseIndex);
+                ToolTipText = $"{Matrix.index2y[y]} -> {Matrix.index2x[x]}: {value}   row: {row}   column: {column}   total: {total}";
+            }
             else
                 ToolTipText = "";
+        }
+
+        /// <summary>
+        /// The sums of one row (stX) or column (stY); ones not there yet are queued, once, for
+        /// RunSummaryQueue, and show as "..." until they come.
+        /// </summary>
+        private string SummaryText(Dictionary<int, Tuple<string, double[]>> aSummaries, SummaryType aType, int aIndex)
+        {
+            Tuple<string, double[]> summary;
+            lock (aSummaries)
+                aSummaries.TryGetValue(aIndex, out summary);
+            if (summary == null)
+            {
+                lock (fSummaryQueue)
+                {
+                    if (!fSummaryQueue.Any(q => q.SummaryType == aType && q.Index == aIndex))
+                        fSummaryQueue.Add(new SummaryQueueEntry { SummaryType = aType, Index = aIndex });
+                }
+            }
+            return SummaryText(summary);
+        }
+
+        /// <summary>
+        /// The sums of the selected fields on one line, or "..." while not summed.
+        /// </summary>
+        private static string SummaryText(Tuple<string, double[]> aSummary)
+        {
+            return aSummary?.Item1.Trim().Replace('\n', ' ') ?? "...";
         }
 
         public void ToolTipClosing()
@@ -164,7 +214,14 @@ namespace storeeditor
         public void MouseMove(MouseEventArgs e)
         {
             if (fImage != null)
-                fMouseIndex = IndexAt(e.GetPosition(fImage));
+            {
+                int index = IndexAt(e.GetPosition(fImage));
+                if (index != fMouseIndex)
+                {
+                    fMouseIndex = index;
+                    ToolTipOpening();
+                }
+            }
         }
 
         public void MouseWheel(MouseWheelEventArgs e)
@@ -172,7 +229,9 @@ namespace storeeditor
         }
 
         /// <summary>
-        /// A double-click starts the in-place edit of the cell under the mouse.
+        /// A double-click starts the in-place edit of the cell under the mouse: the edit box shows
+        /// over the cell, kept inside the image, and takes the focus, so Enter and Escape reach
+        /// KeyDown through the view's Matrix_KeyDown.
         /// </summary>
         public void MouseDown(MouseButtonEventArgs e)
         {
@@ -185,6 +244,16 @@ namespace storeeditor
                     fInplaceEditField = field;
                     fInplaceEdit.Text = GetValueOnIndexAsString(field.WDField, fInplaceEditIndex);
                     ToolTipText = "edit: " + fInplaceEdit.Text;
+                    fInplaceEdit.Margin = new Thickness();
+                    fInplaceEdit.Visibility = Visibility.Visible;
+                    fInplaceEdit.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                    double left = fInplaceEditIndex % Matrix.CountX * fImage.ActualWidth / Matrix.CountX;
+                    double top = fInplaceEditIndex / Matrix.CountX * fImage.ActualHeight / Matrix.CountY;
+                    left = Math.Min(left, fImage.ActualWidth - fInplaceEdit.DesiredSize.Width);
+                    top = Math.Min(top, fImage.ActualHeight - fInplaceEdit.DesiredSize.Height);
+                    fInplaceEdit.Margin = new Thickness(Math.Max(0, left), Math.Max(0, top), 0, 0);
+                    fInplaceEdit.Focus();
+                    fInplaceEdit.SelectAll();
                 }
             }
         }
@@ -204,6 +273,7 @@ namespace storeeditor
             fInplaceEditField = null;
             fInplaceEditIndex = -1;
             fInplaceEdit.Text = "";
+            fInplaceEdit.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>
