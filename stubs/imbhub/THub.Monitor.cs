@@ -1,8 +1,8 @@
 // Stand-in for the hub's monitor side (IMB5ProtocolMonitor): a request for the whole state is
 // answered on the private event it names with the records of the hub's one listener, its
 // connections and its events; a close request ends that client's connection; a client that
-// connects or leaves is told on the monitor events. Counters (events, bytes, packets) are not
-// kept.
+// connects or leaves, or defines, subscribes, publishes, responds to an event or ends that, is
+// told on the monitor events. Counters (events, bytes, packets) are not kept.
 using System;
 using System.Collections.Generic;
 using SELLEVEX;
@@ -88,18 +88,48 @@ namespace imbhub
          lock (fEvents)
          {
             foreach (THubEvent lEvent in fEvents.Values)
-            {
-               lRecords.Add(TByteBuffer.BB_key_uint32(IMB5ProtocolMonitor.keyNewEvent, lEvent.ID));
-               lRecords.Add(TByteBuffer.BB_key_string(IMB5ProtocolMonitor.keyEventName, lEvent.Name));
-               foreach (THubClient lClient in lEvent.Subscribers)
-                  lRecords.Add(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyEventSubscriber, lClient.UniqueClientID));
-               foreach (THubClient lClient in lEvent.Publishers)
-                  lRecords.Add(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyEventPublisher, lClient.UniqueClientID));
-               foreach (THubClient lClient in lEvent.Responders)
-                  lRecords.Add(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyEventResponder, lClient.UniqueClientID));
-            }
+               lRecords.Add(MonitorEvent(lEvent));
          }
          return lRecords.Join();
+      }
+
+      /// <summary>
+      /// The records of one event: its id, its name, and its subscribers, publishers and
+      /// responders.
+      /// </summary>
+      private byte[] MonitorEvent(THubEvent aEvent)
+      {
+         TByteBuffers lRecords = new TByteBuffers(TByteBuffer.BB_key_uint32(IMB5ProtocolMonitor.keyNewEvent, aEvent.ID));
+         lRecords.Add(TByteBuffer.BB_key_string(IMB5ProtocolMonitor.keyEventName, aEvent.Name));
+         lock (fEvents)
+         {
+            foreach (THubClient lClient in aEvent.Subscribers)
+               lRecords.Add(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyEventSubscriber, lClient.UniqueClientID));
+            foreach (THubClient lClient in aEvent.Publishers)
+               lRecords.Add(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyEventPublisher, lClient.UniqueClientID));
+            foreach (THubClient lClient in aEvent.Responders)
+               lRecords.Add(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyEventResponder, lClient.UniqueClientID));
+         }
+         return lRecords.Join();
+      }
+
+      /// <summary>
+      /// Takes aClient off the subscribers, publishers or responders of aEvent, as the command
+      /// aCommand (unsubscribe, unpublish or unrespond) does, and gives the records that tell it:
+      /// the event selected and the client removed; none when aClient was not on. Called under
+      /// the lock of the events.
+      /// </summary>
+      private static byte[] MonitorEnd(THubEvent aEvent, THubClient aClient, uint aCommand)
+      {
+         (HashSet<THubClient> lClients, uint lKey) = aCommand switch
+         {
+            IMB5Protocol.cmdUnSubscribe => (aEvent.Subscribers, IMB5ProtocolMonitor.keyEventRemovedSubscriber),
+            IMB5Protocol.cmdUnPublish => (aEvent.Publishers, IMB5ProtocolMonitor.keyEventRemovedPublisher),
+            _ => (aEvent.Responders, IMB5ProtocolMonitor.keyEventRemovedResponder)
+         };
+         if (!lClients.Remove(aClient))
+            return Array.Empty<byte>();
+         return TByteBuffer.BB_join(TByteBuffer.BB_key_uint32(IMB5ProtocolMonitor.keyChangedEvent, aEvent.ID), TByteBuffer.BB_key_guid(lKey, aClient.UniqueClientID));
       }
 
       /// <summary>

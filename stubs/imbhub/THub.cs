@@ -467,6 +467,7 @@ namespace imbhub
                         aClient.Events[lEventID] = lEvent;
                         aClient.EventIDs[lEvent] = lEventID;
                      }
+                     SignalMonitor(MonitorEvent(lEvent));
                      break;
                   }
                case IMB5Protocol.cmdSubscribe:
@@ -514,39 +515,43 @@ namespace imbhub
                break;
             case IMB5Protocol.cmdRequest:
                HandleRequest(new TPendingRequest(aClient), aEvent, aRequestID, aPayloads.Count > 0 ? aPayloads[0] : Array.Empty<byte>());
+               return;
+            case IMB5Protocol.cmdPublish:
+            case IMB5Protocol.cmdRespond:
+               lock (fEvents)
+                  (aCommand == IMB5Protocol.cmdPublish ? aEvent.Publishers : aEvent.Responders).Add(aClient);
                break;
             default:
-               lock (fEvents)
                {
-                  switch (aCommand)
-                  {
-                     case IMB5Protocol.cmdUnSubscribe: aEvent.Subscribers.Remove(aClient); break;
-                     case IMB5Protocol.cmdPublish: aEvent.Publishers.Add(aClient); break;
-                     case IMB5Protocol.cmdUnPublish: aEvent.Publishers.Remove(aClient); break;
-                     case IMB5Protocol.cmdRespond: aEvent.Responders.Add(aClient); break;
-                     case IMB5Protocol.cmdUnRespond: aEvent.Responders.Remove(aClient); break;
-                  }
+                  byte[] lEnded;
+                  lock (fEvents)
+                     lEnded = MonitorEnd(aEvent, aClient, aCommand);
+                  if (lEnded.Length > 0)
+                     SignalMonitor(lEnded);
+                  return;
                }
-               break;
          }
+         // the monitors hear the event as it is now
+         SignalMonitor(MonitorEvent(aEvent));
       }
 
       /// <summary>
       /// Drops a client that left: its subscriptions, and its part in the requests it was to
-      /// answer; then "Clients" tells the others.
+      /// answer; then "Clients" tells the others, and the monitors hear the subscriptions,
+      /// publications and responders it ended and the connection removed.
       /// </summary>
       private void RemoveClient(THubClient aClient)
       {
          aClient.Close();
          lock (fClients)
             fClients.Remove(aClient);
+         TByteBuffers lEnded = new TByteBuffers();
          lock (fEvents)
          {
             foreach (THubEvent lEvent in fEvents.Values)
             {
-               lEvent.Subscribers.Remove(aClient);
-               lEvent.Publishers.Remove(aClient);
-               lEvent.Responders.Remove(aClient);
+               foreach (uint lCommand in new[] { IMB5Protocol.cmdUnSubscribe, IMB5Protocol.cmdUnPublish, IMB5Protocol.cmdUnRespond })
+                  lEnded.Add(MonitorEnd(lEvent, aClient, lCommand));
             }
          }
          List<Guid> lWaiting = new List<Guid>();
@@ -563,7 +568,8 @@ namespace imbhub
          if (aClient.UniqueClientID != Guid.Empty && !fStopped)
          {
             SignalClients(TByteBuffer.BB_join(TByteBuffer.BB_key_guid(keyClientRemoved, aClient.UniqueClientID), TByteBuffer.BB_key_int32(keyClientEvent, 1)));
-            SignalMonitor(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyRemovedConnection, aClient.UniqueClientID));
+            lEnded.Add(TByteBuffer.BB_key_guid(IMB5ProtocolMonitor.keyRemovedConnection, aClient.UniqueClientID));
+            SignalMonitor(lEnded.Join());
          }
       }
 

@@ -3,10 +3,11 @@ namespace SELLEVEX
    /// <summary>
    /// The hub's monitor: the requests a monitor signals on the hub's monitor event
    /// (TConnection.MonitorEventName), and the records the hub signals back, on the monitor event
-   /// when a client connects or leaves, and on the private event a request names with the whole
-   /// state. Keys are tag &lt;&lt; 3 | wire type, as in TByteBuffer; the record keys are the
-   /// numbers 008's TMonHub reads. A selector record (a new or removed listener, connection or
-   /// event, with its id) comes before the field records of what it selects.
+   /// when a client connects or leaves, or defines, subscribes, publishes, responds to an event
+   /// or ends that, and on the private event a request names with the whole state. Keys are
+   /// tag &lt;&lt; 3 | wire type, as in TByteBuffer; the record keys are the numbers 008's
+   /// TMonHub reads. A selector record (a new or removed listener, connection or event, or a
+   /// known event, with its id) comes before the field records of what it selects.
    /// </summary>
    public static class IMB5ProtocolMonitor
    {
@@ -38,6 +39,12 @@ namespace SELLEVEX
       public const uint keyEventSubscriber = 8442;
       public const uint keyEventPublisher = 8458;
       public const uint keyEventResponder = 8490;
+      // an event already known (hub event id, uint32), then the unique client ids (guids) that
+      // stopped subscribing, publishing or responding to it
+      public const uint keyChangedEvent = 8416;
+      public const uint keyEventRemovedSubscriber = 8450;
+      public const uint keyEventRemovedPublisher = 8466;
+      public const uint keyEventRemovedResponder = 8498;
 
       /// <summary>
       /// Asks the hub for its whole state, to be signalled on aPrivateEventName (relative to the
