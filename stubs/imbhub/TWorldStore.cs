@@ -21,7 +21,7 @@ namespace imbhub
    {
       public const uint FIRST_FREE_TAG = 32;
       // tags that collection payloads use: never given to a schema field
-      public static readonly HashSet<uint> ReservedTags = new HashSet<uint> { 4, 5, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 19, 27 };
+      public static readonly HashSet<uint> ReservedTags = new HashSet<uint> { 4, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 19, 27 };
 
       // per item kind: the key of a removed item, the keys of the requests that close it (0: none)
       // and the key of its name in a report

@@ -76,6 +76,36 @@ namespace SELLEVEX.Tests
       }
 
       [Fact]
+      public void TimestampGroupsAndClearedValuesReachOthers()
+      {
+         string lBin = NewBin();
+         TWDCollection<TItem> lWriter = Items(fHub.Connect(), lBin, out uint lKeyName);
+         Guid lID = Guid.NewGuid();
+         TItem lItem = lWriter.SetObject(lID);
+         lWriter.SetValue(lID, lKeyName, ref lItem.Name, "timed");
+         foreach (double lTimeStamp in new[] { 3.2, 4.5 })
+            lWriter.SetValue(lID, lWriter.Schema["Value"].key, ref lItem.Value, lTimeStamp * 2, lTimeStamp);
+         lWriter.Commit();
+         // a request on the writer's own connection comes back after its events reached the store
+         lWriter.InquireTimestamps(true);
+         TWDCollection<TItem> lReader = Items(fHub.Connect(), lBin, out _);
+         Assert.Equal(new[] { 3.2, 4.5 }, lReader.InquireTimestamps(true));
+
+         // the values of timestamp group 3 go, the others stay
+         lWriter.TruncateTimestamped(3);
+         lWriter.InquireTimestamps(true);
+         Assert.Equal(new[] { 4.5 }, lReader.InquireTimestamps(true));
+
+         // a cleared value is gone for others; its object stays
+         lWriter.SetNoValue(lID, lKeyName);
+         lWriter.Commit();
+         lWriter.InquireTimestamps(true);
+         TWDCollection<TItem> lLater = Items(fHub.Connect(), lBin, out _);
+         Assert.True(lLater.Inquire());
+         Assert.Equal("", lLater.Objects[lID].Name);
+      }
+
+      [Fact]
       public void KeyValueSetValuesAreSharedAndSurviveCSV()
       {
          string lBin = NewBin();

@@ -68,10 +68,11 @@ namespace SELLEVEX.Tests
          BlockingCollection<string> lSignals = Listen(fHub.Connect(), lSchema);
 
          Assert.True(Schema.RenameSchemaEntry(lEditor, lSchema, "A", "A2", lKeyA, "double", "o"));
-         Assert.Equal("90=A", Next(lSignals));
-         Assert.Equal(new[] { "98=A2", "130=double", "146=o", "160=" + lKeyA }, new[] { Next(lSignals), Next(lSignals), Next(lSignals), Next(lSignals) });
+         Assert.Equal($"{Schema.keyRemove}=A", Next(lSignals));
+         Assert.Equal(new[] { $"{IMB5ProtocolEntities.Name}=A2", $"{IMB5ProtocolEntities.Type}=double", $"{IMB5ProtocolEntities.Options}=o", $"{IMB5ProtocolEntities.Key}={lKeyA}" },
+                      new[] { Next(lSignals), Next(lSignals), Next(lSignals), Next(lSignals) });
          Assert.True(Schema.RemoveSchemaEntry(lEditor, lSchema, "B"));
-         Assert.Equal("90=B", Next(lSignals));
+         Assert.Equal($"{Schema.keyRemove}=B", Next(lSignals));
          Dictionary<string, TWDSchemaEntry> lFields = Read(lEditor, lSchema);
          Assert.Equal(new[] { "A2" }, lFields.Keys);
          Assert.Equal(lKeyA, lFields["A2"].key);

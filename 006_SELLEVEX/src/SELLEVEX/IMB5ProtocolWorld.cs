@@ -99,10 +99,10 @@ namespace SELLEVEX
       {
          TruncateCollection = keyTruncate,
          TruncateKeyValueSet = keyTruncate,
-         CloseCollection = (44 << 3) | TByteBuffer.wtLengthDelimited,
-         CompactAndClose = (45 << 3) | TByteBuffer.wtLengthDelimited,
+         CloseCollection = (31 << 3) | TByteBuffer.wtLengthDelimited,
+         CompactAndClose = (29 << 3) | TByteBuffer.wtLengthDelimited,
          CloseMatrix = (32 << 3) | TByteBuffer.wtLengthDelimited,
-         DeleteBin = (46 << 3) | TByteBuffer.wtLengthDelimited
+         DeleteBin = (31 << 3) | TByteBuffer.wtLengthDelimited
       }
 
       #region event names

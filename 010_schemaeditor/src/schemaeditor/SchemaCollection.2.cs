@@ -158,12 +158,12 @@ namespace schemaeditor {
               break;
             }
 
-          case IMB5ProtocolEntities.Options: {// options
+          case 138: {// options
               lOptions = aBuffer.BB_read_string();
               break;
             }
 
-          case IMB5ProtocolEntities.Key: { // key
+          case 120: { // key
               uint lKey = aBuffer.BB_read_uint32();
 
               fDispatcher.BeginInvoke(() => {
