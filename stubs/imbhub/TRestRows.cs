@@ -133,8 +133,9 @@ namespace imbhub
 
       /// <summary>
       /// A collection payload that sets the rows: per row its id ("id", a new one when missing),
-      /// the timestamp when given, then its fields; a null value removes the field, a row with
-      /// "noid" removes that object. aField gives the schema field of a name (made when new).
+      /// the timestamp when given, then its fields; a null value, or an empty text for a field
+      /// that is no string, removes the field, a row with "noid" removes that object. aField
+      /// gives the schema field of a name (made when new).
       /// </summary>
       public static byte[] RowsToPayload(IEnumerable<JObject> aRows, double aTimeStamp, Func<string, JToken, TWDSchemaEntry> aField)
       {
@@ -155,7 +156,8 @@ namespace imbhub
                if (lProperty.Name == ID)
                   continue;
                TWDSchemaEntry lField = aField(lProperty.Name, lProperty.Value);
-               if (lProperty.Value.Type == JTokenType.Null)
+               bool lEmptyText = lProperty.Value.Type == JTokenType.String && (string)lProperty.Value! == "";
+               if (lProperty.Value.Type == JTokenType.Null || (lEmptyText && !lField.type.Equals("string", StringComparison.OrdinalIgnoreCase)))
                   lPayload.Add(TByteBuffer.BB_key_uint32(IMB5ProtocolEntities.NoValue, lField.key));
                else
                {

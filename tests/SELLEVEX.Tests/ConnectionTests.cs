@@ -31,14 +31,17 @@ namespace SELLEVEX.Tests
          TConnection lLeaver = fHub.Connect();
          BlockingCollection<string> lReceived = new BlockingCollection<string>();
          BlockingCollection<string> lLeft = new BlockingCollection<string>();
-         lReceiver.EventEntry("test.event").Subscribe().OnEvent += (e, b) => lReceived.Add(e.EventName + ":" + b.BB_read_string());
+         TEventEntry lReceiverEntry = lReceiver.EventEntry("test.event").Subscribe();
+         lReceiverEntry.OnEvent += (e, b) => lReceived.Add(e.EventName + ":" + b.BB_read_string());
+         // the hub knows names in any case: so does the connection, one entry to a name
+         Assert.Same(lReceiverEntry, lReceiver.EventEntry("TEST.Event"));
          TEventEntry lLeaverEntry = lLeaver.EventEntry("test.event").Subscribe();
          lLeaverEntry.OnEvent += (e, b) => lLeft.Add(b.BB_read_string());
          lLeaverEntry.UnSubscribe();
          // the unsubscribe travels on its own connection: a request on it comes back after it
          lLeaver.EventEntry("nobody").Request(new byte[0], out _);
          lReceiver.EventEntry("test.nobody").Request(new byte[0], out _);
-         lSender.EventEntry("test.event").SignalEvent(TByteBuffer.BB_string("hello"));
+         lSender.EventEntry("Test.Event").SignalEvent(TByteBuffer.BB_string("hello"));
          Assert.Equal("test.event:hello", Wait(lReceived));
          Assert.False(lLeft.TryTake(out _, 300));
       }
@@ -62,6 +65,8 @@ namespace SELLEVEX.Tests
 
          lRequester.EventEntry("test.nobody").Request(new byte[0], out lResult, 5);
          Assert.Equal(TRequest.reNoResponders, lResult);
+         // a string request that is not answered gives no lines at all
+         Assert.Null(lRequester.EventEntry("test.nobody").RequestString());
 
          // a request made in an event handler, on the reader thread, is refused at once
          BlockingCollection<int> lInHandler = new BlockingCollection<int>();

@@ -88,6 +88,8 @@ namespace SELLEVEX.Tests
 
          Assert.True(lApi.CollectionSet(lBin, lCollection, new JArray(
             new JObject { ["id"] = lIDs[0].ToString(), ["Name"] = "edited", ["SHAPE"] = lReversed.GetJSON() },
+            // "Clear values" on a number column sends its cleared cell as an empty text
+            new JObject { ["id"] = lIDs[1].ToString(), ["Value"] = "" },
             new JObject { ["noid"] = lIDs[2].ToString() })));
 
          JArray lRows = Rows(lApi, lBin, lCollection);
@@ -96,6 +98,8 @@ namespace SELLEVEX.Tests
          Assert.Equal("edited", (string?)lEdited["Name"]);
          Assert.Equal(0.5, (double)lEdited["Value"]!);
          Assert.Equal(lReversed.GetJSON(), new TWDGeometry(lEdited["SHAPE"]!.ToString()).GetJSON());
+         JObject lCleared = lRows.OfType<JObject>().Single((r) => (string?)r["id"] == lIDs[1].ToString());
+         Assert.Equal(("object1", null), ((string?)lCleared["Name"], lCleared["Value"]));
          Assert.DoesNotContain(lRows, (r) => (string?)r["id"] == lIDs[2].ToString());
          Assert.True(lApi.Logout());
       }

@@ -162,11 +162,12 @@ namespace mccontrol
 								case 0:
 								case 1:
 									// Unloaded or loaded
-									fBinSelectionNode.AddBin(aBinName);
+									// (in lower case, as BinStates gives the bins at connect: one bin, one node)
+									fBinSelectionNode.AddBin(aBinName.ToLower());
 									break;
 								case -1:
 									// Deleted
-									fBinSelectionNode.RemoveBin(aBinName);
+									fBinSelectionNode.RemoveBin(aBinName.ToLower());
 									break;
 							}
 						});

@@ -38,7 +38,7 @@ namespace SELLEVEX
 
       private readonly object fEntriesLock = new object();
       private readonly object fWriteLock = new object();
-      private readonly Dictionary<string, TEventEntry> fEventEntries = new Dictionary<string, TEventEntry>();
+      private readonly Dictionary<string, TEventEntry> fEventEntries = new Dictionary<string, TEventEntry>(StringComparer.OrdinalIgnoreCase);
       private readonly Dictionary<uint, TEventEntry> fEventEntriesByID = new Dictionary<uint, TEventEntry>();
       private uint fLastEventID = 0;
       private readonly Dictionary<Guid, TPendingRequest> fRequests = new Dictionary<Guid, TPendingRequest>();

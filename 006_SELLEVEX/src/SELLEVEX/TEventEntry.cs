@@ -218,13 +218,15 @@ namespace SELLEVEX
 
       /// <summary>
       /// Sends a string request, answered by a responder's OnStringRequest; returns the lines of
-      /// the answers.
+      /// the answers, or null when the request did not succeed.
       /// </summary>
-      public List<string> RequestString(string aRequest = "", int aTimeoutSeconds = 15)
+      public List<string>? RequestString(string aRequest = "", int aTimeoutSeconds = 15)
       {
          List<string> lLines = new List<string>();
          TByteBuffers lResponses = Request(TByteBuffer.BB_key_string(keyStringRequest, aRequest), out int lResult, aTimeoutSeconds);
-         if (lResult == TRequest.reOK)
+         if (lResult != TRequest.reOK)
+            return null;
+         else
          {
             foreach (byte[] lResponse in lResponses.Buffers)
             {
