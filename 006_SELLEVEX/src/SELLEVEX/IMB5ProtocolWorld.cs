@@ -309,27 +309,12 @@ namespace SELLEVEX
       }
 
       /// <summary>
-      /// The names of all schemas, sorted.
+      /// The names of all schemas (Schema.InquireSchemaCollectionNames), sorted; none when the
+      /// store does not answer.
       /// </summary>
       public static string[] SchemasReadSorted(TConnection aConnection)
       {
-         List<string> lNames = new List<string>();
-         TByteBuffers lResponses = aConnection.EventEntry(SchemaDomain).Request(Inquire(), out int lResult);
-         if (lResult == TRequest.reOK)
-         {
-            foreach (byte[] lResponse in lResponses.Buffers)
-            {
-               TByteBuffer lBuffer = new TByteBuffer(lResponse);
-               while (lBuffer.Remaining > 0)
-               {
-                  uint lKey = lBuffer.BB_read_uint32();
-                  if (lKey == keySchemaName)
-                     lNames.Add(lBuffer.BB_read_string());
-                  else
-                     lBuffer.BB_read_skip(lKey);
-               }
-            }
-         }
+         List<string> lNames = new List<string>(Schema.InquireSchemaCollectionNames(aConnection) ?? new List<string>());
          lNames.Sort(StringComparer.OrdinalIgnoreCase);
          return lNames.ToArray();
       }
