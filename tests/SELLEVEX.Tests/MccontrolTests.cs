@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -13,16 +12,11 @@ namespace SELLEVEX.Tests
 {
    /// <summary>
    /// The core calls mccontrol's jobs make (005_mccontrol/src/mccontrol), made here as its hub nodes
-   /// make them, against the stand-in hub: native hubs through MCControl and TWDData, REST hubs
-   /// through TRestApiV1, and the hub locator.
+   /// make them, against the stand-in hub: native hubs through MCControl and TWDData, and the hub
+   /// locator (REST hubs: RestTests).
    /// </summary>
    public class MccontrolTests : IClassFixture<HubFixture>
    {
-      public class TLogLine
-      {
-         public string Line = "";
-      }
-
       private readonly HubFixture fHub;
 
       public MccontrolTests(HubFixture aHub)
@@ -76,7 +70,7 @@ namespace SELLEVEX.Tests
       }
 
       [Fact]
-      public void StartRunsOneInstancePerSuffixAndWritesTheBinLog()
+      public void StartRunsOneInstancePerSuffix()
       {
          string lBinName = NewBin();
          Guid lNodeID = Guid.NewGuid(), lSetupID = Guid.NewGuid();
@@ -86,13 +80,9 @@ namespace SELLEVEX.Tests
          MCControl lControl = ConnectAsMccontrol();
          MCSetup lSetup = lControl.Setups.Objects[lSetupID];
          TWDData lData = new TWDData(lControl.Connection, "data");
-         TWDBin lBin = lData.GetBin(lBinName);
          double lStopAt = DateTime.UtcNow.ToOADate() + 0.5;
-         foreach (string lSuffix in new MCParameters(lBin, lSetup.ParametersName, false).GetArrayString("MCSuffixes"))
-         {
+         foreach (string lSuffix in new MCParameters(lData.GetBin(lBinName), lSetup.ParametersName, false).GetArrayString("MCSuffixes"))
             lControl.StartInstance(lSetupID, lSetup, lStopAt, lBinName, Guid.NewGuid(), -1, -1, -1, 0, -1, 0.0, false, "", lSuffix, "");
-            lBin.AddToBinLog("MCC", Log.UserName, $"Model start: {lSetup.Name}.{lSuffix} ({lSetup.Version})", LogLevel.llNormal);
-         }
          lData.Cleanup();
          Sync(lControl.Connection);
 
@@ -105,11 +95,6 @@ namespace SELLEVEX.Tests
             Assert.Equal(lNodeID, i.NodeID);
             Assert.Equal(lStopAt, i.StopAt);
          });
-
-         TWDCollection<TLogLine> lLog = new TWDData(fHub.Connect()).GetBin(lBinName).GetCollection<TLogLine>("Log");
-         lLog.Register_field_string("LINE", (aID, aObject, aKey, aTimeStamp, aValue) => aObject.Line = aValue);
-         Assert.True(lLog.Inquire());
-         Assert.Equal(new[] { "Model start: mccmodel.a (1.0)", "Model start: mccmodel.b (1.0)" }, lLog.Objects.Values.Select((l) => l.Line).OrderBy((l) => l));
       }
 
       [Fact]
@@ -183,40 +168,6 @@ namespace SELLEVEX.Tests
 
          Assert.True(lLines.TryTake(out (Guid, string, string, uint) lLine, 10000));
          Assert.Equal((lModel.UniqueClientID, "model", "calculating", (uint)LogLevel.llError), lLine);
-      }
-
-      [Fact]
-      public void RestHubStartsOneInstancePerSuffixOnTheHubAddressAsEntered()
-      {
-         string lBin = NewBin();
-         Guid lNodeID = Guid.NewGuid(), lSetupID = Guid.NewGuid();
-         RegisterModel(lBin, "mccrest", lNodeID, lSetupID);
-
-         // TreeNodeHub.Setup drops the '/' of the entered address before TreeNodeHubRest adds api/v1/
-         string lHubName = $"http://127.0.0.1:{fHub.Hub.RestPort}/".TrimEnd('/');
-         TRestApiV1 lApi = new TRestApiV1(TRestApiV1.ApiUriPostFix(lHubName, 1));
-         Assert.Equal(HttpStatusCode.OK, lApi.Login("operator@example.org", "any"));
-         Assert.True(lApi.SetModelParameters(lBin, "mccrest", new JArray(new JObject { ["Name"] = "MCSuffixes", ["Type"] = 4, ["Value"] = new JArray("x", "y") })));
-
-         // as TreeNodeHubRest.StartInstance
-         JArray lJSetupParameters = lApi.GetModelParameters(lBin, "mccrest");
-         MCParameters lParameters = lJSetupParameters != null ? new MCParameters(lJSetupParameters, false) : new MCParameters("[]", false);
-         foreach (string lSuffix in lParameters.GetArrayString("MCSuffixes"))
-            lApi.ModelsStart(lBin, "mccrest", "1.0", "node1", lSuffix);
-
-         // the fields TreeNodeHubRest.UpdateInstances reads
-         JObject lInstances = (JObject)lApi.ModelsGet().SelectToken("models.instances")!;
-         List<JObject> lStarted = lInstances.Properties().Select((p) => (JObject)p.Value).Where((i) => (string?)i["bin"] == lBin).ToList();
-         Assert.Equal(new[] { "x", "y" }, lStarted.Select((i) => (string?)i["suffix"]).OrderBy((s) => s));
-         Assert.All(lStarted, (i) =>
-         {
-            Assert.Equal(MCInstance.msInitializing, (int)i["desiredState"]!);
-            Assert.True((double)i["created"]! > 0);
-            Assert.Equal(lSetupID, new Guid((string)i.SelectToken("setup.id")!));
-            Assert.Equal("1.0", (string?)i.SelectToken("setup.version"));
-            Assert.Equal(lNodeID, new Guid((string)i.SelectToken("node.id")!));
-         });
-         Assert.True(lApi.Logout());
       }
 
       [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using SELLEVEX;
 using Xunit;
 
@@ -32,11 +33,24 @@ namespace SELLEVEX.Tests
          return lControl.FindGroup(aBin, 0)?.Item2;
       }
 
+      /// <summary>
+      /// Waits until aControl shows the bin's instance busy (aBusy) or no longer busy.
+      /// </summary>
+      private static void WaitForInstance(MCControl aControl, string aBin, bool aBusy)
+      {
+         Stopwatch lWatch = Stopwatch.StartNew();
+         while ((aControl.CountInstancesOnBin(aBin, MCInstance.msBusy) > 0) != aBusy)
+         {
+            Assert.True(lWatch.ElapsedMilliseconds < 30000, "the model did not become " + (aBusy ? "busy" : "ready"));
+            Thread.Sleep(20);
+         }
+      }
+
       [Fact]
-      public void DumpStateGroupsAndStopTheExampleModel()
+      public void DumpStateGroupsWaitForReadyAndStopTheExampleModel()
       {
          string lBin = "mcmon" + Guid.NewGuid().ToString("N").Substring(0, 6);
-         using Process lModel = Programs.Start("model", "-RemoteURI=" + fHub.URI, "-Bin=" + lBin, "-Docker", "-CalcSeconds=1");
+         using Process lModel = Programs.Start("model", "-RemoteURI=" + fHub.URI, "-Bin=" + lBin, "-Docker", "-CalcSeconds=4");
          try
          {
             Assert.Equal(0, Mcmon(out string lOutput, "-w1:" + lBin, "-wt:60000"));
@@ -44,10 +58,24 @@ namespace SELLEVEX.Tests
             Assert.Contains("example-model*", lOutput);
             Assert.Contains("bin:          " + lBin, lOutput);
 
+            // the model's first calculation, at its start
+            MCControl lControl = new MCControl(fHub.Connect());
+            lControl.Inquire();
+            WaitForInstance(lControl, lBin, true);
+            WaitForInstance(lControl, lBin, false);
+
             Assert.Equal(0, Mcmon(out lOutput, "-sgl:" + lBin));
             Assert.Equal(MCGroup.gsLock, Group0(lBin)!.State);
+            // the unlock makes the model calculate again: -wr returns when it is ready again
             Assert.Equal(0, Mcmon(out lOutput, "-sgu:" + lBin));
             Assert.Equal(MCGroup.gsIdle, Group0(lBin)!.State);
+            WaitForInstance(lControl, lBin, true);
+            Assert.Equal(0, Mcmon(out lOutput, "-wr:" + lBin, "-wt:60000"));
+            Assert.Equal(0, lControl.CountInstancesOnBin(lBin, MCInstance.msBusy));
+            // -wsr unlocks a locked group itself, and returns once the model has been busy and is ready
+            Assert.Equal(0, Mcmon(out lOutput, "-sgl:" + lBin));
+            Assert.Equal(0, Mcmon(out lOutput, "-wsr:" + lBin, "-wt:60000"));
+            Assert.Equal((MCGroup.gsIdle, 0), (Group0(lBin)!.State, lControl.CountInstancesOnBin(lBin, MCInstance.msBusy)));
             Assert.Equal(0, Mcmon(out lOutput, "-sgd:" + lBin));
             Assert.Null(Group0(lBin));
 

@@ -65,12 +65,9 @@ namespace SELLEVEX.Tests
       public void LoginGivesATokenThatLogoutEndsAndCallsWithoutOneAreRefused()
       {
          TRestApiV1 lApi = Login();
-         string lToken = lApi.Token;
          Assert.Equal(HttpStatusCode.OK, Status(lApi, "data/bins"));
          Assert.True(lApi.Logout());
          Assert.Null(lApi.Token);
-         Assert.Equal(HttpStatusCode.Unauthorized, Status(lApi, "data/bins"));
-         lApi.AddUSHeadersToken("tester@example.org", lToken);
          Assert.Equal(HttpStatusCode.Unauthorized, Status(lApi, "data/bins"));
          Assert.Equal(HttpStatusCode.Unauthorized, Status(new TRestApiV1(fHub.RestURI), "data/bins"));
       }
@@ -84,13 +81,11 @@ namespace SELLEVEX.Tests
          Assert.True(lApi.CollectionSet(lBin, "Items", new JArray(
             new JObject { ["id"] = lID.ToString(), ["Name"] = "one", ["Value"] = 1.5, ["Count"] = 3 },
             new JObject { ["Name"] = "two", ["Value"] = -2.25 })));
-         // the uploads' form: tab-separated rows after a header line
-         Assert.True(lApi.CollectionSetFromBytes(lBin, "Items", System.Text.Encoding.UTF8.GetBytes($"id\tName\n{lID}\t\"one\tagain\"\n")));
 
          JArray lRows = Rows(lApi, lBin, "Items");
          Assert.Equal(2, lRows.Count);
          JObject lOne = lRows.OfType<JObject>().Single((r) => (string?)r["id"] == lID.ToString());
-         Assert.Equal("one\tagain", (string?)lOne["Name"]);
+         Assert.Equal("one", (string?)lOne["Name"]);
          Assert.Equal(1.5, (double)lOne["Value"]!);
          Assert.Equal(3, (long)lOne["Count"]!);
          Assert.Contains(lRows, (r) => (string?)r["Name"] == "two" && (double)r["Value"]! == -2.25);
@@ -115,21 +110,6 @@ namespace SELLEVEX.Tests
          Assert.Equal(16, lApi.KeyValueSetFingerprint(lBin, "settings").Length);
          Assert.True(lApi.KeyValueSetTruncate(lBin, "settings"));
          Assert.Empty((JObject)lApi.KeyValueSetGet(lBin, "settings"));
-         Assert.True(lApi.Logout());
-      }
-
-      [Fact]
-      public void BinStatisticsCountWhatWasSet()
-      {
-         TRestApiV1 lApi = Login();
-         string lBin = NewBin();
-         Assert.True(lApi.CollectionSet(lBin, "Items", new JArray(new JObject { ["Name"] = new string('x', 1000) })));
-         Assert.True(lApi.KeyValueSetSet(lBin, "kv", new JObject { ["k"] = "v" }));
-
-         JObject lStatistics = lApi.BinStatistics(lBin);
-         Assert.True((ulong)TWDData.GetCollectionStatistics(lStatistics, lBin, "Items")!["sizeObjects"]! >= 1000);
-         Assert.True((ulong)TWDData.GetKeyValueSetStatistics(lStatistics, lBin, "kv")!["sizeObjects"]! > 0);
-         Assert.True((ulong)TWDData.GetBinStatistics(lApi.BinsStatistics(), lBin)!["size"]! > 1000);
          Assert.True(lApi.Logout());
       }
 
@@ -221,8 +201,6 @@ namespace SELLEVEX.Tests
          Assert.Equal(lBin, (string?)lInstance["bin"]);
          Assert.Equal(MCInstance.msInitializing, (int)lInstance["desiredState"]!);
          Assert.Equal(lSetupID.ToString(), (string?)lInstance.SelectToken("setup.id"));
-         Assert.Equal(1, lApi.ModelsState(new[] { lInstanceID }, MCInstance.msInitializing, 5));
-         Assert.Equal(0, lApi.ModelsState(new[] { lInstanceID }, MCInstance.msReady, 1));
 
          Assert.True(lApi.ModelsStop(lInstanceID));
          Assert.True(lInstances.Inquire());

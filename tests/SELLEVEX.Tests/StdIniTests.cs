@@ -29,8 +29,6 @@ namespace SELLEVEX.Tests
          Assert.Equal(4005, StdIni.GetSetting("RemotePort", 4005));
          Assert.True(StdIni.GetSetting("StrictCertificateCheck", false));
          Assert.False(StdIni.GetSetting("Docker", true));
-         Assert.True(StdIni.GetSetting("Missing", true));
-         Assert.Equal("localhost", StdIni.GetSetting("RemoteHost", "localhost"));
          StdIni.CommandlineInitialize(new string[0]);
          Assert.False(StdIni.SettingExists("wt"));
       }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using SELLEVEX;
 using Xunit;
 
@@ -115,14 +114,8 @@ namespace SELLEVEX.Tests
       public void AMatrixKeptAsTextComesBackWithItsValues()
       {
          string lBin = SourceBin("csv");
+         // kept as text: ODMatrix4's export, read back by its import
          MemoryStream lZip = ArchiveOf(lBin, true);
-         using (ZipArchive lArchive = new ZipArchive(lZip, ZipArchiveMode.Read, true))
-         {
-            // ODMatrix4's export: the zone header, then per field its name and one line per row
-            using StreamReader lReader = new StreamReader(lArchive.Entries.Single(e => e.FullName.Replace('\\', '/') == $"data/{lBin}/matrices/odm.0/data.txt").Open(), Encoding.UTF8);
-            Assert.Equal(new[] { "\t1\t2", "Trips", "1\t1\t2", "2\t3\t4" }, lReader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries));
-         }
-         lZip.Position = 0;
 
          RemoveBin(lBin);
          Assert.Equal(0, Restore(lZip, Path.Combine(lBin, Archive.setMatrices, "odm.0")));

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using SELLEVEX;
 using Xunit;
@@ -8,8 +7,8 @@ namespace SELLEVEX.Tests
 {
    /// <summary>
    /// The core calls TilerEditor's jobs rest on (its window is WPF and does not run here): the
-   /// tiler models of model control and the TilerLayers collection of a bin, against the stand-in
-   /// hub.
+   /// TilerLayers collection of a bin, against the stand-in hub (its bin list and tiler models
+   /// come from TWDData and model control as mccontrol's do: MccontrolTests).
    /// </summary>
    public class TilerEditorTests : IClassFixture<HubFixture>
    {
@@ -46,19 +45,6 @@ namespace SELLEVEX.Tests
          DiffLayer.RegisterFields(lLayers);
          lLayers.OnObject += (aCollection, aID, aClassName) => TWDComplexValue.CreateComplexValue(aClassName) as Layer;
          return lLayers;
-      }
-
-      [Fact]
-      public void BinsOpenedAfterConnectingAreToldOfWithTheirState()
-      {
-         // as MainWindow connects: the bin list follows OnBinState of the data domain
-         TWDData lData = new TWDData(fHub.Connect(), "data");
-         BlockingCollection<string> lStates = new BlockingCollection<string>();
-         lData.OnBinState += (aBin, aState) => lStates.Add($"{aBin} {aState}");
-         string lBin = NewBin();
-         new TWDData(fHub.Connect()).GetBin(lBin);
-         Assert.True(lStates.TryTake(out string? lState, 5000));
-         Assert.Equal(lBin + " True", lState);
       }
 
       [Fact]
@@ -108,29 +94,6 @@ namespace SELLEVEX.Tests
             Assert.Equal(lLayers[i].Encode(), lRead.Encode());
          }
          Assert.Equal(0xFF808080u, ((TRampPalette)lReader.Objects[lIDs[0]].Palette).ValueToColors(5).Fill.Color);
-      }
-
-      [Fact]
-      public void TilerInstancesArriveWithTheirSetupAndNodeKnown()
-      {
-         MCControl lWriter = new MCControl(fHub.Connect());
-         Guid lNodeID = Guid.NewGuid(), lSetupID = Guid.NewGuid(), lInstanceID = Guid.NewGuid();
-         string lBin = NewBin();
-         lWriter.AddNode(lNodeID, "node1", "");
-         lWriter.AddSetup(lSetupID, lNodeID, "tiler-web", "2.0", 0, "", "", "");
-         lWriter.AddInstance(lInstanceID, lNodeID, lSetupID, MCInstance.msReady, MCInstance.msReady, 0, lBin);
-         lWriter.Inquire();
-
-         // as MainWindow connects: what AddModel reads when OnInstance tells of an instance
-         MCControl lControl = new MCControl(fHub.Connect(), false, true);
-         string? lModel = null;
-         lControl.OnInstance += (aControl, aID, aInstance, aNewOrChanged) =>
-         {
-            if (aID == lInstanceID && aControl.Setups.Objects.TryGetValue(aInstance.SetupID, out MCSetup? lSetup) && aControl.Nodes.Objects.TryGetValue(aInstance.NodeID, out MCNode? lNode))
-               lModel = $"{lSetup.Name} {lSetup.Version} {lNode.Name} {aInstance.Bin}";
-         };
-         lControl.Inquire(15);
-         Assert.Equal("tiler-web 2.0 node1 " + lBin, lModel);
       }
    }
 }

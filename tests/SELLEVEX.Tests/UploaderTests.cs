@@ -50,6 +50,8 @@ namespace SELLEVEX.Tests
       {
          string lSource = SourceBin(), lCopy = StoreData.Bin("dst");
          Upload("/bin=" + lSource, "/dstbin=" + lCopy);
+         // the destination bin is unloaded at the end
+         Assert.False(new TWDData(fConnection).BinStates[lCopy.ToLower()]);
          Assert.Equal(Fingerprints(lSource), Fingerprints(lCopy));
          Assert.NotEqual("0000000000000000", Fingerprints(lCopy).Item1);
       }
