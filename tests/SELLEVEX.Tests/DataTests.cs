@@ -31,7 +31,7 @@ namespace SELLEVEX.Tests
          return "bin" + Guid.NewGuid().ToString("N").Substring(0, 8);
       }
 
-      private static TWDCollection<TItem> Items(TConnection aConnection, string aBin, out uint aKeyName)
+      internal static TWDCollection<TItem> Items(TConnection aConnection, string aBin, out uint aKeyName)
       {
          TWDCollection<TItem> lItems = new TWDData(aConnection).GetBin(aBin).GetCollection<TItem>("Items");
          aKeyName = lItems.Register_field_string("Name", (aID, aObject, aKey, aTimeStamp, aValue) => aObject.Name = aValue);

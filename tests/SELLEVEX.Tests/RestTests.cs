@@ -14,12 +14,6 @@ namespace SELLEVEX.Tests
    /// </summary>
    public class RestTests : IClassFixture<HubFixture>
    {
-      public class TItem
-      {
-         public string Name = "";
-         public double Value;
-      }
-
       private readonly HubFixture fHub;
 
       public RestTests(HubFixture aHub)
@@ -46,19 +40,11 @@ namespace SELLEVEX.Tests
          return lStatus;
       }
 
-      private static JArray Rows(TRestApiV1 aApi, string aBin, string aCollection)
+      internal static JArray Rows(TRestApiV1 aApi, string aBin, string aCollection)
       {
          using Stream lStream = aApi.CollectionGet(aBin, aCollection);
          lStream.Position = 0;
          return JArray.Parse(new StreamReader(lStream).ReadToEnd());
-      }
-
-      private static TWDCollection<TItem> Items(TConnection aConnection, string aBin)
-      {
-         TWDCollection<TItem> lItems = new TWDData(aConnection).GetBin(aBin).GetCollection<TItem>("Items");
-         lItems.Register_field_string("Name", (aID, aObject, aKey, aTimeStamp, aValue) => aObject.Name = aValue);
-         lItems.Register_field_double("Value", (aID, aObject, aKey, aTimeStamp, aValue) => aObject.Value = aValue);
-         return lItems;
       }
 
       [Fact]
@@ -143,9 +129,9 @@ namespace SELLEVEX.Tests
          TRestApiV1 lApi = Login();
          string lBin = NewBin();
          TConnection lConnection = fHub.Connect();
-         TWDCollection<TItem> lItems = Items(lConnection, lBin);
+         TWDCollection<DataTests.TItem> lItems = DataTests.Items(lConnection, lBin, out _);
          Guid lNativeID = Guid.NewGuid();
-         TItem lItem = lItems.SetObject(lNativeID);
+         DataTests.TItem lItem = lItems.SetObject(lNativeID);
          lItems.SetValue(lNativeID, lItems.Schema["Name"].key, ref lItem.Name, "native");
          lItems.SetValue(lNativeID, lItems.Schema["Value"].key, ref lItem.Value, 4.5);
          lItems.Commit();
@@ -161,7 +147,7 @@ namespace SELLEVEX.Tests
 
          Guid lRestID = Guid.NewGuid();
          Assert.True(lApi.CollectionSet(lBin, "Items", new JArray(new JObject { ["id"] = lRestID.ToString(), ["Name"] = "rest", ["Value"] = 0.25 })));
-         TWDCollection<TItem> lReader = Items(fHub.Connect(), lBin);
+         TWDCollection<DataTests.TItem> lReader = DataTests.Items(fHub.Connect(), lBin, out _);
          Assert.True(lReader.Inquire());
          Assert.Equal("rest", lReader.Objects[lRestID].Name);
          Assert.Equal(0.25, lReader.Objects[lRestID].Value);

@@ -29,13 +29,6 @@ namespace SELLEVEX.Tests
          return lApi;
       }
 
-      private static JArray Rows(TRestApiV1 aApi, string aBin, string aCollection)
-      {
-         using Stream lStream = aApi.CollectionGet(aBin, aCollection);
-         lStream.Position = 0;
-         return JArray.Parse(new StreamReader(lStream).ReadToEnd());
-      }
-
       /// <summary>
       /// Three objects (Name, Value, SHAPE) in collection aCollection of bin aBin; their ids.
       /// </summary>
@@ -83,7 +76,7 @@ namespace SELLEVEX.Tests
          TRestApiV1 lApi = Login();
          string lBin = StoreData.Bin("editor"), lCollection = StoreData.Bin("parcels");
          Guid[] lIDs = SetObjects(lApi, lBin, lCollection);
-         TWDGeometry lReversed = new TWDGeometry((string)Rows(lApi, lBin, lCollection).Single((r) => (string?)r["id"] == lIDs[0].ToString())["SHAPE"]!.ToString());
+         TWDGeometry lReversed = new TWDGeometry((string)RestTests.Rows(lApi, lBin, lCollection).Single((r) => (string?)r["id"] == lIDs[0].ToString())["SHAPE"]!.ToString());
          lReversed.Reverse();
 
          Assert.True(lApi.CollectionSet(lBin, lCollection, new JArray(
@@ -92,7 +85,7 @@ namespace SELLEVEX.Tests
             new JObject { ["id"] = lIDs[1].ToString(), ["Value"] = "" },
             new JObject { ["noid"] = lIDs[2].ToString() })));
 
-         JArray lRows = Rows(lApi, lBin, lCollection);
+         JArray lRows = RestTests.Rows(lApi, lBin, lCollection);
          Assert.Equal(2, lRows.Count);
          JObject lEdited = lRows.OfType<JObject>().Single((r) => (string?)r["id"] == lIDs[0].ToString());
          Assert.Equal("edited", (string?)lEdited["Name"]);
@@ -114,7 +107,7 @@ namespace SELLEVEX.Tests
          Assert.True(lApi.CollectionCopy(lBin, "parcels", lOther, "parcels.AM"));
 
          Assert.Equal(new[] { "parcels.AM" }, lApi.BinGet(lOther).Item1);
-         Assert.Equal(3, Rows(lApi, lOther, "parcels.AM").Count);
+         Assert.Equal(3, RestTests.Rows(lApi, lOther, "parcels.AM").Count);
          Assert.Equal(lApi.CollectionFingerprint(lBin, "parcels"), lApi.CollectionFingerprint(lOther, "parcels.AM"));
          Assert.False(lApi.CollectionCopy(lBin, "nothing", lOther, "nothing"));
          Assert.True(lApi.Logout());
@@ -129,9 +122,9 @@ namespace SELLEVEX.Tests
          SetObjects(lApi, lBin, "roads");
 
          Assert.True(lApi.CollectionTruncate(lBin, "parcels"));
-         Assert.Empty(Rows(lApi, lBin, "parcels"));
+         Assert.Empty(RestTests.Rows(lApi, lBin, "parcels"));
          Assert.True(lApi.CollectionUnload(lBin, "roads"));
-         Assert.Equal(3, Rows(lApi, lBin, "roads").Count);
+         Assert.Equal(3, RestTests.Rows(lApi, lBin, "roads").Count);
          Assert.True(lApi.CollectionRemove(lBin, "roads"));
          Assert.Equal(new[] { "parcels" }, lApi.BinGet(lBin).Item1);
          Assert.True(lApi.Logout());
@@ -168,7 +161,7 @@ namespace SELLEVEX.Tests
          string[] lBins = lApi.BinsGet();
          Assert.Contains(lRenamed, lBins);
          Assert.DoesNotContain(lBin, lBins);
-         Assert.Equal(3, Rows(lApi, lRenamed, "parcels").Count);
+         Assert.Equal(3, RestTests.Rows(lApi, lRenamed, "parcels").Count);
          Assert.True(lApi.Logout());
       }
 
