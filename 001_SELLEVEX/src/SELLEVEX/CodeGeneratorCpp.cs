@@ -343,7 +343,7 @@ public class CodeGeneratorCpp : CodeGeneratorBase
                 }
                 else if (state == 2)
                 {
-                    var cppWords = line.Trim().Split(' ');
+                    var cppWords = line.Trim().Split('=')[0].Trim().Split(' ');
                     var fieldName = cppWords[^1].Trim();
                     
                     if (fieldName.EndsWith(';'))
