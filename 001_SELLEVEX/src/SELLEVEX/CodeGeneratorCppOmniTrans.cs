@@ -398,8 +398,8 @@ public class CodeGeneratorCppOmniTrans : CodeGeneratorBase
     } // WorldTypeToOTFieldAccessValue
 
     /// <summary>
-    /// A dimension ID is one value per call, so an array parameter is converted as a whole instead
-    /// of element by element.
+    /// A dimension ID is one value per call, so an array parameter is read from its first element
+    /// only.
     /// </summary>
     private static string WorldTypeToOTFieldAccessValueForID(string aWorldType, string aFieldName, bool aArray)
     {
@@ -407,15 +407,15 @@ public class CodeGeneratorCppOmniTrans : CodeGeneratorBase
         {
             case "double":
             case "single":
-                return aArray ? $"ruby->rb_num2dbl({aFieldName}Arr)" : $"ruby->rb_num2dbl({aFieldName})";
+                return aArray ? $"ruby->rb_num2dbl(ruby->rb_ary_entry({aFieldName}Arr, 0))" : $"ruby->rb_num2dbl({aFieldName})";
             case "uint64":
             case "uint32":
-                return aArray ? $"ruby->rb_num2ulong({aFieldName}Arr)" : $"ruby->rb_num2ulong({aFieldName})";
+                return aArray ? $"ruby->rb_num2ulong(ruby->rb_ary_entry({aFieldName}Arr, 0))" : $"ruby->rb_num2ulong({aFieldName})";
             case "string":
                 return aArray ? $"ruby->#UNSUPPORTED#({aFieldName}Arr)" : $"ruby->#UNSUPPORTED#({aFieldName})";
         }
         
-        return aArray ? $"ruby->rb_num2long({aFieldName}Arr)" : $"ruby->rb_num2long({aFieldName})";
+        return aArray ? $"ruby->rb_num2long(ruby->rb_ary_entry({aFieldName}Arr, 0))" : $"ruby->rb_num2long({aFieldName})";
     } // WorldTypeToOTFieldAccessValueForID
     
     /// <summary>
