@@ -314,10 +314,9 @@ namespace SELLEVEX
             lock (fCalculationLock)
             {
               StartOnCalculate();
-              // Without a state manager, SignalStateMgrStateRequested sets StateMgrGroupState to
-              // csgsPublish when ready-for-publish is requested. Publishing therefore follows
-              // directly after a calculation that returned true.
-              if (OnPublish != null && TestStateMgrGroupState(MCService.csgsPublish))
+              // Without a state manager, a calculation that returned true requests ready-for-publish.
+              // Publishing therefore follows directly after a calculation that returned true.
+              if (OnPublish != null && TestStateMgrInstanceState(MCService.csrReadyForPublish))
               {
                 ResetStateMgrInstanceState(MCService.csrReadyForPublish);
                 StartOnPublish();
