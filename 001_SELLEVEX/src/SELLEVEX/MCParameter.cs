@@ -233,18 +233,17 @@ namespace SELLEVEX
     {
       try
       {
-        // Array types return the whole parameter object as JSON, including name and unit, not just
-        // the values. Use ValueAsText for the values alone.
+        // Array types return the values alone as compact JSON text, the same as ValueAsText.
         return this.Type switch
         {
           0 => (string)this.Value,
           1 => this.Value.ToString(),
           3 => this.Value.ToString(),
           2 => Float2Str((double)this.Value),
-          4 => JSON.ToString(Newtonsoft.Json.Formatting.None),
-          5 => JSON.ToString(Newtonsoft.Json.Formatting.None),
-          7 => JSON.ToString(Newtonsoft.Json.Formatting.None),
-          6 => JSON.ToString(Newtonsoft.Json.Formatting.None),
+          4 => ValueAsText,
+          5 => ValueAsText,
+          7 => ValueAsText,
+          6 => ValueAsText,
           _ => aDefault
         };
       }
