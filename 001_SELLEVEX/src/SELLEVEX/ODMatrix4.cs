@@ -587,6 +587,8 @@ namespace SELLEVEX
                     aCurrentField = aMatrix.RegisterField(fields[0], false, true);
                     res = 0;
                 }
+                else if (aCurrentField is null)
+                    res = -2;
                 else
                 {
                     if (int.TryParse(fields[0], aCulture, out int y))
@@ -601,7 +603,7 @@ namespace SELLEVEX
                                 end_index = aCurrentField!.Data.Length;
 
                             for (int i = start_index; i < end_index; i++)
-                                if (double.TryParse(fields[i - start_index + 1], out double d))
+                                if (double.TryParse(fields[i - start_index + 1], aCulture, out double d))
                                     aCurrentField!.Data[i] = aValueConversion(d);
                                 else
                                     res = -2;
@@ -621,7 +623,7 @@ namespace SELLEVEX
             foreach (var fielditem in Fields)
             {
                 foreach (var schemaitem in Schema)
-                    if (schemaitem.Value.key == fielditem.Key)
+                    if (schemaitem.Value.key == fielditem.Key && fielditem.Value is not null)
                     {
                         aStream.Write(Encoding.UTF8.GetBytes(FieldHeaderToCSV(schemaitem.Value.name) + '\n'));
                         for (int y = 0; y < CountY; y++)
@@ -836,7 +838,7 @@ namespace SELLEVEX
                             }
                         }
                         else
-                            if ((key & 1u) != 0u)
+                            if ((key & 7u) == 1u)
                             {
                                 double dvalue = src_bb.BB_read_double();
                                 if (!dstfields.TryGetValue(key, out TWDField<T>? dstfield))
