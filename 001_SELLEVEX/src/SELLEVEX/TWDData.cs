@@ -831,8 +831,16 @@ namespace SELLEVEX
                             serverKey = bb.BB_read_guid();
                             // A bin's running size is only written out when the next server or bin
                             // starts, or when the buffer ends.
+                            if (currentBin != null)
+                            {
+                                currentBin["size"] = currentBinSize;
+                                currentServerSize += currentBinSize;
+                                currentBin = null;
+                                currentBinSize = 0;
+                            }
                             if (currentServer != null)
                                 currentServer["size"] = currentServerSize;
+                            currentServerSize = 0;
                             // Servers are keyed by their id in "N" format, which has 32 hex digits
                             // and no dashes.
                             currentServer = GetOrAddObject(aResult, serverKey.ToString("N"));
