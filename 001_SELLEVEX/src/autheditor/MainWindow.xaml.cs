@@ -191,7 +191,10 @@ namespace autheditor
                                 }
                                 lock (AccountsNotInGroup)
                                 {
-                                    AccountsNotInGroup.Add(normalUser);
+                                    if (!AccountsNotInGroup.Contains(normalUser))
+                                    {
+                                        AccountsNotInGroup.Add(normalUser);
+                                    }
                                 }
                             });
                             return;
