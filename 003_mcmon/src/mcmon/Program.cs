@@ -360,8 +360,8 @@ namespace mcmon
                             // lCTS.
                             lMC.OnInstance += (MCControl aControl, Guid aID, MCInstance aObject, bool aNewOrChanged) =>
                             {
-                                // Unlike the ready checks, this reads Bin without a null check.
-                                if ((aObject != null) && (aObject.State >= cStateActiveStateIdle) && (aObject.Bin.Equals(lBin, StringComparison.OrdinalIgnoreCase)))
+                                // Like the ready checks, instances without a bin are skipped.
+                                if ((aObject != null) && (aObject.State >= cStateActiveStateIdle) && (aObject.Bin != null) && (aObject.Bin.Equals(lBin, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     lCTS.Cancel();
                                 }
