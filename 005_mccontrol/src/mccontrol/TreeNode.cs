@@ -258,6 +258,7 @@ namespace mccontrol
                             {
                                 Children.RemoveAt(i);
                                 ++n;
+                                continue;
                             }
                         }
                         ++i;
@@ -400,7 +401,7 @@ namespace mccontrol
         public void UpdateFilteredBins()
         {
             FilterBinsOnBinGroup(SelectedBinGroup, Bins, FilteredBins);     // Filter the bins on BinGroup selection change
-            if (!string.IsNullOrEmpty(SelectedBin))
+            if (!string.IsNullOrEmpty(SelectedBin) && !string.IsNullOrEmpty(SelectedBinGroup))
             {
                 if (!Bin2BinGroup(SelectedBin).Equals(SelectedBinGroup ?? "",StringComparison.OrdinalIgnoreCase))     // if the BinGroup is hard set and does not match the Bin, remove the bin
                 {
