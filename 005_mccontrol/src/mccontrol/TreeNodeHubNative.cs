@@ -483,9 +483,12 @@ namespace mccontrol
 					// find group and clear it
 					// NOTE: State group may currently not exist!
 					Tuple<Guid, SELLEVEX.MCGroup> lGroupData = MCControl.FindGroup(lInstance.Bin, lInstance.StateGroup);
-					// FindGroup is used without a null check on its result, so this relies on the
-					// state group being found.
-					_ = MCControl.SetGroupState(lGroupData.Item1, 0);
+					// FindGroup returns null when the state group is not found, and then there is
+					// nothing to clear.
+					if (lGroupData != null)
+					{
+						_ = MCControl.SetGroupState(lGroupData.Item1, 0);
+					}
 				}
 			}
 		}
