@@ -158,6 +158,9 @@ public class TreeNodeHubRest : TreeNodeHub
         fTimer = new(aState => // use lambda to call method in the class
           {
             fDispatcher.BeginInvoke((Action)(() => {
+              if (Connection == null) {
+                return;
+              }
 
               // This REST call runs on the UI thread inside the dispatcher call, so a slow hub
               // stalls the UI for that long.
@@ -182,6 +185,7 @@ public class TreeNodeHubRest : TreeNodeHub
         FontColor = SolidColorBrushes.SCB_Red;
         Connection = null;
         fConnected = false;
+        Password = "";
       }
     }
   }
