@@ -126,7 +126,7 @@ public class GDALDataTable
 							if (aSchema?.TryGetValue(title, out schema) == true)
 								defn.SetComment(new Newtonsoft.Json.Linq.JObject { { "key", schema.key }, { "type", schema.type }, { "options", schema.options }, { "name", schema.name } }.ToString(Newtonsoft.Json.Formatting.None));
 							collection.Layer.CreateField(defn, 1);
-							fieldConversions.Add(new FieldConversion { DataColumn = dc, FieldIndex = fieldIndex, FieldType = fieldType });
+							fieldConversions.Add(new FieldConversion { DataColumn = dc, FieldIndex = collection.Layer.FindFieldIndex(title, 1), FieldType = fieldType });
 							fieldIndex++;
 						}
 						else
@@ -169,7 +169,7 @@ public class GDALDataTable
 					{
 					}
 				}
-				else
+				else if (!row.IsNull(shpIndex))
 					SELLEVEX.GDALDataLayer.WDGeometry2Geom((SELLEVEX.TWDGeometry)row.ItemArray[shpIndex], geometryType, feature);
 				foreach (FieldConversion fc in fieldConversions)
 				{
