@@ -307,10 +307,10 @@ namespace SELLEVEX
                 }
                 else if (lParseState == 2)
                 {
-                    var lWords = lLine.Trim().Split(' ');
-                    // The last space-separated word is taken as the field name. Example: "
-                    // double speed = 0.0;" gives "0.0". This ties the parser to the exact
-                    // declaration layout.
+                    var lWords = lLine.Split('=')[0].Trim().Split(' ');
+                    // The last space-separated word before any initializer is taken as the field
+                    // name. Example: " double speed = 0.0;" gives "speed". This ties the parser to
+                    // the exact declaration layout.
                     var lName = lWords[lWords.Length - 1].Trim();
                     if (lName.EndsWith(';'))
                         lName = lName.Substring(0, lName.Length - 1);
