@@ -87,7 +87,7 @@ namespace SELLEVEX
                             else
                                 lStreamWriter.WriteLine("    , VALUE " + lName);
                             if (aSchema.TryGetValue(lName, out var lAttributeSchema) && lName.Equals("DIMENSION_ID", StringComparison.OrdinalIgnoreCase))
-                                lDimensionID = WorldTypeToOTFieldAccessValueForID(lAttributeSchema.type, lName, lMode < 1000);
+                                lDimensionID = WorldTypeToOTFieldAccessValueForID(lAttributeSchema.type, lMode < 1000 ? "ruby->rb_ary_entry(" + lName + "Arr, 0)" : lName, false);
                         }
                     }
                     else
@@ -111,7 +111,7 @@ namespace SELLEVEX
                             firstArrayName = lName;
                         if (lMode < 1000)
                             lStreamWriter.WriteLine("    ruby->rb_check_type(" + lName + "Arr, ruby->T_ARRAY());");
-                        else
+                        else if (aSchema[lName].type != "double" && aSchema[lName].type != "single")
                             lStreamWriter.WriteLine("    ruby->rb_check_type(" + lName + ", ruby->T_FIXNUM());");
                     }
                 }
