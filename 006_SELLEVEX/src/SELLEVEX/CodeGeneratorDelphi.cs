@@ -231,22 +231,22 @@ namespace SELLEVEX
                 "string" => (aConstPrefix = true, "string").Item2, 
                 "bool" => "Boolean",
                 "guid" => "TGUID",
-                "bytes" => "byte[]",
+                "bytes" => "TBytes",
                 "complex:geometry" or "geometry" => (aComplex = true, "TWDGeometry").Item2,
                 _ => CodeGenerator.FieldTypeToClassName(aWorldType, out aComplex)
             };
         }
 
         /// <summary>
-        /// Floats start as NaN, integers as 0, strings as empty and guids as TGUID.Empty(). Every
-        /// other type, including "bytes" and geometry, is treated as an object and starts as nil.
+        /// Floats start as NaN, integers as 0, strings as empty, guids as TGUID.Empty() and bytes
+        /// as nil. Every other type, including geometry, is treated as an object and starts as nil.
         /// </summary>
         private static string DefaultValueDelphi(string aWorldType, out bool aComplex)
         {
             aComplex = false;
             return aWorldType switch
             {
-                "double" => "Double.NaN", "single" => "Single.NaN", "int64" or "int32" or "uint64" or "uint32" => "0", "string" => "''", "bool" => "false", "guid" => "TGUID.Empty()",
+                "double" => "Double.NaN", "single" => "Single.NaN", "int64" or "int32" or "uint64" or "uint32" => "0", "string" => "''", "bool" => "false", "guid" => "TGUID.Empty()", "bytes" => "nil",
                 _ => (aComplex = true, "nil").Item2
             };
         }
