@@ -100,7 +100,7 @@ namespace SELLEVEX {
 
     /// <summary>
     /// aTVI.Items holds the bound data nodes. Each child flips from true to false, or from false or
-    /// null to true, across its whole subtree. The upward recount from fParent runs once, after all
+    /// null to true, across its whole subtree. The upward recount from this node runs once, after all
     /// children are set.
     /// </summary>
     public void InvertSelectionChildren(TreeViewItem aTVI) {
@@ -111,8 +111,11 @@ namespace SELLEVEX {
         }
       }
 
-      // Don't forget to update the parents
-      fParent?.UpdateCheckedBasedOnChildren();
+      // Don't forget to update this node (when it has children to count) and the parents
+      if (Children.Any(iChild => iChild is DataSelectCheckable))
+        UpdateCheckedBasedOnChildren();
+      else
+        fParent?.UpdateCheckedBasedOnChildren();
     }
   }
 }
