@@ -170,8 +170,9 @@ namespace SELLEVEX
         }
 
         /// <summary>
-        /// Counts selected nodes without double counting. A checked node counts once and its
-        /// subtree is not visited. Only indeterminate (null) nodes are descended into. For example,
+        /// Counts selected nodes without double counting. A checked node of a counted type counts
+        /// once and its subtree is not visited. Other checked nodes and indeterminate (null) nodes
+        /// are descended into. For example,
         /// a checked bin group holding three bins yields 1 bin group and 0 bins.
         /// </summary>
         public static void CountSelected(DataSelect aDataSelector, out int aHubs, out int aBinGroups, out int aBins, out int aCollections, out int aKeyValueSets, out int aMatrices)
@@ -214,6 +215,13 @@ namespace SELLEVEX
                     else if (dsc is DataSelectMatrix)
                     {
                         aMatrices++;
+                    }
+                    else
+                    {
+                        foreach (DataSelectBase dsb in dsc.Children)
+                        {
+                            CountSelected(dsb, ref aHubs, ref aBinGroups, ref aBins, ref aCollections, ref aKeyValueSets, ref aMatrices);
+                        }
                     }
                 }
                 else if (dsc.IsChecked == null)
