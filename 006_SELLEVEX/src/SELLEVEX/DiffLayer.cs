@@ -92,7 +92,7 @@ namespace SELLEVEX
                     new TRampPaletteEntry(aColorBlind ? (TAlphaRGBPixel)0xFF4D9221 : (TAlphaRGBPixel)0xFF00FF00, -aDiffRange, $"<{-aDiffRange}"),
                     new TRampPaletteEntry((TAlphaRGBPixel)0xFFFFFFFF, 0f, "no change"),
                     new TRampPaletteEntry(aColorBlind ? (TAlphaRGBPixel)0xFFC51B7D : (TAlphaRGBPixel)0xFFFF0000, aDiffRange, $">{aDiffRange}"),
-                }, (TAlphaRGBPixel)0xFF00FF00, (TAlphaRGBPixel)0x00000000, (TAlphaRGBPixel)0xFFFF0000)
+                }, aColorBlind ? (TAlphaRGBPixel)0xFF4D9221 : (TAlphaRGBPixel)0xFF00FF00, (TAlphaRGBPixel)0x00000000, aColorBlind ? (TAlphaRGBPixel)0xFFC51B7D : (TAlphaRGBPixel)0xFFFF0000)
                 { Width = 300, TickFontSize = 11 };
             else
                 return new TRampPalette(lDescription, new TRampPaletteEntry[]
@@ -100,7 +100,7 @@ namespace SELLEVEX
                     new TRampPaletteEntry(aColorBlind ? (TAlphaRGBPixel)0xFFC51B7D : (TAlphaRGBPixel)0xFFFF0000, aDiffRange, $">{aDiffRange}"),
                     new TRampPaletteEntry((TAlphaRGBPixel)0xFFFFFFFF, 0f, "no change"),
                     new TRampPaletteEntry(aColorBlind ? (TAlphaRGBPixel)0xFF4D9221 : (TAlphaRGBPixel)0xFF00FF00, -aDiffRange, $"<{-aDiffRange}"),
-                }, (TAlphaRGBPixel)0xFF00FF00, (TAlphaRGBPixel)0x00000000, (TAlphaRGBPixel)0xFFFF0000)
+                }, aColorBlind ? (TAlphaRGBPixel)0xFFC51B7D : (TAlphaRGBPixel)0xFFFF0000, (TAlphaRGBPixel)0x00000000, aColorBlind ? (TAlphaRGBPixel)0xFF4D9221 : (TAlphaRGBPixel)0xFF00FF00)
                 { Width = 300, TickFontSize = 11 };
         }
 
