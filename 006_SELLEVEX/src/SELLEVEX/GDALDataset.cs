@@ -55,6 +55,7 @@ namespace SELLEVEX {
     /// </summary>
     public static string? GetEPSG (OSGeo.OGR.Layer aLayer) {
       var spatialRef = aLayer.GetSpatialRef ();
+      if (spatialRef == null) return "";
       var EPSG = spatialRef.GetAttrValue ("PROJCS", 0);
       if (EPSG == null) {
         var code = spatialRef.GetAuthorityCode (null);
@@ -129,11 +130,13 @@ namespace SELLEVEX {
             case FieldType.OFTTime:
             case FieldType.OFTDateTime:
               feature.GetFieldAsDateTime (fi, out var year, out var month, out var day, out var hour, out var minute, out var second, out var tzFlag);
-              // Seconds arrive as a float, so they are rounded; 59.6 becomes 60, which DateTime
-              // rejects with an exception.
+              // Seconds arrive as a float, so they are rounded; 59.6 becomes 60, which is added
+              // as an offset so it carries into the next minute.
               var iSecond = float.Round (second);
+              // Time-only fields carry no date, so the date part defaults to 1 January of year 1.
+              if (fieldType == FieldType.OFTTime) { year = 1; month = 1; day = 1; }
               // The time zone flag is read but not applied, so the value carries no offset.
-              res[i] = new DateTime (year, month, day, hour, minute, (int)iSecond);
+              res[i] = new DateTime (year, month, day, hour, minute, 0).AddSeconds (iSecond);
               break;
             case FieldType.OFTStringList:
             case FieldType.OFTWideStringList:
