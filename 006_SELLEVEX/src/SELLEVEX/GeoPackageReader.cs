@@ -106,7 +106,7 @@ namespace SELLEVEX {
               dataTable.Columns.Add (columName, TWDDataTable.SchemaTypeToColumnType(entry));
             } else {
               // Map SQLite types to .NET types
-              dataTable.Columns.Add (columName, SqliteTypeToColumnType(SQLitePCL.raw.sqlite3_column_type(stmt, i)));
+              dataTable.Columns.Add (columName, SqliteTypeToColumnType(DeclTypeToSqliteType(SQLitePCL.raw.sqlite3_column_decltype(stmt, i).utf8_to_string ())));
             }
             columnMapping.Add (dataTableColumIdx);
             dataTableColumIdx++;
@@ -170,6 +170,18 @@ namespace SELLEVEX {
       SQLitePCL.raw.SQLITE_BLOB => typeof(byte[]),
       _ => typeof(string)
     };
+
+    /// <summary>
+    /// map a declared SQLite column type to a SQLite storage type using the affinity rules
+    /// </summary>
+    private static int DeclTypeToSqliteType(string? aDeclType) {
+      string t = (aDeclType ?? "").ToUpperInvariant ();
+      if (t.Contains ("INT")) return SQLitePCL.raw.SQLITE_INTEGER;
+      if (t.Contains ("CHAR") || t.Contains ("CLOB") || t.Contains ("TEXT")) return SQLitePCL.raw.SQLITE_TEXT;
+      if (t.Contains ("BLOB")) return SQLitePCL.raw.SQLITE_BLOB;
+      if (t.Contains ("REAL") || t.Contains ("FLOA") || t.Contains ("DOUB")) return SQLitePCL.raw.SQLITE_FLOAT;
+      return SQLitePCL.raw.SQLITE_TEXT;
+    }
 
     /// <summary>
     /// Parses a GeoPackage geometry blob and converts it to a TWDGeometry.
@@ -292,7 +304,7 @@ namespace SELLEVEX {
       SQLitePCL.raw.sqlite3_bind_text (stmt,1, aLayerName);
       if (SQLitePCL.raw.sqlite3_step (stmt) == SQLitePCL.raw.SQLITE_ROW) {
         string description = SQLitePCL.raw.sqlite3_column_text (stmt, 0).utf8_to_string ();
-        if (description.StartsWith ($"ORIGINAL_RECORD_COUNT:")) {
+        if (description is not null && description.StartsWith ($"ORIGINAL_RECORD_COUNT:")) {
           if (!int.TryParse (description.Substring ($"ORIGINAL_RECORD_COUNT:".Length), out originalRecordCount)) {
             originalRecordCount = -1;
           }
