@@ -72,11 +72,15 @@ namespace SELLEVEX {
               BindValue (stmt, i + 2, row[dataColumns[i]]);
             }
 
-            // The step result is not checked, so a failed insert goes on to the next row without
-            // notice.
-            raw.sqlite3_step (stmt);
+            // A failed insert stops the export; the open transaction is not committed.
+            if (raw.sqlite3_step (stmt) != raw.SQLITE_DONE) {
+              raw.sqlite3_finalize (stmt);
+              throw new Exception ("Failed to insert row into GeoPackage.");
+            }
           }
           raw.sqlite3_finalize (stmt);
+        } else {
+          throw new Exception ("Failed to prepare insert statement.");
         }
         ExecuteSql (aDBHandle, "COMMIT;");
 
@@ -144,9 +148,10 @@ namespace SELLEVEX {
     }
     private static void ExecuteSql (sqlite3 aDataBase, string aSQL) {
 
-      // SQL errors are neither returned nor thrown, so callers cannot tell when a statement
-      // failed.
-      raw.sqlite3_exec (aDataBase, aSQL, null, null, out var errMsg);
+      // SQL errors are thrown, so callers stop when a statement failed.
+      if (raw.sqlite3_exec (aDataBase, aSQL, null, null, out var errMsg) != raw.SQLITE_OK) {
+        throw new Exception ("SQL execution failed: " + errMsg);
+      }
     }
 
 
