@@ -68,9 +68,9 @@ namespace SELLEVEX
     }
     private (MCInstance, MCSetup, MCNode) SaveConfig(Guid aID)
     {
-      if (!Instances.Objects.TryGetValue(aID, out MCInstance lInstance)) lInstance = null;
-      if (!Setups.Objects.TryGetValue(aID, out MCSetup lSetup)) lSetup = null;
-      if (!Nodes.Objects.TryGetValue(aID, out MCNode lNode)) lNode = null;
+      if (Instances == null || !Instances.Objects.TryGetValue(aID, out MCInstance lInstance)) lInstance = null;
+      if (Setups == null || !Setups.Objects.TryGetValue(aID, out MCSetup lSetup)) lSetup = null;
+      if (Nodes == null || !Nodes.Objects.TryGetValue(aID, out MCNode lNode)) lNode = null;
       return (lInstance, lSetup, lNode);
     }
     private void RestoreConfig(Guid aID, MCInstance aInstance, MCSetup aSetup, MCNode aNode)
@@ -375,7 +375,7 @@ namespace SELLEVEX
       // If several nodes share the name, the last one enumerated is used. An unknown node name
       // makes the whole lookup return null.
       if (!string.IsNullOrEmpty(aNode))
-        lock (Nodes)
+        lock (Nodes.Objects)
           foreach (KeyValuePair<Guid, MCNode> lJ in Nodes.Objects)
             if (lJ.Value.Name.Equals(aNode, StringComparison.OrdinalIgnoreCase)) lNodeID = lJ.Key;
       if (string.IsNullOrEmpty(aNode) || lNodeID != Guid.Empty)
