@@ -122,14 +122,14 @@ namespace SELLEVEX
 		/// <summary>
 		/// Reads Name, Type, Value, Selection, FreeEdit and Unit, with a default for each missing
 		/// key. The Value token is converted to the kind given by Type, and an unknown Type falls
-		/// back to text conversion while fType keeps the unknown number. Missing "Value" leaves
-		/// lValue null, so the converters would dereference null.
+		/// back to text conversion while fType keeps the unknown number. A missing "Value" is read
+		/// as JSON null, so the converters give their default for the kind.
 		/// </summary>
 		public MCParameter(JObject aJSON, bool aLog)
 			{
 			fName = aJSON.ContainsKey("Name") ? (string) aJSON["Name"] : "";
 			fType = aJSON.ContainsKey("Type") ? (int) aJSON["Type"] : 0;
-			JToken lValue = aJSON["Value"];
+			JToken lValue = aJSON["Value"] ?? JValue.CreateNull();
 			// Name is read through the property, so fName must be set first, as it is above.
 			fValue = fType switch
 			{
@@ -1198,12 +1198,12 @@ namespace SELLEVEX
 		/// </summary>
 		public static double Str2Float(string s, double aDefault)
 			{
-			return double.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, out double val) ? val : aDefault;
+			return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val) ? val : aDefault;
 			}
 
 		public static float Str2Float(string s, float aDefault)
 			{
-			return float.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, out float val) ? val : aDefault;
+			return float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float val) ? val : aDefault;
 			}
 
 		/// <summary>
