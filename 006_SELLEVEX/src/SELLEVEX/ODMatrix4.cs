@@ -606,6 +606,8 @@ namespace SELLEVEX
                 aCurrentField = aMatrix.RegisterField(lParts[0]);
                 result = 0;
             }
+            else if (aCurrentField == null)
+                result = -2; // no current field to store values in
             else if (int.TryParse(lParts[0], aCulture, out var val))
                 if (aMatrix.FindIndexY(val, out var found))
                 {
@@ -617,9 +619,8 @@ namespace SELLEVEX
                         end = aCurrentField.Data.Length;
                     for (var i = start; i < end; i++)
                     {
-                        // Values are parsed with the current culture, not aCulture, while the row
-                        // id does use aCulture.
-                        if (double.TryParse(lParts[i - start + 1], out var dbl))
+                        // Values are parsed with aCulture, as is the row id.
+                        if (double.TryParse(lParts[i - start + 1], NumberStyles.Float | NumberStyles.AllowThousands, aCulture, out var dbl))
                             aCurrentField.Data[i] = aValueConversion(dbl);
                         else
                             result = -2; // could not read value
@@ -642,7 +643,7 @@ namespace SELLEVEX
                 // the schema.
                 foreach (var schW in Schema)
                 {
-                    if (schW.Value.key == field.Key)
+                    if (schW.Value.key == field.Key && field.Value != null)
                     {
                         aStream.Write(System.Text.Encoding.UTF8.GetBytes(FieldHeaderToCSV(schW.Value.name) + "\n"));
                         for (var j = 0; j < CountY; j++)
@@ -878,10 +879,10 @@ namespace SELLEVEX
                         }
                         else
                         {
-                            // Only keys whose low bit is set are read as doubles and converted.
+                            // Only keys with wire type 1 (double) are read as doubles and converted.
                             // Every other wire type is skipped, so non-double source fields never
                             // reach the destination.
-                            if ((aKey & 1) != 0)
+                            if ((aKey & 7) == 1)
                             {
                                 var dblValue = buffer.BB_read_double();
                                 // The lookup result is cached per source key, including a null
@@ -941,6 +942,7 @@ namespace SELLEVEX
                 if (aCancellationTokenSource?.IsCancellationRequested == true)
                 {
                     Log.WriteLn($"operation was cancelled");
+                    dMatrix.UnLink();
                     return false;
                 }
                 Log.WriteLn($"processed field data ({dMatrix.Fields.Count}/{dMatrix.CountX}/{dMatrix.CountY})");
@@ -957,12 +959,14 @@ namespace SELLEVEX
                 }
                 Log.WriteLn($"signalled field data ({dMatrix.Fields.Count}/{dMatrix.CountX}/{dMatrix.CountY})");
                 // The destination matrix is only unloaded through the bin here. dMatrix's own
-                // event subscriptions are left to its finalizer.
+                // event subscriptions are released with UnLink.
                 aDstBin.UnloadMatrix(dMatrix.Name, dMatrix.Dimension);
+                dMatrix.UnLink();
                 Log.WriteLn($"unloaded dst matrix");
                 lTimer.Done();
                 return true;
             }
+            dMatrix.UnLink();
             lTimer.Done();
             return false;
         }
