@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Runtime.Serialization;
 using System.Windows;
 using Newtonsoft.Json;
 
@@ -57,6 +58,12 @@ namespace SELLEVEX
                 NotifyPropertyChanged("TextValue");
                 NotifyPropertyChanged("CheckedValue");
             }
+        }
+
+        [OnDeserialized]
+        private void OnDeserializedMethod(StreamingContext context)
+        {//Value may be read before Type, so convert it again by the loaded Type
+            fValue = Convert(Type, fValue);
         }
 
         [JsonIgnore]
