@@ -412,7 +412,7 @@ namespace SELLEVEX
                 case PARAMETER_TYPE_DOUBLE:
                 {
                     double _result;
-                    _valid = double.TryParse(aTextBox.Text, out _result);
+                    _valid = double.TryParse(aTextBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out _result);
                 }
                 break;
             }
@@ -850,36 +850,52 @@ namespace SELLEVEX
 
                                         case ".geojson":
                                             {
-                                                // Read and parse errors here are not caught inside
-                                                // this method, unlike in the shape file branch.
-                                                JObject jObject = JObject.Parse(File.ReadAllText(_dialog.FileName));
-                                                if (jObject.ContainsKey("features"))
+                                                // Read and parse errors here are reported, as in the
+                                                // shape file branch.
+                                                try
                                                 {
-                                                    JArray _features = jObject["features"] as JArray;
-                                                    if (_features != null)
+                                                    JObject jObject = JObject.Parse(File.ReadAllText(_dialog.FileName));
+                                                    if (jObject.ContainsKey("features"))
                                                     {
-                                                        foreach (JToken _feature in _features)
+                                                        JArray _features = jObject["features"] as JArray;
+                                                        if (_features != null)
                                                         {
-                                                            JObject _featureContainer = _feature as JObject;
-                                                            if (_featureContainer != null)
+                                                            foreach (JToken _feature in _features)
                                                             {
-                                                                // The first feature that is a JSON object wins.
-                                                                // Later features are ignored because of the break.
-                                                                _targetGeometry = new TWDGeometry();
-                                                                _targetGeometry.SetFromGeoJSON(_featureContainer.Value<JObject>("geometry"));
-                                                                _projection?.ProjectGeometryInPlace(_targetGeometry);
-                                                                break;
+                                                                JObject _featureContainer = _feature as JObject;
+                                                                if (_featureContainer != null)
+                                                                {
+                                                                    // The first feature that is a JSON object wins.
+                                                                    // Later features are ignored because of the break.
+                                                                    _targetGeometry = new TWDGeometry();
+                                                                    _targetGeometry.SetFromGeoJSON(_featureContainer.Value<JObject>("geometry"));
+                                                                    _projection?.ProjectGeometryInPlace(_targetGeometry);
+                                                                    break;
+                                                                }
                                                             }
                                                         }
                                                     }
+                                                }
+                                                catch (Exception _e)
+                                                {
+                                                    _targetGeometry = null;
+                                                    OnError?.Invoke("Exception importing GeoJSON: " + _e.Message, "Import polygon from GeoJSON file", this);
                                                 }
                                             }
                                             break;
 
                                         default:
-                                            _targetGeometry = new TWDGeometry();
-                                            _targetGeometry.SetFromString(File.ReadAllText(_dialog.FileName));
-                                            _projection?.ProjectGeometryInPlace(_targetGeometry);
+                                            try
+                                            {
+                                                _targetGeometry = new TWDGeometry();
+                                                _targetGeometry.SetFromString(File.ReadAllText(_dialog.FileName));
+                                                _projection?.ProjectGeometryInPlace(_targetGeometry);
+                                            }
+                                            catch (Exception _e)
+                                            {
+                                                _targetGeometry = null;
+                                                OnError?.Invoke("Exception importing geometry: " + _e.Message, "Import polygon from geometry file", this);
+                                            }
                                             break;
                                     }
 
