@@ -44,6 +44,7 @@ namespace SELLEVEX
         TByteBuffer.BB_key_string(KeyLayerFieldNameX,FieldNameX),
         TByteBuffer.BB_key_string(KeyLayerFieldNameY,FieldNameY),
         TByteBuffer.BB_key_string(KeyLayerFieldNameValue,FieldNameValue),
+        TByteBuffer.BB_key_string(KeyLayerFieldNameRadius,FieldNameRadius),
         TByteBuffer.BB_key_double(KeyLayerDefaultRadius,DefaultRadius)
       });    
     }
