@@ -199,8 +199,8 @@ namespace SELLEVEX
         }
 
         /// <summary>
-        /// Only the text after the last dot is passed to the lookup, and BinToScenarioNL then takes
-        /// its second dot part, so a text without a dot finds no record and returns false.
+        /// The whole bin string is passed to the lookup, and BinToScenarioNL then takes its second
+        /// dot part, so a text without a dot finds no record and returns false.
         /// </summary>
         public bool EditScenario(string aScenarioBin, int? aYear = null, string aInfo = null, string aNotes = null, string aType = null, string aSCENARIO_STATUS = null, string aQUESTIONS = null, string aRUN_NUMBER = null, string aTIME_PERIOD = null, string aFEEDS_INTO = null, string aATTRIBUTION = null, int? aPublished = null, string aName = null, int? aID = null, int? aParentID = null, int? aBASE_ID = null, bool aOverride = false)
         {
@@ -208,7 +208,7 @@ namespace SELLEVEX
             var scenariobin = parts[parts.Length - 1];
             lock (fScenarios.Objects)
             {
-                var rec = this.BinToScenarioNL(scenariobin);
+                var rec = this.BinToScenarioNL(aScenarioBin);
                 if (rec.Value != null)
                 {
                     var id = rec.Key;
@@ -225,12 +225,12 @@ namespace SELLEVEX
         /// </summary>
         public bool RemoveScenario(string aScenarioBin)
         {
-            // As in EditScenario, the lookup uses the text after the last dot.
+            // As in EditScenario, the lookup uses the whole bin string.
             string[] parts = aScenarioBin.Split('.');
             var scenariobin = parts[parts.Length - 1];
             lock (fScenarios.Objects)
             {
-                var rec = this.BinToScenarioNL(scenariobin);
+                var rec = this.BinToScenarioNL(aScenarioBin);
                 if (rec.Value != null)
                 {
                     if (fScenarios.SetNoObject(rec.Key))
