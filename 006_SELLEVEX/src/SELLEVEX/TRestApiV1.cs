@@ -447,7 +447,7 @@ namespace SELLEVEX
         //is data returned by the API error free?
         public static bool IsOK(JToken aResult)
         {   if (aResult is JObject lResultObject)
-            {   if (lResultObject.ContainsKey(@"error")) return false;
+            {   if (lResultObject.TryGetValue(@"error", out JToken lError) && lError.Type != JTokenType.Null) return false;
                 return true;
             }
             return false;
