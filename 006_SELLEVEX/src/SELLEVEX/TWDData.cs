@@ -136,11 +136,14 @@ namespace SELLEVEX
         /// </summary>
         public virtual void Cleanup(bool aDisconnect = false)
         {
-            foreach (var item in Bins)
+            lock (Bins)
             {
-                item.Value.Cleanup();
+                foreach (var item in Bins)
+                {
+                    item.Value.Cleanup();
+                }
+                Bins.Clear();
             }
-            Bins.Clear();
 
             if (aDisconnect)
                 fConnection.Disconnect();
@@ -157,11 +160,14 @@ namespace SELLEVEX
         public List<string> BinStates2BinGroups()
         {
             HashSet<string> lResult = new(StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, bool> item in BinStates)
+            lock (BinStates)
             {
-                string[] lPathParts = item.Key.Split(".");
-                string lRootPath = lPathParts[0];
-                _ = lResult.Add(lRootPath);
+                foreach (KeyValuePair<string, bool> item in BinStates)
+                {
+                    string[] lPathParts = item.Key.Split(".");
+                    string lRootPath = lPathParts[0];
+                    _ = lResult.Add(lRootPath);
+                }
             }
             return [.. lResult];
         }
@@ -175,19 +181,26 @@ namespace SELLEVEX
         {
             if (!aCreateIfNotExists && !BinExists(aName))
                 return null!;
-            // The lock covers both the lookup and the open request, so two callers never create
-            // separate proxies for the same name.
+            // The lock covers the lookup and the insertion, so two callers never create
+            // separate proxies for the same name. The open request runs outside the lock.
+            TWDBin? lResult;
+            bool lFound;
             lock (Bins)
             {
-                if (!Bins.TryGetValue(aName, out TWDBin? lResult))
+                lFound = Bins.TryGetValue(aName, out lResult);
+                if (!lFound)
                 {
                     lResult = new TWDBin(this, fConnection, aName);
                     // The proxy is stored before the open request and stays in the list even when
                     // opening fails. IsOpen records the outcome.
                     Bins[aName] = lResult;
-
+                }
+            }
+            {
+                if (!lFound)
+                {
                     TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
-                    lResult.IsOpen = lRequestResult == 0;
+                    lResult!.IsOpen = lRequestResult == 0;
 
                     if (aLogging && lRequestResult != 0)
                         if (lRequestResult == oeReaderThread)
@@ -200,7 +213,7 @@ namespace SELLEVEX
                     // An existing proxy is opened again on every call, so IsOpen always reflects
                     // the latest request rather than the first one.
                     TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
-                    lResult.IsOpen = lRequestResult == 0;
+                    lResult!.IsOpen = lRequestResult == 0;
 
                     if (aLogging && lRequestResult != 0)
                         if (lRequestResult == oeReaderThread)
@@ -208,7 +221,7 @@ namespace SELLEVEX
                         else
                             Log.WriteLn($"re-open bin {aName} request failed: {lRequestResult}", LogLevel.llError);
                 }
-                return lResult;
+                return lResult!;
             }
         }
 
