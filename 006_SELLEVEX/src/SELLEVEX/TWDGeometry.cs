@@ -408,11 +408,12 @@ namespace SELLEVEX {
         /// commas and spaces is a number token; the bracket level of the first such token marks the
         /// point level. A comma at point level ends a point, a comma above it ends a part, and a
         /// closing bracket ends both. Tokens fill x, then y, then z, and further tokens on the same
-        /// point are dropped. "((1 2, 3 4))" gives one part with two points. Returns false when the
-        /// text ends with no open part, which also holds after a closing bracket.
+        /// point are dropped. "((1 2, 3 4))" gives one part with two points. Returns false when no
+        /// part was parsed.
         /// </summary>
         protected bool ParseWKTCoordinates(string aWKTCoordinates, int aLevel) {
             TWDGeometryPart vPart = null;
+            bool vAnyPart = false;
             TWDGeometryPoint vPoint = null;
             int vPointLevel = -1;
             string vToken = "";
@@ -473,6 +474,7 @@ namespace SELLEVEX {
                     if (vPart == null) {
                         vPart = new TWDGeometryPart();
                         Parts.Add(vPart);
+                        vAnyPart = true;
                         vPoint = null;
                     }
                     if (vPoint == null) {
@@ -484,7 +486,7 @@ namespace SELLEVEX {
                     vToken += c;
                 }
             }
-            return vPart != null;
+            return vAnyPart;
         }
 
         /// <summary>
@@ -492,7 +494,7 @@ namespace SELLEVEX {
         /// </summary>
         public GeometryFormat SetFromString(string aGeometry) {
             if (aGeometry.Trim().StartsWith('[')) {
-                SetJSON(aGeometry);
+                SetJSON(aGeometry.Trim());
                 return GeometryFormat.Invariant;
             }
             else {
