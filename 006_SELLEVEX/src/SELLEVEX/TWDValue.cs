@@ -87,7 +87,7 @@ namespace SELLEVEX {
             break;
           case keyValueInt32:
             int lIntValue = aBuffer.BB_read_int32();
-            OnRemoteDoubleValue?.Invoke(this, lIntValue);
+            OnRemoteIntValue?.Invoke(this, lIntValue);
             Source = srcRemote;
             RemoteSetValueAsInt(lIntValue);
             OnRemoteUpdate?.Invoke();
