@@ -153,11 +153,21 @@ namespace SELLEVEX
                 lDstCollectionEvent.SignalEvent(TByteBuffer.BB_key_string((uint)IMB5ProtocolWorld.EventKeys.TruncateCollection, ""));
                 Log.WriteLn("truncated " + aDstCollectionID, LogLevel.llNormal, 2);
                 int lKeyTranslationCount = 0;
+                // Only entries whose destination key differs from the source key count as real
+                // translations. BuildKeyTranslation also maps unchanged keys to themselves.
+                foreach (KeyValuePair<uint, KeyTranslationEntry> lTranslation in lKeyTranslation)
+                {
+                    if (lTranslation.Key != lTranslation.Value.Key)
+                    {
+                        Log.WriteLn($"translating key for {aDstCollectionID}: {lTranslation.Key} -> {lTranslation.Value.Key}", LogLevel.llNormal, 2);
+                        lKeyTranslationCount++;
+                    }
+                }
+                if (lKeyTranslationCount == 0) Log.WriteLn("no translating of keys needed for " + aDstCollectionID + ": doing straight blob copy", LogLevel.llNormal, 2);
                 lSrcCollectionEvent.OnStreamCreate += (s, n) => new MemoryStream();
                 // Streams the source collection pushes are forwarded to the destination.
-                // Translation is skipped while lKeyTranslationCount is 0. The count is only raised
-                // after the inquire request returns, so streams that end during that request are
-                // passed through untranslated.
+                // Translation is skipped when lKeyTranslationCount is 0. The count is set before
+                // the inquire request, so streams that end during that request are translated too.
                 lSrcCollectionEvent.OnStreamEnd += (s, n, t, c) =>
                 {
                     if (lKeyTranslationCount == 0) lDstCollectionEvent.SignalStream(n, t);
@@ -176,17 +186,6 @@ namespace SELLEVEX
                 TByteBuffers lResponses = lSrcCollectionEvent.Request(IMB5ProtocolWorld.Inquire("ROALL", double.NaN, double.NaN), out lRetCode, aTimeout, aCancellationToken);
                 if (lRetCode == 0)
                 {
-                    // Only entries whose destination key differs from the source key count as real
-                    // translations. BuildKeyTranslation also maps unchanged keys to themselves.
-                    foreach (KeyValuePair<uint, KeyTranslationEntry> lTranslation in lKeyTranslation)
-                    {
-                        if (lTranslation.Key != lTranslation.Value.Key)
-                        {
-                            Log.WriteLn($"translating key for {aDstCollectionID}: {lTranslation.Key} -> {lTranslation.Value.Key}", LogLevel.llNormal, 2);
-                            lKeyTranslationCount++;
-                        }
-                    }
-                    if (lKeyTranslationCount == 0) Log.WriteLn("no translating of keys needed for " + aDstCollectionID + ": doing straight blob copy", LogLevel.llNormal, 2);
                     CopyCollectionData(lKeyTranslation, lDstCollectionEvent, lKeyTranslationCount != 0, lResponses);
                     CompactAndCloseCollection(aDstConnection, aDstBinName, aDstCollectionID, aForcedUnload, aCancellationToken);
                     return true;
@@ -324,10 +323,10 @@ namespace SELLEVEX
                     if (lSrcSchemaEntry.key != lDstKey)
                     {
                         Log.WriteLn($"added schema entry for {aDstElementType} {aDstElementID} on {lSrcSchemaEntry.name} of type {lSrcSchemaEntry.type} with key translation from {lSrcSchemaEntry.key} -> {lDstKey}", LogLevel.llWarning, 2);
-                        // lCreated is filled but never read, so keys created on the destination
-                        // with a different number are only logged here and not added to
-                        // aKeyTranslation.
+                        // Keys created on the destination with a different number are recorded in
+                        // lCreated and added to aKeyTranslation.
                         lCreated[lSrcSchemaEntry.key] = lDstKey;
+                        aKeyTranslation[lSrcSchemaEntry.key] = new KeyTranslationEntry() { Key = lDstKey, TypeConversion = false };
                     }
                 }
             }
@@ -619,10 +618,9 @@ namespace SELLEVEX
                                 }
                                 else
                                 {
-                                    // Reset to 0 here, but the current row is added to the new
-                                    // chunk right after, so that row's size is not counted in the
-                                    // new total.
-                                    lSum = 0;
+                                    // The current row is added to the new chunk right after, so
+                                    // the new total starts with that row's size.
+                                    lSum = lOutRow.ToString(Newtonsoft.Json.Formatting.None).Length + 2;
                                     lOutRows.Clear();
                                     if (aProgress != null) Log.Progress($"{aProgress}: {lRow * 100 / lCount}%", 0);
                                 }
@@ -746,9 +744,8 @@ namespace SELLEVEX
                     MemoryStream lCSV = new MemoryStream();
                     lInMatrix.MatrixToCSVStream(lCSV, '\t');
                     lCSV.Position = 0;
-                    // The result of MatrixSetFromStream is not checked, so the method returns true
-                    // whenever the key translation succeeded.
-                    aDstConnection.MatrixSetFromStream(aDstBinName, aDstMatrixID, lCSV);
+                    // A failed MatrixSetFromStream makes the method return false.
+                    if (!aDstConnection.MatrixSetFromStream(aDstBinName, aDstMatrixID, lCSV)) rRes = false;
                 }
                 else
                 {
@@ -760,7 +757,7 @@ namespace SELLEVEX
                     MemoryStream lCSV = new MemoryStream();
                     lInMatrix.MatrixToCSVStream(lCSV, '\t');
                     lCSV.Position = 0;
-                    aDstConnection.MatrixSetFromStream(aDstBinName, aDstMatrixID, lCSV);
+                    if (!aDstConnection.MatrixSetFromStream(aDstBinName, aDstMatrixID, lCSV)) rRes = false;
                 }
                 lWDData.Cleanup(false);
             }
