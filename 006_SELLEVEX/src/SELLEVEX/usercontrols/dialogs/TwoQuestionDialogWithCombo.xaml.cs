@@ -33,7 +33,7 @@ namespace SELLEVEX.usercontrols.dialogs {
       get { return fDialogQuestion; }
       set {
         fDialogQuestion = value;
-        NotifyPropertyChanged("Question");
+        NotifyPropertyChanged("DialogQuestion");
       }
     }
 
