@@ -151,7 +151,9 @@ namespace storeeditor
                                 }
                             }
                             lock (AccountsNotInGroup) {
-                                AccountsNotInGroup.Add(normalUser);
+                                if (!AccountsNotInGroup.Contains(normalUser)) {
+                                    AccountsNotInGroup.Add(normalUser);
+                                }
                             }
                         }
                     });
