@@ -204,7 +204,7 @@ namespace storeeditor
             ofd.Filter = "PNG file (*.png)|*.png|All files (*.*)|*.*";
 
             bool? result = ofd.ShowDialog();
-            if( result == true )
+            if( result == true && PngImageSource != null )
             {
                 // Whatever the loaded format, the decoded image is written out as PNG.
                 BitmapEncoder encoder = new PngBitmapEncoder();
