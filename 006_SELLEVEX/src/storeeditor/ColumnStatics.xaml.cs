@@ -66,6 +66,7 @@ namespace storeeditor
             // Example: values from 0 to 100 give a bin size of 2, and 37 falls into bin 18,
             // covering 36 to 38.
             double binSize = ( maxValue - minValue ) / binCount;
+            if( binSize == 0 ) binSize = 1;
             // Only bins that receive values get an entry, so empty bins draw no bar.
             var binCounts = new Dictionary<Int32, Int32>();
             double mean = Values.Count > 0 ? sum / Values.Count : double.NaN;
@@ -75,7 +76,7 @@ namespace storeeditor
                 double valueMin = value - mean;
                 sumS += valueMin * valueMin;
 
-                Int32 bin = (Int32)Math.Floor( ( value - minValue ) / binSize );
+                Int32 bin = Math.Min( (Int32)Math.Floor( ( value - minValue ) / binSize ), binCount - 1 );
                 if( !binCounts.TryGetValue( bin, out int count ) )
                     count = 0;
 
