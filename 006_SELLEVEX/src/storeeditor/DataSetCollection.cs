@@ -483,6 +483,17 @@ namespace storeeditor
                     {
                         MessageBoxes.ShowMessageBoxError("There where errors processing the data: " + ex.Message, "Error processing clipboard data");
                     }
+                    finally
+                    {
+                        try
+                        {
+                            Data.EndLoadData();
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBoxes.ShowMessageBoxError("There where errors processing the data: " + ex.Message, "Error processing clipboard data");
+                        }
+                    }
 
                     UpdateProperties();
                 }
