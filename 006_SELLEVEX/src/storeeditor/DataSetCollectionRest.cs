@@ -359,6 +359,7 @@ namespace storeeditor
 								if (columnIndices[0] < 0)
 								{
 									MessageBoxes.ShowMessageBoxError($"id column not found on first line..", "Error processing clipboard data", null);
+									Data.EndLoadData();
 									return;
 								}
 
@@ -413,13 +414,20 @@ namespace storeeditor
 							Data.LoadDataRow(seedrow, true);
 						}
 
-						// When an exception is thrown this call is skipped, leaving the table in
-						// load mode.
+						// When an exception is thrown this call is skipped, and load mode is ended
+						// in the handler below.
 						Data.EndLoadData();
 					}
 					catch (Exception ex)
 					{
 						MessageBoxes.ShowMessageBoxError($"There where errors processing the data: {ex.Message}", "Error processing clipboard data", null);
+						try
+						{
+							Data.EndLoadData();
+						}
+						catch (Exception)
+						{
+						}
 					}
 					UpdateProperties();
 				}
