@@ -189,6 +189,13 @@ namespace storeeditor
                 catch (Exception e)
                 {
                     MessageBoxes.ShowMessageBoxError("There where errors processing the data: " + e.Message, "Error processing clipboard data");
+                    try
+                    {
+                        Data.EndLoadData();
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
 
                 // Runs after success and after a caught error alike.
