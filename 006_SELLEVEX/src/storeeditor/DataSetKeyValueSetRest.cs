@@ -55,7 +55,7 @@ namespace storeeditor
     {
       // A row change carries both key and value, so the full pair is sent once here rather than
       // per column.
-      if ( TreeNode is TreeNodeKeyValueSetRest t && ( !t.RemoteUpdate ))
+      if ( TreeNode is TreeNodeKeyValueSetRest t && ( !t.RemoteUpdate ) && e.Action!=DataRowAction.Delete && e.Action!=DataRowAction.Commit )
         t.UpdateObject( e.Row.Field<string>( "name" ) , e.Row.Field<string>( "value" ) );
     }
 
@@ -116,7 +116,8 @@ namespace storeeditor
               if ( FieldIndexInTable[0]<0 )
               {
                 MessageBoxes.ShowMessageBoxError( "id column not found on first line.." , "Error processing clipboard data" , null );
-                // Returning here leaves BeginLoadData without EndLoadData.
+                // Load mode is ended before returning.
+                Data.EndLoadData();
                 return;
               }
               continue;
@@ -141,6 +142,7 @@ namespace storeeditor
         catch ( Exception ex )
         {
           MessageBoxes.ShowMessageBoxError( "There where errors processing the data: " + ex.Message , "Error processing clipboard data" , null );
+          try { Data.EndLoadData(); } catch { }
         }
         UpdateProperties();
         return;
