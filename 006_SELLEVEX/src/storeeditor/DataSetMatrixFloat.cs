@@ -28,9 +28,10 @@ namespace storeeditor
     {
       float vConvertedValue;
 
-      // Parsing uses the invariant culture, so a period is always the decimal separator whatever
-      // the user's locale.
-      if (float.TryParse(fInplaceEdit.Text, CultureInfo.InvariantCulture, out vConvertedValue))
+      // Parsing first uses the user's culture, as the grid displays values, and then falls back to
+      // the invariant culture, so a period is also accepted as the decimal separator.
+      if (float.TryParse(fInplaceEdit.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out vConvertedValue)
+        || float.TryParse(fInplaceEdit.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out vConvertedValue))
       {
         // The cell is updated in memory first and then committed, so the grid shows the edit even
         // before the store confirms it.
