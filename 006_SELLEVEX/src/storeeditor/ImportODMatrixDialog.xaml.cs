@@ -183,12 +183,12 @@ namespace storeeditor
 								  // The first data row with only dots or only commas fixes
 								  // FloatFormat. For example, "1.5;2" gives FF_Dot and "1,5;2"
 								  // gives FF_Comma. If no row decides, the previous value stays.
-								  if (str.Contains('.') && !str.Contains(','))
+								  if (str.Contains('.') && (dChar == ',' || !str.Contains(',')))
 								  {
 									  CheckedFormat = true;
 									  FloatFormat = FF_Dot;
 								  }
-								  else if (str.Contains(',') && !str.Contains('.'))
+								  else if (dChar != ',' && str.Contains(',') && !str.Contains('.'))
 								  {
 									  CheckedFormat = true;
 									  FloatFormat = FF_Comma;
