@@ -206,8 +206,17 @@ namespace storeeditor
 				if (lWindow.ShowDialog().GetValueOrDefault())
 				{
 					// double.Parse uses the current culture, so the extent text must follow its
-					// decimal separator or a FormatException escapes the handler.
-					var lExtent = new SELLEVEX.TWDExtent(double.Parse(lWindow.MinX), double.Parse(lWindow.MinY), double.Parse(lWindow.MaxX), double.Parse(lWindow.MaxY));
+					// decimal separator or the extent is rejected with an error message.
+					SELLEVEX.TWDExtent lExtent;
+					try
+					{
+						lExtent = new SELLEVEX.TWDExtent(double.Parse(lWindow.MinX), double.Parse(lWindow.MinY), double.Parse(lWindow.MaxX), double.Parse(lWindow.MaxY));
+					}
+					catch (FormatException ex)
+					{
+						SELLEVEX.MessageBoxes.ShowMessageBoxError("Cannot read extent: " + ex.Message, "Error in extent");
+						return;
+					}
 					lCollection.FilterOnGeometry(lExtent);
 				}
 			}
@@ -341,9 +350,9 @@ namespace storeeditor
 				if (lItem != null)
 				{
 					string lName = e.Column.Header.ToString();
-					// Reads the value by the current column's display index, which matches the
-					// row's column order only while the grid columns are not reordered.
-					object lObj = lItem.Row[lGrid.CurrentColumn.DisplayIndex];
+					// Reads the value by the column's header, which is the row's column name, so
+					// reordering the grid columns does not matter.
+					object lObj = lItem.Row[lName];
 					DataSetCollectionRest lCollection = lGrid.DataContext as DataSetCollectionRest;
 					if (lCollection != null)
 					{
