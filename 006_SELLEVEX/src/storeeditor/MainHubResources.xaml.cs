@@ -200,7 +200,7 @@ namespace storeeditor
         }
         /// <summary>
         /// Reopens only when a connection object exists but is down. The returned hub may still be
-        /// disconnected.
+        /// disconnected; null is returned when the hub has no connection object.
         /// </summary>
         private static TreeNodeHubNative FindHubAndConnect(object sender)
         {
@@ -211,6 +211,11 @@ namespace storeeditor
                 // reconnect if lost
                 if (hub.Connection != null && !hub.Connection.Connected)
                     hub.MIOpen();
+                if (hub.Connection == null)
+                {
+                    MessageBoxes.ShowMessageBoxError($"Could not connect to HUB {hub.Header}", "Could not connect to HUB");
+                    return null;
+                }
             }
             return hub;
         }
