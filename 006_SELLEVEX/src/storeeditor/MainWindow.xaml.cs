@@ -420,7 +420,9 @@ namespace storeeditor
                 ProgressIndeterminate = true
             };
             progress.Show();
-            // The loop runs off the UI thread while the progress dialog is shown non-modally.
+            string answer = dialog.DialogAnswer;
+            // The loop runs off the UI thread while the progress dialog is shown non-modally;
+            // each step that touches the grid, its rows or the dialog is marshalled to the UI thread.
             Task.Run(() =>
             {
                 try
@@ -429,25 +431,31 @@ namespace storeeditor
                     {
                         // A factor that doesn't parse in the current culture throws here, before
                         // any row is touched, and is reported by the outer catch.
-                        double factor = double.Parse(dialog.DialogAnswer);
-                        List<DataRowView> rows = DataRowViews(dataGrid);
+                        double factor = double.Parse(answer);
+                        List<DataRowView> rows = Dispatcher.Invoke(() => DataRowViews(dataGrid));
                         int processed = 0;
                         foreach (DataRowView row in rows)
                         {
                             processed++;
-                            // Progress is set before the cancel check: the 3rd of 8 rows gives
-                            // (int)37.5 = 37. Rows changed before cancelling keep their new value.
-                            progress.ProgressValuePercent = (int)(processed * 100.0 / rows.Count);
-                            if (progress.IsCancelled)
+                            bool cancelled = Dispatcher.Invoke(() =>
+                            {
+                                // Progress is set before the cancel check: the 3rd of 8 rows gives
+                                // (int)37.5 = 37. Rows changed before cancelling keep their new value.
+                                progress.ProgressValuePercent = (int)(processed * 100.0 / rows.Count);
+                                if (progress.IsCancelled)
+                                    return true;
+                                object value = row.Row[columnIndex];
+                                // Only double and int cells change; every other value, including
+                                // DBNull, stays. Int results go through Math.Round, which rounds
+                                // halves to even: 5 × 0.5 = 2.5 becomes 2, 7 × 0.5 = 3.5 becomes 4.
+                                if (value is double doubleValue)
+                                    row.Row[columnIndex] = doubleValue * factor;
+                                else if (value is int intValue)
+                                    row.Row[columnIndex] = (int)Math.Round(intValue * factor);
+                                return false;
+                            });
+                            if (cancelled)
                                 break;
-                            object value = row.Row[columnIndex];
-                            // Only double and int cells change; every other value, including
-                            // DBNull, stays. Int results go through Math.Round, which rounds
-                            // halves to even: 5 × 0.5 = 2.5 becomes 2, 7 × 0.5 = 3.5 becomes 4.
-                            if (value is double doubleValue)
-                                row.Row[columnIndex] = doubleValue * factor;
-                            else if (value is int intValue)
-                                row.Row[columnIndex] = (int)Math.Round(intValue * factor);
                         }
                     }
                     finally
@@ -459,7 +467,7 @@ namespace storeeditor
                 }
                 catch (Exception ex)
                 {
-                    SELLEVEX.MessageBoxes.ShowMessageBoxError("Could not apply factor on column: " + ex.Message, "Could not apply factor on column", null);
+                    Dispatcher.BeginInvoke(new Action(() => SELLEVEX.MessageBoxes.ShowMessageBoxError("Could not apply factor on column: " + ex.Message, "Could not apply factor on column", null)));
                 }
             });
         }
