@@ -60,14 +60,13 @@ namespace storeeditor
 		}
 
 		/// <summary>
-		/// The finalizer unregisters the events that the constructor registered. It calls them
-		/// directly, so it relies on both events having been created, which only happens for a
-		/// native hub.
+		/// The finalizer unregisters the events that the constructor registered. Events that were
+		/// never created, because the hub is not native, are skipped.
 		/// </summary>
 		~TreeNodeCollection()
 		{
-			SchemaEvent.UnRegisterEvent();
-			CollectionEvent.UnRegisterEvent();
+			SchemaEvent?.UnRegisterEvent();
+			CollectionEvent?.UnRegisterEvent();
 		}
 
 		public bool Loaded
@@ -2526,9 +2525,9 @@ namespace storeeditor
 								}
 								else if (pStart.Distance(start) <= MAX_PART_MERGE_DISTANCE)
 								{
-									// For a two-point part this loop runs from 1 to 0 and adds no
-									// point, but the part is still removed.
-									for (int j = 1; j < part.Points.Count - 1; j++)
+									// Reversed prepend: the points after the shared start are
+									// inserted at the front, which reverses their order.
+									for (int j = 1; j < part.Points.Count; j++)
 									{
 										var value = part.Points[j];
 										firstPart.Points.Insert(0, value);
@@ -3176,9 +3175,9 @@ namespace storeeditor
 			}
 			foreach (var schemaEntry in schemaEntries)
 			{
-				// A schema field named "id" never reuses the Guid id column. Columns.Add then gets
-				// the name a second time, and a DataTable rejects duplicate column names.
-				DataColumn newDataColumn = aDatasetCollection.Data.Columns.Contains(schemaEntry.name) && !schemaEntry.name.Equals("id", StringComparison.OrdinalIgnoreCase)
+				// An existing column is reused, because a DataTable rejects duplicate column names;
+				// a field that differs from "id" only in case gets its own column, not the Guid id.
+				DataColumn newDataColumn = aDatasetCollection.Data.Columns.Contains(schemaEntry.name) && (schemaEntry.name == "id" || !schemaEntry.name.Equals("id", StringComparison.OrdinalIgnoreCase))
 					? aDatasetCollection.Data.Columns[schemaEntry.name]!
 					: aDatasetCollection.Data.Columns.Add(schemaEntry.name, SchemaTypeToColumnType(schemaEntry));
 				newDataColumn.AllowDBNull = true;
