@@ -1265,9 +1265,10 @@ namespace storeeditor
                                 }
                                 else if (__FirstPartPoint.Distance(__FirstFirst) <= MAX_PART_MERGE_DISTANCE)
                                 {
-                                    // For a 2-point part, this loop runs from 1 to less than 1, so
-                                    // nothing is inserted. The part is still removed.
-                                    for (int __PointCount = 1; __PointCount < __Part.Points.Count - 1; __PointCount++)
+                                    // For a 2-point part that touches the first point with its own
+                                    // first point, only its last point is inserted at the front, so
+                                    // the part is in effect reversed.
+                                    for (int __PointCount = 1; __PointCount < __Part.Points.Count; __PointCount++)
                                     {
                                         TWDGeometryPoint __Point = __Part.Points[__PointCount];
 
@@ -1573,6 +1574,8 @@ namespace storeeditor
 
             // This flushes the last object in the buffer, which no following KEY_START_OBJECT
             // would trigger.
+            __ValuesEndOffset = aBuffer.Offset;
+
             if (__ValuesStartOffset != 0 && __ValuesStartOffset < __ValuesEndOffset && !__ObjectGUID.Equals(Guid.Empty))
             {
                 byte[] __ReducedValues = MIComppactMatrixValues(aBuffer, __ValuesStartOffset, __ValuesEndOffset);
@@ -1842,11 +1845,10 @@ namespace storeeditor
             {
                 DataColumn __Column;
 
-                // A schema entry named "id" in any case always goes through Columns.Add.
-                // DataColumnCollection names are case-insensitive, so this throws when an "id"
-                // column already exists.
+                // An existing column with the entry's name is reused, including "id". A name that
+                // differs from "id" only in case gets its own column, not the Guid id column.
                 if (aDataSetCollectionRest.Data.Columns.Contains(__Entry.name)
-                    && !__Entry.name.Equals("id", StringComparison.OrdinalIgnoreCase))
+                    && (__Entry.name == "id" || !__Entry.name.Equals("id", StringComparison.OrdinalIgnoreCase)))
                 {
                     __Column = aDataSetCollectionRest.Data.Columns[__Entry.name];
                 }
