@@ -166,9 +166,9 @@ namespace storeeditor
                 {
                     DataRow row = Dataset.Data.NewRow();
                     row["name"] = item.Key;
-                    // Values are stored as compact JSON text, so strings keep their quotes and
-                    // arrays stay parseable, e.g. the value "a" becomes "\"a\"".
-                    row["value"] = item.Value.ToString(Formatting.None);
+                    // String values are stored as plain text; other values are stored as compact
+                    // JSON text, so arrays stay parseable.
+                    row["value"] = item.Value.Type == JTokenType.String ? (string)item.Value : item.Value.ToString(Formatting.None);
                     Dataset.Data.Rows.Add(row);
                 }
             }
