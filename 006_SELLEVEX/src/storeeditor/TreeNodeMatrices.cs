@@ -406,7 +406,16 @@ namespace storeeditor
             {
                 // Offsets are comma separated. Blank entries and surrounding spaces are dropped
                 // before parsing.
-                List<int> offsets = ask.DimensionOffsets.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToList();
+                List<int> offsets = new List<int>();
+                foreach (string entry in ask.DimensionOffsets.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                {
+                    if (!int.TryParse(entry, out int offset))
+                    {
+                        SELLEVEX.MessageBoxes.ShowMessageBoxError("Offset " + entry + " is not a whole number", "Could not copy dimensions");
+                        return;
+                    }
+                    offsets.Add(offset);
+                }
                 foreach (storeeditor.ViewerEditor.DimensionSelected dim in dims)
                     if (dim.IsChecked)
                         foreach (int ds in offsets)
