@@ -114,6 +114,7 @@ namespace storeeditor
 						if ((srcData == null) || (!srcData.Connection.RemoteURI().ToString().Equals(serverAddress, StringComparison.OrdinalIgnoreCase)))
 						{
 							srcData?.Cleanup();
+							srcData = null;
 							TConnection srcConnection = MCService.ConnectToIMBOnURI(new Uri(serverAddress), "StoreEditor-Uploader", V.VERSION, "world", "", false);
 							if (srcConnection.Connect(true))
 							{
@@ -283,6 +284,7 @@ namespace storeeditor
 					State = "could not connect to destination";
 				}
 			});
+			ScanTask.ContinueWith(t => State = "scan failed", TaskContinuationOptions.OnlyOnFaulted);
 		}
 
 		private void Button_Upload_Click(object sender, RoutedEventArgs e)
@@ -297,7 +299,13 @@ namespace storeeditor
 		{
 			State = "cancelling";
 			CancellationTokenSource.Cancel();
-			ScanTask?.Wait();
+			try
+			{
+				ScanTask?.Wait();
+			}
+			catch (AggregateException)
+			{
+			}
 			foreach (Task task in UploadTasks) task.Wait();
 			State = "stopped";
 			Close();
