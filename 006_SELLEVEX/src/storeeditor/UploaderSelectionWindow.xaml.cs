@@ -113,6 +113,7 @@ namespace storeeditor
 		{
 			aHub.WDData?.Cleanup();
 			aHub.WDData = null;
+			aHub.Connection?.Disconnect();
 			aHub.Connection = null;
 			aHub.Children.Clear();
 			aHub.UpdateColorOnConnectionState();
