@@ -107,9 +107,9 @@ namespace storeeditor
                         var binName=parts.Length>1?parts[0]:fBinName;
                         var tableName=binName.Replace(".","$")+"$"+collectionName;
                         if(collectionName.Contains(" as ",StringComparison.OrdinalIgnoreCase))
-                        {   var i=collectionName.Split(" as ");
-                            collectionName=i[0];
-                            tableName=i[1];
+                        {   var i=collectionName.IndexOf(" as ",StringComparison.OrdinalIgnoreCase);
+                            tableName=collectionName[(i+" as ".Length)..];
+                            collectionName=collectionName[..i];
                         }
                         Results.Text+=$"importing collection {collectionName} on {binName}\n";
                         // This one command object is reused for the DROP, CREATE and INSERT
