@@ -123,7 +123,7 @@ namespace mccontrol.imb.world
                 //type is optional, string by default
                 fType = aJSON.ContainsKey("Type") ? (int)aJSON["Type"] : 0;
                 //it is assumed that the json node contains the correct data-type for the string.
-                var jValue = aJSON["Value"];
+                var jValue = aJSON["Value"] ?? JValue.CreateNull();
                 switch (fType)
                 {
                     // 0 -> string
