@@ -486,7 +486,7 @@ namespace uploader_cmd
                             });
                             // if there is no single data set to upload, check to existing sets and if the does not exsits on the source, delete them
                             // on the destination
-                            if (remove && string.IsNullOrEmpty(collection))
+                            if (remove && string.IsNullOrEmpty(collection) && string.IsNullOrEmpty(kvSet) && string.IsNullOrEmpty(matrixName))
                             {
                                 HashSet<(string setName, int type)> actionsForRemove = new HashSet<(string setName, int type)>();
                                 // The destination inventory is built with the same skip flags.
@@ -874,7 +874,7 @@ namespace uploader_cmd
                             }
                             // if there is no single data set to upload, check to existing sets and if the does not exsits on the source, delete them
                             // on the destination
-                            if (remove && string.IsNullOrEmpty(collection))
+                            if (remove && string.IsNullOrEmpty(collection) && string.IsNullOrEmpty(kvSet) && string.IsNullOrEmpty(matrixName))
                             {
                                 HashSet<(string setName, int type)> actionsForRemove = new HashSet<(string setName, int type)>();
                                 Upload.AddToSet(dstStatistics, dstBinName, actionsForRemove, skip_collections, skip_kvs, skip_matrix);
