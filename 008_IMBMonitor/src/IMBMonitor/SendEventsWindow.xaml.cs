@@ -36,13 +36,15 @@ namespace IMBMonitor
             }
             else if (tabControl.SelectedItem == tabEventIntString)
             {
-                fEventBuffer = new TByteBuffer(TByteBuffer.BB_join(fEventBuffer.Buffer, IMB5Protocol.IntString(Int32.Parse(IntStringIntTextBox.Text), IntStringStringTextBox.Text)));
+                if (Int32.TryParse(IntStringIntTextBox.Text, out int lIntValue))
+                    fEventBuffer = new TByteBuffer(TByteBuffer.BB_join(fEventBuffer.Buffer, IMB5Protocol.IntString(lIntValue, IntStringStringTextBox.Text)));
             }
             else if (tabControl.SelectedItem == tabEventChangeObject)
             {
-                // A non-numeric "from" ID throws here; an unparsable "to" ID falls back to a
+                // A non-numeric "from" ID adds nothing; an unparsable "to" ID falls back to a
                 // single object.
-                int lFirstObjectID = Int32.Parse(ChangeObjectObjectIDFromTextBox.Text);
+                if (!Int32.TryParse(ChangeObjectObjectIDFromTextBox.Text, out int lFirstObjectID))
+                    return;
                 if (!Int32.TryParse(ChangeObjectObjectIDToTextBox.Text, out int lLastObjectID))
                 {
                     lLastObjectID = lFirstObjectID;
