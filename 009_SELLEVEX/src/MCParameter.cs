@@ -115,8 +115,7 @@ namespace SELLEVEX
 		{
 			JObject jo = new JObject { { "Name", Name }, { "Type", Type } };
 
-			// List types (4 to 7) are written as a null Value, so a round trip through JSON turns
-			// them into empty lists.
+			// List types (4 to 7) are written as JSON arrays.
 			if (Value != null)
 				jo["Value"] = Type switch
 				{
@@ -124,6 +123,10 @@ namespace SELLEVEX
 					1 => (int) Value,
 					2 => (double) Value,
 					3 => (bool) Value,
+					4 => new JArray((List<string>) Value),
+					5 => new JArray((List<int>) Value),
+					6 => new JArray((List<double>) Value),
+					7 => new JArray((List<bool>) Value),
 					_ => null
 				};
 			else
@@ -177,10 +180,10 @@ namespace SELLEVEX
 						break;
 
 					case 2:
-						// Only an integer token is cast directly. A JSON float arrives as text and
-						// goes through the invariant-culture parse, so "2.5" reads as 2.5 whatever
-						// the machine culture. On a failed parse the value stays NaN.
-						if (jv.Type == JTokenType.Integer)
+						// Integer and float tokens are cast directly. Any other token goes through
+						// the invariant-culture parse, so "2.5" reads as 2.5 whatever the machine
+						// culture. On a failed parse the value stays NaN.
+						if (jv.Type == JTokenType.Integer || jv.Type == JTokenType.Float)
 						{
 							jf = (double) jv;
 							if (aLog) Log.WriteLn($"{Name}: (float) {jf}");
@@ -215,22 +218,26 @@ namespace SELLEVEX
 						break;
 
 					case 4:
-						// A JSON array value for types 4 to 7 is left unread, so Value keeps
-						// whatever it held before. Only a missing or null value gives an empty
+						// A value for types 4 to 7 that is not a JSON array is left unread, so Value
+						// keeps whatever it held before. A missing or null value gives an empty
 						// list.
 						if (jv is not JArray) break;
+						Value = ((JArray) jv).Select(t => t.ToString()).ToList();
 						break;
 
 					case 5:
 						if (jv is not JArray) break;
+						Value = ((JArray) jv).Select(t => (int) t).ToList();
 						break;
 
 					case 6:
 						if (jv is not JArray) break;
+						Value = ((JArray) jv).Select(t => (double) t).ToList();
 						break;
 
 					case 7:
 						if (jv is not JArray) break;
+						Value = ((JArray) jv).Select(t => (bool) t).ToList();
 						break;
 
 					default:
@@ -288,13 +295,13 @@ namespace SELLEVEX
 						break;
 				}
 
-			// Items are appended, not replacing the existing ones, so setting JSON again on the
-			// same object adds the choices a second time. Only a missing "Selection" key clears
-			// the list.
+			// Items replace the existing ones when "Selection" is an array. Only a missing
+			// "Selection" key clears the list otherwise.
 			if (aJSON.ContainsKey("Selection"))
 			{
 				if (aJSON["Selection"] is JArray ja)
 				{
+					Selection.Clear();
 					foreach (var jt in ja)
 					{
 						Selection.Add(jt.ToString());
@@ -318,7 +325,7 @@ namespace SELLEVEX
         if (Value != null)
         {
             // List values are joined with "|", for example ints 1, 2, 3 give "1|2|3". The setter
-            // does not split this back.
+            // splits this back.
             return Type switch
             {
                 1 => ((int)Value).ToString(),
@@ -354,6 +361,28 @@ namespace SELLEVEX
               // Here only "-", "0" and "false" in any case give false. "f" gives true, unlike the
               // JSON reader.
               Value = value != "-" && value != "0" && !value.Equals("false", StringComparison.OrdinalIgnoreCase);
+              break;
+
+            case 4:
+              Value = value.Length > 0 ? value.Split('|').ToList() : new List<string>();
+              break;
+
+            case 5:
+              var si = value.Length > 0 ? value.Split('|') : new string[0];
+              if (si.All(x => int.TryParse(x, out _)))
+                Value = si.Select(x => int.Parse(x)).ToList();
+              break;
+
+            case 6:
+              var sf = value.Length > 0 ? value.Split('|') : new string[0];
+              if (sf.All(x => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
+                Value = sf.Select(x => double.Parse(x, NumberStyles.Float, CultureInfo.InvariantCulture)).ToList();
+              break;
+
+            case 7:
+              var sb = value.Length > 0 ? value.Split('|') : new string[0];
+              if (sb.All(x => bool.TryParse(x, out _)))
+                Value = sb.Select(x => bool.Parse(x)).ToList();
               break;
 
             default:
