@@ -419,7 +419,11 @@ public class ODMatrix4<T> where T : struct, IConvertible
             }
             else // check if items[0] is an index, and the rest is data
             {
-                if ( int.TryParse(items[0],aCulture,out var index) )
+                if ( aCurrentField == null )
+                {
+                    status = -1;
+                }
+                else if ( int.TryParse(items[0],aCulture,out var index) )
                 {
                     if ( aMatrix.FindIndexY(index,out var offsetIndexY) )
                     {
@@ -434,7 +438,7 @@ public class ODMatrix4<T> where T : struct, IConvertible
                         {
                             // Items that cannot be parsed leave the existing value in place and
                             // set status to -2. The remaining items are still processed.
-                            if ( double.TryParse(items[i-itemCount+1],out var value) )
+                            if ( double.TryParse(items[i-itemCount+1],System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,aCulture,out var value) )
                                 aCurrentField.Data[i] = value;
                             else
                             {
@@ -465,7 +469,7 @@ public class ODMatrix4<T> where T : struct, IConvertible
         {
             foreach ( var zKVP in Schema )
             {
-                if ( zKVP.Value.key == zKeyValuePair.Key )
+                if ( zKVP.Value.key == zKeyValuePair.Key && zKeyValuePair.Value != null )
                 {
                     aStream.Write(System.Text.Encoding.UTF8.GetBytes(FieldHeaderToCSV(zKVP.Value.name) + '\n'));
                     for ( int row_index=0; row_index < CountY; row_index++ )
