@@ -848,16 +848,25 @@ namespace SELLEVEX
               break;
 
             // A stream key starts a new host. The previous host's running size is written out
-            // before switching. The bins node is reset so the next bin name creates or reuses
+            // before switching, and the running size continues from the new host's stored size.
+            // The bins node is reset so the next bin name creates or reuses
             // "bins" under the new host.
             case 10:
               {
                 lStreamKey = lBuffer.BB_read_guid();
+                if (lBin != null)
+                {
+                  lBin["size"] = lSizeTimestampsTotal;
+                  lHostSize += lSizeTimestampsTotal;
+                  lBin = null;
+                  lSizeTimestampsTotal = 0;
+                }
                 if (lHost != null)
                 {
                   lHost["size"] = lHostSize;
                 }
                 lHost = GetOrAddObject(aResult, lStreamKey.ToString("N"));
+                lHostSize = (ulong?)lHost["size"] ?? 0;
                 lBins = null;
               }
               break;
