@@ -193,6 +193,17 @@ namespace SELLEVEX
                 lDstCollectionEvent.SignalEvent(TByteBuffer.BB_key_string(34u, "")); //truncate to be a 1:1 copy. It must be locked due to the above preopen.
                 Log.WriteLn("truncated " + aDstCollectionID, LogLevel.llNormal, 2, false);
                 int lDiffKeyCount = 0;
+                // Translation entries include identity mappings (same key on both sides), so
+                // only the differing pairs are counted. If none differ, chunks are copied as
+                // raw blobs.
+                foreach (KeyValuePair<UInt32, UInt32> lTranslation in KeyTranslation)
+                {
+                    if (lTranslation.Key != lTranslation.Value)
+                    {
+                        Log.WriteLn($"translating key for {aDstCollectionID}: {lTranslation.Key} -> {lTranslation.Value}", LogLevel.llNormal, 2, false);
+                        lDiffKeyCount++;
+                    }
+                }
 
                 // The handlers are attached before the Request below. Source data that comes back
                 // as streams, rather than inline buffers, is buffered in memory and forwarded to
@@ -200,7 +211,7 @@ namespace SELLEVEX
                 lSrcCollectionEvent.OnStreamCreate += (_, _) => new MemoryStream();
                 lSrcCollectionEvent.OnStreamEnd += (_, aName, aStream, _) =>
                 {
-                    // Streams are forwarded untouched while the key count is still zero. Otherwise
+                    // Streams are forwarded untouched when the key count is zero. Otherwise
                     // the whole stream is read into an array and its keys are translated.
                     if (lDiffKeyCount == 0)
                         lDstCollectionEvent.SignalStream(aName, aStream);
@@ -218,17 +229,6 @@ namespace SELLEVEX
                 TByteBuffers lResponses = lSrcCollectionEvent.Request(IMB5ProtocolWorld.Inquire("ROALL", double.NaN, double.NaN), out lResult, aTimeout, aCancellationToken);
                 if (lResult == 0)
                 {
-                    // Translation entries include identity mappings (same key on both sides), so
-                    // only the differing pairs are counted. If none differ, chunks are copied as
-                    // raw blobs.
-                    foreach (KeyValuePair<UInt32, UInt32> lTranslation in KeyTranslation)
-                    {
-                        if (lTranslation.Key != lTranslation.Value)
-                        {
-                            Log.WriteLn($"translating key for {aDstCollectionID}: {lTranslation.Key} -> {lTranslation.Value}", LogLevel.llNormal, 2, false);
-                            lDiffKeyCount++;
-                        }
-                    }
                     if (lDiffKeyCount == 0)
                         Log.WriteLn("no translating of keys needed for "+aDstCollectionID+": doing straight blob copy", LogLevel.llNormal, 2, false);
 
@@ -370,7 +370,7 @@ namespace SELLEVEX
                     if (lSrcEntry.key != lCreatedKey)
                     {
                         Log.WriteLn($"added schema entry for {aDstCollectionID} on {lSrcEntry.name} of type {lSrcEntry.type} with key translation from {lSrcEntry.key} -> {lCreatedKey}", LogLevel.llWarning);
-                        lChangedKeyTranslation[lSrcEntry.key] = lCreatedKey;
+                        aKeyTranslation[lSrcEntry.key] = lCreatedKey;
                     }
                 }
             }
@@ -704,7 +704,7 @@ namespace SELLEVEX
                             {
                                 if (aDstConnection.CollectionSet(aDstBinName, aDstCollectionID, lChunk))
                                 {
-                                    lChunkLength = 0;
+                                    lChunkLength = lJObject.ToString(Formatting.None).Length + 2;
                                     lChunk.Clear();
                                     if (aProgress != null)
                                         Log.Progress($"{aProgress}: {lCount * 100 / lTotalRows}%");
@@ -860,7 +860,27 @@ namespace SELLEVEX
                 JArray lChunk = new JArray();
                 if (lTable.Rows.Count > 0)
                 {
-                    if (lChunkLength > 0)
+                    foreach (DataRow lRow in lTable.Rows)
+                    {
+                        JObject lJObject = TWDDataTable.RowToJObject(lRow, lTable.Columns, CultureInfo.InvariantCulture, GeometryFormat.Invariant);
+                        lChunkLength += lJObject.ToString(Formatting.None).Length + 2;
+                        if (lChunkLength > MaxRESTCommitSize)
+                        {
+                            if (aDstConnection.CollectionSet(aDstBinName, aDstCollectionID, lChunk))
+                            {
+                                lChunkLength = lJObject.ToString(Formatting.None).Length + 2;
+                                lChunk.Clear();
+                            }
+                            else
+                            {
+                                Log.WriteLn($"Could not update collection {aDstCollectionID} in bin {aDstBinName} chunk via REST API", LogLevel.llError);
+                                lResult = false;
+                                break;
+                            }
+                        }
+                        lChunk.Add(lJObject);
+                    }
+                    if (lResult && (lChunkLength > 0))
                     {
                         if (!aDstConnection.CollectionSet(aDstBinName, aDstCollectionID, lChunk))
                         {
