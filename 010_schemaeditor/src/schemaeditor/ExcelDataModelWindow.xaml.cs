@@ -532,7 +532,9 @@ namespace schemaeditor
         private void ProcessMonitoredChange(string aCollectionName, string aFieldName, string aFieldType, string aModelName)
         {
             string schemaName = aCollectionName;
-            Worksheet lWorksheet = SelectedExcelSource.FindWorksheet(ConvertToSheetName(schemaName));
+            ExcelInstance lExcelSource = SelectedExcelSource;
+            if (lExcelSource == null) return;
+            Worksheet lWorksheet = lExcelSource.FindWorksheet(ConvertToSheetName(schemaName));
             if (lWorksheet != null)
             {
                 int lRow = ExcelInstance.FindFieldRow(lWorksheet, aFieldName);
@@ -949,6 +951,7 @@ namespace schemaeditor
         {
             // The file name has no path, so it resolves against the current working directory. The
             // file is shared with Button_Save_Click.
+            if (!File.Exists("ExcelDataModel.json")) return;
             JArray lScanResultsJSON = JArray.Parse(File.ReadAllText("ExcelDataModel.json"));
             var lScanResults = lScanResultsJSON.ToObject<List<TSchemaScanResult>>();
             foreach (TSchemaScanResult lScanResult in lScanResults)
