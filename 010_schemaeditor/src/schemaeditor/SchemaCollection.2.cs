@@ -165,20 +165,23 @@ namespace schemaeditor {
 
           case 120: { // key
               uint lKey = aBuffer.BB_read_uint32();
+              string lFieldName = lName;
+              string lFieldType = lType;
+              string lFieldOptions = lOptions;
 
               fDispatcher.BeginInvoke(() => {
                 bool lInserted = false;
                 // Matching ignores case, and every matching child is updated in place.
                 foreach (SchemaCollectionEntry lChild in Children) {
-                  if (lChild.Name.Equals(lName, StringComparison.OrdinalIgnoreCase)) {
+                  if (lChild.Name.Equals(lFieldName, StringComparison.OrdinalIgnoreCase)) {
                     lChild.Key = lKey;
-                    lChild.Type = lType;
-                    lChild.Options = lOptions;
+                    lChild.Type = lFieldType;
+                    lChild.Options = lFieldOptions;
                     lInserted = true;
                   }
                 }
                 if (!lInserted) {
-                  SchemaCollectionEntry lTemp = new SchemaCollectionEntry() { Name = lName, Type = lType, Key = lKey, Options = lOptions, Parent = this };
+                  SchemaCollectionEntry lTemp = new SchemaCollectionEntry() { Name = lFieldName, Type = lFieldType, Key = lKey, Options = lFieldOptions, Parent = this };
                   // Inserts before the first larger name to keep the list sorted, and appends when
                   // none is larger.
                   for (int lIdx = 0; lIdx < Children.Count; lIdx++) {
@@ -199,10 +202,11 @@ namespace schemaeditor {
 
           case 90: { // destroy
               lName = aBuffer.BB_read_string();
+              string lDestroyName = lName;
               fDispatcher.BeginInvoke(() => {
                 // Removes only the first case-insensitive match. An unknown name changes nothing.
                 for (int lIdx = 0; lIdx < Children.Count; lIdx++) {
-                  if (lName.Equals(Children[lIdx].Name, StringComparison.OrdinalIgnoreCase)) {
+                  if (lDestroyName.Equals(Children[lIdx].Name, StringComparison.OrdinalIgnoreCase)) {
                     Children.RemoveAt(lIdx);
                     break;
                   }
