@@ -155,7 +155,7 @@ namespace schemaeditor
                     }
                 }
 
-                if (this.ActionIndex == -1) this.ActionIndex = aSchemaScanResult.ActionIndex;
+                if (this.ActionIndex == -1 && aSchemaScanResult.ActionIndex >= 0) this.ActionIndex = this.PosibleActions.FindIndex(a => a.Action == aSchemaScanResult.ActionSorted);
 
                 // Union of model names without duplicates. This row's list is created only when
                 // the other row has names to add.
