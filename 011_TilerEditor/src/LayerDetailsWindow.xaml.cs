@@ -164,6 +164,8 @@ namespace TilerEditor
         {
             SELLEVEX.LegendEditorWindow lLegendEditor = new SELLEVEX.LegendEditorWindow() { Palette = this.Palette };
             var lResult = lLegendEditor.ShowDialog();
+            if (lResult == true)
+                this.Palette = lLegendEditor.Palette;
         }
 
         private void Open_URL_Button_Click(object sender, RoutedEventArgs e)
@@ -191,7 +193,12 @@ namespace TilerEditor
             String lEncodedTilerURL = System.Net.WebUtility.HtmlEncode(aURL);
             String lIndexHTML = System.IO.Path.Combine(SELLEVEX.Exe.Folder, "tilerhelper/tilerhelper.html");
 
-            System.Diagnostics.Process.Start(GetDefaultBrowserPath(), $"file:///{lIndexHTML}?layerURL={lEncodedTilerURL}&lat={lLat}&lon={lLon}");
+            String lBrowserPath = GetDefaultBrowserPath();
+            String lHelperURL = $"file:///{lIndexHTML}?layerURL={lEncodedTilerURL}&lat={lLat}&lon={lLon}";
+            if (String.IsNullOrEmpty(lBrowserPath))
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(lHelperURL) { UseShellExecute = true });
+            else
+                System.Diagnostics.Process.Start(lBrowserPath, lHelperURL);
         }
 
         /// <summary>
