@@ -307,6 +307,8 @@ namespace TilerEditor
 
       // The instance dictionary is locked while it is enumerated, so code that locks the same
       // object cannot change it mid-iteration.
+      if (fMCControl == null)
+        return;
       lock (fMCControl.Instances.Objects)
       {
         foreach (var pair in fMCControl.Instances.Objects)
@@ -561,6 +563,7 @@ namespace TilerEditor
           // collection, dlg stays null and nothing opens.
           LayerDetailsWindow dlg = null;
 
+          if (fTilerLayers != null)
           lock (fTilerLayers.Objects)
           {
             Layer l;
@@ -748,9 +751,9 @@ namespace TilerEditor
             {
               
               // send an unset layer 
-              fTilerLayers.SetNoObject(layer.ID);
+              fTilerLayers?.SetNoObject(layer.ID);
 
-              fTilerLayers.Commit();
+              fTilerLayers?.Commit();
             }           
           }
         }
