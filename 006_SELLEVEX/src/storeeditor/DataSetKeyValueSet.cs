@@ -63,7 +63,7 @@ namespace storeeditor
         /// </summary>
         protected override void Data_RowChanged(object sender, System.Data.DataRowChangeEventArgs e)
         {
-            if (TreeNode is TreeNodeKeyValueSet ds && !ds.RemoteUpdate)
+            if (TreeNode is TreeNodeKeyValueSet ds && !ds.RemoteUpdate && e.Action != DataRowAction.Commit)
                 ds.UpdateObject(e.Row.Field<string>("name"), e.Row.Field<string>("value"));
         }
 
