@@ -27,9 +27,10 @@ namespace storeeditor
 
         protected override bool ApplyInPlaceEdit()
         {
-            // Invariant culture, so '.' is the decimal separator whatever the UI locale is. On a
-            // parse failure the editor stays open and false is returned.
-            if (double.TryParse(fInplaceEdit.Text, CultureInfo.InvariantCulture, out var lValue))
+            // The user's culture first, as the cell text is shown in it, then the invariant culture,
+            // so '.' is also accepted. On a parse failure the editor stays open and false is returned.
+            if (double.TryParse(fInplaceEdit.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var lValue)
+                || double.TryParse(fInplaceEdit.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out lValue))
             {
                 // The local cell is set first, then the single value is buffered and committed to
                 // the store.
