@@ -103,7 +103,19 @@ namespace storeeditor
                     WindowStartupLocation = WindowStartupLocation.CenterOwner
                 };
                 if (lWindow.ShowDialog().GetValueOrDefault())
-                    lCollection.FilterOnGeometry(new SELLEVEX.TWDExtent(double.Parse(lWindow.MinX), double.Parse(lWindow.MinY), double.Parse(lWindow.MaxX), double.Parse(lWindow.MaxY)));
+                {
+                    SELLEVEX.TWDExtent lExtent;
+                    try
+                    {
+                        lExtent = new SELLEVEX.TWDExtent(double.Parse(lWindow.MinX), double.Parse(lWindow.MinY), double.Parse(lWindow.MaxX), double.Parse(lWindow.MaxY));
+                    }
+                    catch (FormatException ex)
+                    {
+                        SELLEVEX.MessageBoxes.ShowMessageBoxError("Cannot read extent: " + ex.Message, "Error in extent");
+                        return;
+                    }
+                    lCollection.FilterOnGeometry(lExtent);
+                }
             }
         }
 
