@@ -2909,6 +2909,7 @@ namespace storeeditor
 
 			// The last object has no id after it, so its values are handled here, with the current
 			// read offset as their end.
+			currentOffset = aBuffer.Offset;
 			if (startValuesOffset != 0 && startValuesOffset < currentOffset && !currentID.Equals(Guid.Empty))
 			{
 				var valuesBuffer = MIComppactMatrixValues(aBuffer, startValuesOffset, currentOffset);
