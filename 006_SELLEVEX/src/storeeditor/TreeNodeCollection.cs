@@ -510,10 +510,18 @@ namespace storeeditor
 				if (Hub is TreeNodeHubNative hubNative)
 				{
 					var selectedDimensions = dialog.Dimensions.Where(d => d.IsChecked).Select(d => d.Dimension).ToHashSet();
-					// Offsets must be integers separated by commas. Any other token makes
-					// int.Parse throw before any data is touched.
-					var offsets = dialog.DimensionOffsets.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-						.Select(int.Parse).ToList();
+					// Offsets must be integers separated by commas. Any other token is reported
+					// before any data is touched.
+					var offsets = new List<int>();
+					foreach (var entry in dialog.DimensionOffsets.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+					{
+						if (!int.TryParse(entry, out int offset))
+						{
+							MessageBoxes.ShowMessageBoxError("Offset " + entry + " is not a whole number", "Could not copy dimensions");
+							return;
+						}
+						offsets.Add(offset);
+					}
 					TWDData data = new TWDData(hubNative.Connection, "data");
 					TWDBin bin = data.GetBin(Bin.Header, true);
 					TWDDataTable table = new TWDDataTable(bin, Header, 81920, 409600, true, false, false, null, null, true);
