@@ -306,7 +306,16 @@ namespace storeeditor
 			catch (AggregateException)
 			{
 			}
-			foreach (Task task in UploadTasks) task.Wait();
+			foreach (Task task in UploadTasks)
+			{
+				try
+				{
+					task.Wait();
+				}
+				catch (AggregateException)
+				{
+				}
+			}
 			State = "stopped";
 			Close();
 		}
