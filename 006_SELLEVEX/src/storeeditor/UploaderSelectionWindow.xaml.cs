@@ -135,6 +135,7 @@ namespace storeeditor
 		{
 			base.UnLink();
 			WDData?.Cleanup();
+			Connection?.Disconnect();
 		}
 
 		public TConnection Connection
