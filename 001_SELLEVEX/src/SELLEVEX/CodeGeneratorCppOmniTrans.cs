@@ -181,7 +181,7 @@ public class CodeGeneratorCppOmniTrans : CodeGeneratorBase
                         {
                             fs.WriteLine($"    ruby->rb_check_type({fieldName}Arr, ruby->T_ARRAY());");
                         }
-                        else
+                        else if (schemaEntry.type != "double" && schemaEntry.type != "single")
                         {
                             fs.WriteLine($"    ruby->rb_check_type({fieldName}, ruby->T_FIXNUM());");
                         }
