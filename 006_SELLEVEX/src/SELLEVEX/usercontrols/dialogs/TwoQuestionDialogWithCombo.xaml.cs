@@ -49,7 +49,7 @@ namespace SELLEVEX.usercontrols.dialogs {
       get { return fDialogAnswer; }
       set {
         fDialogAnswer = value;
-        NotifyPropertyChanged("Answer");
+        NotifyPropertyChanged("DialogAnswer");
       }
     }
 
