@@ -79,6 +79,12 @@ namespace SELLEVEX.Tests
          Assert.Equal("dam", lRead.Rows[1]["name"]);
          TWDGeometry lPoint = new TWDGeometry((string)lRead.Rows[1]["SHAPE"]);
          Assert.Equal((121000.5, 487000.25), (lPoint.Parts[0].Points[0].x, lPoint.Parts[0].Points[0].y));
+         // a second export into the same layer adds its new column as a field of its own
+         lTable.Columns.Add("code", typeof(string));
+         lTable.Rows[1]["code"] = "b";
+         GDALDataTable.ConvertFromDataTable(lTable, "bin", "col", lFile, 28992, true, GeometryFormat.None, int.MaxValue, lSchema);
+         lRead = GeoPackageReader.ReadFromStream(new MemoryStream(File.ReadAllBytes(lFile)), "bin/col", out _, null);
+         Assert.Equal(("dam", "b"), (lRead.Rows[3]["name"], lRead.Rows[3]["code"]));
       }
 
       [Fact]

@@ -56,7 +56,7 @@ namespace SELLEVEX.Tests
          {
             new ReceptorLayer { FieldNameX = "x", EdgeLength = 25 },
             new PointLayer { FieldNameValue = "no2", Radius = 5 },
-            new PointRadiusLayer { FieldNameY = "y", DefaultRadius = 4.5 },
+            new PointRadiusLayer { FieldNameY = "y", FieldNameRadius = "r", DefaultRadius = 4.5 },
             new PieLayer { FieldNameGeometry = "geom", ValueFactor = 0.5 },
             new LineLayer { FieldNameValue = "intensity", Width = 7 },
             new XODRLayer { FieldNameGeometry = "road", Dimension = 2 },
@@ -93,6 +93,7 @@ namespace SELLEVEX.Tests
             Assert.IsType(lLayers[i].GetType(), lRead);
             Assert.Equal(lLayers[i].Encode(), lRead.Encode());
          }
+         Assert.Equal("r", ((PointRadiusLayer)lReader.Objects[lIDs[2]]).FieldNameRadius);
          Assert.Equal(0xFF808080u, ((TRampPalette)lReader.Objects[lIDs[0]].Palette).ValueToColors(5).Fill.Color);
       }
    }
