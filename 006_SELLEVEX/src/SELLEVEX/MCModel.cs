@@ -417,9 +417,9 @@ namespace SELLEVEX
             lock (fCalculationLock)
             {
               this.StartOnCalculate();
-              // Without a state manager TestStateMgrGroupState is always true, so publishing
-              // follows the calculation directly within the same lock.
-              if (OnPublish != null && this.TestStateMgrGroupState(TMCStateMgrGroupState.mc_sgsPublish))
+              // Without a state manager a calculation that returned true sets the Calculated flag,
+              // so publishing follows only such a calculation, within the same lock.
+              if (OnPublish != null && this.TestStateMgrInstanceState(TMCStateMgrInstanceState.mc_siCalculated))
               {
                 // The Calculated flag is cleared before OnPublish runs. StartOnPublish clears it
                 // again afterwards.
