@@ -89,6 +89,45 @@ namespace SELLEVEX.Tests
          }
       }
 
+      /// <summary>
+      /// A model whose calculation reaches the model's lock; the test takes that lock to wait
+      /// for the calculation's task to end.
+      /// </summary>
+      private class FailingModel : MCModel
+      {
+         public object CalculationLock => fCalculationLock;
+      }
+
+      [Fact]
+      public void AModelWhoseCalculationFailsDoesNotPublish()
+      {
+         string lBin = "mcfail" + Guid.NewGuid().ToString("N").Substring(0, 6);
+         FailingModel lModel = new FailingModel();
+         int lCalculations = 0;
+         bool lPublished = false;
+         lModel.OnCalculate = (aModel) => { Interlocked.Increment(ref lCalculations); return false; };
+         lModel.OnPublish = (aModel) => lPublished = true;
+         lModel.Init(fHub.Connect("failmodel"), lBin, TWDData.BinName2BaseBinName(lBin), "", 0, true);
+         lModel.Start();
+         try
+         {
+            lModel.ArmUpdateTimer();
+            Stopwatch lWatch = Stopwatch.StartNew();
+            while (Volatile.Read(ref lCalculations) == 0)
+            {
+               Assert.True(lWatch.ElapsedMilliseconds < 30000, "the model did not calculate");
+               Thread.Sleep(20);
+            }
+            // the calculation runs under the lock, and a publish would follow it there
+            lock (lModel.CalculationLock) { }
+            Assert.False(lPublished);
+         }
+         finally
+         {
+            lModel.Stop();
+         }
+      }
+
       [Fact]
       public void SwitchesWithoutABinExit2()
       {
