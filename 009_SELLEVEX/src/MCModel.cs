@@ -444,10 +444,9 @@ namespace SELLEVEX
                         lock (fCalculationLock)
                         {
                             StartOnCalculate();
-                            // Without a state manager, TestStateMgrGroupState is always true,
-                            // because StateMgrGroup is below 0. So publishing follows right after
-                            // the calculation.
-                            if ((OnPublish != null) && TestStateMgrGroupState(2))
+                            // Without a state manager, a calculation that returned true sets
+                            // flag 4, so publishing follows right after such a calculation only.
+                            if ((OnPublish != null) && TestStateMgrInstanceState(4))
                             {
                                 ResetStateMgrInstanceState(4);
                                 StartOnPublish();
