@@ -327,19 +327,19 @@ namespace SELLEVEX
 					case 2:
 						return Float2Str((double) Value);
 
-					// The array kinds return the whole parameter object as JSON, including name
-					// and unit, not just the value.
+					// The array kinds return the values alone as compact JSON text, the same as
+					// ValueAsText.
 					case 4:
-						return ((JToken) JSON).ToString(Formatting.None);
+						return ValueAsText;
 
 					case 5:
-						return ((JToken) JSON).ToString(Formatting.None);
+						return ValueAsText;
 
 					case 7:
-						return ((JToken) JSON).ToString(Formatting.None);
+						return ValueAsText;
 
 					case 6:
-						return ((JToken) JSON).ToString(Formatting.None);
+						return ValueAsText;
 
 					default:
 						return aDefault;
