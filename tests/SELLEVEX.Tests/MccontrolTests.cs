@@ -45,7 +45,8 @@ namespace SELLEVEX.Tests
          MCControl lModel = new MCControl(fHub.Connect("model"));
          lModel.AddNode(aNodeID, "node1", "");
          lModel.AddSetup(aSetupID, aNodeID, aSetup, "1.0", 0, "", "{}", aSetup);
-         JArray lParameters = new JArray(new JObject { ["Name"] = "MCSuffixes", ["Type"] = 4, ["Value"] = new JArray(aSuffixes) });
+         // a parameter may come without a value
+         JArray lParameters = new JArray(new JObject { ["Name"] = "MCSuffixes", ["Type"] = 4, ["Value"] = new JArray(aSuffixes) }, new JObject { ["Name"] = "Note", ["Type"] = 0 });
          new TWDData(lModel.Connection).GetBin(aBin).GetKeyValueSet("parameters").SetValue(aSetup, lParameters.ToString());
          Sync(lModel.Connection);
          return lModel;
