@@ -91,9 +91,8 @@ namespace SELLEVEX
       // A Type outside 0..7 is kept as given, but Value is read as a string. ValueAsJSON for that
       // type then writes null.
       fType = aJSON.ContainsKey("Type") ? (int)aJSON["Type"] : 0;   //default: string
-      // When "Value" is absent this is null. Every JSON2 helper reads aJValue.Type first, so a
-      // missing Value throws.
-      JToken jValue = aJSON["Value"];
+      // A missing "Value" is read as JSON null, so the JSON2 helpers give their default.
+      JToken jValue = aJSON["Value"] ?? JValue.CreateNull();
 
       // Parse Value depending on Type
       Value = fType switch
@@ -974,8 +973,8 @@ namespace SELLEVEX
     /// Parsing uses the invariant culture, so "1.5" parses the same on every machine and "1,5" does
     /// not parse as one and a half. The caller's default is returned on failure.
     /// </summary>
-    private static double Str2Float(string s, double aDefault) { return double.TryParse(s, CultureInfo.InvariantCulture, out double value) ? value : aDefault; }
-    private static float Str2Float(string s, float aDefault) { return float.TryParse(s, CultureInfo.InvariantCulture, out float value) ? value : aDefault; }
+    private static double Str2Float(string s, double aDefault) { return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : aDefault; }
+    private static float Str2Float(string s, float aDefault) { return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : aDefault; }
     //String to bool: handles empty strings and the special strings "false", "0" and "-" as false, but all other cases as true
     private static bool Str2Bool(string s)
     {
