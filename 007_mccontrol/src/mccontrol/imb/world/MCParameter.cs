@@ -1139,14 +1139,14 @@ namespace mccontrol.imb.world
         /// </summary>
         private static double Str2Float(string s, double aDefault)
         {
-            if (!double.TryParse(s, CultureInfo.InvariantCulture, out var result))
+            if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
                 return aDefault;
             return result;
         }
 
         private static float Str2Float(string s, float aDefault)
         {
-            if (!float.TryParse(s, CultureInfo.InvariantCulture, out var result))
+            if (!float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
                 return aDefault;
             return result;
         }
