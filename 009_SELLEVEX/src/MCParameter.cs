@@ -191,7 +191,7 @@ namespace SELLEVEX
 						else
 						{
 							js = jv.ToString();
-							if (double.TryParse(js, CultureInfo.InvariantCulture, out jf))
+							if (double.TryParse(js, NumberStyles.Float, CultureInfo.InvariantCulture, out jf))
 							{
 								if (aLog) Log.WriteLn($"{Name}: (float, converted from string) {jf}");
 							}
@@ -353,7 +353,7 @@ namespace SELLEVEX
               break;
 
             case 2:
-              if (double.TryParse(value, CultureInfo.InvariantCulture, out var jf))
+              if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var jf))
                 Value = jf;
               break;
 
