@@ -556,7 +556,7 @@ namespace SELLEVEX
                                 case PARAMETER_TYPE_DOUBLE:
                                     // Invariant culture, so "1.5" is accepted whatever the system
                                     // locale is.
-                                    if (double.TryParse(_textBox.Text, CultureInfo.InvariantCulture, out _doubleValue))
+                                    if (double.TryParse(_textBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out _doubleValue))
                                     {
                                         _parameter.Value = _doubleValue;
                                     }
@@ -1063,7 +1063,7 @@ namespace SELLEVEX
                 {
                     // Invariant culture, so "2.5" parses as two and a half in every locale.
                     if ((!string.IsNullOrEmpty(aValue)) 
-                         && (double.TryParse(aValue, CultureInfo.InvariantCulture, out double _value)))
+                         && (double.TryParse(aValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double _value)))
                     {
                         aParameter.Value = _value;
                     }
