@@ -407,7 +407,7 @@ namespace SELLEVEX
       lock (Instances.Objects)
         foreach (KeyValuePair<Guid, MCInstance> lI in Instances.Objects)
           if (lI.Value.SetupID.Equals(aSetupID))
-            if (aBin == null || lI.Value.Bin.Equals(aBin, StringComparison.OrdinalIgnoreCase))
+            if (aBin == null || string.Equals(lI.Value.Bin, aBin, StringComparison.OrdinalIgnoreCase))
               return new Tuple<Guid, MCInstance>(lI.Key, lI.Value);
       return null;
     }
@@ -466,7 +466,7 @@ namespace SELLEVEX
       int lRet = 0;
       lock (Instances.Objects)
         foreach (KeyValuePair<Guid, MCInstance> lI in Instances.Objects)
-          if (lI.Value.Bin.Equals(aBin, StringComparison.OrdinalIgnoreCase))
+          if (string.Equals(lI.Value.Bin, aBin, StringComparison.OrdinalIgnoreCase))
             if (lI.Value.State >= aMinimumState)
               lRet++;
       return lRet;
@@ -479,7 +479,7 @@ namespace SELLEVEX
       lock (Instances.Objects)
       {
         foreach (var lI in Instances.Objects)
-          if (lI.Value.Bin.Equals(aBin, StringComparison.OrdinalIgnoreCase))
+          if (string.Equals(lI.Value.Bin, aBin, StringComparison.OrdinalIgnoreCase))
           {
             Instances.SetValue(lI.Key, MCInstance.KeyDesiredState, ref lI.Value.DesiredState, lI.Value.DesiredState > -2 && lI.Value.State != -3 ? -2 : -3);
             lRet += 1;
