@@ -775,14 +775,22 @@ namespace SELLEVEX
                             }
                             break;
 
-                        // A new store id finishes the previous world by writing its size. That
-                        // size is the running grand total of the whole buffer, not a per-world
-                        // sum.
+                        // A new store id finishes the previous world: its last bin is closed and
+                        // the world's size written. The running total then continues from the new
+                        // world's stored size.
                         case pvStoreID:
                             lEventID = lResultBuffer.BB_read_guid();
+                            if (lBin != null)
+                            {
+                                lBin["size"] = lSizeTotal;
+                                lSizeGrandTotal += lSizeTotal;
+                                lBin = null;
+                                lSizeTotal = 0;
+                            }
                             if (lWorldResult != null)
                                 lWorldResult["size"] = lSizeGrandTotal;
                             lWorldResult = GetOrAddObject(aResult, lEventID.ToString("N"));
+                            lSizeGrandTotal = (ulong?)lWorldResult["size"] ?? 0;
                             // Clearing lBins makes the next bin name create or reuse a "bins"
                             // object under the new world instead of the previous one.
                             lBins = null;
