@@ -174,9 +174,12 @@ namespace SELLEVEX
         /// </summary>
         public virtual void Cleanup(bool aDisconnect)
         {
-            foreach (TWDBin bin in Bins.Values)
-                bin.Cleanup();
-            Bins.Clear();
+            lock (Bins)
+            {
+                foreach (TWDBin bin in Bins.Values)
+                    bin.Cleanup();
+                Bins.Clear();
+            }
             if (aDisconnect)
                 fConnection.Disconnect();
         }
@@ -216,17 +219,25 @@ namespace SELLEVEX
         public TWDBin GetBin(string aName, bool aLogging = true)
         {
             // The lock keeps two callers from creating two TWDBin objects for the same name.
-            // UnGetBin takes the same lock.
+            // UnGetBin takes the same lock, so the open request runs outside it.
+            TWDBin? result;
+            bool found;
             lock (Bins)
             {
-                if (!Bins.TryGetValue(aName, out TWDBin? result))
+                found = Bins.TryGetValue(aName, out result);
+                if (!found)
                 {
                     result = new TWDBin(this, fConnection, aName, "bins");
                     // The bin is cached before the open request, so a failed open still leaves a
                     // cached bin with IsOpen false.
                     Bins[aName] = result;
+                }
+            }
+            {
+                if (!found)
+                {
                     TByteBuffers request_responses = fEventEntry.Request(IMB5ProtocolWorld.Open(aName), out int _rr);
-                    result.IsOpen = _rr == 0;
+                    result!.IsOpen = _rr == 0;
                     if (aLogging && _rr != 0)
                     {
                         if (_rr == (byte)TMessagePartType.aptFailedRequestThread)
@@ -240,7 +251,7 @@ namespace SELLEVEX
                     // An already cached bin is opened again because the server may have unloaded
                     // or removed it since the last open.
                     TByteBuffers request_responses = fEventEntry.Request(IMB5ProtocolWorld.Open(aName), out int _rr);
-                    result.IsOpen = _rr == 0;
+                    result!.IsOpen = _rr == 0;
                     if (aLogging && _rr != 0)
                     {
                         if (_rr == (byte)TMessagePartType.aptFailedRequestThread)
@@ -250,7 +261,7 @@ namespace SELLEVEX
                     }
                 }
 
-                return result;
+                return result!;
             }
         }
 
