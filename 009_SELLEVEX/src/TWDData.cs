@@ -176,11 +176,14 @@ namespace SELLEVEX
     /// </summary>
     public virtual void Cleanup(bool aDisconnect)
     {
-      foreach (KeyValuePair<string, TWDBin> lKV in Bins)
+      lock (Bins)
       {
-        lKV.Value.Cleanup();
+        foreach (KeyValuePair<string, TWDBin> lKV in Bins)
+        {
+          lKV.Value.Cleanup();
+        }
+        Bins.Clear();
       }
-      Bins.Clear();
       if (aDisconnect)
       {
         fConnection.Disconnect();
@@ -217,12 +220,21 @@ namespace SELLEVEX
     /// </summary>
     public TWDBin GetBin(string aName, bool aLogging = true)
     {
+      // The open request runs outside the lock: UnGetBin on the reader thread takes it too.
+      TWDBin lReturnValue;
+      bool lFound;
       lock (Bins)
       {
-        if (!Bins.TryGetValue(aName, out TWDBin lReturnValue))
+        lFound = Bins.TryGetValue(aName, out lReturnValue);
+        if (!lFound)
         {
           lReturnValue = new TWDBin(this, fConnection, aName, "bins");
           Bins[aName] = lReturnValue;
+        }
+      }
+      {
+        if (!lFound)
+        {
           int lErrorLevel;
           fEventEntry.Request(IMB5ProtocolWorld.Open(aName), out lErrorLevel);
           lReturnValue.IsOpen = lErrorLevel == 0;
