@@ -827,7 +827,7 @@ public class ODMatrix4<T> where T : struct, IConvertible
                                 yIndex = yID;
                             }
                         }
-                        else if ( (key & 1) != 0 )
+                        else if ( (key & 7) == 1 )
                         {
                             var value = buffer.BB_read_double();
                             if ( !dstFields.TryGetValue(key,out var dstField) )
@@ -884,6 +884,7 @@ public class ODMatrix4<T> where T : struct, IConvertible
                 if ( aCancellationTokenSource?.IsCancellationRequested ?? false )
                 {
                     Log.WriteLn("operation was cancelled");
+                    dstMatrix.UnLink();
                     return false;
                 }
 
@@ -905,11 +906,13 @@ public class ODMatrix4<T> where T : struct, IConvertible
 
                 // The destination matrix is unloaded once all data has been signalled.
                 aDstBin.UnloadMatrix(dstMatrix.Name,dstMatrix.Dimension);
+                dstMatrix.UnLink();
                 Log.WriteLn("unloaded dst matrix");
                 tm.Done();
 
                 return true;
             }
+            dstMatrix.UnLink();
             tm.Done();
             return false;
         }
