@@ -698,6 +698,7 @@ namespace SELLEVEX
                 aSrcBin.EventEntry.Request(Open(aSrcCollectionName), out int openResult);
                 if (openResult != 0)
                 {
+                    dstmatrix.UnLink();
                     timer.Done();
                     return false;
                 }
@@ -888,6 +889,7 @@ namespace SELLEVEX
                 if (aCancellationTokenSource?.IsCancellationRequested == true)
                 {
                     Log.WriteLn("operation was cancelled");
+                    dstmatrix.UnLink();
                     return false;
                 }
 
@@ -904,6 +906,7 @@ namespace SELLEVEX
 
                 // close dst matrix
                 aDstBin.UnloadMatrix(dstmatrix.Name, dstmatrix.Dimension);
+                dstmatrix.UnLink();
                 Log.WriteLn("unloaded dst matrix");
 
                 timer.Done();
