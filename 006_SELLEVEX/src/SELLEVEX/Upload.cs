@@ -767,8 +767,8 @@ namespace SELLEVEX
 
 
         /// <summary>
-        /// The row loop only counts rows and lSum stays 0, so for a non-empty source nothing is
-        /// sent and the method returns true. Only an empty source truncates the destination.
+        /// Rows are sent in chunks as in CopyCollectionREST. Only an empty source truncates the
+        /// destination.
         /// </summary>
         public static bool UpdateCollectionREST(TConnection aSrcConnection, string aSrcBinName, string aSrcCollectionID, TRestApiV1 aDstConnection, string aDstBinName, string aDstCollectionID, string DEPRECATED_KEY_FIELD)
         {
@@ -785,9 +785,23 @@ namespace SELLEVEX
                     int lRow = 0;
                     foreach (DataRow lRowRow in lCollection.Rows.OfType<DataRow>())
                     {
+                        JObject lOutRow = TWDDataTable.RowToJObject(lRowRow, lCollection.Columns, CultureInfo.InvariantCulture, GeometryFormat.Invariant);
+                        lSum += lOutRow.ToString(Newtonsoft.Json.Formatting.None).Length + 2;
+                        if (lSum > MaxRESTCommitSize)
+                        {
+                            if (!aDstConnection.CollectionSet(aDstBinName, aDstCollectionID, lOutRows))
+                            {
+                                Log.WriteLn($"Could not update collection {aDstCollectionID} in bin {aDstBinName} chunk via REST API", LogLevel.llError);
+                                rRes = false;
+                                break;
+                            }
+                            lSum = lOutRow.ToString(Newtonsoft.Json.Formatting.None).Length + 2;
+                            lOutRows.Clear();
+                        }
+                        lOutRows.Add(lOutRow);
                         lRow++;
                     }
-                    if (lSum > 0)
+                    if (rRes && lSum > 0)
                     {
                         if (!aDstConnection.CollectionSet(aDstBinName, aDstCollectionID, lOutRows))
                         {
