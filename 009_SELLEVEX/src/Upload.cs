@@ -821,8 +821,8 @@ namespace SELLEVEX
 
         /// <summary>
         /// Sends a whole matrix as one tab-separated stream. Each field is registered first so that
-        /// its data is loaded before MatrixToCSVStream writes it. The result reflects only the key
-        /// mapping check, not the upload call.
+        /// its data is loaded before MatrixToCSVStream writes it. A failed key mapping check or
+        /// upload call makes the result false.
         /// </summary>
         public static bool StreamMatrixREST(TConnection aSrcConnection, string aSrcBinName, string aSrcMatrixID, TRestApiV1 aDstConnection, string aDstBinName, string aDstMatrixID)
         {
@@ -837,7 +837,8 @@ namespace SELLEVEX
                 MemoryStream lDataStream = new MemoryStream();
                 lMatrix.MatrixToCSVStream(lDataStream, '\t');
                 lDataStream.Position = 0;
-                aDstConnection.MatrixSetFromStream(aDstBinName, aDstMatrixID, lDataStream, "application/octet-stream");
+                if (!aDstConnection.MatrixSetFromStream(aDstBinName, aDstMatrixID, lDataStream, "application/octet-stream"))
+                    lResult = false;
                 
                 lData.Cleanup(false);
             }
