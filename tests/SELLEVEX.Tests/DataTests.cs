@@ -19,6 +19,12 @@ namespace SELLEVEX.Tests
          public double Value;
       }
 
+      public class TPair
+      {
+         public float Share;
+         public double Trips;
+      }
+
       private readonly HubFixture fHub;
 
       public DataTests(HubFixture aHub)
@@ -156,6 +162,30 @@ namespace SELLEVEX.Tests
          TWDField<double> lReadField = lReader.RegisterField("TravelTime");
          Assert.Equal(lField.Key, lReadField.Key);
          Assert.Equal(lField.Data, lReadField.Data);
+      }
+
+      [Fact]
+      public void ACollectionOfZonePairsConvertsToAMatrix()
+      {
+         string lBin = NewBin();
+         TConnection lConnection = fHub.Connect();
+         TWDCollection<TPair> lPairs = new TWDData(lConnection).GetBin(lBin).GetCollection<TPair>("od");
+         // a single (32-bit) field before the double one in every object
+         uint lKeyShare = lPairs.Register_field_single("Share", (i, o, k, t, v) => o.Share = v);
+         uint lKeyTrips = lPairs.Register_field_double("Trips", (i, o, k, t, v) => o.Trips = v);
+         foreach ((int lFrom, int lTo) in new[] { (1, 1), (1, 2), (2, 1), (2, 2) })
+         {
+            Guid lID = ODValue3.CreateID(lFrom, lTo);
+            TPair lPair = lPairs.SetObject(lID);
+            lPairs.SetValue(lID, lKeyShare, ref lPair.Share, 0.5f);
+            lPairs.SetValue(lID, lKeyTrips, ref lPair.Trips, lFrom * 10 + lTo);
+         }
+         lPairs.Commit();
+         lPairs.Inquire();
+         TWDBin lSrcBin = new TWDData(lConnection).GetBin(lBin);
+         Assert.True(ODMatrix4<double>.ConvertMatrix(v => v, lSrcBin, "od", lSrcBin, "odm.0"));
+         ODMatrix4<double> lMatrix = new TWDData(fHub.Connect()).GetBin(lBin).GetMatrixDouble("odm.0");
+         Assert.Equal(new[] { 11.0, 12, 21, 22 }, lMatrix.RegisterField("Trips").Data);
       }
 
       [Fact]
