@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using imbhub;
 using Newtonsoft.Json.Linq;
 using SELLEVEX;
 using Xunit;
@@ -206,6 +207,21 @@ namespace SELLEVEX.Tests
          Assert.True((ulong)TWDData.GetKeyValueSetStatistics(lStatistics!, lBin, "kv")!["sizeObjects"]! > 0);
          Assert.True((ulong)TWDData.GetBinStatistics(lStatistics!, lBin)!["size"]! > 1000);
          Assert.True(new TWDData(lConnection).BinExists(lBin));
+
+         // a report of two stores: each store's size holds only its own bins
+         Guid lStore1 = Guid.NewGuid(), lStore2 = Guid.NewGuid();
+         JObject lTwoStores = new JObject();
+         TWDData.DecodeStatistics(new TByteBuffers(TByteBuffer.BB_join(
+            TByteBuffer.BB_key_guid(IMB5ProtocolWorld.IMB5_STORE_ID, lStore1),
+            TByteBuffer.BB_key_string(TStoreItem.keyStatBinName, "a"),
+            TByteBuffer.BB_key_uint64(TStoreItem.keyStatSizeObjects, 100),
+            TByteBuffer.BB_key_string(TStoreItem.keyStatKeyValueSetName, "kv"),
+            TByteBuffer.BB_key_guid(IMB5ProtocolWorld.IMB5_STORE_ID, lStore2),
+            TByteBuffer.BB_key_string(TStoreItem.keyStatBinName, "b"),
+            TByteBuffer.BB_key_uint64(TStoreItem.keyStatSizeObjects, 7),
+            TByteBuffer.BB_key_string(TStoreItem.keyStatKeyValueSetName, "kv"))), lTwoStores, null, new TStreamCache());
+         Assert.Equal(100ul, (ulong)lTwoStores[lStore1.ToString("N")]!["size"]!);
+         Assert.Equal(7ul, (ulong)lTwoStores[lStore2.ToString("N")]!["size"]!);
       }
    }
 }
