@@ -83,6 +83,11 @@ namespace SELLEVEX.Tests
          Tuple<string[], string[], string[]> lItems = lApi.BinGet(lCopy);
          Assert.Equal(new[] { "items", "parameters", "odm.0" }, new[] { lItems.Item1.Single(), lItems.Item2.Single(), lItems.Item3.Single() });
          Assert.Equal(Fingerprints(lSource), (lApi.CollectionFingerprint(lCopy, "items"), lApi.KeyValueSetFingerprint(lCopy, "parameters"), lApi.MatrixFingerprint(lCopy, "odm.0")));
+
+         // one named set with /remove leaves the destination's other sets
+         Assert.Equal(0, Programs.Run(out _, "uploader_cmd", "/src=" + fHub.URI, "/dst=" + fHub.RestURI, "/bin=" + lSource, "/dstbin=" + lCopy, "/restUserName=test@example.org", "/restPassword=x", "/keyvalueset=parameters", "/remove"));
+         lItems = lApi.BinGet(lCopy);
+         Assert.Equal(new[] { "items", "parameters", "odm.0" }, new[] { lItems.Item1.Single(), lItems.Item2.Single(), lItems.Item3.Single() });
       }
 
       [Fact]
