@@ -11,7 +11,7 @@ using Xunit;
 namespace SELLEVEX.Tests
 {
    /// <summary>
-   /// The core calls mccontrol's jobs make (005_mccontrol/src/mccontrol), made here as its hub nodes
+   /// The core calls mccontrol's jobs make (src/mccontrol), made here as its hub nodes
    /// make them, against the stand-in hub: native hubs through MCControl and TWDData, and the hub
    /// locator (REST hubs: RestTests).
    /// </summary>
