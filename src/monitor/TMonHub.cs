@@ -555,7 +555,7 @@ internal class TMonHub : TMonBaseWithLoad
 
             // Both codes create an unknown client or mark a known one connected again. Any later
             // records then fill the fields of this connection.
-            case 8250:
+            case IMB5ProtocolMonitor.keyNewConnection:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (!Connections.TryGetValue(lUniqueClientID, out lConnection))
               {
@@ -606,7 +606,7 @@ internal class TMonHub : TMonBaseWithLoad
 
             // Listeners are told before the node and the dictionary entry are removed, so handlers
             // still see the entry. The selection is cleared afterwards.
-            case 8346:
+            case IMB5ProtocolMonitor.keyRemovedConnection:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (Connections.TryGetValue(lUniqueClientID, out lConnection))
               {
@@ -617,7 +617,7 @@ internal class TMonHub : TMonBaseWithLoad
               lConnection = null;
               break;
 
-            case 8274:
+            case IMB5ProtocolMonitor.keyConnectionModelName:
               if (lConnection != null)
               {
                 lConnection.ModelName = aBuffer.BB_read_string();
@@ -628,7 +628,7 @@ internal class TMonHub : TMonBaseWithLoad
               { aBuffer.BB_read_string(); }
               break;
 
-            case 8282:
+            case IMB5ProtocolMonitor.keyConnectionModelVersion:
               if (lConnection != null)
               {
                 lConnection.ModelVersion = aBuffer.BB_read_string();
@@ -650,7 +650,7 @@ internal class TMonHub : TMonBaseWithLoad
               { aBuffer.BB_read_bool(); }
               break;
 
-            case 8298:
+            case IMB5ProtocolMonitor.keyConnectionRemoteAddr:
               if (lConnection != null)
               {
                 lConnection.RemoteAddr = aBuffer.BB_read_string();
@@ -661,7 +661,7 @@ internal class TMonHub : TMonBaseWithLoad
               { aBuffer.BB_read_string(); }
               break;
 
-            case 8304:
+            case IMB5ProtocolMonitor.keyConnectionState:
               if (lConnection != null)
               {
                 lConnection.State = aBuffer.BB_read_uint32();
@@ -705,7 +705,7 @@ internal class TMonHub : TMonBaseWithLoad
               { aBuffer.BB_read_string(); }
               break;
 
-            case 8338:
+            case IMB5ProtocolMonitor.keyConnectionListener:
               if (lConnection != null)
               {
                 lConnection.Listener = aBuffer.BB_read_guid();
@@ -717,7 +717,7 @@ internal class TMonHub : TMonBaseWithLoad
 
             // Unlike the connection selectors, this one creates the entry. Its tree node waits for
             // the name record, which calls CreateNode.
-            case 8408:
+            case IMB5ProtocolMonitor.keyNewEvent:
               lEventID = aBuffer.BB_read_uint32();
               if (!EventEntries.TryGetValue(lEventID, out lEvent))
               {
@@ -726,7 +726,7 @@ internal class TMonHub : TMonBaseWithLoad
               HandleOnMon(0, lEvent, lCode, Guid.Empty);
               break;
 
-            case 8416:
+            case IMB5ProtocolMonitor.keyChangedEvent:
               lEventID = aBuffer.BB_read_uint32();
               if (!EventEntries.TryGetValue(lEventID, out lEvent))
               {
@@ -745,7 +745,7 @@ internal class TMonHub : TMonBaseWithLoad
               lEvent = null;
               break;
 
-            case 8434:
+            case IMB5ProtocolMonitor.keyEventName:
               if (lEvent != null)
               {
                 lEvent.Name = aBuffer.BB_read_string();
@@ -758,7 +758,7 @@ internal class TMonHub : TMonBaseWithLoad
 
             // The client id is read whether or not an event is selected, to keep the buffer
             // aligned.
-            case 8442:
+            case IMB5ProtocolMonitor.keyEventSubscriber:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (lEvent != null)
               {
@@ -768,7 +768,7 @@ internal class TMonHub : TMonBaseWithLoad
               }
               break;
 
-            case 8450:
+            case IMB5ProtocolMonitor.keyEventRemovedSubscriber:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (lEvent != null)
               {
@@ -778,7 +778,7 @@ internal class TMonHub : TMonBaseWithLoad
               }
               break;
 
-            case 8458:
+            case IMB5ProtocolMonitor.keyEventPublisher:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (lEvent != null)
               {
@@ -788,7 +788,7 @@ internal class TMonHub : TMonBaseWithLoad
               }
               break;
 
-            case 8466:
+            case IMB5ProtocolMonitor.keyEventRemovedPublisher:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (lEvent != null)
               {
@@ -819,7 +819,7 @@ internal class TMonHub : TMonBaseWithLoad
               }
               break;
 
-            case 8490:
+            case IMB5ProtocolMonitor.keyEventResponder:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (lEvent != null)
               {
@@ -829,7 +829,7 @@ internal class TMonHub : TMonBaseWithLoad
               }
               break;
 
-            case 8498:
+            case IMB5ProtocolMonitor.keyEventRemovedResponder:
               lUniqueClientID = aBuffer.BB_read_guid();
               if (lEvent != null)
               {
@@ -898,7 +898,7 @@ internal class TMonHub : TMonBaseWithLoad
               { aBuffer.BB_read_string(); }
               break;
 
-            case 8650:
+            case IMB5ProtocolMonitor.keyNewListener:
               lListener = aBuffer.BB_read_guid();
               if (!Listeners.TryGetValue(lListener, out lListenerEntry))
               {
@@ -926,7 +926,7 @@ internal class TMonHub : TMonBaseWithLoad
               lListenerEntry = null;
               break;
 
-            case 8666:
+            case IMB5ProtocolMonitor.keyListenerName:
               if (lListenerEntry != null)
               {
                 lListenerEntry.Name = aBuffer.BB_read_string();
@@ -937,7 +937,7 @@ internal class TMonHub : TMonBaseWithLoad
               { aBuffer.BB_read_string(); }
               break;
 
-            case 8138:
+            case IMB5ProtocolMonitor.keyListenerState:
               if (lListenerEntry != null)
               {
                 lListenerEntry.State = aBuffer.BB_read_string();
@@ -948,7 +948,7 @@ internal class TMonHub : TMonBaseWithLoad
               { aBuffer.BB_read_string(); }
               break;
 
-            case 8144:
+            case IMB5ProtocolMonitor.keyListenerConnects:
               if (lListenerEntry != null)
               {
                 lListenerEntry.Connects = aBuffer.BB_read_int32();
