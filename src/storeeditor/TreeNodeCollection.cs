@@ -2877,17 +2877,17 @@ namespace storeeditor
 
 						aProcessedObjectsCount ++;
 						break;
-					case 58: // stream
+					case TStreamCache.keyStreamHeader: // stream
 						startValuesOffset = 0;
 						streamHeader = aBuffer.BB_read_string()!;						
 						aEventEntry.HandleStreamHeader(currentStream, streamHeader);
 						break;
-					case 66: // streamchunk
+					case TStreamCache.keyStreamBody: // streamchunk
 						startValuesOffset = 0;
 						var streamChunk = aBuffer.BB_read_bytes()!;
 						aEventEntry.HandleStreamBody(currentStream, streamChunk);
 						break;
-					case 72: // streamend
+					case TStreamCache.keyStreamEnd: // streamend
 						startValuesOffset = 0;
 						
 						bool cancel = aBuffer.BB_read_bool();
@@ -2905,7 +2905,7 @@ namespace storeeditor
 						}
 						aEventEntry.RemoveStream(currentStream);
 						break;
-					case 82: // streamid
+					case TStreamCache.keyStreamID: // streamid
 						startValuesOffset = 0;
 						currentStream = aBuffer.BB_read_guid();
 						break;
@@ -3365,19 +3365,19 @@ namespace storeeditor
 							break;
 						// Stream records use the stream id from the most recent streamid (82)
 						// record, so a streamid must come before its header, chunk and end.
-						case 58: // stream
+						case TStreamCache.keyStreamHeader: // stream
 							string streamHeader = responseData.BB_read_string()!;
 							eventEntry.HandleStreamHeader(stream, streamHeader);
 							break;
-						case 66: // streamchunk
+						case TStreamCache.keyStreamBody: // streamchunk
 							var streamChunk = responseData.BB_read_bytes()!;
 							eventEntry.HandleStreamBody(stream, streamChunk);
 							break;
-						case 72: // streamend
+						case TStreamCache.keyStreamEnd: // streamend
 							var cancel = responseData.BB_read_bool();
 							eventEntry.HandleStreamEnd(stream, cancel);
 							break;
-						case 82: // streamid
+						case TStreamCache.keyStreamID: // streamid
 							stream = responseData.BB_read_guid();
 							break;
 						case 34: // truncate

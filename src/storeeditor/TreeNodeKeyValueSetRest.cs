@@ -230,21 +230,21 @@ namespace storeeditor
                             file.SetField("value", fileType);
                         }
                         break;
-                    case 58:
+                    case TStreamCache.keyStreamHeader:
                         var contentType = responseData.BB_read_string();
                         // Stream header, body and end all use the guid from the most recent guid
                         // tag, or Guid.Empty if none came yet.
                         eventEntry.HandleStreamHeader(guid, contentType, null);
                         break;
-                    case 66:
+                    case TStreamCache.keyStreamBody:
                         var streamData = responseData.BB_read_bytes();
                         eventEntry.HandleStreamBody(guid, streamData);
                         break;
-                    case 72:
+                    case TStreamCache.keyStreamEnd:
                         var streamError = responseData.BB_read_bool();
                         eventEntry.HandleStreamEnd(guid, streamError);
                         break;
-                    case 82:
+                    case TStreamCache.keyStreamID:
                         guid = responseData.BB_read_guid();
                         break;
                     case 90:
