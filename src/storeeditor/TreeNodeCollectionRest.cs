@@ -45,10 +45,6 @@ namespace storeeditor
         private const int PART_FILTER_FIRST = 2;
         private const int PART_FILTER_ALL_CLEANED = 3;
 
-        private const uint KEY_STREAM_HEADER = 58;
-        private const uint KEY_STREAM_BODY = 66;
-        private const uint KEY_STREAM_FOOTER = 72;
-        private const uint KEY_STREAM_GUID = 82;
         private const uint KEY_START_OBJECT = 98;
         private const uint KEY_START_OBJECT_CELL = 104;
 
@@ -1522,17 +1518,17 @@ namespace storeeditor
 
                         aProcessedObjectsCount += 1;
                         break;
-                    case KEY_STREAM_HEADER:
+                    case TStreamCache.keyStreamHeader:
                         __ValuesStartOffset = 0;
                         __Name = aBuffer.BB_read_string();
                         aEventEntry.HandleStreamHeader(__StreamGUID, __Name, null);
                         break;
-                    case KEY_STREAM_BODY:
+                    case TStreamCache.keyStreamBody:
                         __ValuesStartOffset = 0;
                         byte[] __Chunk = aBuffer.BB_read_bytes();
                         aEventEntry.HandleStreamBody(__StreamGUID, __Chunk);
                         break;
-                    case KEY_STREAM_FOOTER:
+                    case TStreamCache.keyStreamEnd:
                         __ValuesStartOffset = 0;
                         bool __Aborted = aBuffer.BB_read_bool();
                         // The footer closes a stream that was assembled from header and body
@@ -1560,7 +1556,7 @@ namespace storeeditor
                     // The stream GUID must arrive before the header, body and footer keys that
                     // refer to it. Those keys use whatever GUID was read last, starting from
                     // Guid.Empty.
-                    case KEY_STREAM_GUID:
+                    case TStreamCache.keyStreamID:
                         __ValuesStartOffset = 0;
                         __StreamGUID = aBuffer.BB_read_guid();
                         break;
