@@ -59,7 +59,7 @@ namespace SELLEVEX
                     uint lKey = aBuffer.BB_read_uint32();
                     switch (lKey)
                     {
-                        case 152:
+                        case IMB5ProtocolWorld.keyHeartbeat:
                             // A false value is a heartbeat request and is answered at once with a
                             // true heartbeat; a true value is an answer and is ignored.
                             if(aBuffer.BB_read_bool() == false) // false is a heartbeat request
@@ -97,7 +97,7 @@ namespace SELLEVEX
                                 OnStateUpdate?.Invoke(this, 1, lName, null);
                             }
                             break;
-                        case 26:
+                        case IMB5ProtocolWorld.keyKeyValueSet:
                             lName = aBuffer.BB_read_string();
                             lock (KeyValueSetStates)
                             {
@@ -105,7 +105,7 @@ namespace SELLEVEX
                                 OnStateUpdate?.Invoke(this, 0, lName, lOpen);
                             }
                             break;
-                        case 18:
+                        case IMB5ProtocolWorld.keyKeyValueSetRemoved:
                             lName = aBuffer.BB_read_string();
                             lock (KeyValueSetStates)
                             {
@@ -113,7 +113,7 @@ namespace SELLEVEX
                                 OnStateUpdate?.Invoke(this, 0, lName, null);
                             }
                             break;
-                        case 50:
+                        case IMB5ProtocolWorld.keyMatrix:
                             lName = aBuffer.BB_read_string();
                             lock (MatrixStates)
                             {
@@ -121,7 +121,7 @@ namespace SELLEVEX
                                 OnStateUpdate?.Invoke(this, 2, lName, lOpen);
                             }
                             break;
-                        case 74:
+                        case IMB5ProtocolWorld.keyMatrixRemoved:
                             lName = aBuffer.BB_read_string();
                             lock (MatrixStates)
                             {
