@@ -870,9 +870,9 @@ namespace SELLEVEX
                 TByteBuffer.BB_key_guid(98, Guid.NewGuid()),
                 TByteBuffer.BB_key_double(9625, aDateTime.HasValue ? aDateTime.Value.ToOADate() : DateTime.Now.ToOADate()),
                 TByteBuffer.BB_key_string(10, aSource),
-                TByteBuffer.BB_key_string(9618, aName),
-                TByteBuffer.BB_key_uint32(9608, (uint)aLevel),
-                TByteBuffer.BB_key_string(9602, aLine) }));
+                TByteBuffer.BB_key_string(LogIMB5.keyLogName, aName),
+                TByteBuffer.BB_key_uint32(LogIMB5.keyLogLevel, (uint)aLevel),
+                TByteBuffer.BB_key_string(LogIMB5.keyLogLine, aLine) }));
         }
 
         /// <summary>
