@@ -193,7 +193,7 @@ namespace SELLEVEX
                     // Error 64 is what the code treats as a request made from the message reader
                     // thread, where a blocking request cannot wait for its own answer; it is only
                     // logged and the instance is still returned.
-                    if (error == 64)
+                    if (error == TRequest.reRequestOnIMBReaderThread)
                     {
                         Log.WriteLn($"trying to open known collection {aName} on the imb reader thread", LogLevel.llError);
                     }
@@ -215,7 +215,7 @@ namespace SELLEVEX
                 var lRes = new TWDCollection<T>(this, aName, aProjection, aTimeStampInitOnObjectID, aCommitSize, aStreamSize);
                 EventEntry.Request(IMB5ProtocolWorld.Open(aName), out int error);
 
-                if (error == 64)
+                if (error == TRequest.reRequestOnIMBReaderThread)
                 {
                     Log.WriteLn($"trying to open unique collection {aName} on the imb reader thread", LogLevel.llError);
                 }
@@ -234,7 +234,7 @@ namespace SELLEVEX
                     fCollections.Add(aName, res);
                     EventEntry.Request(IMB5ProtocolWorld.Open(aName), out int error);
 
-                    if (error == 64)
+                    if (error == TRequest.reRequestOnIMBReaderThread)
                     {
                         Log.WriteLn($"trying to open ext collection {aName} on the imb reader thread", LogLevel.llError);
                     }
@@ -245,7 +245,7 @@ namespace SELLEVEX
                 {
                     EventEntry.Request(IMB5ProtocolWorld.Open(aName), out int error);
 
-                    if (error == 64)
+                    if (error == TRequest.reRequestOnIMBReaderThread)
                     {
                         Log.WriteLn($"trying to open known ext collection {aName} on the imb reader thread", LogLevel.llError);
                     }
@@ -262,7 +262,7 @@ namespace SELLEVEX
                 var lRes = new TWDCollectionExt<T>(this, aName, aProjection, aTimeStampInitOnObjectID, aCommitSize, aStreamSize);
                 EventEntry.Request(IMB5ProtocolWorld.Open(aName), out int error);
 
-                if (error == 64)
+                if (error == TRequest.reRequestOnIMBReaderThread)
                 {
                     Log.WriteLn($"trying to open unique ext collection {aName} on the imb reader thread", LogLevel.llError);
                 }
@@ -290,7 +290,7 @@ namespace SELLEVEX
                     fKeyValueSets.Add(aName, lRes);
                     EventEntry.Request(IMB5ProtocolWorld.OpenAlt(aName), out int err);
 
-                    if (err == 64)
+                    if (err == TRequest.reRequestOnIMBReaderThread)
                     {
                         Log.WriteLn($"trying to open key/value set {aName} on the imb reader thread", LogLevel.llError);
                     }
@@ -300,7 +300,7 @@ namespace SELLEVEX
 
                 EventEntry.Request(IMB5ProtocolWorld.OpenAlt(aName), out int error);
 
-                if (error == 64)
+                if (error == TRequest.reRequestOnIMBReaderThread)
                 {
                     Log.WriteLn($"trying to open known key/value set {aName} on the imb reader thread", LogLevel.llError);
                 }
@@ -326,7 +326,7 @@ namespace SELLEVEX
                     // request opening of matrix
                     EventEntry.Request(IMB5ProtocolWorld.OpenMatrix(aName), out int err);
 
-                    if(err == 64)
+                    if(err == TRequest.reRequestOnIMBReaderThread)
                     {
                         Log.WriteLn($"trying to open known matrix {aName} on the imb reader thread", LogLevel.llError);
                     } 
@@ -351,7 +351,7 @@ namespace SELLEVEX
                     // request opening of matrix
                     EventEntry.Request(IMB5ProtocolWorld.OpenMatrix(aName), out int err);
                     
-                    if (err == 64)
+                    if (err == TRequest.reRequestOnIMBReaderThread)
                     {
                         Log.WriteLn($"trying to open known matrix {aName} on the imb reader thread", LogLevel.llError);
                     } 
@@ -373,7 +373,7 @@ namespace SELLEVEX
                     // request opening of matrix
                     EventEntry.Request(IMB5ProtocolWorld.OpenMatrix(aName), out int err);
 
-                    if (err == 64)
+                    if (err == TRequest.reRequestOnIMBReaderThread)
                     {
                         Log.WriteLn($"trying to open known matrix {aName} on the imb reader thread", LogLevel.llError);
                     } 
@@ -505,7 +505,7 @@ namespace SELLEVEX
                     fEventEntry.HandleEvent(b);
                 }
             }
-            else if (error == 64)
+            else if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to inquire collections / key/value sets states on the imb reader thread", LogLevel.llError);
             }
@@ -518,7 +518,7 @@ namespace SELLEVEX
             {
                 return CollectionExistsRes(responses);
             }
-            else if (error == 64)
+            else if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to test if collection {aName} exists on the imb reader thread", LogLevel.llError);
             }
@@ -577,7 +577,7 @@ namespace SELLEVEX
             {
                 return KeyValueSetExistsRes(responses);
             }
-            else if (error == 64)
+            else if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to test if key/value set {aName} exists on the imb reader thread", LogLevel.llError);
             }
@@ -634,7 +634,7 @@ namespace SELLEVEX
             {
                 return MatrixExistsRes(responses);
             }
-            else if (error == 64)
+            else if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to test if matrix {combinedMatrixName} exists on the imb reader thread", LogLevel.llError);
             }
@@ -692,7 +692,7 @@ namespace SELLEVEX
                 ListNamesOfCollectionsAndKeyValueSetsRes(responses);
                 return true;
             }
-            else if (error == 64)
+            else if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying list collections and key/value sets on the imb reader thread", LogLevel.llError);
             }
@@ -741,7 +741,7 @@ namespace SELLEVEX
                 ListNamesOfCollectionsAndKeyValueSetsRes(responses);
                 return true;
             }
-            else if (error == 64)
+            else if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying list collections and key/value sets on the imb reader thread", LogLevel.llError);
             }
@@ -795,7 +795,7 @@ namespace SELLEVEX
         public bool     RemoveCollection(string aName)
         {
             EventEntry.Request(IMB5ProtocolWorld.Remove(aName), out int error);
-            if (error == 64)
+            if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to remove collection {aName} on the imb reader thread", LogLevel.llError);
             }
@@ -805,7 +805,7 @@ namespace SELLEVEX
         public bool     CopyBin(string aName)
         {
             var responses = fEventEntry.Request(TByteBuffer.BB_key_string(218, aName), out int error);
-            if (error == 64)
+            if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to copy bin {Name} to {aName} on the imb reader thread", LogLevel.llError);
             }
@@ -818,7 +818,7 @@ namespace SELLEVEX
         public bool     RemoveKeyValueSet(string aName)
         {
             EventEntry.Request(IMB5ProtocolWorld.RemoveAlt(aName), out int error);
-            if (error == 64)
+            if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to remove key/value set {aName} on the imb reader thread", LogLevel.llError);
             }
@@ -838,7 +838,7 @@ namespace SELLEVEX
         public bool     RemoveMatrix(string aName)
         {
             EventEntry.Request(IMB5ProtocolWorld.RemoveMatrix(aName), out int error);
-            if (error == 64)
+            if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to remove matrix {aName} on the imb reader thread", LogLevel.llError);
             }

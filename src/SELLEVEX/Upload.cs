@@ -483,7 +483,7 @@ namespace SELLEVEX
             aData.EventEntry.Request(TByteBuffer.BB_key_string((uint)IMB5ProtocolWorld.EventKeys.DeleteBin, aBinName), out lRetCode, 0, null);
             // Return code 64 is logged as an attempt to unload from the reader thread. The call
             // then reports false, as it does for any other non-zero code.
-            if (lRetCode == 64) Log.WriteLn("trying to unload bin " + aBinName + " on the imb reader thread", LogLevel.llError);
+            if (lRetCode == TRequest.reRequestOnIMBReaderThread) Log.WriteLn("trying to unload bin " + aBinName + " on the imb reader thread", LogLevel.llError);
             return lRetCode == 0;
         }
 
