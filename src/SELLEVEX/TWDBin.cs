@@ -410,7 +410,7 @@ namespace SELLEVEX
         /// </summary>
         public bool     CopyBinTo(string aName, int aTimeout = DEFAULT_COPY_BIN_TIMEOUT)
         {
-            EventEntry.Request(TByteBuffer.BB_key_string(218, aName), out int error, aTimeout);
+            EventEntry.Request(TByteBuffer.BB_key_string(IMB5ProtocolWorld.keyCopyBin, aName), out int error, aTimeout);
 
             return error == 0;
         }
@@ -421,7 +421,7 @@ namespace SELLEVEX
         /// </summary>
         public void     CopyBinTo(string aName, Action<bool> aRequestHandler, int aTimeout = DEFAULT_COPY_BIN_TIMEOUT)
         {
-            EventEntry.Request(TByteBuffer.BB_key_string(218, aName), (_, aRequest) =>
+            EventEntry.Request(TByteBuffer.BB_key_string(IMB5ProtocolWorld.keyCopyBin, aName), (_, aRequest) =>
             {
                 aRequestHandler(aRequest.RequestError == 0);
             }, aTimeout);
@@ -804,7 +804,7 @@ namespace SELLEVEX
 
         public bool     CopyBin(string aName)
         {
-            var responses = fEventEntry.Request(TByteBuffer.BB_key_string(218, aName), out int error);
+            var responses = fEventEntry.Request(TByteBuffer.BB_key_string(IMB5ProtocolWorld.keyCopyBin, aName), out int error);
             if (error == TRequest.reRequestOnIMBReaderThread)
             {
                 Log.WriteLn($"trying to copy bin {Name} to {aName} on the imb reader thread", LogLevel.llError);
