@@ -110,7 +110,7 @@ namespace storeeditor
 				{
 					OpenInStore();
 					CollectionEvent.Request(TByteBuffer.BB_join(
-						TByteBuffer.BB_key_string(218, dialog.DialogAnswer!)
+						TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, dialog.DialogAnswer!)
 						), out int reason);
 					if (reason != 0)
 						MessageBoxes.ShowMessageBoxError($"Could not copy collection {Header} to {dialog.DialogAnswer} ({reason})", "Could not copy collection");
@@ -157,7 +157,7 @@ namespace storeeditor
 						var selectedColectionName = dialog.DialogAnswer;						
 						OpenInStore();
 						CollectionEvent.Request(TByteBuffer.BB_join(
-							TByteBuffer.BB_key_string(218, $"{selectedBinName}/{selectedColectionName}")
+							TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, $"{selectedBinName}/{selectedColectionName}")
 							), out int reason);
 						if (reason != 0) {
 							MessageBoxes.ShowMessageBoxError($"Could not copy collection {migratingCollection} to {selectedColectionName} in bin {selectedBinName} ({reason})", "Could not copy collection");							
@@ -217,7 +217,7 @@ namespace storeeditor
 							}
 							
 							CollectionEvent.Request(TByteBuffer.BB_join(
-								TByteBuffer.BB_key_string(218, $"{fullDestinationBinName}/{collectionName}")
+								TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, $"{fullDestinationBinName}/{collectionName}")
 							), out int reason);
 							
 							if (reason != 0) {
@@ -263,7 +263,7 @@ namespace storeeditor
 							if (!objectsToRemoveForDimension.ContainsKey(dimensionID))
 							{
 								var destinationCollectionName = $"{sourceCollectionName}.d{dimensionID}";
-								CollectionEvent.Request(TByteBuffer.BB_key_string(218, destinationCollectionName), out int reason);
+								CollectionEvent.Request(TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, destinationCollectionName), out int reason);
 								if (reason != 0)
 								{
 									MessageBoxes.ShowMessageBoxError($"Could not copy collection {sourceCollectionName} to {destinationCollectionName} ({reason})",
@@ -339,7 +339,7 @@ namespace storeeditor
 				{
 					var destinationCollectionName = collectionName + "." + suffix;
 					CollectionEvent.Request(TByteBuffer.BB_join(
-						TByteBuffer.BB_key_string(218, destinationCollectionName)
+						TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, destinationCollectionName)
 					), out int reason);
 					if (reason != 0)
 					{
@@ -388,7 +388,7 @@ namespace storeeditor
 							if (!objectsToRemoveForDimension.ContainsKey(dimensionID))
 							{
 								var destinationCollectionName = $"{sourceCollectionName}.d{dimensionID}";
-								CollectionEvent.Request(TByteBuffer.BB_key_string(218, destinationCollectionName), out int reason);
+								CollectionEvent.Request(TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, destinationCollectionName), out int reason);
 								if (reason != 0)
 								{
 									MessageBoxes.ShowMessageBoxError($"Could not copy collection {sourceCollectionName} to {destinationCollectionName} ({reason})",
@@ -435,7 +435,7 @@ namespace storeeditor
 						{
 							var destinationCollectionName = dimensionCollectionName + "." + suffix;
 							entry.Value.CollectionEventData.Request(TByteBuffer.BB_join(
-								TByteBuffer.BB_key_string(218, destinationCollectionName)
+								TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, destinationCollectionName)
 							), out int reason);
 							if (reason != 0)
 							{

@@ -84,7 +84,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
                     // create event entry
                     TEventEntry lEventEntry = lNativeHub.Connection.EventEntry(IMB5ProtocolWorld.EventNameMatrix($"data.bins.{Bin.Header}", Header), true, true).RegisterEvent();
                     //create and send request
-                    _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(218, lChangeValDialog.DialogAnswer) }), out int lResult);
+                    _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, lChangeValDialog.DialogAnswer) }), out int lResult);
                     //remove the event receiver
                     lEventEntry.UnRegisterEvent();
                     if (lResult != 0) {
@@ -127,7 +127,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
                     // create event entry
                     TEventEntry lEventEntry = lNativeHub.Connection.EventEntry(IMB5ProtocolWorld.EventNameMatrix($"data.bins.{Bin.Header}", Header), true, true).RegisterEvent();
                     //create and send request
-                    _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(218, lTargetBin + "/" + lTargetName) }), out int lResult);
+                    _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, lTargetBin + "/" + lTargetName) }), out int lResult);
                     //remove the event receiver
                     lEventEntry.UnRegisterEvent();
                     if (lResult != 0) {
@@ -179,7 +179,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
                         // create event entry
                         TEventEntry lEventEntry = lNativeHub.Connection.EventEntry(IMB5ProtocolWorld.EventNameMatrix($"data.bins.{Bin.Header}", Header), true, true).RegisterEvent();
                         //create and send request
-                        _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(218, lTargetBin + "/" + lSourceName) }), out int lResult);
+                        _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, lTargetBin + "/" + lSourceName) }), out int lResult);
                         //remove the event receiver
                         lEventEntry.UnRegisterEvent();
                         if (lResult != 0) {
@@ -228,7 +228,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
             // create event entry
             TEventEntry lEventEntry = lNativeHub.Connection.EventEntry(IMB5ProtocolWorld.EventNameMatrix($"data.bins.{Bin.Header}", lFrom), true, true).RegisterEvent();
             //create and send request
-            _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(218, lTo) }), out int lResult);
+            _ = lEventEntry.Request(TByteBuffer.BB_join(new byte[][] { TByteBuffer.BB_key_string(IMB5ProtocolEntities.NameCopy, lTo) }), out int lResult);
             //remove the event receiver
             lEventEntry.UnRegisterEvent();
             return (lResult == 0);
