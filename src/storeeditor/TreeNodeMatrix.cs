@@ -606,7 +606,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
 
     internal void MIRemove() {
         if (MessageBoxes.ShowMessageBoxConfirm("Are you sure you want to remove matrix " + Header + " ?", "Remove matrix")) {
-            _ = Bin.BinEvent.Request(TByteBuffer.BB_key_string(74, Header), out int lResult);
+            _ = Bin.BinEvent.Request(TByteBuffer.BB_key_string(IMB5ProtocolWorld.keyMatrixRemoved, Header), out int lResult);
             if (lResult != 0) {
                 MessageBoxes.ShowMessageBoxError("Could not remove matrix " + Header, "Could not remove matrix");
             }
@@ -650,7 +650,7 @@ public abstract class TreeNodeMatrix<T> : TreeNodeBase
                 }
             }
             _ = lNativeHub.Connection.EventEntry(IMB5ProtocolWorld.EventNameMatrix($"data.bins.{Bin.Header}", Header), true, true).RegisterEvent().Request(
-                TByteBuffer.BB_key_vector_data(266, [.. lKeys]), out _);
+                TByteBuffer.BB_key_vector_data(IMB5ProtocolWorld.keyMatrixFields, [.. lKeys]), out _);
         }
     }
 
