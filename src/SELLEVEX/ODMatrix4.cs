@@ -273,7 +273,7 @@ namespace SELLEVEX
             // An empty string under key (4 << 3) | 2 is the truncate message. HandleDataEvent
             // clears all indexes and empties every field when it receives one, including this
             // instance's own.
-            fEventEntryData.SignalEvent(TByteBuffer.BB_key_string((4 << 3) | 2, ""));
+            fEventEntryData.SignalEvent(TByteBuffer.BB_key_string(IMB5ProtocolWorld.keyTruncate, ""));
         }
 
         public bool RemoveField(UInt32 aFieldKey)
@@ -285,7 +285,7 @@ namespace SELLEVEX
             }
             // The remove message is signalled even when the key was not present locally, so other
             // subscribers drop it too.
-            fEventEntryData.SignalEvent(TByteBuffer.BB_key_uint32((13 << 3) | 0, aFieldKey));
+            fEventEntryData.SignalEvent(TByteBuffer.BB_key_uint32(IMB5ProtocolWorld.keyMatrixFieldRemoved, aFieldKey));
             return done;
         }
 
@@ -297,8 +297,8 @@ namespace SELLEVEX
                 // WORKAROUND: create a SIGNAL that is LARGER than the default BLOCK size (which is 128K) as writing a BLOCK (signal) clears the persist flag!
                 // NOTE that normally this is realized by having a list with changed fields, and then signal a block with size of e.g. 400K
                 fEventEntryData.SignalEventOrStream(TByteBuffer.BB_join(
-                    TByteBuffer.BB_key_vector_data<int>((34 << 3) | 2, index2x.ToArray()),
-                    TByteBuffer.BB_key_vector_data<int>((35 << 3) | 2, index2y.ToArray())),
+                    TByteBuffer.BB_key_vector_data<int>(IMB5ProtocolWorld.keyMatrixIndexX, index2x.ToArray()),
+                    TByteBuffer.BB_key_vector_data<int>(IMB5ProtocolWorld.keyMatrixIndexY, index2y.ToArray())),
                     409600
                     );
             }
@@ -310,7 +310,7 @@ namespace SELLEVEX
             // WORKAROUND: create a SIGNAL that is LARGER than the default BLOCK size (which is 128K) as writing a BLOCK (signal) clears the persist flag!
             // NOTE that normally this is realized by having a list with changed fields, and then signal a block with size of e.g. 400K
             fEventEntryData.SignalEventOrStream(
-                        TByteBuffer.BB_key_vector_data<UInt32>((33 << 3) | 2, aNewFieldKeys.ToArray()),
+                        TByteBuffer.BB_key_vector_data<UInt32>(IMB5ProtocolWorld.keyMatrixFields, aNewFieldKeys.ToArray()),
                     409600
                         );
         }
@@ -320,7 +320,7 @@ namespace SELLEVEX
             // A single key is sent in the same vector format as SignalNewFields. The request
             // returns true only for result code 0.
             var loc = new List<UInt32>(1) { aFieldKey };
-            fEventEntryData.Request(TByteBuffer.BB_key_vector_data<UInt32>((33 << 3) | 2, loc.ToArray()), out var aResult, aTimeout, aCancellationToken); // should be okay to clear...
+            fEventEntryData.Request(TByteBuffer.BB_key_vector_data<UInt32>(IMB5ProtocolWorld.keyMatrixFields, loc.ToArray()), out var aResult, aTimeout, aCancellationToken); // should be okay to clear...
             return aResult == 0;
         }
 
@@ -408,7 +408,7 @@ namespace SELLEVEX
                     var key = aBuffer.BB_read_uint32();
                     switch (key)
                     {
-                        case (34 << 3) | 2:
+                        case IMB5ProtocolWorld.keyMatrixIndexX:
                             var newX = aBuffer.BB_read_vector_data<int>();
                             // The fields are rearranged before index2x is replaced, so CountX
                             // still gives the old stride. The new size is newX.Length * CountY,
@@ -428,7 +428,7 @@ namespace SELLEVEX
                             }
                             if (onStrideChangedX) OnStrideChanged?.Invoke(this);
                             break;
-                        case (35 << 3) | 2:
+                        case IMB5ProtocolWorld.keyMatrixIndexY:
                             var newY = aBuffer.BB_read_vector_data<int>();
                             var onStrideChangedY = (CountY != newY.Length);
                             if (onStrideChangedY)
@@ -449,7 +449,7 @@ namespace SELLEVEX
                             }
                             if (onStrideChangedY) OnStrideChanged?.Invoke(this);
                             break;
-                        case (33 << 3) | 2:
+                        case IMB5ProtocolWorld.keyMatrixFields:
                             foreach (var fieldKey in aBuffer.BB_read_vector_data<uint>())
                             {
                                 // A newly announced key gets a null placeholder. A field that is
@@ -458,7 +458,7 @@ namespace SELLEVEX
                                     Fields[fieldKey] = null;
                             }
                             break;
-                        case (4 << 3) | 2:
+                        case IMB5ProtocolWorld.keyTruncate:
                             aBuffer.BB_read_skip(key);
                             index2x.Clear();
                             x2index.Clear();
@@ -473,7 +473,7 @@ namespace SELLEVEX
                             }
                             OnStrideChanged?.Invoke(this);
                             break;
-                        case (13 << 3) | 0:
+                        case IMB5ProtocolWorld.keyMatrixFieldRemoved:
                             var did = aBuffer.BB_read_uint32();
                             // A field is removed only when it exists locally. The callback
                             // receives the removed field, which may be null if it was never
