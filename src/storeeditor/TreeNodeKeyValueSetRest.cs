@@ -193,9 +193,9 @@ namespace storeeditor
         /// </summary>
         void ProcessResponseData(TEventEntry eventEntry, TByteBuffer responseData)
         {
-            string fileName;
+            string keyName;
             Guid guid = Guid.Empty;
-            DataRow file = null;
+            DataRow row = null;
             bool isNew = false;
             DataSetKeyValueSetRest ds = Dataset as DataSetKeyValueSetRest;
             while (responseData.Remaining > 0)
@@ -204,37 +204,37 @@ namespace storeeditor
                 switch (tag)
                 {
                     case 98:
-                        fileName = responseData.BB_read_string();
+                        keyName = responseData.BB_read_string();
                         // A row built for a previous name is only added to the table once the next
                         // name arrives or the buffer ends, so the value can be set first.
                         if (isNew)
                         {
-                            ds.Data.Rows.Add(file);
+                            ds.Data.Rows.Add(row);
                             isNew = false;
                         }
                         // An existing row with this name is updated in place instead of adding a
                         // duplicate key.
-                        file = ds.Data.Rows.Find(fileName);
-                        if (file == null)
+                        row = ds.Data.Rows.Find(keyName);
+                        if (row == null)
                         {
-                            file = ds.Data.NewRow();
-                            file["name"] = fileName;
+                            row = ds.Data.NewRow();
+                            row["name"] = keyName;
                             isNew = true;
                         }
                         break;
                     case 26:
-                        var fileType = responseData.BB_read_string();
+                        var value = responseData.BB_read_string();
                         // A value that arrives before any name is read and dropped.
-                        if (file != null)
+                        if (row != null)
                         {
-                            file.SetField("value", fileType);
+                            row.SetField("value", value);
                         }
                         break;
                     case TStreamCache.keyStreamHeader:
-                        var contentType = responseData.BB_read_string();
+                        var streamName = responseData.BB_read_string();
                         // Stream header, body and end all use the guid from the most recent guid
                         // tag, or Guid.Empty if none came yet.
-                        eventEntry.HandleStreamHeader(guid, contentType, null);
+                        eventEntry.HandleStreamHeader(guid, streamName, null);
                         break;
                     case TStreamCache.keyStreamBody:
                         var streamData = responseData.BB_read_bytes();
@@ -248,8 +248,8 @@ namespace storeeditor
                         guid = responseData.BB_read_guid();
                         break;
                     case 90:
-                        fileName = responseData.BB_read_string();
-                        DataRow remove = ds.Data.Rows.Find(fileName);
+                        keyName = responseData.BB_read_string();
+                        DataRow remove = ds.Data.Rows.Find(keyName);
                         if (remove != null)
                         {
                             ds.Data.Rows.Remove(remove);
@@ -270,7 +270,7 @@ namespace storeeditor
             // Adds the last pending new row, which no following name tag flushed.
             if (isNew)
             {
-                ds.Data.Rows.Add(file);
+                ds.Data.Rows.Add(row);
             }
         }
 
