@@ -59,12 +59,12 @@ namespace uploader_cmd
             bool remove = StdIni.SettingExists("remove");
             // This is the largest absolute difference in sizeObjects for which two collections
             // count as the same size. It can be overridden by /maxdeltasizecollection.
-            int defueMaximumDeltaSizeCollection = 240;
-            maxDeltaSizeCollection = StdIni.GetSetting("maxdeltasizecollection", defueMaximumDeltaSizeCollection);
+            int defaultMaxDeltaSizeCollection = 240;
+            maxDeltaSizeCollection = StdIni.GetSetting("maxdeltasizecollection", defaultMaxDeltaSizeCollection);
             // The key/value tolerance is much tighter, 10 against 240, so a key/value set counts
             // as the same size only when the sizes are almost equal.
-            int defueMaxDeltaSizeKeyValueSet = 10;
-            maxDeltaSizeKeyValueSet = StdIni.GetSetting("maxdeltasizekeyvalueset", defueMaxDeltaSizeKeyValueSet);
+            int defaultMaxDeltaSizeKeyValueSet = 10;
+            maxDeltaSizeKeyValueSet = StdIni.GetSetting("maxdeltasizekeyvalueset", defaultMaxDeltaSizeKeyValueSet);
             // This is the size tolerance for matrices, and it can be overridden by
             // /maxdeltasizematrix.
             int defaultMaxDeltaSizeMatrix = 240;
@@ -973,8 +973,8 @@ namespace uploader_cmd
                 Console.WriteLine("REST only:");
                 Console.WriteLine("   /skipexisting    skip existing elements");
                 Console.WriteLine("   /skipsamesize    skip elements of the same size (within a range)");
-                Console.WriteLine($"      /maxdeltasizecollection=<default={defueMaximumDeltaSizeCollection}>  size range within collections are considered the same");
-                Console.WriteLine($"      /maxdeltasizekeyvalueset=<default={defueMaxDeltaSizeKeyValueSet}>  size range within key/value set are considered the same");
+                Console.WriteLine($"      /maxdeltasizecollection=<default={defaultMaxDeltaSizeCollection}>  size range within collections are considered the same");
+                Console.WriteLine($"      /maxdeltasizekeyvalueset=<default={defaultMaxDeltaSizeKeyValueSet}>  size range within key/value set are considered the same");
                 Console.WriteLine($"      /maxdeltasizematrix=<default={defaultMaxDeltaSizeMatrix}>  size range within matrices are considered the same");
                 Console.WriteLine("   /skipsamefp      use fingerprint to compare");
                 Console.WriteLine("   /logskipped      log skipped entries");
