@@ -645,9 +645,9 @@ namespace SELLEVEX
         {
           foreach (var matrixPath in Directory.GetDirectories(matricesPath))
           {
-            string markixName = Path.GetFileName(matrixPath);
+            string matrixName = Path.GetFileName(matrixPath);
             long size = GetElementSize(matrixPath);
-            UpdateScanArchiveElement(archiveBin.Matrices, markixName, size, size);
+            UpdateScanArchiveElement(archiveBin.Matrices, matrixName, size, size);
           }
         }
       }
