@@ -2856,7 +2856,7 @@ namespace storeeditor
 						// stream record from being taken for object values.
 						if (startValuesOffset != 0 && startValuesOffset < currentOffset && !currentID.Equals(Guid.Empty))
 						{
-							var valuesBuffer = MIComppactMatrixValues(aBuffer, startValuesOffset, currentOffset);
+							var valuesBuffer = CompactMatrixValues(aBuffer, startValuesOffset, currentOffset);
 							if (valuesBuffer != null)
 							{
 								aCache.Add(TByteBuffer.BB_key_guid(98, currentID));
@@ -2920,7 +2920,7 @@ namespace storeeditor
 			currentOffset = aBuffer.Offset;
 			if (startValuesOffset != 0 && startValuesOffset < currentOffset && !currentID.Equals(Guid.Empty))
 			{
-				var valuesBuffer = MIComppactMatrixValues(aBuffer, startValuesOffset, currentOffset);
+				var valuesBuffer = CompactMatrixValues(aBuffer, startValuesOffset, currentOffset);
 				if (valuesBuffer != null)
 				{
 					aCache.Add(TByteBuffer.BB_key_guid(98, currentID));
@@ -2940,7 +2940,7 @@ namespace storeeditor
 		/// other wire types are skipped and never emitted. Returns null when nothing is zero, so
 		/// the caller sends no id for that object.
 		/// </summary>
-		private static byte[]? MIComppactMatrixValues(TByteBuffer aBuffer, int aStartValuesOffset, int aEndValuesOffset)
+		private static byte[]? CompactMatrixValues(TByteBuffer aBuffer, int aStartValuesOffset, int aEndValuesOffset)
 		{
 			var buffers = new TByteBuffers();
 			var length = aEndValuesOffset - aStartValuesOffset;

@@ -1492,7 +1492,7 @@ namespace storeeditor
                         // begins. The last object in the buffer is handled after the loop.
                         if (__ValuesStartOffset != 0 && __ValuesStartOffset < __ValuesEndOffset && !__ObjectGUID.Equals(Guid.Empty))
                         {
-                            byte[] __ReducedValues = MIComppactMatrixValues(aBuffer, __ValuesStartOffset, __ValuesEndOffset);
+                            byte[] __ReducedValues = CompactMatrixValues(aBuffer, __ValuesStartOffset, __ValuesEndOffset);
 
                             if (__ReducedValues != null)
                             {
@@ -1574,7 +1574,7 @@ namespace storeeditor
 
             if (__ValuesStartOffset != 0 && __ValuesStartOffset < __ValuesEndOffset && !__ObjectGUID.Equals(Guid.Empty))
             {
-                byte[] __ReducedValues = MIComppactMatrixValues(aBuffer, __ValuesStartOffset, __ValuesEndOffset);
+                byte[] __ReducedValues = CompactMatrixValues(aBuffer, __ValuesStartOffset, __ValuesEndOffset);
 
                 if (__ReducedValues != null)
                 {
@@ -1596,7 +1596,7 @@ namespace storeeditor
         /// fields that equal zero. It returns null when there are none, so callers can skip the
         /// object.
         /// </summary>
-        private static byte[] MIComppactMatrixValues(TByteBuffer aBuffer, int aStartValuesOffset, int aEndValuesOffset)
+        private static byte[] CompactMatrixValues(TByteBuffer aBuffer, int aStartValuesOffset, int aEndValuesOffset)
         {
             TByteBuffers __Cache = new TByteBuffers();
             int __BytesCount = aEndValuesOffset - aStartValuesOffset;
