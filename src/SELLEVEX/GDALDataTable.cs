@@ -290,7 +290,7 @@ public class GDALDataTable
 		IntPtr fp = Gdal.VSIFOpenL(aVSIPath, "rb");
 		// Whence 2 is seek-from-end, so the tell that follows gives the file size. Whence 0
 		// returns to the start.
-		Gdal.VSIFSeekL(fp, 0, 2); //EOF = 2 ; given VSSIfTellL does not seek to the end
+		Gdal.VSIFSeekL(fp, 0, 2); //EOF = 2 ; given VSIFTellL does not seek to the end
 		int size = Gdal.VSIFTellL(fp);
 		Gdal.VSIFSeekL(fp, 0, 0); //seek back to 0
 		byte[] rv = VSFReadLM(fp, size);
