@@ -17,19 +17,19 @@ namespace SELLEVEX
     public Action<MCModel> OnPublish = null;   // called when state is about to get to Published (only when really calculated) and not Idle == not cancelled
 
     // Our states
-    public const int csIdle = (int) 0;
-    public const int csInitCalculation = (int) 1;
-    public const int csCalculating = (int) 2;
-    public const int csCancelling = (int) 3;
-    public const int csCancelled = (int) 4;
-    public const int csStopped = (int) 5;
+    public const int csIdle = 0;
+    public const int csInitCalculation = 1;
+    public const int csCalculating = 2;
+    public const int csCancelling = 3;
+    public const int csCancelled = 4;
+    public const int csStopped = 5;
 
     protected int fCalculationState;
     protected int fCalculationCounter;
 
     protected MCInstance fInstance; // The instance for this model in MCControl
-    public int StateMgrGroup = (int) -1; // The state mgr group this instance belongs to (0 (Ready), 1 (Calculate), 2 (Publish))
-    public int StateMgrGroupState = (int) -1; // The state mgr group state the for instance (0 (Ready), 1 (Calculate), 2 (Publish))
+    public int StateMgrGroup = -1; // The state mgr group this instance belongs to (0 (Ready), 1 (Calculate), 2 (Publish))
+    public int StateMgrGroupState = -1; // The state mgr group state the for instance (0 (Ready), 1 (Calculate), 2 (Publish))
 
     // Our WD
     protected TWDData fWDData;
@@ -69,8 +69,8 @@ namespace SELLEVEX
     protected object fCancelLock = new();
     protected object fPublishLock = new();
 
-    protected int fUpdateWaitTime = (int) 2000;
-    protected int fUpdateMaxWaitTime = (int) 30000;
+    protected int fUpdateWaitTime = 2000;
+    protected int fUpdateMaxWaitTime = 30000;
     protected Timer fUpdateTimer;
 
     public void Init(TConnection aConnection, string aBin, string aBaseBin, string aModelTags, int aModelFlags, bool aManualStart, MCControl aMCControl = null, string aParametersName = "")
@@ -86,11 +86,11 @@ namespace SELLEVEX
       // created on this connection.
       this.MCControl = aMCControl ?? this.MCControl ?? new MCControl(this.Connection);
 
-      fWDData = new TWDData((TConnection) this.Connection, "data");
+      fWDData = new TWDData(this.Connection, "data");
       fWDBin = fWDData.GetBin(fBin);
       fWDBaseBin = fWDData.GetBin(fBaseBin);
 
-      fWDNotStoredData = new TWDData((TConnection) this.Connection, "notstoreddata");
+      fWDNotStoredData = new TWDData(this.Connection, "notstoreddata");
       // Not-stored bins are not created when absent, so these fields and their accessors can hold
       // nothing.
       fWDNotStoredBin = fWDNotStoredData.GetBin(fBin, aCreateIfNotExists: false);
@@ -133,7 +133,7 @@ namespace SELLEVEX
 
         if (StdIni.SettingExists("StateGroup"))
         {
-          int lGroup = StdIni.GetSetting("StateGroup", (int)-1);
+          int lGroup = StdIni.GetSetting("StateGroup", -1);
           // The ini setting replaces any configured StateGroup, and is applied after the JSON
           // parameters are read.
           fParameters["StateGroup"] = new JValue(lGroup);
@@ -313,7 +313,7 @@ namespace SELLEVEX
       // The group must be known before the state handler is attached, because the handler and
       // UsingStateMgr depend on StateMgrGroup. A missing "StateGroup" gives -1, which means no
       // state manager.
-      this.SignalStateMgrGroup(ParameterGetValueInt("StateGroup", (int)-1));
+      this.SignalStateMgrGroup(ParameterGetValueInt("StateGroup", -1));
       this.AddStateHandler();
 
       Timers.Init();
@@ -724,7 +724,7 @@ namespace SELLEVEX
         string lBin = StdIni.GetSetting("Bin", "");
         string lBaseBin = TWDData.BinName2BaseBinName(lBin);
 
-        TConnection lConnection = (TConnection) ConnectToIMB(aModelName, aModelVersion, aPrefix, aEventNameFilter, aIsEventCounter);
+        TConnection lConnection = ConnectToIMB(aModelName, aModelVersion, aPrefix, aEventNameFilter, aIsEventCounter);
 
         if (lManualModelStart)
           Log.WriteLn("manual start", LogLevel.llWarning, 1);
