@@ -61,7 +61,7 @@ namespace SELLEVEX
          // http://bugs.sun.com/view_bug.do?bug_id=6748435
          if (aUnit != RBS_UNIT_BYTES)
          {
-            double ret = (double)aSize;
+            double ret = aSize;
             int unit = (aUnit == RBS_UNIT_AUTO) ? 0 : aUnit;
             if (aUnit == RBS_UNIT_AUTO)
             {

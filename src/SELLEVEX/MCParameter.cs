@@ -1012,7 +1012,7 @@ namespace SELLEVEX
 						{
 						try
 							{
-							var lParams = (JArray) JArray.Parse(lStr);
+							var lParams = JArray.Parse(lStr);
 							if (lParams != null)
 								foreach (var param in lParams)
 									{

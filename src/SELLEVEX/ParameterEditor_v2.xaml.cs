@@ -457,7 +457,7 @@ namespace SELLEVEX
                         if (_parameter.Selection.Count == 0)
                         {
                             // simple text editor...
-                            TextBox _textBox    = new TextBox() { Text  = Parameter2Text(_parameter), Width = (double)INITIAL_EDIT_WIDTH };
+                            TextBox _textBox    = new TextBox() { Text  = Parameter2Text(_parameter), Width = INITIAL_EDIT_WIDTH };
                             _textBox.Loaded            += EditValueControl_Loaded;
                             _textBox.LostFocus         += EditValueControl_LostFocus;
                             _textBox.PreviewKeyDown    += EditValueControl_PreviewKeyDown;
@@ -473,7 +473,7 @@ namespace SELLEVEX
                         else
                         {
                             // combo box editor...
-                            ComboBox _comboBox = new ComboBox() { Width = (double)INITIAL_EDIT_WIDTH };
+                            ComboBox _comboBox = new ComboBox() { Width = INITIAL_EDIT_WIDTH };
                             foreach (string _item in _parameter.Selection)
                             {
                                 _comboBox.Items.Add(_item);
@@ -493,7 +493,7 @@ namespace SELLEVEX
                     case PARAMETER_TYPE_BOOL:
                     {
                         // A parameter without a bool value shows as unchecked.
-                        CheckBox _checkBox = new CheckBox() { IsChecked = _parameter.GetValue(false), Width = (double)INITIAL_EDIT_WIDTH };
+                        CheckBox _checkBox = new CheckBox() { IsChecked = _parameter.GetValue(false), Width = INITIAL_EDIT_WIDTH };
                         _checkBox.Loaded           += EditValueControl_Loaded;
                         _checkBox.LostFocus        += EditValueControl_LostFocus;
                         _checkBox.PreviewKeyDown   += EditValueControl_PreviewKeyDown;

@@ -429,7 +429,7 @@ namespace SELLEVEX
                                                 ulong lTSize = (ulong)lCol["sizeTimestamped"]!;
                                                 // The timestamp count is shown only when timestamped
                                                 // data has a nonzero size.
-                                                int lCount = lCol!["timestamps"] is JArray lArray ? ((JContainer)lArray).Count : 0;
+                                                int lCount = lCol!["timestamps"] is JArray lArray ? lArray.Count : 0;
                                                 string lTimSize = lTSize > 0 ? $" timestamped {HumanInterface.ReadableBytesSize(lTSize, aSizeUnit)} ({lCount} timestamps)" : "";
 
                                                 lLines.Add($"         {lColName,-51}" + lLoad + $"{lObjSize,STHR_SIZE}" + lObjLoad + lDelSize + lTimSize);

@@ -10,7 +10,7 @@ namespace SELLEVEX {
     /// converter parameter. Changes to an observable list stay sorted.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-      ListCollectionView? fLCV = new ListCollectionView(value as IList) as ListCollectionView;
+      ListCollectionView? fLCV = new ListCollectionView(value as IList);
       SortDescription fSD = new SortDescription(parameter.ToString(), ListSortDirection.Ascending);
 
       fLCV.SortDescriptions.Add(fSD);

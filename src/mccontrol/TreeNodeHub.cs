@@ -525,7 +525,7 @@ namespace mccontrol {
                 parameterEditorWindow.Parameters.Add(parameter);
             }
             if (parameterEditorWindow.ShowDialog() == true) {
-                return ((JToken)new MCParameters(parameterEditorWindow.Parameters).JSON).ToString(Newtonsoft.Json.Formatting.None);
+                return new MCParameters(parameterEditorWindow.Parameters).JSON.ToString(Newtonsoft.Json.Formatting.None);
             }
             else {
                 // An empty string signals a cancelled dialog; a confirmed dialog always returns

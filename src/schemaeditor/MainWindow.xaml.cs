@@ -572,7 +572,7 @@ namespace schemaeditor
                 // Expects the "Export to clipboard" layout: "name" plus a "fields" array of
                 // objects with lowercase name, key, type and options. Any parse or lookup failure
                 // lands in the catch below.
-                var schemas = (JObject)JObject.Parse(System.Windows.Clipboard.GetText());
+                var schemas = JObject.Parse(System.Windows.Clipboard.GetText());
                 var collectionName = schemas["name"].ToString();
 
                 // find the collection if exists, create if not

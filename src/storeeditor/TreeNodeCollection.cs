@@ -1390,9 +1390,9 @@ namespace storeeditor
 						// so whole numbers above the Int32 range throw an overflow exception or
 						// wrap, depending on the checked context.
 						if (aValue is Double double64)
-							aBuffer.Add(TByteBuffer.BB_key_int64(key, (Int64) (aValue is Int64 ? (Int64) aValue : (Int32) double64)));
+							aBuffer.Add(TByteBuffer.BB_key_int64(key, aValue is Int64 ? (Int64) aValue : (Int32) double64));
 						else
-							aBuffer.Add(TByteBuffer.BB_key_int64(key, (Int64) (aValue is Int64 ? (Int64) aValue : (Int32) aValue)));
+							aBuffer.Add(TByteBuffer.BB_key_int64(key, aValue is Int64 ? (Int64) aValue : (Int32) aValue));
 					}
 
 					break;
@@ -1406,9 +1406,9 @@ namespace storeeditor
 						// As in the signed case, values pass through UInt32. Doubles that are
 						// negative or above the UInt32 range do not arrive intact.
 						if (aValue is Double double64)
-							aBuffer.Add(TByteBuffer.BB_key_uint64(key, (UInt64) (aValue is UInt64 ? (UInt64) aValue : (UInt32) double64)));
+							aBuffer.Add(TByteBuffer.BB_key_uint64(key, aValue is UInt64 ? (UInt64) aValue : (UInt32) double64));
 						else
-							aBuffer.Add(TByteBuffer.BB_key_uint64(key, (UInt64) (aValue is UInt64 ? (UInt64) aValue : (UInt32) aValue)));
+							aBuffer.Add(TByteBuffer.BB_key_uint64(key, aValue is UInt64 ? (UInt64) aValue : (UInt32) aValue));
 					}
 
 					break;

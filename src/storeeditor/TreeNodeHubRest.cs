@@ -216,7 +216,7 @@ namespace storeeditor
             // inside the loop.
             foreach (DataSetBase dataset in DataSets.ToArray())
             {
-                if (dataset.TreeNode == (TreeNodeBase)this)
+                if (dataset.TreeNode == this)
                 {
                     dataset.Unlink();
                     this.DataSets.Remove(dataset);

@@ -76,7 +76,7 @@ namespace SELLEVEX.Tests
          TRestApiV1 lApi = Login();
          string lBin = StoreData.Bin("editor"), lCollection = StoreData.Bin("parcels");
          Guid[] lIDs = SetObjects(lApi, lBin, lCollection);
-         TWDGeometry lReversed = new TWDGeometry((string)RestTests.Rows(lApi, lBin, lCollection).Single((r) => (string?)r["id"] == lIDs[0].ToString())["SHAPE"]!.ToString());
+         TWDGeometry lReversed = new TWDGeometry(RestTests.Rows(lApi, lBin, lCollection).Single((r) => (string?)r["id"] == lIDs[0].ToString())["SHAPE"]!.ToString());
          lReversed.Reverse();
 
          Assert.True(lApi.CollectionSet(lBin, lCollection, new JArray(
