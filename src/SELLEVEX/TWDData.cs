@@ -196,33 +196,31 @@ namespace SELLEVEX
                     Bins[aName] = lResult;
                 }
             }
+            if (!lFound)
             {
-                if (!lFound)
-                {
-                    TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
-                    lResult!.IsOpen = lRequestResult == 0;
+                TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
+                lResult!.IsOpen = lRequestResult == 0;
 
-                    if (aLogging && lRequestResult != 0)
-                        if (lRequestResult == oeReaderThread)
-                            Log.WriteLn("trying to open bin " + aName + " on the imb reader thread", LogLevel.llError);
-                        else
-                            Log.WriteLn($"open bin {aName} request failed: {lRequestResult}", LogLevel.llError);
-                }
-                else
-                {
-                    // An existing proxy is opened again on every call, so IsOpen always reflects
-                    // the latest request rather than the first one.
-                    TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
-                    lResult!.IsOpen = lRequestResult == 0;
-
-                    if (aLogging && lRequestResult != 0)
-                        if (lRequestResult == oeReaderThread)
-                            Log.WriteLn("trying to re-open bin " + aName + " on the imb reader thread", LogLevel.llError);
-                        else
-                            Log.WriteLn($"re-open bin {aName} request failed: {lRequestResult}", LogLevel.llError);
-                }
-                return lResult!;
+                if (aLogging && lRequestResult != 0)
+                    if (lRequestResult == oeReaderThread)
+                        Log.WriteLn("trying to open bin " + aName + " on the imb reader thread", LogLevel.llError);
+                    else
+                        Log.WriteLn($"open bin {aName} request failed: {lRequestResult}", LogLevel.llError);
             }
+            else
+            {
+                // An existing proxy is opened again on every call, so IsOpen always reflects
+                // the latest request rather than the first one.
+                TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
+                lResult!.IsOpen = lRequestResult == 0;
+
+                if (aLogging && lRequestResult != 0)
+                    if (lRequestResult == oeReaderThread)
+                        Log.WriteLn("trying to re-open bin " + aName + " on the imb reader thread", LogLevel.llError);
+                    else
+                        Log.WriteLn($"re-open bin {aName} request failed: {lRequestResult}", LogLevel.llError);
+            }
+            return lResult!;
         }
 
         /// <summary>
