@@ -205,7 +205,6 @@ namespace SELLEVEX
         public bool EditScenario(string aScenarioBin, int? aYear = null, string aInfo = null, string aNotes = null, string aType = null, string aSCENARIO_STATUS = null, string aQUESTIONS = null, string aRUN_NUMBER = null, string aTIME_PERIOD = null, string aFEEDS_INTO = null, string aATTRIBUTION = null, int? aPublished = null, string aName = null, int? aID = null, int? aParentID = null, int? aBASE_ID = null, bool aOverride = false)
         {
             string[] parts = aScenarioBin.Split('.');
-            var scenariobin = parts[parts.Length - 1];
             lock (fScenarios.Objects)
             {
                 var rec = this.BinToScenarioNL(aScenarioBin);
@@ -227,7 +226,6 @@ namespace SELLEVEX
         {
             // As in EditScenario, the lookup uses the whole bin string.
             string[] parts = aScenarioBin.Split('.');
-            var scenariobin = parts[parts.Length - 1];
             lock (fScenarios.Objects)
             {
                 var rec = this.BinToScenarioNL(aScenarioBin);

@@ -198,7 +198,7 @@ namespace SELLEVEX
             }
             if (!lFound)
             {
-                TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
+                _ = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
                 lResult!.IsOpen = lRequestResult == 0;
 
                 if (aLogging && lRequestResult != 0)
@@ -211,7 +211,7 @@ namespace SELLEVEX
             {
                 // An existing proxy is opened again on every call, so IsOpen always reflects
                 // the latest request rather than the first one.
-                TByteBuffers? lResponses = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
+                _ = fEventEntry!.Request(IMB5ProtocolWorld.Open(aName), out int lRequestResult);
                 lResult!.IsOpen = lRequestResult == 0;
 
                 if (aLogging && lRequestResult != 0)

@@ -93,7 +93,7 @@ namespace storeeditor
                     int index = Hubs.IndexOf(this);
                     MIClose();
                     Hubs.Remove(this);
-                    TreeNodeHub hub = AddHub(dialog.URI, true, dialog.UserName, dialog.Password.SecurePassword, DataSets, Hubs, DataSetsTabControl, fDispatcher);
+                    AddHub(dialog.URI, true, dialog.UserName, dialog.Password.SecurePassword, DataSets, Hubs, DataSetsTabControl, fDispatcher);
                     if (index >= 0 && index < Hubs.Count - 1)
                         Hubs.Move(Hubs.Count - 1, index);
                 }
