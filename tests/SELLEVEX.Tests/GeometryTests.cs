@@ -84,7 +84,8 @@ namespace SELLEVEX.Tests
       [Fact]
       public void SignedAreaTellsTheRingsTurnAndReverseTurnsIt()
       {
-         // as the store editor's geometry mends test and turn the first ring
+         // the store editor's "Fix winding" reverses a geometry whose first ring has a negative area:
+         // this counter-clockwise ring has a positive area, and Reverse turns it and the sign
          TWDGeometry lGeometry = Geometry(Ring(0, 0, 3, 0, 3, 4));
          Assert.Equal(6.0, lGeometry.Parts[0].Area());
          lGeometry.Reverse();
