@@ -71,7 +71,7 @@ namespace SELLEVEX.Tests
       }
 
       [Fact]
-      public void GridEditsAndGeometryMendsAreSetByIdAndANoIdRowRemovesItsObject()
+      public void GridEditsAndWindingFixesAreSetByIdAndANoIdRowRemovesItsObject()
       {
          TRestApiV1 lApi = Login();
          string lBin = StoreData.Bin("editor"), lCollection = StoreData.Bin("parcels");
