@@ -57,8 +57,6 @@ namespace SELLEVEX
       {
          if (aCultureInfo == null) aCultureInfo = System.Globalization.CultureInfo.InvariantCulture;
 
-         // Workalike for bug#6748435 posted on 
-         // http://bugs.sun.com/view_bug.do?bug_id=6748435
          if (aUnit != RBS_UNIT_BYTES)
          {
             double ret = aSize;
