@@ -759,7 +759,7 @@ namespace SELLEVEX
                     while (buffer.Remaining > 0)
                     {
                         var aKey = buffer.BB_read_uint32();
-                        if (aKey == ((12 << 3) | 2)) // ObjectID
+                        if (aKey == IMB5ProtocolEntities.ID) // ObjectID
                         {
                             ODValue3.FromID(buffer.BB_read_guid(), ref ii, ref jj);
                             if (saved_ii != ii)
@@ -859,7 +859,7 @@ namespace SELLEVEX
                             var btWorld = buffer.BB_read_uint64();
                             Log.WriteLn($"found object count {btWorld}", LogLevel.llNormal, 1);
                         }
-                        else if (aKey == ((12 << 3) | 2))
+                        else if (aKey == IMB5ProtocolEntities.ID)
                         {
                             ODValue3.FromID(buffer.BB_read_guid(), ref ii, ref jj);
                             if (saved_ii != ii)

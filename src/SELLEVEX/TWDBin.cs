@@ -67,14 +67,14 @@ namespace SELLEVEX
                                 aEventEntry.SignalEvent(IMB5ProtocolWorld.Heartbeat(true)); // answer 
                             }
                             break;
-                        case 112:
+                        case IMB5ProtocolWorld.keyOpen:
                             // This only records the flag; it takes effect when a later name key in
                             // the same buffer stores it into one of the state dictionaries. A name
                             // arriving before any flag is stored as closed.
                             lOpen = aBuffer.BB_read_bool();
 
                             break;
-                        case 98:
+                        case IMB5ProtocolWorld.keyCollection:
                             lName = aBuffer.BB_read_string();
                             lock (CollectionStates)
                             {
@@ -87,7 +87,7 @@ namespace SELLEVEX
                                 OnStateUpdate?.Invoke(this, 1, lName, lOpen);
                             }
                             break;
-                        case 90:
+                        case IMB5ProtocolWorld.keyCollectionRemoved:
                             lName = aBuffer.BB_read_string();
                             lock (CollectionStates)
                             {
@@ -539,7 +539,7 @@ namespace SELLEVEX
                     while (rb.Remaining > 0 && !res)
                     {
                         uint k = rb.BB_read_uint32();
-                        if (k != 98)
+                        if (k != IMB5ProtocolWorld.keyCollection)
                         {
                             EventEntry.HandleStreamKeysOrSkip(rb, k, ref lParent, (a) =>
                             {
@@ -595,7 +595,7 @@ namespace SELLEVEX
                     while (rb.Remaining > 0 && !res)
                     {
                         uint k = rb.BB_read_uint32();
-                        if (k != 26)
+                        if (k != IMB5ProtocolWorld.keyKeyValueSet)
                         {
                             EventEntry.HandleStreamKeysOrSkip(rb, k, ref lParent, (a) =>
                             {
@@ -652,7 +652,7 @@ namespace SELLEVEX
                     while (rb.Remaining > 0 && !res)
                     {
                         uint k = rb.BB_read_uint32();
-                        if (k != 50)
+                        if (k != IMB5ProtocolWorld.keyMatrix)
                         {
                             EventEntry.HandleStreamKeysOrSkip(rb, k, ref lParent, (a) =>
                             {
@@ -711,7 +711,7 @@ namespace SELLEVEX
                     while (rb.Remaining > 0)
                     {
                         uint k = rb.BB_read_uint32();
-                        if (k == 98)
+                        if (k == IMB5ProtocolWorld.keyCollection)
                         {
                             string name = rb.BB_read_string();
                             // A null list means the caller does not want that kind of name; such
@@ -720,7 +720,7 @@ namespace SELLEVEX
                             continue;
                         }
 
-                        if (k == 26)
+                        if (k == IMB5ProtocolWorld.keyKeyValueSet)
                         {
                             string name = rb.BB_read_string();
                             aKeyValueSetNames?.Add(name);
@@ -762,19 +762,19 @@ namespace SELLEVEX
                         // not as base names.
                         switch (k)
                         {
-                            case 98:
+                            case IMB5ProtocolWorld.keyCollection:
                                 {
                                     string name = rb.BB_read_string();
                                     aCollectionNames?.Add(name);
                                     break;
                                 }
-                            case 26:
+                            case IMB5ProtocolWorld.keyKeyValueSet:
                                 {
                                     string name = rb.BB_read_string();
                                     aKeyValueSetNames?.Add(name);
                                     break;
                                 }
-                            case 50:
+                            case IMB5ProtocolWorld.keyMatrix:
                                 {
                                     string name = rb.BB_read_string();
                                     aMatrixNames?.Add(name);
@@ -858,9 +858,9 @@ namespace SELLEVEX
                 // only logged, and the line is still sent with the expected keys.
                 CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "TIMESTAMP", 1, "double", "", 1203), "TIMESTAMP", 9625);
                 CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "SOURCE", 2, "string", "", 1), "SOURCE", 10);
-                CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "NAME", 2, "string", "", 1202), "NAME", 9618);
-                CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "LEVEL", 0, "uint32", "", 1201), "LEVEL", 9608);
-                CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "LINE", 2, "string", "", 1200), "LINE", 9602);
+                CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "NAME", 2, "string", "", 1202), "NAME", LogIMB5.keyLogName);
+                CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "LEVEL", 0, "uint32", "", 1201), "LEVEL", LogIMB5.keyLogLevel);
+                CheckSchemaRegistration(IMB5ProtocolWorld.SchemaReadKeyOnName(fScenarioLog.EventEntrySchema, "LINE", 2, "string", "", 1200), "LINE", LogIMB5.keyLogLine);
             }
 
             // Every log line gets a new id, so identical lines are kept as separate entries.
