@@ -775,17 +775,17 @@ public partial class MainWindow : Window, INotifyPropertyChanged
       WindowStartupLocation = WindowStartupLocation.CenterOwner,
       URIHistory = Settings.Default.URIHistory
     };
-    if (FindRootNode<TreeNodeHub>(d.URI) == null)
+    if (d.ShowDialog() == true)
     {
-      if (d.ShowDialog() == true)
+      if (FindRootNode<TreeNodeHub>(d.URI) == null)
       {
         AddNewHubNode(d.URI, "1;;;;;"+d.UserName, false, true, d.Password.Password);
         SaveConfig(d.URIHistory);
       }
-    }
-    else
-    {
-      MessageBox.Show("Hub " + d.URI + " already exists in the list.\nNo new hub node is added...", "Node already exists", MessageBoxButton.OK, MessageBoxImage.Hand);
+      else
+      {
+        MessageBox.Show("Hub " + d.URI + " already exists in the list.\nNo new hub node is added...", "Node already exists", MessageBoxButton.OK, MessageBoxImage.Hand);
+      }
     }
   }
 
