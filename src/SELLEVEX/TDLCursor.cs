@@ -195,7 +195,7 @@ namespace SELLEVEX
         }
 
         public TDLExtent PointsToExtent() {
-            TDLExtent extent = new TDLExtent();
+            TDLExtent extent = new TDLExtent(TDLExtent.NoWorld);
 			foreach (System.Collections.Generic.KeyValuePair<T, TDLPoint> p in fPoints) {
 				extent.ExtendExtent(p.Value);
             }
