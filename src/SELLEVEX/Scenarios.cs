@@ -134,13 +134,11 @@ namespace SELLEVEX
 
                     lock (fScenarios.Objects)
                     {
-                        // The source is looked up again; when found, the base always comes from
-                        // the source record and replaces aBASE_ID.
+                        // The source is looked up again; when found, it fills what was not given.
                         var srcrec = this.BinToScenarioNL(aSrcScenarioBin);
                         if(srcrec.Value != null)
                         {
                             //vi bestaande waardes gebruiken
-                            destrec.BASE_ID = srcrec.Value.BASE_ID;
                             // Null arguments inherit the source value; empty strings, the defaults
                             // of aType and others, are kept as given.
                             destrec.SCENARIO_STATUS = destrec.SCENARIO_STATUS ?? srcrec.Value.SCENARIO_STATUS;
