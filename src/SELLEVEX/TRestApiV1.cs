@@ -37,11 +37,11 @@ namespace SELLEVEX
         public TRestApiV1(string aApiUri = "http://localhost:8080/api/v1/"): base(aApiUri) { }
 
         /// <summary>
-        /// Logout runs in the finalizer and makes a blocking HTTP call on the finalizer thread. It
-        /// only runs while a token is held.
+        /// The finalizer hands Logout to the thread pool, so no HTTP call blocks the finalizer
+        /// thread. It only runs while a token is held.
         /// </summary>
         ~TRestApiV1()
-        {   if (Token is not null) Logout();
+        {   if (Token is not null) System.Threading.Tasks.Task.Run(() => Logout());
         }
 
         public string Token { get; set; }
