@@ -487,8 +487,8 @@ namespace storeeditor
 		/// <summary>
 		/// Copies objects to new dimensions: for each offset, an object of dimension d is written
 		/// again with dimension d+offset. Its id gets Data2 replaced by the new dimension. Offsets
-		/// "1,2" applied to dimension 3 create copies in dimensions 4 and 5. The selected dimension
-		/// set is not used to filter rows.
+		/// "1,2" applied to dimension 3 create copies in dimensions 4 and 5. Only objects of the
+		/// selected dimensions are copied.
 		/// </summary>
 		public void MICopyDimensions()
 		{
@@ -547,7 +547,7 @@ namespace storeeditor
 							// copied.
 							int dimension = value is int intValue ? intValue : -1;
 
-							if (dimension >= 0)
+							if (dimension >= 0 && selectedDimensions.Contains(dimension))
 							{
 								foreach (var offset in offsets) 
 								{
