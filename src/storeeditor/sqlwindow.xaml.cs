@@ -158,9 +158,9 @@ namespace storeeditor
                             {   var par=cmd.CreateParameter();
                                 par.ParameterName="$p"+parameterIndex;
                                 parameterIndex++;
-                                // Parameter values are not reset between objects. A field not
-                                // reported for an object keeps the previous object's value, and a
-                                // parameter whose type could not be registered is never assigned.
+                                // Parameter values are reset for each object, so a field not
+                                // reported for an object stays NULL, as does a parameter whose
+                                // type could not be registered.
                                 RegisterParameter(collection,entry.Value.type,entry.Value.name,par);
                                 cmd.Parameters.Add(par);
                             }
@@ -175,6 +175,7 @@ namespace storeeditor
                             {   if(id!=Guid.Empty)
                                 {   cmd.ExecuteNonQuery();
                                 }
+                                foreach(SQLiteParameter par in cmd.Parameters) par.Value=null;
                                 id=aID;
                                 idParam.Value=id;
                                 cnt++;
