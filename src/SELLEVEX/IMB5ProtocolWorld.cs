@@ -427,21 +427,21 @@ namespace SELLEVEX
 
       /// <summary>
       /// An object id built from an integer id, a dimension and a suffix (at most 8 ASCII
-      /// characters, or a number): the id in the first 32 bits, the dimension in the next 32, the
-      /// suffix in the last 8 bytes.
+      /// characters, or a number): the id in the first 32 bits, the dimension in the next 32 (its
+      /// low 16 bits first, so Data2 holds a dimension below 65536), the suffix in the last 8 bytes.
       /// </summary>
       public static Guid WorldIDAndDimension(int aID, int aDimension, string aSuffix)
       {
          byte[] lSuffix = new byte[8];
          Encoding.ASCII.GetBytes(aSuffix, 0, Math.Min(aSuffix.Length, 8), lSuffix, 0);
-         return new Guid(aID, unchecked((short)(aDimension >> 16)), unchecked((short)aDimension), lSuffix);
+         return new Guid(aID, unchecked((short)aDimension), unchecked((short)(aDimension >> 16)), lSuffix);
       }
 
       public static Guid WorldIDAndDimension(int aID, int aDimension, uint aSuffix)
       {
          byte[] lSuffix = new byte[8];
          BitConverter.GetBytes(aSuffix).CopyTo(lSuffix, 0);
-         return new Guid(aID, unchecked((short)(aDimension >> 16)), unchecked((short)aDimension), lSuffix);
+         return new Guid(aID, unchecked((short)aDimension), unchecked((short)(aDimension >> 16)), lSuffix);
       }
 
       public static Guid WorldID(int aID)
@@ -457,7 +457,7 @@ namespace SELLEVEX
       public static int DimensionFromWorldID(Guid aID)
       {
          GuidMembers lMembers = new GuidMembers(aID);
-         return unchecked((lMembers.Data2 << 16) | lMembers.Data3);
+         return unchecked(lMembers.Data2 | (lMembers.Data3 << 16));
       }
 
       public static string SuffixFromWorldID(Guid aID)

@@ -172,6 +172,8 @@ namespace SELLEVEX.Tests
          Assert.Equal(1234, IMB5ProtocolWorld.ID1FromWorldID(lID));
          Assert.Equal(70000, IMB5ProtocolWorld.DimensionFromWorldID(lID));
          Assert.Equal("AM", IMB5ProtocolWorld.SuffixFromWorldID(lID));
+         // The collection view and copy dimensions take Data2 as the dimension.
+         Assert.Equal(3, new GuidMembers(IMB5ProtocolWorld.WorldIDAndDimension(12, 3, 0u)).Data2);
          Guid lRenumbered = IMB5ProtocolWorld.WorldIDAndDimension(2, 0, 0u);
          Assert.Equal((2, 0, ""), (IMB5ProtocolWorld.ID1FromWorldID(lRenumbered), IMB5ProtocolWorld.DimensionFromWorldID(lRenumbered), IMB5ProtocolWorld.SuffixFromWorldID(lRenumbered)));
       }
