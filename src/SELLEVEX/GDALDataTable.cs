@@ -170,7 +170,8 @@ public class GDALDataTable
 					}
 				}
 				else if (!row.IsNull(shpIndex))
-					SELLEVEX.GDALDataLayer.WDGeometry2Geom((SELLEVEX.TWDGeometry)row.ItemArray[shpIndex], geometryType, feature);
+					// A loaded collection holds its geometry as JSON text.
+					SELLEVEX.GDALDataLayer.WDGeometry2Geom(row.ItemArray[shpIndex] is string shapeText ? new SELLEVEX.TWDGeometry(shapeText) : (SELLEVEX.TWDGeometry)row.ItemArray[shpIndex], geometryType, feature);
 				foreach (FieldConversion fc in fieldConversions)
 				{
 					// A missing value arrives as DBNull. Both DBNull and null end in SetFieldNull.

@@ -85,6 +85,17 @@ namespace SELLEVEX.Tests
          GDALDataTable.ConvertFromDataTable(lTable, "bin", "col", lFile, 28992, true, GeometryFormat.None, int.MaxValue, lSchema);
          lRead = GeoPackageReader.ReadFromStream(new MemoryStream(File.ReadAllBytes(lFile)), "bin/col", out _, null);
          Assert.Equal(("dam", "b"), (lRead.Rows[3]["name"], lRead.Rows[3]["code"]));
+         // a loaded collection holds its geometry as JSON text
+         TWDGeometry lRoad = new TWDGeometry();
+         lRoad.AddPart();
+         lRoad.AddPoint(0, 0);
+         lRoad.AddPoint(10, 5);
+         DataTable lRoads = new DataTable("roads");
+         lRoads.Columns.Add("SHAPE", typeof(string));
+         lRoads.Rows.Add(lRoad.GetJSON());
+         GDALDataTable.ConvertFromDataTable(lRoads, "bin", "roads", lFile, 28992, true);
+         lRead = GeoPackageReader.ReadFromStream(new MemoryStream(File.ReadAllBytes(lFile)), "bin/roads", out _, null);
+         Assert.Equal(lRoad.GetJSON(), new TWDGeometry((string)lRead.Rows[0]["SHAPE"]).GetJSON());
       }
 
       [Fact]
