@@ -227,6 +227,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
   private void Window_Closed(object sender, EventArgs e)
   {
+    // A window closed by the version-file start read no hub list, so it saves none.
+    if (fAddHubNode == null) return;
     // Terminate does not clear fLocator, so SaveConfig still records the locator as enabled for
     // the next start.
     fLocator?.Terminate();
@@ -926,7 +928,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         break;
       default:
       {
-        foreach (var node in aTreeNode.Children)
+        // A snapshot, since stopping an instance that has already ended removes its node.
+        foreach (var node in aTreeNode.Children.ToList())
         {
           StopAllInstances(node);
         }
