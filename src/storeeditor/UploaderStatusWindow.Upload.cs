@@ -63,7 +63,7 @@ namespace storeeditor
 				foreach (UploaderStatusLine lLine in Lines.Where(l => l.IsChecked).ToList())
 				{
 					Uri lUri = new Uri(lLine.Header);
-					string lName = lUri.PathAndQuery.Split('/', StringSplitOptions.RemoveEmptyEntries)[2];
+					string lName = Uri.UnescapeDataString(lUri.PathAndQuery.Split('/', StringSplitOptions.RemoveEmptyEntries)[2]);
 					TConnection lSrcConnection = MCService.ConnectToIMBOnURI(new Uri(lUri.Scheme + "://" + lUri.Authority), UploaderSelectionWindow.UploaderModelName, V.VERSION, "world", "", false);
 					bool lDone = false;
 					lLine.Progress = "uploading";

@@ -111,9 +111,9 @@ namespace storeeditor
 						string serverAddress = uri.Scheme + "://" + uri.Authority;
 						// The source connection is reused while consecutive lines share a server,
 						// so lines grouped by server connect once per server.
-						if ((srcData == null) || (!srcData.Connection.RemoteURI().ToString().Equals(serverAddress, StringComparison.OrdinalIgnoreCase)))
+						if ((srcData == null) || (!srcData.Connection.RemoteURI().GetLeftPart(UriPartial.Authority).Equals(serverAddress, StringComparison.OrdinalIgnoreCase)))
 						{
-							srcData?.Cleanup();
+							srcData?.Cleanup(true);
 							srcData = null;
 							TConnection srcConnection = MCService.ConnectToIMBOnURI(new Uri(serverAddress), "StoreEditor-Uploader", V.VERSION, "world", "", false);
 							if (srcConnection.Connect(true))
@@ -128,7 +128,7 @@ namespace storeeditor
 
 						if (srcData != null)
 						{
-							string contentName = uri.PathAndQuery.Split('/', StringSplitOptions.RemoveEmptyEntries)[2];
+							string contentName = Uri.UnescapeDataString(uri.PathAndQuery.Split('/', StringSplitOptions.RemoveEmptyEntries)[2]);
 							// Bin handles are kept while consecutive lines name the same bin.
 							if ((dstBin == null) || (!line.Bin.Equals(dstBin.Name, StringComparison.OrdinalIgnoreCase)))
 							{
@@ -163,7 +163,7 @@ namespace storeeditor
 															{
 																if (collectionsObject[contentName] is JObject collectionObject)
 																{
-																	line.Size = (int)collectionObject["sizeObjects"];
+																	line.Size = (long)collectionObject["sizeObjects"];
 																}
 															}
 														}
@@ -175,7 +175,7 @@ namespace storeeditor
 															{
 																if (keyvaluesetsObject[contentName] is JObject keyvaluesetObject)
 																{
-																	line.Size = (int)keyvaluesetObject["sizeObjects"];
+																	line.Size = (long)keyvaluesetObject["sizeObjects"];
 																}
 															}
 														}
@@ -187,7 +187,7 @@ namespace storeeditor
 															{
 																if (matricesObject[contentName] is JObject matrixObject)
 																{
-																	line.Size = (int)matrixObject["sizeObjects"];
+																	line.Size = (long)matrixObject["sizeObjects"];
 																}
 															}
 														}
@@ -270,8 +270,8 @@ namespace storeeditor
 						}
 					}
 
-					srcData?.Cleanup();
-					dstData.Cleanup();
+					srcData?.Cleanup(true);
+					dstData.Cleanup(true);
 
 					// On cancel, State is left to the Cancel handler.
 					if (!CancellationTokenSource.IsCancellationRequested)
