@@ -105,7 +105,7 @@ namespace storeeditor
         /// </summary>
         public string FindBaseProjectEPSG()
         {
-            return $"{28992}";
+            return $"EPSG:{28992}";
         }
 
         public void MIRemove()

@@ -124,12 +124,11 @@ namespace storeeditor
               foreach (var bin in Bins.ToArray())
               {
                 // Expands the bin before copying so its collections and key-value sets are listed
-                // first. This runs on the worker thread and can add tree nodes from there.
-                bin.HandleExpand(true);
+                // first. The tree nodes are added on the UI thread.
+                fDispatcher.Invoke(() => bin.HandleExpand(true));
                 var binID = bin.Header;
-                // Every occurrence of the group name in the bin ID is replaced, not only the
-                // prefix, so a name that also appears later in the ID is rewritten there too.
-                var binIDTo = binID.Replace(Header, dialog.DialogAnswer);
+                // Only the group name at the start of the bin ID is replaced.
+                var binIDTo = dialog.DialogAnswer + binID.Substring(Header.Length);
                 if (!hubRest.Connection.BinCopy(binID, binIDTo))
                 {
                   progress.ProgressError = true;
@@ -187,9 +186,8 @@ namespace storeeditor
             foreach (var bin in Bins)
             {
               var binID = bin.Header;
-              // Every occurrence of the group name in the bin ID is replaced, so a group name
-              // repeated inside a bin ID changes in each place.
-              var binIDTo = binID.Replace(Header, dialog.DialogAnswer);
+              // Only the group name at the start of the bin ID is replaced.
+              var binIDTo = dialog.DialogAnswer + binID.Substring(Header.Length);
               if (!hubRest.Connection.BinRename(binID, binIDTo))
               {
                 SELLEVEX.MessageBoxes.ShowMessageBoxError($"Could not rename bin {binID} to {binIDTo}", "Could not rename bin");
@@ -636,7 +634,7 @@ namespace storeeditor
     public string FindBaseProjectEPSG()
     {
       // Always returns the same fixed code as a string, whatever the bin holds.
-      return $"{28992}";
+      return $"EPSG:{28992}";
     }
   }
 }
