@@ -342,7 +342,7 @@ namespace storeeditor
         }
 
         /// <summary>
-        /// The type match ignores case. Unknown types, including guid, get BLOB.
+        /// The type match ignores case. Guids are stored as text; unknown types get BLOB.
         /// </summary>
         private static string WorldTypeToSQLiteType(string aWorldType)
         {   return aWorldType.ToLower() switch
@@ -354,6 +354,7 @@ namespace storeeditor
                 "bool" => "INTEGER",
                 "single" => "REAL",
                 "string" => "TEXT",
+                "guid" => "TEXT",
                 _ => "BLOB",
             };
         }
