@@ -859,13 +859,13 @@ namespace storeeditor
 								header = lineText.Split(',').ToList();
 							}
 
-							// The second line decides the decimal format: a comma with no dot
-							// suggests decimal commas (FloatFormat 1, parsed as sv-SE). Any other
-							// line gives invariant format. A file with only a header line makes
-							// lineText null here.
+							// The second line decides the decimal format: in a file not separated
+							// by commas, a comma with no dot suggests decimal commas (FloatFormat 1,
+							// parsed as sv-SE). Any other line gives invariant format. A file with
+							// only a header line makes lineText null here.
 							lineText = reader.ReadLine();
 							// line may be empty, it may contain only id fields, use it anyway
-							if (lineText.Contains(',') && !lineText.Contains('.'))
+							if (dialog.ImportFormat != 2 && lineText.Contains(',') && !lineText.Contains('.'))
 								dialog.FloatFormat = 1;
 							else
 								dialog.FloatFormat = 0;
@@ -967,9 +967,9 @@ namespace storeeditor
 				bool loadFromAStream(StreamReader aReader, string aSeparator, IFormatProvider aFloatFormat, Projection? aProjection)
 				{
 					var ok = true;
-					// Header names are compared as read. The id column has to match idFieldName
-					// case-sensitively, while the other special columns ignore case.
-					var header = aReader.ReadLine()!.Split(aSeparator).ToList();
+					// Header names are trimmed, as the dialog shows them. The id column has to
+					// match idFieldName case-sensitively, while the other special columns ignore case.
+					var header = aReader.ReadLine()!.Split(aSeparator).Select(h => h.Trim()).ToList();
 					var idField = -1;
 					var objectIDField = -1;
 					var dimensionField = -1;
@@ -1011,8 +1011,8 @@ namespace storeeditor
 							{
 								try
 								{
-									if (!string.IsNullOrEmpty(fields[i]))
-										SetValue(buffer, id, ref idWritten, key, keyToType, fields[i], aFloatFormat, aProjection);
+									if (!string.IsNullOrEmpty(fields[i]) && !SetValue(buffer, id, ref idWritten, key, keyToType, fields[i], aFloatFormat, aProjection))
+										ok = false;
 								}
 								catch (Exception convException)
 								{
@@ -1146,15 +1146,18 @@ namespace storeeditor
 									if (geometryTableField != null)
 									{
 										var wdGeometry = new TWDGeometry();
-										// Each sub-geometry becomes one part, and Z is carried
-										// over. Holes of a polygon are not walked, because only
-										// the Coordinates of each sub-geometry are used.
+										// Each sub-geometry becomes one part, a polygon one part
+										// per ring (its shell, then its holes), and Z is carried over.
 										for (int i = 0; i < feature.Geometry.NumGeometries; i++)
 										{
-											var part = wdGeometry.AddPart();
-											foreach (var coordinate in feature.Geometry.GetGeometryN(i).Coordinates)
+											var subGeometry = feature.Geometry.GetGeometryN(i);
+											foreach (var ring in subGeometry is polygon rings ? new geometry[] { rings.ExteriorRing }.Concat(rings.InteriorRings) : new[] { subGeometry })
 											{
-												part.AddPoint(coordinate.X, coordinate.Y, coordinate.Z);
+												var part = wdGeometry.AddPart();
+												foreach (var coordinate in ring.Coordinates)
+												{
+													part.AddPoint(coordinate.X, coordinate.Y, coordinate.Z);
+												}
 											}
 										}
 										// Type 4 means geometry, so this goes through the geometry
@@ -1369,14 +1372,14 @@ namespace storeeditor
 					if (aValue is JValue jValue32)
 						aBuffer.Add(TByteBuffer.BB_key_single(key, jValue32.Value<Single>()));
 					else
-						aBuffer.Add(TByteBuffer.BB_key_single(key, (Single) aValue));
+						aBuffer.Add(TByteBuffer.BB_key_single(key, Convert.ToSingle(aValue)));
 				}
 				else
 				{
 					if (aValue is JValue jValue64)
 						aBuffer.Add(TByteBuffer.BB_key_double(key, jValue64.Value<Double>()));
 					else
-						aBuffer.Add(TByteBuffer.BB_key_double(key, (Double) aValue));
+						aBuffer.Add(TByteBuffer.BB_key_double(key, Convert.ToDouble(aValue)));
 				}
 
 				break;
@@ -1408,7 +1411,7 @@ namespace storeeditor
 						if (aValue is Double double64)
 							aBuffer.Add(TByteBuffer.BB_key_uint64(key, aValue is UInt64 ? (UInt64) aValue : (UInt32) double64));
 						else
-							aBuffer.Add(TByteBuffer.BB_key_uint64(key, aValue is UInt64 ? (UInt64) aValue : (UInt32) aValue));
+							aBuffer.Add(TByteBuffer.BB_key_uint64(key, aValue is UInt64 ? (UInt64) aValue : Convert.ToUInt32(aValue)));
 					}
 
 					break;
@@ -1476,8 +1479,7 @@ namespace storeeditor
 		/// <summary>
 		/// Text overload used by the CSV and tab import. It strips surrounding quotes and parses
 		/// with aFormat. It returns false when a field does not parse or is empty, instead of
-		/// throwing. Its return value is not looked at by loadFromAStream, which only catches
-		/// exceptions.
+		/// throwing. loadFromAStream counts a false as an import error, as it does an exception.
 		/// </summary>
 		private static bool SetValue(TByteBuffers aBuffer, Guid id, ref bool writtenID, uint key, int keyToType, string aValue, IFormatProvider aFormat, Projection? aProjection)
 		{
@@ -1769,7 +1771,7 @@ namespace storeeditor
 							DataColumn? geometryColumn = null;
 							foreach (DataColumn column in table.Columns)
 							{
-								if (column.ColumnName.Equals(geometryField!))
+								if (column.ColumnName.Equals(geometryField!, StringComparison.OrdinalIgnoreCase))
 								{
 									geometryColumn = column;
 								}
@@ -1948,7 +1950,10 @@ namespace storeeditor
 														var twdGeometry1 = new TWDGeometry((String) objectValue);
 														if (IsValidGeometry(twdGeometry1, dialog.GeometryType))
 														{
-															ConvertWDGeometryToShape(dialog, projection, twdGeometry1, shape!);
+															if (dialog.GeometryType == 2)
+																shape = PointShape(projection, twdGeometry1);
+															else
+																ConvertWDGeometryToShape(dialog, projection, twdGeometry1, shape!);
 														}
 														else
 														{
@@ -1966,7 +1971,10 @@ namespace storeeditor
 														{
 															if (IsValidGeometry(twdGeometry2, dialog.GeometryType))
 															{
-																ConvertWDGeometryToShape(dialog, projection, twdGeometry2, shape!);
+																if (dialog.GeometryType == 2)
+																	shape = PointShape(projection, twdGeometry2);
+																else
+																	ConvertWDGeometryToShape(dialog, projection, twdGeometry2, shape!);
 															}
 															else
 															{
@@ -2225,6 +2233,12 @@ namespace storeeditor
 		/// with at least 6 points. Only polygons in mode 0 are closed explicitly. Point exports add
 		/// nothing here.
 		/// </summary>
+		private static Shape PointShape(Projection? projection, TWDGeometry geometry)
+		{
+			var point = (projection?.ProjectGeometry(geometry) ?? geometry).Parts[0].Points[0];
+			return new Shape(new coordinate(point.x, point.y));
+		}
+
 		private static void ConvertWDGeometryToShape(ExportDialog dialog, Projection? projection, TWDGeometry geometry, Shape shape)
 		{
 			var twdGeometry = projection != null ? projection.ProjectGeometry(geometry) : geometry;
@@ -2358,6 +2372,9 @@ namespace storeeditor
 						for (var j = 0; j < ds.Data.Rows.Count; j++)
 						{
 							var row = ds.Data.Rows[j];
+							// An object without coordinates has nothing to project.
+							if (row.IsNull(xColumn!) || (yColumn != null && row.IsNull(yColumn)))
+								continue;
 							var id = (Guid) row["id"];
 							// Each row goes out as its own event, id first and then the new
 							// values.
@@ -2424,7 +2441,7 @@ namespace storeeditor
 							partsToRemove.Add(part);
 					}
 
-					if (partsToRemove.Count > 0)
+					if (partsToRemove.Count > 0 && partsToRemove.Count < aGeometry.Parts.Count)
 					{
 						foreach (var part in partsToRemove)
 						{
@@ -2550,6 +2567,9 @@ namespace storeeditor
 						}
 						else
 							result = LGR_Result.ERROR;
+						// The next part is matched against the ends of the first part as it has grown.
+						start = firstPart.FirstPoint;
+						stop = firstPart.LastPoint;
 					}
 					foreach (var part in partsToRemove)
 					{
@@ -2586,6 +2606,8 @@ namespace storeeditor
 							for (var j = 0; j < dataset.Data.Rows.Count; j++)
 							{
 								var row = dataset.Data.Rows[j];
+								if (row.IsNull(xColumn))
+									continue;
 								var id = (Guid) row["id"];
 								var complex = new TWDGeometry((String) row[xColumn]);
 								switch (aFixGeometry(complex))
