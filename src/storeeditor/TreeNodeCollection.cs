@@ -2227,18 +2227,18 @@ namespace storeeditor
 			return true;
 		}
 
-		/// <summary>
-		/// Fills the shape from the geometry after optional projection. PartFilter 0 keeps all
-		/// parts, 1 only the part with the most points, 2 only the first part, and 3 only parts
-		/// with at least 6 points. Only polygons in mode 0 are closed explicitly. Point exports add
-		/// nothing here.
-		/// </summary>
 		private static Shape PointShape(Projection? projection, TWDGeometry geometry)
 		{
 			var point = (projection?.ProjectGeometry(geometry) ?? geometry).Parts[0].Points[0];
 			return new Shape(new coordinate(point.x, point.y));
 		}
 
+		/// <summary>
+		/// Fills the shape from the geometry after optional projection. PartFilter 0 keeps all
+		/// parts, 1 only the part with the most points, 2 only the first part, and 3 only parts
+		/// with at least 6 points. Only polygons in mode 0 are closed explicitly. Point exports add
+		/// nothing here.
+		/// </summary>
 		private static void ConvertWDGeometryToShape(ExportDialog dialog, Projection? projection, TWDGeometry geometry, Shape shape)
 		{
 			var twdGeometry = projection != null ? projection.ProjectGeometry(geometry) : geometry;
